@@ -6,7 +6,7 @@ namespace IxmeDex.Core {
     /// </summary>
     public class PanelVisibleEventArgs : EventArgs {
 
-        public PanelVisibleEventArgs(object tabPanel, bool visible, RegionSide side) {
+        public PanelVisibleEventArgs(object tabPanel, bool visible, RegionSide side = RegionSide.Left) {
             TabPanel = tabPanel;
             Visible = visible;
             Side = side;

@@ -122,7 +122,7 @@ namespace ZalbeVik
             return res;
         }
 
-        public string SaveFile(string path, string defaultFileName, string filter, FileIsValid validate, string caption = "")
+        public string SaveFile(string path, string defaultFileName, string filter, FileIsValid validate = null, string caption = "")
         {
             string res = string.Empty;
 

@@ -1,4 +1,5 @@
 using Avalonia.Threading;
+using ReactiveUI;
 using System;
 using System.Collections.Generic;
 using System.Threading;
