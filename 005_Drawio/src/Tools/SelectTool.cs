@@ -6,7 +6,7 @@ using Avalonia.Media;
 using Drawio.Shapes;
 using System;
 using System.Collections.Generic;
-using Shape = Drawio.Shapes.Shape;
+using Shape = Drawio.Shape;
 
 namespace Drawio.Tools
 {

@@ -7,7 +7,7 @@ using Drawio.Media;
 using Drawio.Shapes;
 using System;
 using System.Linq;
-using Shape = Drawio.Shapes.Shape;
+using Shape = Drawio.Shape;
 
 namespace Drawio.Tools
 {
