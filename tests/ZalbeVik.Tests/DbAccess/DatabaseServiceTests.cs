@@ -18,8 +18,9 @@ namespace ZalbeVik.Tests.DbAccess
             Assert.True(f.Db.CanCreateTag(f.Main, f.Task, reason));
             f.AddTask(1);
             f.AddTask(2);
-            // The Task type allows two instances.
+            // Task numbers run below the limit of 3: a third Task has no number left.
             Assert.False(f.Db.CanCreateTag(f.Main, f.Task, reason));
+            Assert.Throws<DatabaseGenerationIDExeption>(() => f.Db.NewTaskNumber(f.Main));
             Assert.Contains("2", reason.Message);
 
             // Only one system block, created with the two-argument form.
@@ -136,6 +137,8 @@ namespace ZalbeVik.Tests.DbAccess
             var task2 = f.AddTag(f.Main, f.Task);
             Assert.Null(f.Db.CheckConstantValue(1, f.Main, task2, f.TaskNum, log));
             Assert.NotNull(f.Db.CheckConstantValue(1, f.Main, task1, f.TaskNum, log));
+            Assert.Null(f.Db.CheckConstantValue(0, f.Main, task2, f.TaskNum, log));
+            Assert.Throws<OverflowException>(() => f.Db.CheckConstantValue(3, f.Main, task2, f.TaskNum));
             // Not a constant at all.
             Assert.Null(f.Db.CheckConstantValue(1, f.Main, and, f.P1, log));
         }
@@ -218,9 +221,9 @@ namespace ZalbeVik.Tests.DbAccess
         public void Identifiers_TakeTheSmallestFreeNumber()
         {
             var f = new DbFixture();
-            f.AddTask(1);
-            f.AddTask(3);
-            Assert.Equal((byte)2, f.Db.NewTaskNumber(f.Main));
+            f.AddTask(2);
+            f.AddTag(f.Main, f.And);
+            Assert.Equal((byte)1, f.Db.NewTaskNumber(f.Main));
 
             f.Main.Tags[0].ID = 1;
             f.Main.Tags[1].ID = 3;

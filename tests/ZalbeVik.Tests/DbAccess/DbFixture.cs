@@ -5,7 +5,7 @@ using IxmeDex.DbAccess;
 namespace ZalbeVik.Tests.DbAccess
 {
     /// <summary>
-    /// Small templates: Task (111, at most 2), SYSTEM, AND (discrete jacks, enum and value-type
+    /// Small templates: Task (111, numbers below 3), SYSTEM, AND (discrete jacks, enum and value-type
     /// constants, ranged parameter), AI (analog and group outputs) and a macro type.
     /// </summary>
     internal class DbFixture
@@ -53,7 +53,7 @@ namespace ZalbeVik.Tests.DbAccess
 
             var templ = new TemplDataRepository();
             templ.TemplTagTypes.AddRange(new[] { Task, System, And, Ai, Macro });
-            templ.ViewCtrls.Add(new ViewCtrlItem { OwnerTempl = Task, Items = { new ViewCtrlCmdItem { Kind = ViewCtrlKinds.InstanceMax, Val = "2" } } });
+            templ.ViewCtrls.Add(new ViewCtrlItem { OwnerTempl = Task, Items = { new ViewCtrlCmdItem { Kind = ViewCtrlKinds.InstanceMax, Val = "3" } } });
             templ.ViewCtrls.Add(new ViewCtrlItem { OwnerTempl = AndMode, Items = { new ViewCtrlCmdItem { Kind = ViewCtrlKinds.Enum } } });
             templ.Enums.Add(new EnumItem { OwnerTempl = AndMode, Value = "1", Descrition = "Fast" });
             templ.Enums.Add(new EnumItem { OwnerTempl = AndMode, Value = "2", Descrition = "Slow" });

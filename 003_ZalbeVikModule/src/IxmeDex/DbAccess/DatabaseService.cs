@@ -165,6 +165,10 @@ namespace IxmeDex.DbAccess
             if (max > 0 && chain.Tags.Count(a => a.UnitType != null && a.UnitType.Equals(type)) >= max)
                 return reasoner.Fail(string.Format(DbMessages.InstanceLimit, type.Label, max));
 
+            // A new Task needs a free task number.
+            if (IsTask(type) && TaskNumbers(chain).Distinct().Count() >= TaskNumberEnd() - 1)
+                return reasoner.Fail(string.Format(DbMessages.InstanceLimit, type.Label, TaskNumberEnd() - 1));
+
             return true;
         }
 
@@ -189,12 +193,23 @@ namespace IxmeDex.DbAccess
                 .Select(a => Convert.ToByte(a.Value));
 
         /// <summary>
+        /// Task numbers run from 1 to below the Task type's instance limit (as the version
+        /// converter checks them), or to 255 without a limit.
+        /// </summary>
+        private int TaskNumberEnd()
+        {
+            var taskType = Data.Template.TemplTagTypes.Find(IsTask);
+            int max = taskType == null ? 0 : InstanceMax(taskType);
+            return max > 0 ? Math.Min(max, byte.MaxValue + 1) : byte.MaxValue + 1;
+        }
+
+        /// <summary>
         /// Smallest task number not yet used (from 1).
         /// </summary>
         public object NewTaskNumber(LogicChain chain)
         {
             var used = new HashSet<byte>(TaskNumbers(chain));
-            for (int n = 1; n <= byte.MaxValue; n++)
+            for (int n = 1; n < TaskNumberEnd(); n++)
             {
                 if (!used.Contains((byte)n))
                     return (byte)n;
@@ -418,6 +433,8 @@ namespace IxmeDex.DbAccess
             if (templ.Num == 1 && IsTask(tag?.UnitType))
             {
                 byte number = Convert.ToByte(result);
+                if (number == 0 || number >= TaskNumberEnd())
+                    return Refuse<ConstantValue>(log, this, string.Format(DbMessages.ValueOutOfRange, number, 1, TaskNumberEnd() - 1), new OverflowException(string.Format(DbMessages.ValueOutOfRange, number, 1, TaskNumberEnd() - 1)));
                 if (TaskNumbers(chain, tag).Contains(number))
                     return Refuse<ConstantValue>(log, this, string.Format(DbMessages.TaskNumberUsed, number));
                 return result;
