@@ -291,6 +291,30 @@ namespace ZalbeVik.Tests.DbAccess
         }
 
         [Fact]
+        public void ProjectData_SurvivesJsonWithSharedObjects()
+        {
+            var f = new DbFixture();
+            var and1 = f.AddTag(f.Main, f.And);
+            var and2 = f.AddTag(f.Main, f.And);
+            f.AddConstant(f.Main, and1, f.AndMode, "$2");
+            f.Main.Parameters.Add(new Parameter { ID = 1, Tag = and2, TemplProperty = f.P1, Value = new DataValue("2.5", ValueTypes.RO) });
+            f.Main.Associations.Add(new Association { ID = 1, Source = and1, SrcOut = f.Out, Destination = and2, DstIn = f.In1, PrepFlags = 1 });
+
+            var settings = new JsonSerializerSettings { PreserveReferencesHandling = PreserveReferencesHandling.Objects, TypeNameHandling = TypeNameHandling.Auto };
+            var data = JsonConvert.DeserializeObject<DataRepository>(JsonConvert.SerializeObject(f.Db.Data, settings), settings);
+            var main = data.MainChain;
+
+            Assert.Same(main.Tags[0], main.Constants[0].Tag);
+            Assert.Same(main.Tags[1], main.Associations[0].Destination);
+            Assert.Same(data.Template.TemplTagTypes[2], main.Tags[0].UnitType);
+            Assert.Same(main.Tags[0].UnitType.TemplInputs[0], main.Associations[0].DstIn);
+            Assert.Same(data.Template.TemplTagTypes[4], data.MacroGroups[0].MacroTagType);
+            Assert.Equal(new ConstantValue(2, ConstantTypes.Byte), main.Constants[0].Value);
+            Assert.Equal(2.5, main.Parameters[0].Value.Value);
+            Assert.Equal(ValueTypes.RO, main.Parameters[0].Value.DataType);
+        }
+
+        [Fact]
         public void TemplateHash_SurvivesStorageAndSeesChanges()
         {
             var f = new DbFixture();

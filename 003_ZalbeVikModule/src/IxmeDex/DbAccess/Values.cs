@@ -97,8 +97,10 @@ namespace IxmeDex.DbAccess
 
     /// <summary>
     /// Value of a constant, kept as its canonical text so that it stores and compares plainly.
-    /// Value gives it in its storage type (byte, ushort, uint or string).
+    /// Value gives it in its storage type (byte, ushort, uint or string). Stored as an object
+    /// (the JsonObject mark keeps Json.NET from writing an IConvertible as a bare string).
     /// </summary>
+    [JsonObject]
     public class ConstantValue : IConvertible
     {
         public ConstantValue()
@@ -216,8 +218,9 @@ namespace IxmeDex.DbAccess
 
     /// <summary>
     /// Value of a parameter or of a link: a number with the access class it has on the device.
-    /// Kept as canonical invariant text ("5", "2.5").
+    /// Kept as canonical invariant text ("5", "2.5"); stored as an object like ConstantValue.
     /// </summary>
+    [JsonObject]
     public class DataValue : IConvertible
     {
         public DataValue()
