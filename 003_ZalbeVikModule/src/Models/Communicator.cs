@@ -973,6 +973,7 @@ namespace ZalbeVik.Module.Models
                 // After a successful upload the device state is read at once, without waiting up
                 // to 5 s for the next tick.
                 GetDeviceStatePingSync();
+                OnCommunicatorEvent?.Invoke(this, new CommunicatorEventArgs(this, EventCommExsys.Success_Load));
             }
         }
 

@@ -13,13 +13,13 @@ namespace ZalbeVik.Module.Models
     /// </summary>
     public class CommunicatorEventArgs : EventArgs
     {
-        public CommunicatorEventArgs(Communicator commDev, EventCommLanlevex action)
+        public CommunicatorEventArgs(Communicator commDev, EventCommExsys action)
         {
             CommDev = commDev;
             Action = action;
         }
         public Communicator CommDev { get; }
-        public EventCommLanlevex Action { get; }
+        public EventCommExsys Action { get; }
     }// CommunicatorEventArgs
     public class SimulatorEventArgs : CommunicatorEventArgs
     {
@@ -27,7 +27,7 @@ namespace ZalbeVik.Module.Models
         /// Passes a null device to the base, so handlers reading CommDev on a SimulatorEventArgs
         /// always get null and must check for it before use.
         /// </summary>
-        public SimulatorEventArgs(EventCommLanlevex action)
+        public SimulatorEventArgs(EventCommExsys action)
         :base(null,action)
         {
         }
