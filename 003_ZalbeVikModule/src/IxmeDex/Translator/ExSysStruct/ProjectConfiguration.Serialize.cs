@@ -19,24 +19,26 @@ namespace IxmeDex.Translator.ExSysStruct
             {
                 TagConfig t = new TagConfig
                 {
-                    ID = Convert.ToUInt16(tag.ID),
+                    ID = tag.ID,
                     Order = tag.Order,
-                    TypeNum = Convert.ToInt32(tag.UnitType.Num),
+                    TypeNum = tag.UnitType.Num,
                     TypeLabel = tag.UnitType.Label,
                 };
                 foreach (Parameter p in chain.Parameters.Where(p => tag.Equals(p.Tag) && p.Value != null))
-                    t.Parameters.Add(new ParamConfig { Num = Convert.ToByte(p.TemplProperty.Num), DataType = (byte)p.Value.DataType, Value = Convert.ToString(p.Value) });
+                    t.Parameters.Add(new ParamConfig { Num = (byte)p.TemplProperty.Num, DataType = (byte)p.Value.DataType, Value = Convert.ToString(p.Value) });
                 cfg.Tags.Add(t);
             }
             foreach (Association a in chain.Associations)
             {
                 cfg.Links.Add(new LinkConfig
                 {
-                    ID = Convert.ToUInt16(a.ID),
-                    SourceTag = Convert.ToUInt16(a.Source.ID),
-                    DestinationTag = Convert.ToUInt16(a.Destination.ID),
+                    ID = a.ID,
+                    SourceTag = a.Source.ID,
+                    DestinationTag = a.Destination.ID,
                     PrepFlags = a.PrepFlags,
                     QualityMask = a.QualityMask,
+                    // A link stands in for the parameter its input excludes, so it has that type.
+                    DataType = (byte)(a.DstIn?.ExcludedParam?.ParamType?.ValueType ?? default(ValueTypes)),
                 });
             }
             MemoryStream stream = new MemoryStream();
