@@ -27,6 +27,11 @@
 //   u8 flags + u16 mask. The others carry nothing.
 // - Pushes: TraceLinker (u16 link, str value, u16 quality), TraceTag (u16 tag, u8 paused),
 //   Message (str), Hello (str).
+// - Trace: TraceRealtimeOn runs whole cycles continuously, TraceByTimeOn one cycle per interval,
+//   TraceByTagOn one tag per interval; each tag run pushes TraceTag and the TraceLinker values of
+//   the links it feeds. TracePaused sets the tag to pause on (0 clears it) and resumes a paused
+//   trace; TraceNextStep runs one tag and pauses on the next; TracePassTo runs on to a tag and
+//   pauses there (a TraceTag push with paused = 1).
 // - Every request gets a ResponseObject, never null: after the reply timeout, or without a link,
 //   a plain ResponseObject whose text says what happened.
 // - A link that drops (not by Disconnect) is reported closed and reconnected every second.
@@ -48,11 +53,15 @@ namespace IxmeDex.Translator
     public class ExSysApplication : IDisposable
     {
         private const int RECONNECT_MS = 1000;
+        /// <summary> The open notification waits this long after the connect, so that the caller of
+        /// ConnectByAddess has finished its own set-up (it marks itself connecting only afterwards) </summary>
+        private const int OPEN_SETTLE_MS = 100;
 
         private class Session
         {
             public TcpClient Client;
             public NetworkStream Stream;
+            public DateTime Started = DateTime.UtcNow;
             public readonly object WriteLock = new object();
             public bool Open;
             public bool Closed;
@@ -295,6 +304,9 @@ namespace IxmeDex.Translator
             {
                 case ExSysCode.Hello:
                     Raise(new MessageEventArgs(r.Str()));
+                    int settle = OPEN_SETTLE_MS - (int)(DateTime.UtcNow - s.Started).TotalMilliseconds;
+                    if (settle > 0)
+                        Thread.Sleep(settle);
                     lock (sync)
                     {
                         if (s.Closed || s.Open)

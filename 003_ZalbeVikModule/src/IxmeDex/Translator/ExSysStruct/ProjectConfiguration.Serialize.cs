@@ -11,9 +11,9 @@ namespace IxmeDex.Translator.ExSysStruct
         /// The project as the device receives it: the main chain's tags in execution order with
         /// their parameters, and its links. The stream is left at its end.
         /// </summary>
-        public static Stream BinSerialize(Guid uniqueId, long versionId, string fileName, DataRepository data)
+        public static Stream BinSerialize(Guid uniqueId, uint versionId, string fileName, DataRepository data)
         {
-            ProjectConfiguration cfg = new ProjectConfiguration { UniqueId = uniqueId, VersionId = (uint)versionId, FileName = fileName ?? string.Empty };
+            ProjectConfiguration cfg = new ProjectConfiguration { UniqueId = uniqueId, VersionId = versionId, FileName = fileName ?? string.Empty };
             LogicChain chain = data.MainChain;
             foreach (GenericTag tag in chain.Tags.OrderBy(t => t.Order))
             {
