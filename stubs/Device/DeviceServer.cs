@@ -336,8 +336,12 @@ namespace ZalbeVik.Device
             traceMode = mode;
             traceInterval = interval;
             paused = false;
-            pauseTag = 0;
-            passToTag = 0;
+            // A pause tag set before the mode stays; switching the trace off forgets it.
+            if (mode == TraceModeType.NoneMode)
+            {
+                pauseTag = 0;
+                passToTag = 0;
+            }
             nextRun = DateTime.UtcNow;
             return Complete(rq);
         }
