@@ -26,7 +26,13 @@ namespace ZalbeVik.Device
             {
                 switch (args[i])
                 {
-                    case "--port": port = int.Parse(args[i + 1]); break;
+                    case "--port":
+                        if (!int.TryParse(args[i + 1], out port) || port < 0 || port > 65535)
+                        {
+                            Console.Error.WriteLine($"Bad port {args[i + 1]}");
+                            return 2;
+                        }
+                        break;
                     case "--type": type = args[i + 1]; break;
                     case "--firmware": firmware = args[i + 1]; break;
                     default:
