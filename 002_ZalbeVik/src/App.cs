@@ -12,7 +12,6 @@ using MSC = ZalbeVik.Module.Culture;
 using Avalonia.Threading;
 using Avalonia.ReactiveUI;
 using Avalonia.Controls.ApplicationLifetimes;
-using ZalbeVik.Module.Document;
 using System.Reflection;
 using System.Threading;
 using System.Globalization;

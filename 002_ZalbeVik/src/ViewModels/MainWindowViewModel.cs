@@ -155,7 +155,7 @@ namespace ZalbeVik.ViewModels
             }
         }
 
-        PanelViewModel CurrentRightPanel
+        public PanelViewModel CurrentRightPanel
         {
             get
             {
@@ -168,7 +168,7 @@ namespace ZalbeVik.ViewModels
             }
         }
 
-        PanelViewModel CurrentBottomPanel
+        public PanelViewModel CurrentBottomPanel
         {
             get
             {

@@ -10,7 +10,7 @@ namespace ZalbeVik.Views
     /// Borderless About dialog; with no system title bar or close button, releasing any key is the
     /// only way this class closes it.
     /// </summary>
-    public class AboutWindow : Window
+    public partial class AboutWindow : Window
     {
         public AboutWindow()
         {
