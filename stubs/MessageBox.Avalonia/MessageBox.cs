@@ -3,7 +3,10 @@
 // the buttons that returns the button pressed.
 using System.Collections.Generic;
 using System.Threading.Tasks;
+using Application = Avalonia.Application;
 using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Threading;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -69,6 +72,15 @@ namespace MessageBox.Avalonia
             }
             else
             {
+                // This box must not count as the app's last window closing (which ends the app
+                // before it has started): the shutdown mode is held until the box has closed.
+                var lifetime = Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime;
+                if (lifetime != null && lifetime.ShutdownMode != ShutdownMode.OnExplicitShutdown)
+                {
+                    var mode = lifetime.ShutdownMode;
+                    lifetime.ShutdownMode = ShutdownMode.OnExplicitShutdown;
+                    window.Closed += (s, e) => Dispatcher.UIThread.Post(() => lifetime.ShutdownMode = mode);
+                }
                 window.WindowStartupLocation = WindowStartupLocation.CenterScreen;
                 window.Show();
             }
