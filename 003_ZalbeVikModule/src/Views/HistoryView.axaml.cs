@@ -52,9 +52,9 @@ namespace ZalbeVik.Module.Views
         private void lbUndoCommands_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             var ctrl = sender as ListBox;
-            if (ctrl.Items is IEnumerable<CommandView>)
+            if (ctrl.ItemsSource is IEnumerable<CommandView>)
             {
-                var items = new List<CommandView>(ctrl.Items as IEnumerable<CommandView>);
+                var items = new List<CommandView>(ctrl.ItemsSource as IEnumerable<CommandView>);
                 var selectedItem = lbUndoCommands.SelectedItem as CommandView;
                 // With nothing picked, IndexOf gives -1, the loop does nothing and the count
                 // becomes 0. Picking the third entry gives index 2 and a count of 3.
@@ -81,9 +81,9 @@ namespace ZalbeVik.Module.Views
         private void lbRedoCommands_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             var ctrl = sender as ListBox;
-            if (ctrl.Items is IEnumerable<CommandView>)
+            if (ctrl.ItemsSource is IEnumerable<CommandView>)
             {
-                var items = new AvaloniaList<CommandView>(ctrl.Items as IEnumerable<CommandView>);
+                var items = new AvaloniaList<CommandView>(ctrl.ItemsSource as IEnumerable<CommandView>);
                 var selectedItem = lbRedoCommands.SelectedItem as CommandView;
                 var index = items.IndexOf(selectedItem);
 

@@ -66,7 +66,7 @@ namespace ZalbeVik.Module.Views
         {
             Node node = vm.SelectedNode;
             DataContext = vm;
-            treeView.Items = vm.ItemNodes;
+            treeView.ItemsSource = vm.ItemNodes;
             if (node != null)
             {
                 // Only jump shapes are highlighted; other selected nodes stay unmarked in this
@@ -96,7 +96,7 @@ namespace ZalbeVik.Module.Views
                 // Only source jumps can be dragged; destination jumps are ignored here.
                 if (node.Source is JumpSrcShape)
                 {
-                    IDataObject data = new DataObject();
+                    DataObject data = new DataObject();
                     // The drop target must read the shape back under the same "JumpSrcShape" key.
                     data.Set("JumpSrcShape", node.Source);
                     DragDrop.DoDragDrop(e, data, DragDropEffects.Copy);

@@ -1,0 +1,43 @@
+using System;
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using Avalonia.Markup.Xaml;
+using ZalbeVik.Module.ViewModels;
+
+namespace ZalbeVik.Module.Views
+{
+    /// <summary>
+    /// Compares a parameter's project value with the device's (ParamSynchroViewModel), copies it
+    /// either way, and in trace mode writes an edited value to the device.
+    /// </summary>
+    public class ParamSynchroView : Window
+    {
+        private readonly ComboBox cbDeviceValue;
+
+        public ParamSynchroView()
+        {
+            InitializeComponent();
+            cbDeviceValue = this.FindControl<ComboBox>(nameof(cbDeviceValue)) ?? throw new ArgumentNullException(nameof(cbDeviceValue));
+        }
+
+        private void InitializeComponent()
+        {
+            AvaloniaXamlLoader.Load(this);
+        }
+
+        /// <summary>
+        /// The list items are a field of the view model, which a binding cannot read, so they are
+        /// handed to the list here.
+        /// </summary>
+        protected override void OnDataContextChanged(EventArgs e)
+        {
+            cbDeviceValue.ItemsSource = (DataContext as ParamSynchroViewModel)?.Items;
+            base.OnDataContextChanged(e);
+        }
+
+        private void btnClose_Click(object sender, RoutedEventArgs e)
+        {
+            Close();
+        }
+    }
+}
