@@ -183,6 +183,8 @@ namespace ZalbeVik.Module.Views
             {
                 throw new ArgumentNullException(nameof(txStepTime));
             }
+
+            this.FindControl<ComboBox>("cbPages").AddHandler(KeyDownEvent, ComboBox_PreviewKeyDown, RoutingStrategies.Tunnel);
         }
 
         private void InitializeComponent()
