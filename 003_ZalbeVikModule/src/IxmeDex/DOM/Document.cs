@@ -123,9 +123,10 @@ namespace IxmeDex.DOM
             }
 
             this.RestorePages();
-            foreach (var book in this.Library.books.OfType<MacroBook>())
+            foreach (var book in this.Library.books)
             {
-                (book.drawing as Document)?.RestorePages();
+                book.drawing?.RestoreLinks();
+                book.stencils.ForEach(s => s.Book = book);
             }
 
             if (this.MacroTemplDocuments != null)

@@ -1,6 +1,7 @@
 namespace IxmeDex.DOM
 {
     using System;
+    using Drawio;
     using Drawio.Stencils;
 
     /// <summary>
@@ -13,15 +14,17 @@ namespace IxmeDex.DOM
             : base(document ?? throw new ArgumentNullException(nameof(document)))
         {
         }
+    }
 
-        public void AddStencil(MacroStencil stencil)
+    /// <summary>
+    /// A stencil of a project book: copies of the fragment's shapes, with their packed data, on a
+    /// page of the book's document.
+    /// </summary>
+    public class MacroStencil : Stencil
+    {
+        public MacroStencil(MacroBook book, string title, PageFragment fragment)
+            : base(book ?? throw new ArgumentNullException(nameof(book)), title, fragment)
         {
-            if (stencil == null)
-            {
-                throw new ArgumentNullException(nameof(stencil));
-            }
-
-            this.stencils.Add(stencil);
         }
     }
 }
