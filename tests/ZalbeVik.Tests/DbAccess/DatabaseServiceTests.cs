@@ -18,8 +18,9 @@ namespace ZalbeVik.Tests.DbAccess
             Assert.True(f.Db.CanCreateTag(f.Main, f.Task, reason));
             f.AddTask(1);
             f.AddTask(2);
-            // The Task type allows two instances.
+            // Task numbers run below the limit of 3: a third Task has no number left.
             Assert.False(f.Db.CanCreateTag(f.Main, f.Task, reason));
+            Assert.Throws<DatabaseGenerationIDExeption>(() => f.Db.NewTaskNumber(f.Main));
             Assert.Contains("2", reason.Message);
 
             // Only one system block, created with the two-argument form.
@@ -136,6 +137,8 @@ namespace ZalbeVik.Tests.DbAccess
             var task2 = f.AddTag(f.Main, f.Task);
             Assert.Null(f.Db.CheckConstantValue(1, f.Main, task2, f.TaskNum, log));
             Assert.NotNull(f.Db.CheckConstantValue(1, f.Main, task1, f.TaskNum, log));
+            Assert.Null(f.Db.CheckConstantValue(0, f.Main, task2, f.TaskNum, log));
+            Assert.Throws<OverflowException>(() => f.Db.CheckConstantValue(3, f.Main, task2, f.TaskNum));
             // Not a constant at all.
             Assert.Null(f.Db.CheckConstantValue(1, f.Main, and, f.P1, log));
         }
@@ -218,9 +221,9 @@ namespace ZalbeVik.Tests.DbAccess
         public void Identifiers_TakeTheSmallestFreeNumber()
         {
             var f = new DbFixture();
-            f.AddTask(1);
-            f.AddTask(3);
-            Assert.Equal((byte)2, f.Db.NewTaskNumber(f.Main));
+            f.AddTask(2);
+            f.AddTag(f.Main, f.And);
+            Assert.Equal((byte)1, f.Db.NewTaskNumber(f.Main));
 
             f.Main.Tags[0].ID = 1;
             f.Main.Tags[1].ID = 3;
@@ -285,6 +288,30 @@ namespace ZalbeVik.Tests.DbAccess
         public void IsAllowOnRuleLabel_AcceptsIdentifiers(string label, bool allowed)
         {
             Assert.Equal(allowed, CommonEntity.IsAllowOnRuleLabel(label));
+        }
+
+        [Fact]
+        public void ProjectData_SurvivesJsonWithSharedObjects()
+        {
+            var f = new DbFixture();
+            var and1 = f.AddTag(f.Main, f.And);
+            var and2 = f.AddTag(f.Main, f.And);
+            f.AddConstant(f.Main, and1, f.AndMode, "$2");
+            f.Main.Parameters.Add(new Parameter { ID = 1, Tag = and2, TemplProperty = f.P1, Value = new DataValue("2.5", ValueTypes.RO) });
+            f.Main.Associations.Add(new Association { ID = 1, Source = and1, SrcOut = f.Out, Destination = and2, DstIn = f.In1, PrepFlags = 1 });
+
+            var settings = new JsonSerializerSettings { PreserveReferencesHandling = PreserveReferencesHandling.Objects, TypeNameHandling = TypeNameHandling.Auto };
+            var data = JsonConvert.DeserializeObject<DataRepository>(JsonConvert.SerializeObject(f.Db.Data, settings), settings);
+            var main = data.MainChain;
+
+            Assert.Same(main.Tags[0], main.Constants[0].Tag);
+            Assert.Same(main.Tags[1], main.Associations[0].Destination);
+            Assert.Same(data.Template.TemplTagTypes[2], main.Tags[0].UnitType);
+            Assert.Same(main.Tags[0].UnitType.TemplInputs[0], main.Associations[0].DstIn);
+            Assert.Same(data.Template.TemplTagTypes[4], data.MacroGroups[0].MacroTagType);
+            Assert.Equal(new ConstantValue(2, ConstantTypes.Byte), main.Constants[0].Value);
+            Assert.Equal(2.5, main.Parameters[0].Value.Value);
+            Assert.Equal(ValueTypes.RO, main.Parameters[0].Value.DataType);
         }
 
         [Fact]
