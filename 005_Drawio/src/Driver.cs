@@ -255,7 +255,7 @@ namespace Drawio
                 render.StoreTryChangeFillColor(editor.Selected.ToList());
         }
 
-        public void TryChangeFillColor(Color color)
+        public void TryChangeFillColor(Avalonia.Media.Color color)
         {
             if (editor.Selected.Count() > 0)
                 render.TryChangeFillColor(color, editor.Selected.ToList());
@@ -1183,7 +1183,7 @@ namespace Drawio
             gridCanvas.Children.Clear();
             Rectangle background = new Rectangle
             {
-                Stroke = new SolidColorBrush(Colors.Silver, 1),
+                Stroke = new SolidColorBrush(Avalonia.Media.Colors.Silver, 1),
                 Fill = new SolidColorBrush(editor.ActivePage.Color.ToSys(), 1)
             };
             Canvas.SetLeft(background, 0);
@@ -1199,7 +1199,7 @@ namespace Drawio
 
                 if (GridStyle == GridStyle.Dot)
                 {
-                    SolidColorBrush GridBrush = new SolidColorBrush(Colors.Blue, 1);
+                    SolidColorBrush GridBrush = new SolidColorBrush(Avalonia.Media.Colors.Blue, 1);
                     int step = editor.drawing.GridStep;
                     // Lines start one step in, so none lies on the page edge at zero.
                     double leftStart = step;
@@ -1218,8 +1218,8 @@ namespace Drawio
                 }
                 else // clines
                 {
-                    SolidColorBrush GridBrush1 = new SolidColorBrush(Color.Parse("#FFE4E4E4"));
-                    SolidColorBrush GridBrush2 = new SolidColorBrush(Color.Parse("#FFCFCFCF"));
+                    SolidColorBrush GridBrush1 = new SolidColorBrush(Avalonia.Media.Color.Parse("#FFE4E4E4"));
+                    SolidColorBrush GridBrush2 = new SolidColorBrush(Avalonia.Media.Color.Parse("#FFCFCFCF"));
                     Canvas canvas = gridCanvas;
                     int step = editor.drawing.GridStep;
                     // Every fifth line uses the darker brush, so with step 10 a major line falls
@@ -1255,7 +1255,7 @@ namespace Drawio
             // This rectangle has no size set, so it takes none of the page area.
             Rectangle edge = new Rectangle
             {
-                Stroke = new SolidColorBrush(Colors.Silver, 1)
+                Stroke = new SolidColorBrush(Avalonia.Media.Colors.Silver, 1)
             };
             gridCanvas.Children.Add(edge);
         }

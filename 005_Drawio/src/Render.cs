@@ -632,7 +632,7 @@ namespace Drawio
         /// When temp is set, the pending tempx and tempy position is shown (for example during a
         /// drag); otherwise the committed X and Y are shown.
         /// </summary>
-        public void HubsUpdate(JackShape src, bool temp)
+        public void HubsUpdate(JackShape src, bool temp = false)
         {
             if (src.hubs != null)
             {

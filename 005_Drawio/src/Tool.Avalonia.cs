@@ -26,7 +26,7 @@ namespace Drawio
         /// Added to preview width and height so that a zero-size drag still shows a one-pixel
         /// outline.
         /// </summary>
-        protected readonly int Arranged = 1;
+        protected const int Arranged = 1;
         public int BuildFromId;
         /// <summary>
         /// Identify the shape associated with this tool.

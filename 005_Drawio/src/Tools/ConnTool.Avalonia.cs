@@ -115,7 +115,7 @@ namespace Drawio.Tools
                     {
                         charact.StartPoint = new Point(pt.x, pt.y);
                         charact.EndPoint = new Point(pt.x, pt.y);
-                        ((AvaloniaList<IControl>)canvas.Children).Add(charact);
+                        canvas.Children.Add(charact);
                     }
                 }
                 else
@@ -215,7 +215,7 @@ namespace Drawio.Tools
             {
                 if(captured)
                 {
-                    ((AvaloniaList<IControl>)canvas.Children).Remove(charact);
+                    canvas.Children.Remove(charact);
                     if(canConnect)
                     {
                         if(beginJack != null)
@@ -459,7 +459,7 @@ namespace Drawio.Tools
         {
             aim.Stroke = canConnect ? aimEnabledBrush : aimDisabledBrush;
             if(!canvas.Children.Contains(aim))
-                ((AvaloniaList<IControl>)canvas.Children).Add(aim);
+                canvas.Children.Add(aim);
             // A centre jack is marked at its right edge and other jacks at their left; adding 0.5
             // aligns the stroke to the pixel grid.
             Canvas.SetLeft(aim, jack.side == JackSide.Center ? jack.X + jack.Width - aim.Width + 0.5 : jack.X);
@@ -470,7 +470,7 @@ namespace Drawio.Tools
         {
             aim.Stroke = canConnect ? aimEnabledBrush : aimDisabledBrush;
             if(!canvas.Children.Contains(aim))
-                ((AvaloniaList<IControl>)canvas.Children).Add(aim);
+                canvas.Children.Add(aim);
             Canvas.SetLeft(aim, x - 5);
             Canvas.SetTop(aim, y - 5);
         }
@@ -481,7 +481,7 @@ namespace Drawio.Tools
         public void HideAim()
         {
             if(canvas.Children.Contains(aim))
-                ((AvaloniaList<IControl>)canvas.Children).Remove(aim);
+                canvas.Children.Remove(aim);
         }
     }
 }

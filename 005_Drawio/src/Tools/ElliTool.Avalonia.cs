@@ -63,7 +63,7 @@ namespace Drawio.Tools
                 Canvas.SetTop(charact, y);
                 charact.Width = 0;
                 charact.Height = 0;
-                ((AvaloniaList<IControl>)canvas.Children).Add(charact);
+                canvas.Children.Add(charact);
             }
             else if(state == DrawState.Resume)
             {
@@ -77,7 +77,7 @@ namespace Drawio.Tools
             }
             else if(state == DrawState.Stop)
             {
-                ((AvaloniaList<IControl>)canvas.Children).Remove(charact);
+                canvas.Children.Remove(charact);
                 var r = Rect.Normalize(startX, startY, x, y, driver.IsShiftKeyPressed);
                 // A drag smaller than one grid step on either side counts as a click and selects
                 // the shape underneath instead of drawing.

@@ -44,7 +44,7 @@ namespace Drawio.Tools
         {
             charact = editBox ?? throw new ArgumentNullException(nameof(editBox));
             charact.Cursor = new Cursor(StandardCursorType.Hand);
-            charact.Background = new SolidColorBrush(Colors.White);
+            charact.Background = new SolidColorBrush(Avalonia.Media.Colors.White);
             // Default box is 20x5 grid steps, e.g. 200x50 with GridStep 10. The same default is
             // reapplied after a click-sized drag.
             charact.Width = editor.GridStep * 20;
@@ -82,9 +82,9 @@ namespace Drawio.Tools
                     charact.Text = textShape.text;
                     // The box copies the shape's font so the edit looks like the shape.
                     if (textShape.font.Style.HasFlag(FontStyles.Bold))
-                        charact.FontWeight = FontWeight.Bold;
+                        charact.FontWeight = Avalonia.Media.FontWeight.Bold;
                     else
-                        charact.FontWeight = FontWeight.Normal;
+                        charact.FontWeight = Avalonia.Media.FontWeight.Normal;
                     if (textShape.font.Style.HasFlag(FontStyles.Italic))
                         charact.FontStyle = FontStyle.Italic;
                     else
@@ -124,9 +124,9 @@ namespace Drawio.Tools
                 charact.FontSize = font.Size;
                 charact.Foreground = new SolidColorBrush(Helper.ToSys(font.Foreground));
                 if (font.Style.HasFlag(FontStyles.Bold))
-                    charact.FontWeight = FontWeight.Bold;
+                    charact.FontWeight = Avalonia.Media.FontWeight.Bold;
                 else
-                    charact.FontWeight = FontWeight.Normal;
+                    charact.FontWeight = Avalonia.Media.FontWeight.Normal;
                 if (font.Style.HasFlag(FontStyles.Italic))
                     charact.FontStyle = FontStyle.Italic;
                 else
