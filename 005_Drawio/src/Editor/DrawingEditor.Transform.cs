@@ -1,0 +1,220 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Drawio.Shapes;
+
+namespace Drawio
+{
+    public partial class DrawingEditor
+    {
+        /// <summary>
+        /// The shapes with everything attached at any depth (members of groups, jacks, labels).
+        /// </summary>
+        protected internal static List<Shape> Deep(IEnumerable<Shape> roots)
+        {
+            var list = new List<Shape>();
+            foreach (var s in roots)
+                foreach (var d in s.DeepList())
+                    if (!list.Contains(d))
+                        list.Add(d);
+            return list;
+        }
+
+        /// <summary>
+        /// Everything a change of the shapes' geometry can touch: the shapes, the connectors of
+        /// their jacks with the hubs and inversion marks of every connector of the same source.
+        /// </summary>
+        protected internal static List<object> Touched(IEnumerable<Shape> roots)
+        {
+            var deep = Deep(roots);
+            var result = new List<object>(deep);
+            foreach (var conn in Connectors(deep))
+            {
+                if (!result.Contains(conn))
+                    result.Add(conn);
+                foreach (var c in (IEnumerable<ConnShape>)conn.srcJack?.conns ?? new[] { conn })
+                {
+                    if (!result.Contains(c))
+                        result.Add(c);
+                    if (c.Hub != null && !result.Contains(c.Hub))
+                        result.Add(c.Hub);
+                    if (c.inversion != null && !result.Contains(c.inversion))
+                        result.Add(c.inversion);
+                }
+            }
+            return result;
+        }
+
+        private static List<ConnShape> Connectors(IEnumerable<Shape> deep)
+        {
+            var conns = deep.OfType<ConnShape>().ToList();
+            foreach (var jack in deep.OfType<JackShape>())
+                jack.conns?.ForEach(c => { if (!conns.Contains(c)) conns.Add(c); });
+            return conns;
+        }
+
+        /// <summary>
+        /// After an undo the connectors that had one end moved are routed again to their jacks
+        /// (the tools route them while dragging, before the editor is told).
+        /// </summary>
+        private static void RouteLoose(List<Shape> deep)
+        {
+            foreach (var c in Connectors(deep))
+            {
+                bool src = c.srcJack == null || deep.Contains(c.srcJack);
+                bool dst = c.dstJack == null || deep.Contains(c.dstJack);
+                if (src != dst)
+                    c.Route();
+            }
+            foreach (var src in Connectors(deep).Select(c => c.srcJack).Where(j => j != null).Distinct().ToList())
+                ShapeTools.SetHubsPositions(src);
+        }
+
+        /// <summary>
+        /// Moves the selection (with attached shapes and connectors) by (dx, dy).
+        /// </summary>
+        public void MoveSelected(double dx, double dy)
+        {
+            if (selected.Count == 0 || (dx == 0 && dy == 0))
+                return;
+            var roots = selected.ToList();
+            var deep = Deep(roots);
+            List<Shape> changed = null;
+            PushCommand(PageEdit("Move", () => Touched(roots),
+                () =>
+                {
+                    changed = Shape.MoveShapes(roots, dx, dy);
+                    foreach (var src in changed.OfType<ConnShape>().Select(c => c.srcJack).Where(j => j != null).Distinct().ToList())
+                        ShapeTools.SetHubsPositions(src);
+                },
+                done =>
+                {
+                    if (!done)
+                        RouteLoose(deep);
+                    SetSelection(roots);
+                    RaiseShapesMoved(new ShapesMoveEventArgs(changed, roots));
+                }));
+        }
+
+        /// <summary>
+        /// Drags handle id of every selected shape by (dx, dy).
+        /// </summary>
+        public void SizeSelected(int id, double dx, double dy)
+        {
+            if (selected.Count == 0 || (dx == 0 && dy == 0))
+                return;
+            var roots = selected.ToList();
+            var deep = Deep(roots);
+            var changed = new List<Shape>();
+            PushCommand(PageEdit("Resize", () => Touched(roots),
+                () =>
+                {
+                    foreach (var s in roots)
+                        foreach (var c in s.Resize(id, dx, dy))
+                            if (!changed.Contains(c))
+                                changed.Add(c);
+                    foreach (var src in changed.OfType<ConnShape>().Select(c => c.srcJack).Where(j => j != null).Distinct().ToList())
+                        ShapeTools.SetHubsPositions(src);
+                },
+                done =>
+                {
+                    if (!done)
+                        RouteLoose(deep);
+                    SetSelection(roots);
+                    RaiseShapesSized(new ShapesSizeEventArgs(changed, roots));
+                }));
+        }
+
+        /// <summary>
+        /// Turns the shape by angle degrees about its pin.
+        /// </summary>
+        public void RotateSelected(Shape shape, int angle)
+        {
+            if (shape == null || angle % 360 == 0)
+                return;
+            var roots = new List<Shape> { shape };
+            var deep = Deep(roots);
+            var sel = selected.ToList();
+            PushCommand(PageEdit("Rotate", () => Touched(roots),
+                () =>
+                {
+                    shape.Rotate(angle);
+                    RouteLoose(deep);
+                },
+                done =>
+                {
+                    if (!done)
+                        RouteLoose(deep);
+                    SetSelection(sel);
+                    RaiseShapesRotated(new ShapesAngleEventArgs(Touched(roots).OfType<Shape>().ToList(), sel));
+                }));
+        }
+
+        #region alignment
+        public bool SetAlignmentCanExecute(Alignment alignment) => selected.Count > 1;
+
+        /// <summary>
+        /// Lines the selected shapes up with the first selected one.
+        /// </summary>
+        public void SetAlignment(Alignment alignment)
+        {
+            if (!SetAlignmentCanExecute(alignment))
+                return;
+            var roots = selected.ToList();
+            var deep = Deep(roots);
+            Rect reference = roots[0].PageBound;
+            PushCommand(PageEdit("Align", () => Touched(roots),
+                () =>
+                {
+                    foreach (var s in roots.Skip(1))
+                    {
+                        Rect b = s.PageBound;
+                        double dx = 0, dy = 0;
+                        switch (alignment)
+                        {
+                            case Alignment.Left: dx = reference.X - b.X; break;
+                            case Alignment.Right: dx = reference.Right - b.Right; break;
+                            case Alignment.HorizCenter: dx = reference.X + reference.Width / 2 - (b.X + b.Width / 2); break;
+                            case Alignment.Top: dy = reference.Y - b.Y; break;
+                            case Alignment.Bottom: dy = reference.Bottom - b.Bottom; break;
+                            case Alignment.VertCenter: dy = reference.Y + reference.Height / 2 - (b.Y + b.Height / 2); break;
+                        }
+                        if (dx != 0 || dy != 0)
+                            Shape.MoveShapes(new[] { s }, dx, dy);
+                    }
+                    RouteLoose(deep);
+                },
+                done =>
+                {
+                    if (!done)
+                        RouteLoose(deep);
+                    SetSelection(roots);
+                    RaiseShapesAligned(new ShapesEventArgs(roots, deep, true));
+                }));
+        }
+        #endregion
+
+        #region z-order
+        public bool SetOrderCanExecute(ZOrder order) => selected.Count > 0 && activePage != null && activePage.CanOrder(selected, order);
+
+        /// <summary>
+        /// Moves the selected shapes (each with its attached shapes and group members, which keep
+        /// their order) up or down the z-order of the page.
+        /// </summary>
+        public void SetOrder(ZOrder order)
+        {
+            if (!SetOrderCanExecute(order))
+                return;
+            var page = activePage;
+            var roots = selected.ToList();
+            PushCommand(PageEdit("Change order", () => new object[] { page.Shapes },
+                () => page.SetOrder(roots, order),
+                done =>
+                {
+                    SetSelection(roots);
+                    RaiseShapeOrdered(new ShapeEventArgs(roots[0], done, roots));
+                }));
+        }
+        #endregion
+    }
+}

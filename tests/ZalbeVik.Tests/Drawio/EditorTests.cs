@@ -1,0 +1,204 @@
+using System.Collections.Generic;
+using System.Linq;
+using Drawio;
+using Drawio.Shapes;
+using Xunit;
+
+namespace ZalbeVik.Tests.Drawio
+{
+    /// <summary>
+    /// The editor's jobs as the Drawbox drives them, each checked through do, undo and redo.
+    /// </summary>
+    public class EditorTests
+    {
+        private static DrawingEditor NewEditor(out Page page)
+        {
+            var drawing = new Drawing(10);
+            page = new Page(drawing, 1000, 800, "Page 1");
+            drawing.Pages.Add(page);
+            return new DrawingEditor(drawing, 100);
+        }
+
+        private static string State(Page page)
+            => string.Join(";", page.Shapes.Select(s => $"{s.GetType().Name}:{s.X},{s.Y},{s.Width},{s.Height},{s.Angle}"));
+
+        [Fact]
+        public void DrawUndoRedo()
+        {
+            var editor = NewEditor(out var page);
+            var events = new List<bool>();
+            editor.OnShapeAdded += (s, e) => events.Add(e.Executed);
+
+            editor.DrawRectangle(10, 20, 50, 40, true, 0, 0);
+            var rect = page.Shapes.Single();
+            Assert.IsType<RectShape>(rect);
+            Assert.Equal(new[] { rect }, editor.Selected);
+
+            editor.Undo(1);
+            Assert.Empty(page.Shapes);
+            Assert.Empty(editor.Selected);
+
+            editor.Redo(1);
+            Assert.Same(rect, page.Shapes.Single());
+            Assert.Equal(new[] { true, false, true }, events);
+            Assert.True(editor.IsModified);
+        }
+
+        [Fact]
+        public void MoveResizeRotateUndoGivesThePageBack()
+        {
+            var editor = NewEditor(out var page);
+            editor.DrawRectangle(10, 20, 50, 40, true, 0, 0);
+            editor.DrawEllipse(200, 200, 30, 30, true);
+            editor.SelectShapes(page.Shapes.ToArray());
+            string start = State(page);
+
+            editor.MoveSelected(10, 20);
+            Assert.Equal(20, page.Shapes[0].X);
+            Assert.Equal(220, page.Shapes[1].Y);
+            editor.SizeSelected(4, 10, 5);
+            Assert.Equal(60, page.Shapes[0].Width);
+            editor.RotateSelected(page.Shapes[0], 30);
+            Assert.Equal(30, page.Shapes[0].Angle);
+            string end = State(page);
+
+            editor.Undo(3);
+            Assert.Equal(start, State(page));
+            editor.Redo(3);
+            Assert.Equal(end, State(page));
+        }
+
+        [Fact]
+        public void CopyPasteWithOffsetAndCut()
+        {
+            var editor = NewEditor(out var page);
+            editor.DrawRectangle(10, 20, 50, 40, true, 0, 0);
+            editor.DrawRectangle(100, 100, 20, 20, true, 0, 0);
+            var first = page.Shapes[0];
+            editor.SelectShape(first);
+
+            var frag = editor.Copy();
+            editor.PasteWithOffset(frag, 10, 10);
+            editor.Paste(frag);
+            Assert.Equal(3, page.Shapes.Count);
+            var copy = page.Shapes[2];
+            Assert.NotSame(first, copy);
+            Assert.Equal((20.0, 30.0), (copy.X, copy.Y));
+            Assert.Equal(new[] { copy }, editor.Selected);
+            editor.Undo(1);
+            Assert.Equal(2, page.Shapes.Count);
+
+            editor.SelectShape(first);
+            var cut = editor.Cut();
+            Assert.NotNull(cut);
+            Assert.DoesNotContain(first, page.Shapes);
+            editor.Undo(1);
+            Assert.Same(first, page.Shapes[0]);
+        }
+
+        [Fact]
+        public void DeleteOfAConnectedShapeTakesItsConnectorAndUndoPutsAllBack()
+        {
+            var editor = NewEditor(out var page);
+            editor.DrawRectangle(10, 10, 60, 60, true, 0, 0);
+            var a = page.Shapes.Last();
+            var output = editor.AddOutput("out", null, "add output");
+            editor.DrawRectangle(300, 10, 60, 60, true, 0, 0);
+            var b = page.Shapes.Last();
+            var input = editor.AddInput("in", null, "add input");
+            var conn = editor.DrawConnector(output, input, null);
+            Assert.NotNull(conn);
+            Assert.Contains(conn, input.conns);
+            Assert.Equal(output.GetConnectionPoint().x, conn.points[0].x);
+            string before = State(page);
+
+            var deleted = new List<Shape>();
+            editor.OnShapesDeleted += (s, e) => { if (e.Executed) deleted.AddRange(e.DelList); };
+            editor.SelectShape(a);
+            editor.Delete();
+            Assert.DoesNotContain(conn, page.Shapes);
+            Assert.DoesNotContain(output, page.Shapes);
+            Assert.Empty(input.conns);
+            Assert.Contains(conn, deleted);
+            Assert.Contains(b, page.Shapes);
+
+            editor.Undo(1);
+            Assert.Equal(before, State(page));
+            Assert.Contains(conn, input.conns);
+            Assert.Contains(conn, output.conns);
+            Assert.Same(a, output.Parent);
+        }
+
+        [Fact]
+        public void OrderAndAlignmentUndo()
+        {
+            var editor = NewEditor(out var page);
+            editor.DrawRectangle(10, 10, 20, 20, true, 0, 0);
+            editor.DrawRectangle(50, 40, 20, 20, true, 0, 0);
+            editor.DrawRectangle(90, 70, 20, 20, true, 0, 0);
+            var shapes = page.Shapes.ToList();
+
+            editor.SelectShape(shapes[0]);
+            Assert.False(editor.SetOrderCanExecute(ZOrder.SendBack));
+            editor.SetOrder(ZOrder.BringToFront);
+            Assert.Same(shapes[0], page.Shapes.Last());
+            editor.Undo(1);
+            Assert.Equal(shapes, page.Shapes);
+
+            editor.SelectShapes(new[] { shapes[1], shapes[2] });
+            editor.SetAlignment(Alignment.Left);
+            Assert.Equal(50, shapes[2].X);
+            editor.SetAlignment(Alignment.Bottom);
+            Assert.Equal(60, shapes[2].Y + shapes[2].Height);
+            editor.Undo(2);
+            Assert.Equal((90.0, 70.0), (shapes[2].X, shapes[2].Y));
+        }
+
+        [Fact]
+        public void PagePropertiesChangeIsUndone()
+        {
+            var editor = NewEditor(out var page);
+            var executed = new List<bool>();
+            editor.OnPagePropertiesChanged += (s, e) => executed.Add(e.Executed);
+
+            editor.ChangePageProperties("Main", 1200, 900, 20);
+            Assert.Equal(("Main", 1200, 900, 20), (page.Name, page.Width, page.Height, editor.GridStep));
+            editor.Undo(1);
+            Assert.Equal(("Page 1", 1000, 800, 10), (page.Name, page.Width, page.Height, editor.GridStep));
+            Assert.Equal(new[] { true, false }, executed);
+        }
+
+        [Fact]
+        public void TextEditedAndEmptiedIsDeleted()
+        {
+            var editor = NewEditor(out var page);
+            editor.TextMeter = (text, font) => new Rect(0, 0, text.Length * 7, 14);
+            editor.DrawText(30, 40, "abc");
+            var text = Assert.IsType<TextShape>(page.Shapes.Single());
+            Assert.Equal(21, text.Width);
+            editor.UpdateText(text, "abcdef", editor.TextMeter);
+            Assert.Equal(42, text.Width);
+            editor.Undo(1);
+            Assert.Equal(("abc", 21.0), (text.text, text.Width));
+            editor.SelectShape(text);
+            editor.Delete();
+            Assert.Empty(page.Shapes);
+        }
+
+        [Fact]
+        public void FillAndPenWithoutSelectionSetTheActiveStyle()
+        {
+            var editor = NewEditor(out var page);
+            var red = new global::Drawio.Media.Color { A = 255, R = 255 };
+            editor.ChangeFillColor(red);
+            editor.DrawRectangle(10, 10, 20, 20, true, 0, 0);
+            var rect = page.Shapes.Single();
+            Assert.Equal(red, rect.Fill.Color);
+
+            editor.ChangePenThickness(3, null, null);
+            Assert.Equal(3, rect.Pen.Thickness);
+            editor.Undo(1);
+            Assert.Equal(1, rect.Pen.Thickness);
+        }
+    }
+}
