@@ -37,7 +37,7 @@ namespace Drawio
         {
             if (frag == null || (offsetX == 0 && offsetY == 0))
                 return;
-            Shape.MoveShapes(frag.selList, offsetX, offsetY);
+            frag.Move(offsetX, offsetY);
         }
 
         /// <summary>
@@ -68,7 +68,7 @@ namespace Drawio
                 done =>
                 {
                     SetSelection(done ? frag.selList : prev);
-                    RaisePasted(new PasteEventArgs(done, frag, prev));
+                    RaisePasted(new PasteEventArgs { Executed = done, Fragment = frag, PrevSelected = prev });
                 });
         }
 
@@ -80,7 +80,7 @@ namespace Drawio
         {
             if (stencil == null || topLeft == null)
                 return;
-            var frag = stencil.CreateFragment();
+            var frag = new PageFragment(stencil.Selected, true, true);
             if (frag == null || frag.selList.Count == 0)
                 return;
             Rect b = PageFragment.CalcBound(frag.selList);
@@ -124,7 +124,7 @@ namespace Drawio
                     frag.pastList.ForEach(s => s.SavedIndex = page.Shapes.IndexOf(s));
                     target.SavedIndex = page.Shapes.IndexOf(target);
                     SetSelection(done ? new List<Shape> { shape } : prev);
-                    RaiseShapeChanged(new ChangeShapeEventArgs(done, frag, old, prev));
+                    RaiseShapeChanged(new ChangeShapeEventArgs { Executed = done, NewShapeFragment = frag, OldRemoveList = old, PrevSelected = prev });
                 });
             PushCommand(cmd);
             return cmd;
@@ -191,7 +191,7 @@ namespace Drawio
                     var list = indexes.OrderBy(p => p.Value).Select(p => p.Key).ToList();
                     list.ForEach(s => s.SavedIndex = indexes[s]);
                     SetSelection(done ? new List<Shape>() : sel);
-                    RaiseShapesDeleted(new ShapesDeletedEventArgs(done, list, sel));
+                    RaiseShapesDeleted(new ShapesDeletedEventArgs { Executed = done, DelList = list, SelList = sel });
                     foreach (var c in conns.Where(c => c.srcJack != null && !delete.Contains(c.srcJack)))
                         RaiseConnDeleted(c);
                 });
@@ -252,7 +252,7 @@ namespace Drawio
                 done =>
                 {
                     SetSelection(done ? new List<Shape> { group } : items);
-                    RaiseShapesGrouped(new ShapeEventArgs(group, done, items));
+                    RaiseShapesGrouped(new ShapeEventArgs { Shape = group, Executed = done, PrevSelected = items });
                 }));
         }
 
@@ -276,7 +276,7 @@ namespace Drawio
                 done =>
                 {
                     SetSelection(done ? items : new List<Shape> { group });
-                    RaiseShapesUngrouped(new ShapeEventArgs(group, done, done ? new List<Shape> { group } : items));
+                    RaiseShapesUngrouped(new ShapeEventArgs { Shape = group, Executed = done, PrevSelected = done ? new List<Shape> { group } : items });
                 }));
         }
         #endregion

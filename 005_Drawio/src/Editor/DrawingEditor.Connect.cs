@@ -82,7 +82,7 @@ namespace Drawio
                 done =>
                 {
                     SetSelection(done ? new List<Shape> { conn } : prev);
-                    RaiseShapeAdded(new ShapeEventArgs(conn, done, prev));
+                    RaiseShapeAdded(new ShapeEventArgs { Shape = conn, Executed = done, PrevSelected = prev });
                     // Hubs of the other branches are drawn (or removed) with the source's hubs.
                     foreach (var other in src.conns.Where(c => c != conn))
                         RaiseConnResized(other);
@@ -110,7 +110,7 @@ namespace Drawio
                 {
                     RaiseConnResized(conn);
                     if (conn.inversion != null)
-                        RaiseShapeModified(new ShapeEventArgs(conn.inversion, done, null));
+                        RaiseShapeModified(new ShapeEventArgs { Shape = conn.inversion, Executed = done, PrevSelected = null });
                 }));
         }
 
@@ -176,8 +176,8 @@ namespace Drawio
                 done =>
                 {
                     SetSelection(done ? new List<Shape> { jump } : prev);
-                    RaiseShapeAdded(new ShapeEventArgs(jump, done, prev));
-                    RaiseShapeAdded(new ShapeEventArgs(conn, done, done ? new List<Shape> { jump } : prev));
+                    RaiseShapeAdded(new ShapeEventArgs { Shape = jump, Executed = done, PrevSelected = prev });
+                    RaiseShapeAdded(new ShapeEventArgs { Shape = conn, Executed = done, PrevSelected = done ? new List<Shape> { jump } : prev });
                 }));
         }
 
@@ -206,7 +206,7 @@ namespace Drawio
                 done =>
                 {
                     SetSelection(done ? new List<Shape> { jump } : prev);
-                    RaiseShapeAdded(new ShapeEventArgs(jump, done, prev));
+                    RaiseShapeAdded(new ShapeEventArgs { Shape = jump, Executed = done, PrevSelected = prev });
                 }));
             return jump;
         }
@@ -247,7 +247,7 @@ namespace Drawio
                     parent.AddChild(jack);
                     AddToPage(page, jack);
                 },
-                done => RaiseJackAdded(new JackEventArgs(done, jack))));
+                done => RaiseJackAdded(new JackEventArgs { Executed = done, Jack = jack })));
             return jack;
         }
 
@@ -287,9 +287,9 @@ namespace Drawio
                 {
                     others.ForEach(s => s.SavedIndex = indexes.TryGetValue(s, out var i) ? i : 0);
                     SetSelection(done ? sel.Where(s => !delete.Contains(s)).ToList() : sel);
-                    RaiseJackDeleted(new JackEventArgs(done, jack));
+                    RaiseJackDeleted(new JackEventArgs { Executed = done, Jack = jack });
                     if (others.Count > 0)
-                        RaiseShapesDeleted(new ShapesDeletedEventArgs(done, others.OrderBy(s => s.SavedIndex).ToList(), selected.ToList()));
+                        RaiseShapesDeleted(new ShapesDeletedEventArgs { Executed = done, DelList = others.OrderBy(s => s.SavedIndex).ToList(), SelList = selected.ToList() });
                 }));
         }
         #endregion

@@ -37,7 +37,7 @@ namespace Drawio
                 done =>
                 {
                     SetSelection(done ? (select ? new List<Shape> { shape } : prev) : prev);
-                    RaiseShapeAdded(new ShapeEventArgs(shape, done, prev));
+                    RaiseShapeAdded(new ShapeEventArgs { Shape = shape, Executed = done, PrevSelected = prev });
                 }));
         }
 
@@ -94,7 +94,7 @@ namespace Drawio
                 return;
             PushCommand(PageEdit("Extend line", () => new object[] { line },
                 () => line.AddPoint(pt, fromId),
-                done => RaiseShapeModified(new ShapeEventArgs(line, done, null))));
+                done => RaiseShapeModified(new ShapeEventArgs { Shape = line, Executed = done, PrevSelected = null })));
         }
 
         /// <summary>
@@ -106,7 +106,7 @@ namespace Drawio
                 return;
             PushCommand(PageEdit("Change line", () => new object[] { line },
                 () => line.MovePoint(id, pt),
-                done => RaiseShapeModified(new ShapeEventArgs(line, done, null))));
+                done => RaiseShapeModified(new ShapeEventArgs { Shape = line, Executed = done, PrevSelected = null })));
         }
 
         /// <summary>
@@ -135,7 +135,7 @@ namespace Drawio
                     shape.text = text;
                     Measure(shape, meter);
                 },
-                done => RaiseTextModified(new TextEventArgs(shape))));
+                done => RaiseTextModified(new TextEventArgs { Shape = shape, Executed = done })));
         }
 
         private void Measure(TextShape shape, TextMeter meter = null)

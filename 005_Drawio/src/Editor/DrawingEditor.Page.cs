@@ -33,7 +33,7 @@ namespace Drawio
                 done =>
                 {
                     SwitchTo(done ? page : prev);
-                    RaisePageAdded(new PageEventArgs(page, prev, done));
+                    RaisePageAdded(new PageEventArgs { Page = page, PrevPage = prev, Executed = done });
                 }));
             return page;
         }
@@ -54,7 +54,7 @@ namespace Drawio
                 done =>
                 {
                     SwitchTo(done ? next : page);
-                    RaisePageDeleted(new PageEventArgs(page, next, done));
+                    RaisePageDeleted(new PageEventArgs { Page = page, PrevPage = next, Executed = done });
                 }));
         }
 
@@ -73,7 +73,7 @@ namespace Drawio
             PushCommand(new PagePropertiesCommand(this, page,
                 () => { page.Name = name; page.Width = width; page.Height = height; drawing.GridStep = gridStep; },
                 () => { page.Name = oldName; page.Width = oldWidth; page.Height = oldHeight; drawing.GridStep = oldStep; },
-                done => RaisePagePropertiesChanged(new PageEventArgs(page, page, done))));
+                done => RaisePagePropertiesChanged(new PageEventArgs { Page = page, PrevPage = page, Executed = done })));
         }
     }
 }

@@ -87,7 +87,7 @@ namespace Drawio
             var old = shapes.ToDictionary(s => s, s => s.Fill);
             PushCommand(PageEdit("Change fill", () => shapes,
                 () => shapes.ForEach(s => s.Fill = new Fill(color)),
-                done => RaiseFillChanged(new FillEventArgs(old))));
+                done => RaiseFillChanged(new FillEventArgs { OldFills = old, Executed = done })));
         }
         #endregion
 
@@ -137,7 +137,7 @@ namespace Drawio
                 }),
                 d =>
                 {
-                    RaisePenChanged(new PenEventArgs(old));
+                    RaisePenChanged(new PenEventArgs { OldPens = old, Executed = d });
                     done?.Invoke(d);
                     if (!d)
                         undone?.Invoke(old[shapes[0]]);
@@ -188,7 +188,7 @@ namespace Drawio
                     t.font = font;
                     Measure(t);
                 }),
-                d => RaiseFontChanged(new FontEventArgs(old))));
+                d => RaiseFontChanged(new FontEventArgs { OldFonts = old, Executed = d })));
         }
         #endregion
 

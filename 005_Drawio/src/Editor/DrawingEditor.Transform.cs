@@ -34,8 +34,9 @@ namespace Drawio
                     result.Add(conn);
                 foreach (var c in (IEnumerable<ConnShape>)conn.srcJack?.conns ?? new[] { conn })
                 {
-                    if (!result.Contains(c))
-                        result.Add(c);
+                    foreach (var o in new Shape[] { c, c.srcJack, c.dstJack })
+                        if (o != null && !result.Contains(o))
+                            result.Add(o);
                     if (c.Hub != null && !result.Contains(c.Hub))
                         result.Add(c.Hub);
                     if (c.inversion != null && !result.Contains(c.inversion))
@@ -92,7 +93,7 @@ namespace Drawio
                     if (!done)
                         RouteLoose(deep);
                     SetSelection(roots);
-                    RaiseShapesMoved(new ShapesMoveEventArgs(changed, roots));
+                    RaiseShapesMoved(new ShapesMoveEventArgs { DeepList = changed, SelList = roots, Dx = done ? dx : -dx, Dy = done ? dy : -dy, Executed = done });
                 }));
         }
 
@@ -121,7 +122,7 @@ namespace Drawio
                     if (!done)
                         RouteLoose(deep);
                     SetSelection(roots);
-                    RaiseShapesSized(new ShapesSizeEventArgs(changed, roots));
+                    RaiseShapesSized(new ShapesSizeEventArgs { DeepList = changed, SelList = roots, Executed = done });
                 }));
         }
 
@@ -146,7 +147,7 @@ namespace Drawio
                     if (!done)
                         RouteLoose(deep);
                     SetSelection(sel);
-                    RaiseShapesRotated(new ShapesAngleEventArgs(Touched(roots).OfType<Shape>().ToList(), sel));
+                    RaiseShapesRotated(new ShapesAngleEventArgs { DeepList = Touched(roots).OfType<Shape>().ToList(), SelList = sel, Angle = done ? angle : -angle, Executed = done });
                 }));
         }
 
@@ -189,7 +190,7 @@ namespace Drawio
                     if (!done)
                         RouteLoose(deep);
                     SetSelection(roots);
-                    RaiseShapesAligned(new ShapesEventArgs(roots, deep, true));
+                    RaiseShapesAligned(new ShapesEventArgs { Shapes = roots, Deeps = deep, ByOne = true, Executed = done });
                 }));
         }
         #endregion
@@ -212,7 +213,7 @@ namespace Drawio
                 done =>
                 {
                     SetSelection(roots);
-                    RaiseShapeOrdered(new ShapeEventArgs(roots[0], done, roots));
+                    RaiseShapeOrdered(new ShapeEventArgs { Shape = roots[0], Executed = done, PrevSelected = roots });
                 }));
         }
         #endregion

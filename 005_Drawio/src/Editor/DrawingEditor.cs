@@ -114,7 +114,7 @@ namespace Drawio
         /// Tells the views the selection changed; byOne marks the first shape as the current one.
         /// </summary>
         protected internal void RaiseSelected(bool byOne = false)
-            => OnSelected?.Invoke(this, new SelectEventArgs(selected.ToList(), byOne));
+            => OnSelected?.Invoke(this, new SelectEventArgs { Selected = selected.ToList(), ByOne = byOne });
         #endregion
 
         #region state
@@ -162,11 +162,12 @@ namespace Drawio
             {
                 if (value == null || value == activePage)
                     return;
+                var prev = activePage;
                 if (activePage != null)
                     pageStates[activePage] = selected.ToList();
                 activePage = value;
                 selected = pageStates.TryGetValue(value, out var sel) ? sel.Where(s => value.Shapes.Contains(s)).ToList() : new List<Shape>();
-                OnActivePageChanged?.Invoke(this, new PageChangeEventArgs(value));
+                OnActivePageChanged?.Invoke(this, new PageChangeEventArgs { CurrPage = value, PrevPage = prev });
             }
         }
 
