@@ -36,6 +36,9 @@ namespace Drawio
         {
             if (!CanConnect(src, dst))
                 return null;
+            // The source is the output side.
+            if (src.side == JackSide.Left && dst.side != JackSide.Left)
+                (src, dst) = (dst, src);
             var command = MakeConnectorCommand(src, dst, GetConnectorType(src, dst), tc);
             PushCommand(command);
             return command.Connector;
