@@ -237,7 +237,8 @@ namespace Drawio
             var jack = new JackShape(side, side == JackSide.Left ? parent.X - size : parent.X + parent.Width, y, size)
             {
                 Data = data,
-                Pen = parent.Pen?.Clone() ?? ActivePen.Clone(),
+                // A jack is drawn as a bold stub, which also makes it easy to hit with the pointer.
+                Pen = new Pen(parent.Pen?.Color ?? ActivePen.Color, 2),
                 Fill = parent.Fill?.Clone() ?? ActiveFill.Clone()
             };
             var label = new TextShape(jack.X, y, text ?? string.Empty, GetDefaultJackFont());
