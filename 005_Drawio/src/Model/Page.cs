@@ -114,9 +114,13 @@ namespace Drawio
                                  && r.Contains(s.PageBound)).ToList();
 
         /// <summary>
-        /// Bound of everything on the page, or NullRect when it is empty.
+        /// The smallest page area, from the origin, that holds every shape; empty for no shapes.
         /// </summary>
-        public Rect GetMinimizeBound() => PageFragment.CalcBound(Shapes.Where(s => s.Grid == null).ToList());
+        public Rect GetMinimizeBound()
+        {
+            var b = PageFragment.CalcBound(Shapes.Where(s => s.Grid == null).ToList());
+            return b.IsNull ? new Rect(0, 0, 0, 0) : new Rect(0, 0, Math.Max(0, b.Right), Math.Max(0, b.Bottom));
+        }
 
         /// <summary>
         /// Whether every shape fits on a page of the given size.
@@ -124,7 +128,7 @@ namespace Drawio
         public bool CheckSize(int width, int height)
         {
             var b = GetMinimizeBound();
-            return b.IsNull || (b.Right <= width && b.Bottom <= height);
+            return b.Width <= width && b.Height <= height;
         }
 
         /// <summary>

@@ -50,17 +50,20 @@ namespace Drawio
         }
 
         /// <summary>
-        /// Bound of the top-level shapes on the page.
+        /// Bound on the page of the top-level shapes with all they carry.
         /// </summary>
         [JsonIgnore] public Rect Bound => CalcBound(selList);
 
         /// <summary>
-        /// Bound on the page of the shapes (rotations included), or NullRect for none.
+        /// Bound on the page of the shapes with their members and attached shapes (rotations
+        /// included), or NullRect for none.
         /// </summary>
         public static Rect CalcBound(List<Shape> shapes)
         {
+            var deep = new List<Shape>();
+            shapes?.ForEach(s => s.CollectDeep(deep));
             var r = Rect.NullRect;
-            shapes?.ForEach(s => r = Rect.Union(r, s.PageBound));
+            deep.ForEach(s => r = Rect.Union(r, s.PageBound));
             return r;
         }
 

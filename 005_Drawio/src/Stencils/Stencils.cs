@@ -67,8 +67,8 @@ namespace Drawio.Stencils
         {
             get
             {
-                var b = Page?.GetMinimizeBound() ?? Rect.NullRect;
-                return b.IsNull ? 1 : Math.Max(1, (int)Math.Ceiling(b.Right) + 1);
+                var b = Page?.GetMinimizeBound() ?? new Rect(0, 0, 0, 0);
+                return Math.Max(1, (int)Math.Ceiling(b.Width) + 1);
             }
         }
 
@@ -77,8 +77,8 @@ namespace Drawio.Stencils
         {
             get
             {
-                var b = Page?.GetMinimizeBound() ?? Rect.NullRect;
-                return b.IsNull ? 1 : Math.Max(1, (int)Math.Ceiling(b.Bottom) + 1);
+                var b = Page?.GetMinimizeBound() ?? new Rect(0, 0, 0, 0);
+                return Math.Max(1, (int)Math.Ceiling(b.Height) + 1);
             }
         }
 
