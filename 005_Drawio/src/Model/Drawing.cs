@@ -24,13 +24,16 @@ namespace Drawio
         public List<Page> Pages { get; set; } = new List<Page>();
 
         /// <summary>
-        /// Outlines of the jump marks, relative to a jump's X/Y.
+        /// Outlines of the jump marks, relative to a jump's X/Y. A loaded list replaces the
+        /// default one instead of being appended to it.
         /// </summary>
+        [JsonProperty(ObjectCreationHandling = ObjectCreationHandling.Replace)]
         public List<_Point> JumpSrcPonts { get; set; } = new List<_Point>
         {
             new _Point(0, 0), new _Point(14, 0), new _Point(20, 8), new _Point(14, 16), new _Point(0, 16)
         };
 
+        [JsonProperty(ObjectCreationHandling = ObjectCreationHandling.Replace)]
         public List<_Point> JumpDstPonts { get; set; } = new List<_Point>
         {
             new _Point(0, 0), new _Point(20, 0), new _Point(20, 16), new _Point(0, 16), new _Point(6, 8)
