@@ -67,13 +67,3 @@ namespace Drawio
     public delegate Rect ActialBoundPosition(Shape shape);
     public delegate Drawio.Stencils.Stencil StencilFromDragData(Avalonia.Input.IDataObject data);
 }
-
-namespace Drawio
-{
-    /// <summary>
-    /// Marks the class that drives a drawing view (Driver).
-    /// </summary>
-    public interface IDriver
-    {
-    }
-}
