@@ -1,5 +1,7 @@
 using System;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Data;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using ZalbeVik.Module.ViewModels;
@@ -13,6 +15,7 @@ namespace ZalbeVik.Module.Views
     public class ParamSynchroView : Window
     {
         private readonly ComboBox cbDeviceValue;
+        private IDisposable deviceValueBinding;
 
         public ParamSynchroView()
         {
@@ -27,11 +30,14 @@ namespace ZalbeVik.Module.Views
 
         /// <summary>
         /// The list items are a field of the view model, which a binding cannot read, so they are
-        /// handed to the list here.
+        /// handed to the list here. The selection is bound only after the items are there, or the
+        /// list would clear DeviceValue.
         /// </summary>
         protected override void OnDataContextChanged(EventArgs e)
         {
             cbDeviceValue.ItemsSource = (DataContext as ParamSynchroViewModel)?.Items;
+            deviceValueBinding ??= cbDeviceValue.Bind(SelectingItemsControl.SelectedItemProperty,
+                new Binding(nameof(ParamSynchroViewModel.DeviceValue)) { Mode = BindingMode.TwoWay });
             base.OnDataContextChanged(e);
         }
 
