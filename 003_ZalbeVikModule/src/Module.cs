@@ -604,7 +604,7 @@ namespace ZalbeVik.Module
                 Name = this.libViewModel.GetNewBookName()
             };
 
-            var window = new BookNameDialog
+            var window = new Views.BookNameDialog
             {
                 DataContext = viewmodel
             };

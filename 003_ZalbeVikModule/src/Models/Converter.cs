@@ -531,7 +531,7 @@ namespace ZalbeVik.Module.Models
 
             foreach (Stencil stencil in srcBook.stencils)
             {
-                PageFragment fragment = new PageFragment(stencil.Selected, true, true);
+                Drawio.PageFragment fragment = new Drawio.PageFragment(stencil.Selected, true, true);
                 if (fragment == null || fragment.deepList == null)
                 {
                     continue;
@@ -1070,7 +1070,7 @@ namespace ZalbeVik.Module.Models
                 DatabaseService.ClearLogicChain(macro_chain);
                 dstDocum.MacroTemplDocuments.RemoveAll(a => a.Chain.Equals(macro_chain));
 
-                OnMacroDocumentDel?.Invoke(this, new MacroDocumentEventArgs(dst_macro_type));
+                OnMacroDocumentDel?.Invoke(this, new MacroDocumentEventArgs(dst_macro_type, null));
             }
             else
             {

@@ -18,7 +18,8 @@ using Drawio.Commands;
 using Drawio.IO.PNG;
 using Drawio.Stencils;
 using System.Runtime.InteropServices;
-using IxmeDex.Core.Avalonia;
+using Drawing = Drawio.Drawing;
+using Rect = Avalonia.Rect;
 
 namespace ZalbeVik.Module.Models
 {
@@ -235,7 +236,7 @@ namespace ZalbeVik.Module.Models
     /// <summary>
     /// Возвращает список названий доступных шрифтов
     /// </summary>
-    protected override List<string> GetAvailableFontNames() => FontManager.Current.GetInstalledFontFamilyNames(false).OrderBy(f => f).ToList();
+    protected override List<string> GetAvailableFontNames() => FontManager.Current.SystemFonts.Select(f => f.Name).OrderBy(f => f).ToList();
 
     /// <summary>
     /// Получает базовое имя шрифта

@@ -21,7 +21,6 @@ using IxmeDex.Translator;
 using static IxmeDex.DbAccess.TagCommunicationType;
 using static IxmeDex.DbAccess.CommunicationPropType;
 using static IxmeDex.DbAccess.TagType;
-using ZalbeVik.Module.Enums;
 
 namespace ZalbeVik.Module.Models
 {

@@ -229,13 +229,13 @@ namespace ZalbeVik.Module.ViewModels {
 					Module.Settings.OpenLastTCPPort = commDev.TCPPort;
 				}
 			},
-			this.WhenAnyValue(new PropertyBool(this, a => commDev.CommState == StateCommLanlevex.Unactive), x => x.IsTrue)
+			new PropertyBool(this, a => commDev.CommState == StateCommLanlevex.Unactive).WhenAnyValue(x => x.IsTrue)
 		);
 
 		ReactiveCommand<Unit, Unit>? deactivateCommand;
 		public ReactiveCommand<Unit, Unit> DeactivateCommand => deactivateCommand ??= ReactiveCommand.Create(
 			() => commDev.Stop(),
-			this.WhenAnyValue(new PropertyBool(this, a => commDev.CommState != StateCommLanlevex.Unactive), x => x.IsTrue)
+			new PropertyBool(this, a => commDev.CommState != StateCommLanlevex.Unactive).WhenAnyValue(x => x.IsTrue)
 		);
 
 		ReactiveCommand<Unit, Unit>? clearLogCommand;

@@ -64,7 +64,7 @@ namespace ZalbeVik.Module.ViewModels {
 				// Resets the selection so a repeated click does not undo the same count again.
 				SelectedUndoCount = 0;
 			},
-			this.WhenAnyValue(new PropertyBool(this, a => module.EditUndoCanExecute(SelectedUndoCount)), x => x.IsTrue)
+			new PropertyBool(this, a => module.EditUndoCanExecute(SelectedUndoCount)).WhenAnyValue(x => x.IsTrue)
 		);
 
 
@@ -74,7 +74,7 @@ namespace ZalbeVik.Module.ViewModels {
 				stack.Redo(SelectedRedoCount);
 				SelectedRedoCount = 0;
 			},
-			this.WhenAnyValue(new PropertyBool(this, a => module.EditRedoCanExecute(SelectedRedoCount)), x => x.IsTrue)
+			new PropertyBool(this, a => module.EditRedoCanExecute(SelectedRedoCount)).WhenAnyValue(x => x.IsTrue)
 		);
 	}
 

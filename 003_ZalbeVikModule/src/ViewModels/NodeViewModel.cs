@@ -1,6 +1,5 @@
 using IxmeDex.Core;
 using IxmeDex.DOM;
-using IxmeDex.Properties;
 using ZalbeVik.Module.Culture;
 using ReactiveUI;
 using ZalbeVik.Reactive;

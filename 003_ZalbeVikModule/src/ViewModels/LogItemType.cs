@@ -1,0 +1,10 @@
+namespace ZalbeVik.Module.ViewModels
+{
+    public enum LogItemType
+    {
+        Info,
+        Success,
+        Warning,
+        Error
+    }
+}
