@@ -186,7 +186,7 @@ namespace ZalbeVik.Module.ViewModels
         {
             if (Directory.Exists(ProjectPath))
             {
-                string[] files = Directory.GetFiles(ProjectPath, Module.DIADEM_FILE_EXTENSION, SearchOption.TopDirectoryOnly);
+                string[] files = Directory.GetFiles(ProjectPath, "*." + Module.DIADEM_FILE_EXTENSION, SearchOption.TopDirectoryOnly);
 
                 Files.Clear();
 
