@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
 using Avalonia.Threading;
@@ -27,7 +28,7 @@ namespace ZalbeVik.Tests.Module
                 ZalbeVik.Module.Module.CreateDefaultSettings();
                 ZalbeVik.Module.Module.TrySetSettings(new ModuleSettings("test")
                 {
-                    ManifestFile = Path.Combine(ManifestDataTests.ShippedManifestFolder(), "Devices.cfg"),
+                    ManifestFile = ManifestFile,
                     NewPath = host.Folder
                 });
                 host.Home = new HomeView();
@@ -37,6 +38,8 @@ namespace ZalbeVik.Tests.Module
             host.Messages.Clear();
             return host;
         }
+
+        public static string ManifestFile { get; } = Path.Combine(ManifestDataTests.ShippedManifestFolder(), "Devices.cfg");
 
         public string Folder { get; } = Directory.CreateTempSubdirectory("zv-module-").FullName;
 
@@ -53,7 +56,33 @@ namespace ZalbeVik.Tests.Module
 
         public IDialogService DialogService => this;
 
-        public object AddView(IView view, RegionSide side) => view;
+        /// <summary>The panels Module.Initialize hands to the shell.</summary>
+        public List<IView> Views { get; } = new List<IView>();
+
+        public object AddView(IView view, RegionSide side)
+        {
+            Views.Add(view);
+            return view;
+        }
+
+        /// <summary>The data context the active module gave one of its panels.</summary>
+        public T PanelModel<T>() => (T)((Avalonia.Controls.Control)Views.First(v => ((Avalonia.Controls.Control)v).DataContext is T)).DataContext;
+
+        /// <summary>A new project of the shipped manifest's first device, made as the New page makes it.</summary>
+        public ZalbeVik.Module.Module NewModule(string name)
+        {
+            var manifest = new ManifestAction(ManifestFile);
+            string device = manifest.QueryDevices().First();
+            var data = manifest.CreateProject(device, ManifestAction.ParseVersion(manifest.QueryDeviceVersions(device).Last())).Data;
+            manifest.LocalizationProject(data);
+            var module = (ZalbeVik.Module.Module)ZalbeVik.Module.Module.FileNew(new FileNewOptions
+            {
+                Data = data, GridStep = 10, PageWidth = 800, PageHeight = 600, Author = "tester",
+                Filename = Path.Combine(Folder, name + ".dlgx")
+            });
+            Loaded.Add(module);
+            return module;
+        }
 
         public void LoadModule(IModule module) => Loaded.Add(module);
 

@@ -1,0 +1,124 @@
+using System.IO;
+using System.Linq;
+using System.Reactive.Linq;
+using System.Threading.Tasks;
+using Avalonia.Headless.XUnit;
+using Xunit;
+using ZalbeVik.Module;
+using ZalbeVik.Module.ViewModels;
+
+namespace ZalbeVik.Tests.Module
+{
+    /// <summary> The library, macro type, history and log panels of an open project </summary>
+    public class PanelTests
+    {
+        [AvaloniaFact]
+        public async Task Library_NewRenameDeleteBook_AndUndoTheDelete()
+        {
+            var host = ModuleHost.Get();
+            var module = host.NewModule("library");
+            string answer = null;
+            var lib = new LibraryViewModel(module, () => Task.FromResult(answer), s => null, host, module.LogService, null);
+            int before = lib.Books.Count;
+
+            answer = lib.GetNewBookName();
+            await await lib.NewBookCommand.Execute();
+            Assert.Equal(before + 1, lib.Books.Count);
+            Assert.Equal(answer, lib.SelectedBook.Title);
+            Assert.False(lib.ValidateBookName(answer));
+
+            lib.SetBookNameEditMode(true);
+            lib.NewBookName = "  Renamed ";
+            lib.RenameBook();
+            Assert.Equal("Renamed", lib.SelectedBook.Title);
+            Assert.Contains(module.Document.Library.books, b => b.Title == "Renamed");
+
+            await lib.DelBookCommand.Execute();
+            Assert.Equal(before, lib.Books.Count);
+            Assert.DoesNotContain(module.Document.Library.books, b => b.Title == "Renamed");
+
+            module.EditUndo();
+            Assert.Contains(module.Document.Library.books, b => b.Title == "Renamed");
+            Assert.Equal("Renamed", lib.SelectedBook.Title);
+            module.FileClose();
+        }
+
+        [AvaloniaFact]
+        public async Task MacroType_CreateAndRename_DuplicateLabelRefused()
+        {
+            var host = ModuleHost.Get();
+            var module = host.NewModule("macro");
+            var macros = host.PanelModel<MacroTypeViewModel>();
+
+            await macros.CreateMacroTemplateCommand.Execute();
+            var item = Assert.Single(macros.MacroTypes);
+            Assert.Single(module.Document.MacroTemplDocuments);
+            Assert.Single(module.ChildModules);
+
+            item.MacroTypeLabel = "MyMacro";
+            item.MacroTypeName = "My macro";
+            Assert.Equal("MyMacro", item.MacroType.Label);
+            Assert.Equal("My macro", item.MacroType.Name);
+
+            item.MacroTypeLabel = "AND";
+            Assert.Equal("MyMacro", item.MacroType.Label);
+
+            module.EditUndo();
+            Assert.Equal("MyMacro", item.MacroType.Label);
+            Assert.NotEqual("My macro", item.MacroType.Name);
+            module.FileClose();
+        }
+
+        [AvaloniaFact]
+        public async Task History_UndoAndRedoSeveralSteps()
+        {
+            var host = ModuleHost.Get();
+            var module = host.NewModule("history");
+            for (int i = 0; i < 3; i++)
+                module.Editor.DrawRectangle(10 + 100 * i, 10, 50, 30, false, 0, 0);
+            var history = host.PanelModel<HistoryViewModel>();
+            Assert.Equal(3, history.UndoCommands.Count);
+
+            history.SelectedUndoCount = 2;
+            await history.UndoSomeCommand.Execute();
+            Assert.Single(history.UndoCommands);
+            Assert.Equal(2, history.RedoCommands.Count);
+            Assert.Single(module.Editor.ActivePage.Shapes);
+
+            history.SelectedRedoCount = 1;
+            await history.RedoSomeCommand.Execute();
+            Assert.Equal(2, history.UndoCommands.Count);
+            Assert.Equal(2, module.Editor.ActivePage.Shapes.Count);
+            module.FileClose();
+        }
+
+        [AvaloniaFact]
+        public async Task Log_FilterByType_AndSaveAsCsv()
+        {
+            var host = ModuleHost.Get();
+            var module = host.NewModule("log");
+            var log = host.PanelModel<LogViewModel>();
+            log.Info(this, "first info");
+            log.Error(this, "an error");
+            Assert.Equal(2, log.LogItems.Count);
+            Assert.Contains("an error", log.LogItems[0].Text);
+
+            log.ErrorChecked = false;
+            await log.ErrorCommand.Execute();
+            Assert.Single(log.LogItems);
+            Assert.True(log.LogItems[0].IsInfo);
+
+            string csv = Path.Combine(host.Folder, "log.csv");
+            host.Files.Enqueue(csv);
+            await log.SaveCommand.Execute();
+            string[] lines = File.ReadAllLines(csv);
+            Assert.Equal(2, lines.Length);
+            Assert.All(lines, l => Assert.Contains(";", l));
+            Assert.Contains("an error", lines[0]);
+
+            await log.RestoreAllCommand.Execute();
+            Assert.Equal(2, log.LogItems.Count);
+            module.FileClose();
+        }
+    }
+}
