@@ -970,8 +970,9 @@ namespace ZalbeVik.Module.Models
             LogService?.Info(this, response.ToString(), null);
             if (response is CompleteOperation)
             {
-                // After a successful upload the device state is read at once, without waiting up
-                // to 5 s for the next tick.
+                // After a successful upload the project info and device state are read at once,
+                // without waiting up to 5 s for the next tick.
+                GetDeviceInfoSync();
                 GetDeviceStatePingSync();
                 OnCommunicatorEvent?.Invoke(this, new CommunicatorEventArgs(this, EventCommExsys.Success_Load));
             }
