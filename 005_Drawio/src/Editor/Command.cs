@@ -23,6 +23,13 @@ namespace Drawio
         /// Caption shown in the history panel.
         /// </summary>
         public abstract string Title { get; }
+
+        /// <summary>
+        /// Lets a command made of other commands (in any assembly) do and undo its parts.
+        /// </summary>
+        protected static void Execute(Command command) => command.Execute();
+
+        protected static void Cancel(Command command) => command.Cancel();
     }
 
     /// <summary>

@@ -181,6 +181,10 @@ namespace ZalbeVik.Tests.Drawio
             editor.Undo(1);
             Assert.Equal(("abc", 21.0), (text.text, text.Width));
             editor.SelectShape(text);
+            editor.ChangeFontStyle(global::Drawio.Media.FontStyles.Bold);
+            Assert.True(text.font.IsBold);
+            editor.Undo(1);
+            Assert.False(text.font.IsBold);
             editor.Delete();
             Assert.Empty(page.Shapes);
         }
@@ -199,6 +203,29 @@ namespace ZalbeVik.Tests.Drawio
             Assert.Equal(3, rect.Pen.Thickness);
             editor.Undo(1);
             Assert.Equal(1, rect.Pen.Thickness);
+        }
+        [Fact]
+        public void LineExtendedAndReshapedThenUndone()
+        {
+            var editor = NewEditor(out var page);
+            editor.DrawLine(new double[] { 10, 10, 50, 10 });
+            var line = Assert.IsType<LineShape>(page.Shapes.Single());
+            editor.BuildLine(new _Point(90, 10), 1);
+            editor.ModifyLine(new _Point(50, 40), 1);
+            Assert.Equal(new[] { (10.0, 10.0), (50.0, 40.0), (90.0, 10.0) }, line.points.Select(p => (p.x, p.y)));
+            Assert.Equal(30, line.Height);
+            editor.Undo(2);
+            Assert.Equal(new[] { (10.0, 10.0), (50.0, 10.0) }, line.points.Select(p => (p.x, p.y)));
+        }
+
+        [Fact]
+        public void RubberBandSelectsTheShapesWhollyInside()
+        {
+            var editor = NewEditor(out var page);
+            editor.DrawRectangle(10, 10, 50, 50, true, 0, 0);
+            editor.DrawRectangle(80, 10, 50, 50, true, 0, 0);
+            editor.SelectShapes(new Rect(0, 0, 100, 100));
+            Assert.Equal(new[] { page.Shapes[0] }, editor.Selected);
         }
     }
 }
