@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -110,6 +111,73 @@ namespace ZalbeVik.Tests.Drawio
             Assert.Equal(start, conn.points.Select(p => (p.x, p.y)).ToList());
             editor.Undo(1);
             Assert.Empty(output.conns);
+            Assert.Equal(page.Shapes.Count, box.ImageCanvas.Children.Count);
+        }
+        [AvaloniaFact]
+        public void PickersChangeTheSelectedShapes()
+        {
+            var (editor, box, page) = Open();
+            string[] colors = { "#FF000000", "#FFFF0000", "#FF00FF00", "#FF0000FF" };
+            editor.DrawRectangle(10, 10, 50, 50, true, 0, 0);
+            var rect = page.Shapes[0];
+
+            var pen = new PenPicker();
+            pen.BindEditor(editor, colors);
+            var penModel = (PenPickerViewModel)pen.DataContext;
+            penModel.IsChecked = true;
+            penModel.SelectedThick = penModel.Thicks[2];
+            Assert.Equal(3, rect.Pen.Thickness);
+            penModel.IsChecked = true;
+            penModel.SelectedBrush = penModel.Brushes[1];
+            Assert.Equal("FFFF0000", rect.Pen.Color.ToHexString());
+
+            var fill = new FillPicker();
+            fill.BindEditor(editor, colors);
+            var fillModel = (FillPickerViewModel)fill.DataContext;
+            fillModel.IsChecked = true;
+            fillModel.SelectedBrush = fillModel.Brushes[3];
+            Assert.Equal("FF0000FF", rect.Fill.Color.ToHexString());
+
+            editor.TextMeter = (text, f) => new Rect(0, 0, text.Length * f.Size / 2, f.Size);
+            editor.DrawText(100, 100, "abcd");
+            var label = (TextShape)page.Shapes[1];
+            var font = new FontPicker();
+            font.BindEditor(editor, colors);
+            var fontModel = (FontPickerViewModel)font.DataContext;
+            fontModel.IsChecked = true;
+            fontModel.SelectedSize = 20;
+            Assert.Equal((20.0, 40.0), (label.font.Size, label.Width));
+
+            // Font size, text, fill, pen colour and thickness undone.
+            editor.Undo(5);
+            Assert.Equal((1.0, 12.0), (rect.Pen.Thickness, label.font.Size));
+            Assert.Equal("FF000000", rect.Pen.Color.ToHexString());
+            Assert.Equal(page.Shapes.Count, box.ImageCanvas.Children.Count);
+        }
+        [AvaloniaFact]
+        public void PagePropertiesDialogChangesThePage()
+        {
+            var (editor, box, page) = Open();
+            editor.DrawRectangle(10, 10, 300, 50, true, 0, 0);
+            var dialog = new PagePropertiesDialog(page);
+            var model = (PagePropertiesDialogViewModel)dialog.DataContext;
+            PagePropertiesDialogResult result = null;
+            model.OnCloseWindow += (s, e) => result = (e as PagePropertiesResultEventArgs)?.DialogResult;
+
+            model.PageWidth = 50;
+            Assert.Contains("100", model.ClipErrorMessage);
+            model.PageWidth = 200;
+            Assert.Equal(global::DrawioSELRIREN.Controls.Culture.Strings.ExistsGraphicsObjectsMessage, model.ClipErrorMessage);
+            model.PageWidth = 640;
+            model.SelectedGridStep = 20;
+            model.OkCommand.Execute().Subscribe();
+            Assert.NotNull(result);
+
+            editor.ChangePageProperties(result.PageName, result.PageWidth, result.PageHeight, result.SelectedGridStep);
+            box.Render.RestoreMirror();
+            Assert.Equal((640, 20), (page.Width, editor.GridStep));
+            editor.Undo(1);
+            Assert.Equal((800, 10), (page.Width, editor.GridStep));
             Assert.Equal(page.Shapes.Count, box.ImageCanvas.Children.Count);
         }
     }
