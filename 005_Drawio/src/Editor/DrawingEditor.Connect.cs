@@ -52,10 +52,11 @@ namespace Drawio
             var page = activePage;
             var conn = new ConnShape { srcJack = src, dstJack = dst, Type = type, Pen = ActivePen.Clone(), Fill = ActiveFill.Clone() };
             var prev = selected.ToList();
-            HubShape hub = null;
-            // A second connector of a source jack branches off the first: both get a hub.
-            if (tc?.Conn != null || (src.conns?.Count ?? 0) > 0)
-                hub = new HubShape { Pen = conn.Pen.Clone(), Fill = new Fill(conn.Pen.Color) };
+            // A further connector of a source jack branches off the ones it has: a hub marks the
+            // branch.
+            HubShape hub = tc?.Conn != null || (src.conns?.Count ?? 0) > 0
+                ? new HubShape { Pen = conn.Pen.Clone(), Fill = new Fill(conn.Pen.Color) }
+                : null;
             return new ConnectorCommand(this, "Draw connector", conn,
                 () => new object[] { page.Shapes, src, dst, conn, hub }.Concat(src.conns ?? new List<ConnShape>()).Concat((src.conns ?? new List<ConnShape>()).Select(c => (object)c.Hub)),
                 () =>
@@ -67,13 +68,6 @@ namespace Drawio
                     {
                         conn.Hub = hub;
                         src.AddHub(hub);
-                        // The first connector of the jack gets a hub as well, so each branch has one.
-                        foreach (var other in src.conns.Where(c => c != conn && c.Hub == null))
-                        {
-                            other.Hub = new HubShape { Pen = other.Pen?.Clone(), Fill = new Fill(other.Pen?.Color ?? Colors.Black), Owner = page };
-                            src.AddHub(other.Hub);
-                            page.Shapes.Add(other.Hub);
-                        }
                         hub.Owner = page;
                         page.Shapes.Add(hub);
                     }
@@ -160,10 +154,11 @@ namespace Drawio
             var prev = selected.ToList();
             var jump = new JumpSrcShape { X = x, Y = y - drawing.JumpHeight / 2, Width = drawing.JumpWidth, Height = drawing.JumpHeight, Owner = page, Data = jack.Data, Caption = GetJumpSourceText(jack), Pen = ActivePen.Clone(), Fill = ActiveFill.Clone() };
             var jumpJack = new JackShape(JackSide.Left, jump.X - GridStep, y, GridStep) { Pen = ActivePen.Clone(), Fill = ActiveFill.Clone() };
-            jump.AddChild(jumpJack);
+            // The label is the first attached shape of a jump.
             var label = new TextShape(jump.X, jump.Y + jump.Height, jump.Caption, GetDefaultJackFont());
             label.Measure(TextMeter ?? drawing.TextMeter);
             jump.AddChild(label);
+            jump.AddChild(jumpJack);
             var conn = new ConnShape { srcJack = jack, dstJack = jumpJack, Type = ConnectorType.Connection, Pen = ActivePen.Clone(), Fill = ActiveFill.Clone() };
             PushCommand(PageEdit("Add jump", () => new object[] { page.Shapes, jack, conn }.Concat(jump.DeepList()),
                 () =>

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using Drawio;
@@ -226,6 +227,58 @@ namespace ZalbeVik.Tests.Drawio
             editor.DrawRectangle(80, 10, 50, 50, true, 0, 0);
             editor.SelectShapes(new Rect(0, 0, 100, 100));
             Assert.Equal(new[] { page.Shapes[0] }, editor.Selected);
+        }
+        [Fact]
+        public void SecondConnectorOfAJackBranchesAtAHub()
+        {
+            var editor = NewEditor(out var page);
+            editor.DrawRectangle(10, 10, 60, 60, true, 0, 0);
+            var output = editor.AddOutput("out", null, "add output");
+            editor.DrawRectangle(300, 10, 60, 60, true, 0, 0);
+            var in1 = editor.AddInput("a", null, "add input");
+            editor.DrawRectangle(300, 200, 60, 60, true, 0, 0);
+            var in2 = editor.AddInput("b", null, "add input");
+
+            var first = editor.DrawConnector(output, in1, null);
+            var second = editor.DrawConnector(output, in2, null);
+            Assert.Null(first.Hub);
+            Assert.Contains(second.Hub, page.Shapes);
+            Assert.Equal(new[] { second.Hub }, output.hubs);
+            // The hub sits where the second route leaves the first one.
+            var hub = second.Hub.Center;
+            Assert.Contains(first.points.Zip(first.points.Skip(1)), s => Math.Abs((s.First.x - hub.x) * (s.Second.y - hub.y) - (s.First.y - hub.y) * (s.Second.x - hub.x)) < 1e-6);
+
+            editor.Undo(1);
+            Assert.DoesNotContain(second, page.Shapes);
+            Assert.Empty(output.hubs);
+            Assert.Equal(new[] { first }, output.conns);
+        }
+        [Fact]
+        public void JumpSourceAndDestinationGoTogether()
+        {
+            var editor = NewEditor(out var page);
+            editor.DrawRectangle(10, 10, 60, 60, true, 0, 0);
+            var output = editor.AddOutput("out", "point", "add output");
+            editor.AddJumpSource(200, 20, output);
+            var src = Assert.Single(page.Shapes.OfType<JumpSrcShape>());
+            Assert.Equal("point", src.Data);
+            Assert.IsType<TextShape>(src.Childs[0]);
+            Assert.Contains(output.conns, c => c.dstJack.Parent == src);
+            editor.AddJumpSource(200, 80, output);
+            Assert.Single(page.Shapes.OfType<JumpSrcShape>());
+
+            var dst = editor.AddJumpDestination(400, 300, src);
+            Assert.Same(src, dst.SrcJump);
+            Assert.Equal(new[] { dst }, src.DestJumps);
+            int count = page.Shapes.Count;
+
+            editor.SelectShape(src);
+            editor.Delete();
+            Assert.DoesNotContain(dst, page.Shapes);
+            Assert.DoesNotContain(output.conns, c => c.dstJack.Parent == src);
+            editor.Undo(1);
+            Assert.Equal(count, page.Shapes.Count);
+            Assert.Equal(new[] { dst }, src.DestJumps);
         }
     }
 }
