@@ -206,6 +206,24 @@ namespace Drawio.Shapes
         }
 
         /// <summary>
+        /// A connector's frame follows its route: with both ends it is routed again, otherwise
+        /// its points are scaled into r.
+        /// </summary>
+        public override void SetBound(Rect r)
+        {
+            if (srcJack != null && dstJack != null)
+            {
+                Route();
+                return;
+            }
+            var old = Bound;
+            double sx = old.Width == 0 ? 1 : r.Width / old.Width;
+            double sy = old.Height == 0 ? 1 : r.Height / old.Height;
+            points?.ForEach(p => { p.x = r.X + (p.x - old.X) * sx; p.y = r.Y + (p.y - old.Y) * sy; });
+            UpdateFrame();
+        }
+
+        /// <summary>
         /// Lays the route again from the jacks' connection points.
         /// </summary>
         public void Route()

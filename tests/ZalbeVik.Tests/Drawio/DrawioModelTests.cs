@@ -123,6 +123,32 @@ namespace ZalbeVik.Tests.Drawio
         }
 
         [Fact]
+        public void Resize_OfGroup_ScalesNestedMembersAndReroutesTheirConnectors()
+        {
+            var page = new Page(new global::Drawio.Drawing(), 1000, 1000, "p");
+            var a = Block(page, 100, 100, "A");
+            var b = Block(page, 300, 100, "B");
+            var conn = new ConnShape(Jack(a, JackSide.Right), Jack(b, JackSide.Left));
+            var small = new RectShape(100, 180, 20, 20);
+            var inner = new GroupShape(new Shape[] { small });
+            var group = new GroupShape(new Shape[] { a, inner });
+            AssertRect(100, 100, 40, 100, group.Bound);
+
+            // The bottom-right handle doubles the group.
+            var changed = group.Resize(4, 40, 100);
+
+            AssertRect(100, 100, 80, 200, group.Bound);
+            AssertRect(100, 100, 80, 80, a.Bound);
+            AssertRect(100, 260, 40, 40, small.Bound);
+            AssertRect(100, 260, 40, 40, inner.Bound);
+            Assert.Equal(180, Jack(a, JackSide.Right).X);
+            Assert.Equal(140, Jack(a, JackSide.Right).Y);
+            Assert.Contains(conn, changed);
+            Assert.True(conn.points[0].Eq(new _Point(190, 140)));
+            Assert.True(conn.points[^1].Eq(new _Point(290, 120)));
+        }
+
+        [Fact]
         public void Fragment_CopyAndPull_GiveFreshShapesKeepingDataAndConnections()
         {
             var page = new Page(new global::Drawio.Drawing(), 1000, 1000, "p");
