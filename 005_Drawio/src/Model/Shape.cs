@@ -355,7 +355,7 @@ namespace Drawio
             nr.Y += shift.y;
             pin.x += shift.x;
             pin.y += shift.y;
-            newCenter = RotatePoint(pin, pin, 0);
+            newCenter = new _Point(pin);
             for (var g = Group; g != null; g = g.Group)
                 newCenter = RotatePoint(newCenter, g.Pin, g.Angle);
             return nr;

@@ -61,10 +61,14 @@ namespace Drawio.Shapes
             items.ForEach(i => i.CollectDeep(list));
         }
 
+        /// <summary>
+        /// A group is hit where one of its members is.
+        /// </summary>
         protected override bool HitLocal(_Point p, double tolerance)
-            => items.Any(i => i.HitTest(ToPageOfGroup(p).x, ToPageOfGroup(p).y, tolerance));
-
-        private _Point ToPageOfGroup(_Point local) => ToPage(local);
+        {
+            var onPage = ToPage(p);
+            return items.Any(i => i.HitTest(onPage.x, onPage.y, tolerance));
+        }
 
         /// <summary>
         /// New frame for a handle drag, as Shape.CalculateSize; offset is the shift of the
