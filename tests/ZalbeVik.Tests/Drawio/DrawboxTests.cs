@@ -180,5 +180,29 @@ namespace ZalbeVik.Tests.Drawio
             Assert.Equal((800, 10), (page.Width, editor.GridStep));
             Assert.Equal(page.Shapes.Count, box.ImageCanvas.Children.Count);
         }
+        [AvaloniaFact]
+        public void TextWrittenAndEditedInPlace()
+        {
+            var (editor, box, page) = Open();
+            var driver = box.Driver;
+            var editBox = box.FindControl<TextBox>("editBox");
+            driver.DrawTool = DrawTool.Text;
+
+            Drag(box, 100, 100, 100, 100);
+            editBox.Text = "hello";
+            Drag(box, 500, 500, 500, 500);
+            var text = Assert.IsType<TextShape>(page.Shapes.Single());
+            Assert.Equal("hello", text.text);
+            Assert.True(text.Width > 0);
+
+            // A click on the text opens it for editing; emptied, it is deleted.
+            Drag(box, text.X + 2, text.Y + 2, text.X + 2, text.Y + 2);
+            Assert.Equal("hello", editBox.Text);
+            editBox.Text = string.Empty;
+            Drag(box, 500, 500, 500, 500);
+            Assert.Empty(page.Shapes);
+            editor.Undo(1);
+            Assert.Same(text, page.Shapes.Single());
+        }
     }
 }
