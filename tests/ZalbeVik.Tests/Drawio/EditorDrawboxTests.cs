@@ -15,7 +15,7 @@ namespace ZalbeVik.Tests.Drawio
     /// <summary>
     /// The editor driven by the Drawbox's tools: the canvas follows do and undo.
     /// </summary>
-    public class DrawboxTests
+    public class EditorDrawboxTests
     {
         private static (DrawingEditor, Drawbox, Page) Open()
         {
@@ -73,6 +73,14 @@ namespace ZalbeVik.Tests.Drawio
 
             driver.KeybrdDown(new KeyEventArgs { Key = Key.Right });
             Assert.Equal(131, rect.X);
+
+            // The bottom-right handle resizes; the handle above the shape turns it (5° steps).
+            Drag(box, rect.X + rect.Width, rect.Y + rect.Height, rect.X + rect.Width + 20, rect.Y + rect.Height + 10);
+            Assert.Equal((70.0, 50.0), (rect.Width, rect.Height));
+            Drag(box, rect.X + rect.PinX, rect.Y - 20, rect.X + rect.Width + 40, rect.Y + rect.PinY);
+            Assert.Equal(90, rect.Angle);
+            editor.Undo(2);
+            Assert.Equal((50.0, 40.0, 0.0), (rect.Width, rect.Height, rect.Angle));
 
             editor.Undo(2);
             Assert.Equal((100.0, 100.0), (rect.X, rect.Y));
