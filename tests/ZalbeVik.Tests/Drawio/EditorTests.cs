@@ -280,5 +280,74 @@ namespace ZalbeVik.Tests.Drawio
             Assert.Equal(count, page.Shapes.Count);
             Assert.Equal(new[] { dst }, src.DestJumps);
         }
+        [Fact]
+        public void GroupRotateUngroupAndUndo()
+        {
+            var editor = NewEditor(out var page);
+            editor.DrawRectangle(10, 10, 20, 20, true, 0, 0);
+            editor.DrawRectangle(50, 10, 20, 20, true, 0, 0);
+            var items = page.Shapes.ToList();
+            string start = State(page);
+            editor.SelectShapes(items.ToArray());
+            Assert.True(editor.GroupSelectedCanExecute);
+
+            editor.GroupSelected();
+            var group = Assert.IsType<GroupShape>(Assert.Single(editor.Selected));
+            Assert.All(items, s => Assert.Same(group, s.Group));
+            editor.RotateSelected(group, 90);
+            editor.UngroupSelected();
+            Assert.DoesNotContain(group, page.Shapes);
+            Assert.All(items, s => Assert.Null(s.Group));
+            Assert.All(items, s => Assert.Equal(90, s.Angle));
+
+            editor.Undo(3);
+            Assert.Equal(start, State(page));
+            Assert.All(items, s => Assert.Null(s.Group));
+        }
+
+        [Fact]
+        public void PagesAddedAndDeleted()
+        {
+            var editor = NewEditor(out var first);
+            var added = editor.AddPage(first.Width, first.Height, "Page 2");
+            Assert.Same(added, editor.ActivePage);
+            editor.DrawRectangle(10, 10, 20, 20, true, 0, 0);
+            Assert.True(editor.DeletePageCanExecute);
+            editor.DeletePage(added);
+            Assert.Equal(new[] { first }, editor.drawing.Pages);
+            Assert.Same(first, editor.ActivePage);
+            editor.Undo(1);
+            Assert.Same(added, editor.ActivePage);
+            Assert.Single(added.Shapes);
+            editor.Undo(2);
+            Assert.Equal(new[] { first }, editor.drawing.Pages);
+            Assert.False(editor.DeletePageCanExecute);
+        }
+
+        [Fact]
+        public void StencilDroppedAndOutlinePulled()
+        {
+            var editor = NewEditor(out var page);
+            editor.DrawEllipse(0, 0, 30, 20, true);
+            var stencil = new global::Drawio.Stencils.Stencil(null, "s", new PageFragment(page.Shapes, true, true));
+            editor.AddStencil(stencil, new _Point(200, 100));
+            var dropped = page.Shapes[1];
+            Assert.Equal((200.0, 100.0), (dropped.X, dropped.Y));
+
+            editor.DrawRectangle(300, 300, 60, 40, true, 0, 0);
+            var target = page.Shapes[2];
+            var jack = editor.AddOutput("out", null, "add output");
+            target.Data = "tag";
+            var frag = new PageFragment(new[] { page.Shapes[0] }, true, true);
+            editor.PullShapeCommand(target, frag, "pull");
+            var pulled = page.Shapes[2];
+            Assert.IsType<ElliShape>(pulled);
+            Assert.Equal((300.0, 300.0, 60.0, 40.0, "tag"), (pulled.X, pulled.Y, pulled.Width, pulled.Height, pulled.Data));
+            Assert.Same(pulled, jack.Parent);
+            editor.Undo(1);
+            Assert.Same(target, page.Shapes[2]);
+            Assert.Same(target, jack.Parent);
+            Assert.Equal("tag", target.Data);
+        }
     }
 }
