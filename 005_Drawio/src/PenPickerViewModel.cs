@@ -157,6 +157,7 @@ namespace Drawio
                 {
                     if (i >= 16)
                     {
+                        this.customColors.Add(clrStr);
                         this.CustomBrushes.Add(
                             new Rectangle
                             {

@@ -212,5 +212,18 @@ namespace ZalbeVik.Tests.Drawio
             editor.Undo(1);
             Assert.Same(text, page.Shapes.Single());
         }
+        [AvaloniaFact]
+        public void PenPickerTakesManyCustomColours()
+        {
+            var (editor, box, page) = Open();
+            for (byte i = 1; i <= 20; i++)
+            {
+                editor.ChangePenColor(new global::Drawio.Media.Color { A = 255, R = i }, null, null);
+                editor.DrawRectangle(i * 30, 10, 20, 20, true, 0, 0);
+                editor.Unselect();
+            }
+            var model = new PenPickerViewModel(editor, new[] { "#FF000000" });
+            Assert.Equal(20, model.CustomBrushes.Count);
+        }
     }
 }
