@@ -28,10 +28,11 @@ namespace Drawio
         {
             if (shape == null)
                 return;
-            if (selected.Contains(shape))
-                selected.Remove(shape);
-            else
-                selected.Add(shape);
+            // A new list each time: the toolbar checks read the selection from another thread.
+            var list = selected.ToList();
+            if (!list.Remove(shape))
+                list.Add(shape);
+            selected = list;
             RaiseSelected(true);
         }
 

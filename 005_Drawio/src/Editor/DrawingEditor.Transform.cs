@@ -196,7 +196,22 @@ namespace Drawio
         #endregion
 
         #region z-order
-        public bool SetOrderCanExecute(ZOrder order) => selected.Count > 0 && activePage != null && activePage.CanOrder(selected, order);
+        public bool SetOrderCanExecute(ZOrder order)
+        {
+            var page = activePage;
+            var sel = selected;
+            if (sel.Count == 0 || page == null)
+                return false;
+            try
+            {
+                return page.CanOrder(sel, order);
+            }
+            catch (Exception)
+            {
+                // The toolbar asks from a timer thread; the page may be changing meanwhile.
+                return false;
+            }
+        }
 
         /// <summary>
         /// Moves the selected shapes (each with its attached shapes and group members, which keep
