@@ -194,6 +194,10 @@ namespace Drawio
             CommandStack.Push(command);
         }
 
+        public bool CanUndo(int count = 1) => CommandStack.CanUndo(count);
+
+        public bool CanRedo(int count = 1) => CommandStack.CanRedo(count);
+
         public bool UndoCanExecute => CommandStack.CanUndo(1);
 
         public bool RedoCanExecute => CommandStack.CanRedo(1);
