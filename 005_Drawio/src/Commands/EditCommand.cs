@@ -68,4 +68,32 @@ namespace Drawio.Commands
             notify?.Invoke(false);
         }
     }
+
+    /// <summary>
+    /// Several commands as one step: done in order, undone in reverse order. A base for
+    /// composite commands of applications.
+    /// </summary>
+    public class CompositeCommand : Command
+    {
+        private readonly string title;
+        private readonly List<Command> commands;
+
+        public CompositeCommand(DrawingEditor editor, string title, params Command[] commands) : base(editor)
+        {
+            this.title = title;
+            this.commands = (commands ?? Array.Empty<Command>()).Where(c => c != null).ToList();
+        }
+
+        public override string Title => title;
+
+        public IEnumerable<Command> Commands => commands;
+
+        protected internal override void Execute() => commands.ForEach(c => c.Execute());
+
+        protected internal override void Cancel()
+        {
+            for (int i = commands.Count - 1; i >= 0; i--)
+                commands[i].Cancel();
+        }
+    }
 }
