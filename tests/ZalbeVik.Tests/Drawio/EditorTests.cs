@@ -111,6 +111,15 @@ namespace ZalbeVik.Tests.Drawio
             Assert.NotNull(conn);
             Assert.Contains(conn, input.conns);
             Assert.Equal(output.GetConnectionPoint().x, conn.points[0].x);
+
+            // A segment dragged gives the connector a new route.
+            var route = conn.points.Select(p => new _Point(p)).ToList();
+            var moved = route.Select(p => new _Point(p)).ToList();
+            global::Drawio.Shapes.ConnShape.ModifySegment(0, 0, 30, moved);
+            editor.ModifyConnector(conn, moved);
+            Assert.NotEqual(route.Select(p => (p.x, p.y)), conn.points.Select(p => (p.x, p.y)));
+            editor.Undo(1);
+            Assert.Equal(route.Select(p => (p.x, p.y)), conn.points.Select(p => (p.x, p.y)));
             string before = State(page);
 
             var deleted = new List<Shape>();
