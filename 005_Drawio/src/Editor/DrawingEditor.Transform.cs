@@ -55,8 +55,7 @@ namespace Drawio
         }
 
         /// <summary>
-        /// After an undo the connectors that had one end moved are routed again to their jacks
-        /// (the tools route them while dragging, before the editor is told).
+        /// Routes again the connectors that have one end among the shapes (the other end stayed).
         /// </summary>
         private static void RouteLoose(List<Shape> deep)
         {
@@ -79,7 +78,6 @@ namespace Drawio
             if (selected.Count == 0 || (dx == 0 && dy == 0))
                 return;
             var roots = selected.ToList();
-            var deep = Deep(roots);
             List<Shape> changed = null;
             PushCommand(PageEdit("Move", () => Touched(roots),
                 () =>
@@ -90,8 +88,6 @@ namespace Drawio
                 },
                 done =>
                 {
-                    if (!done)
-                        RouteLoose(deep);
                     SetSelection(roots);
                     RaiseShapesMoved(new ShapesMoveEventArgs { DeepList = changed, SelList = roots, Dx = done ? dx : -dx, Dy = done ? dy : -dy, Executed = done });
                 }));
@@ -105,7 +101,6 @@ namespace Drawio
             if (selected.Count == 0 || (dx == 0 && dy == 0))
                 return;
             var roots = selected.ToList();
-            var deep = Deep(roots);
             var changed = new List<Shape>();
             PushCommand(PageEdit("Resize", () => Touched(roots),
                 () =>
@@ -119,8 +114,6 @@ namespace Drawio
                 },
                 done =>
                 {
-                    if (!done)
-                        RouteLoose(deep);
                     SetSelection(roots);
                     RaiseShapesSized(new ShapesSizeEventArgs { DeepList = changed, SelList = roots, Executed = done });
                 }));
@@ -144,8 +137,6 @@ namespace Drawio
                 },
                 done =>
                 {
-                    if (!done)
-                        RouteLoose(deep);
                     SetSelection(sel);
                     RaiseShapesRotated(new ShapesAngleEventArgs { DeepList = Touched(roots).OfType<Shape>().ToList(), SelList = sel, Angle = done ? angle : -angle, Executed = done });
                 }));
@@ -187,8 +178,6 @@ namespace Drawio
                 },
                 done =>
                 {
-                    if (!done)
-                        RouteLoose(deep);
                     SetSelection(roots);
                     RaiseShapesAligned(new ShapesEventArgs { Shapes = roots, Deeps = deep, ByOne = true, Executed = done });
                 }));

@@ -117,7 +117,13 @@ namespace ZalbeVik.Tests.Drawio
             var moved = route.Select(p => new _Point(p)).ToList();
             global::Drawio.Shapes.ConnShape.ModifySegment(0, 0, 30, moved);
             editor.ModifyConnector(conn, moved);
-            Assert.NotEqual(route.Select(p => (p.x, p.y)), conn.points.Select(p => (p.x, p.y)));
+            var custom = conn.points.Select(p => (p.x, p.y)).ToList();
+            Assert.NotEqual(route.Select(p => (p.x, p.y)), custom);
+            // A move routes the connector again; its undo gives the drawn route back.
+            editor.SelectShape(a);
+            editor.MoveSelected(0, 10);
+            editor.Undo(1);
+            Assert.Equal(custom, conn.points.Select(p => (p.x, p.y)));
             editor.Undo(1);
             Assert.Equal(route.Select(p => (p.x, p.y)), conn.points.Select(p => (p.x, p.y)));
             string before = State(page);
