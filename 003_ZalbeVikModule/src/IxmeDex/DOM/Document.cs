@@ -106,7 +106,6 @@ namespace IxmeDex.DOM
                 FullName = fullName,
                 Author = this.Author,
                 Library = this.Library,
-                MacroTemplDocuments = null,
             };
         }
 
