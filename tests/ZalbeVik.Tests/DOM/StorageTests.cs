@@ -135,6 +135,7 @@ namespace ZalbeVik.Tests.DOM
             var page1 = back.Pages[0];
             Assert.Equal(doc.Pages[0].Shapes.Select(s => (s.GetType(), s.X, s.Y, s.Width, s.Height)), page1.Shapes.Select(s => (s.GetType(), s.X, s.Y, s.Width, s.Height)));
             Assert.All(back.Pages, p => Assert.Same(back, p.Drawing));
+            Assert.Equal(doc.JumpSrcPonts.Select(p => (p.x, p.y)), back.JumpSrcPonts.Select(p => (p.x, p.y)));
             Assert.All(page1.Shapes, s => Assert.Same(page1, s.Owner));
 
             // Blocks and links: the shapes hold the very objects of the chain.
