@@ -83,6 +83,21 @@ namespace ZalbeVik.Tests.DOM
             source.DestJumps.Add(target);
             page2.Add(target);
 
+            // Plain drawing on page 2: text, a closed line, a group and a table.
+            page2.Add(new TextShape(10, 200, "note", new global::Drawio.Media.Font()));
+            page2.Add(new LineShape(new[] { new _Point(0, 0), new _Point(30, 10), new _Point(0, 20) }, true));
+            var e1 = new ElliShape(100, 100, 20, 20);
+            var e2 = new ElliShape(140, 100, 20, 20);
+            page2.Add(e1);
+            page2.Add(e2);
+            page2.Add(new GroupShape(new Shape[] { e1, e2 }) { Angle = 30 });
+            var table = new GridShape { X = 200, Y = 200 };
+            table.Resize(2, 1);
+            var cell = new TextShape(0, 0, "cell", new global::Drawio.Media.Font());
+            table.SetContent(1, 0, cell);
+            page2.Add(table);
+            page2.Add(cell);
+
             var book = new MacroBook(new Document(10, db.Data, chain) { Name = "Book 1" });
             var packed = new RectShape(0, 0, 60, 40) { Data = new PackedTag(and1, chain) };
             book.AddStencil(new MacroStencil(book, "Stencil 1", new PageFragment(new Shape[] { packed })));
@@ -161,6 +176,21 @@ namespace ZalbeVik.Tests.DOM
             var target = back.Pages[1].Shapes.OfType<JumpDstShape>().Single();
             Assert.Same(page1.Shapes.OfType<JumpSrcShape>().Single(), target.SrcJump);
             Assert.Contains(target, target.SrcJump.DestJumps);
+
+            // The plain shapes of page 2.
+            var shapes2 = back.Pages[1].Shapes;
+            Assert.Equal("note", shapes2.OfType<TextShape>().First().text);
+            var line = shapes2.OfType<LineShape>().Single();
+            Assert.True(line.closed);
+            Assert.Equal(new[] { (0.0, 0.0), (30.0, 10.0), (0.0, 20.0) }, line.points.Select(p => (p.x, p.y)));
+            var group = shapes2.OfType<GroupShape>().Single();
+            Assert.Equal(30, group.Angle);
+            Assert.Equal(shapes2.OfType<ElliShape>(), group.items);
+            Assert.All(group.items, i => Assert.Same(group, i.Group));
+            var grid = shapes2.OfType<GridShape>().Single();
+            Assert.Equal((2, 1), (grid.Cells.GetLength(0), grid.Cells.GetLength(1)));
+            Assert.Same(shapes2.OfType<TextShape>().Last(), grid.Cells[1, 0].Content);
+            Assert.Same(grid, ((Shape)grid.Cells[1, 0].Content).Grid);
 
             // The library book and its stencil with the packed block.
             var book = Assert.IsType<MacroBook>(back.Library.books.Single());
