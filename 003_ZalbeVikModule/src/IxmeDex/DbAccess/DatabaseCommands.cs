@@ -5,7 +5,6 @@ namespace IxmeDex.DbAccess
     using System.Globalization;
     using System.Linq;
     using Drawio;
-    using Drawio.Commands;
 
     public class CommandShapeEventArgs : EventArgs
     {
@@ -111,8 +110,12 @@ namespace IxmeDex.DbAccess
     /// Several commands as one step of the history (done in order, undone in reverse); the
     /// handler hears of both with the owner (the shape or link the step is about).
     /// </summary>
-    public class DatabaseCompositeCommand : CompositeCommand
+    public class DatabaseCompositeCommand : Command
     {
+        private readonly List<Command> commands;
+
+        private readonly string cmdTittle;
+
         private readonly object owner;
 
         private readonly EventHandler<CommandDatabaseCompositeEventArgs> handler;
@@ -123,21 +126,29 @@ namespace IxmeDex.DbAccess
         }
 
         public DatabaseCompositeCommand(DrawingEditor editor, string cmdTittle, object owner, EventHandler<CommandDatabaseCompositeEventArgs> handler, params Command[] commands)
-            : base(editor, cmdTittle, commands)
+            : base(editor)
         {
+            this.cmdTittle = cmdTittle;
             this.owner = owner;
             this.handler = handler;
+            this.commands = commands.Where(a => a != null).ToList();
         }
+
+        public IEnumerable<Command> Commands => commands;
+
+        public override string Title => cmdTittle;
 
         protected override void Execute()
         {
-            base.Execute();
+            foreach (var command in commands)
+                Execute(command);
             handler?.Invoke(editor, new CommandDatabaseCompositeEventArgs(owner, true));
         }
 
         protected override void Cancel()
         {
-            base.Cancel();
+            for (int i = commands.Count - 1; i >= 0; i--)
+                Cancel(commands[i]);
             handler?.Invoke(editor, new CommandDatabaseCompositeEventArgs(owner, false));
         }
     }
