@@ -5,6 +5,7 @@ namespace IxmeDex.DbAccess
     using System.Globalization;
     using System.Linq;
     using Drawio;
+    using Drawio.Commands;
 
     public class CommandShapeEventArgs : EventArgs
     {
@@ -110,12 +111,8 @@ namespace IxmeDex.DbAccess
     /// Several commands as one step of the history (done in order, undone in reverse); the
     /// handler hears of both with the owner (the shape or link the step is about).
     /// </summary>
-    public class DatabaseCompositeCommand : Command
+    public class DatabaseCompositeCommand : CompositeCommand
     {
-        private readonly List<Command> commands;
-
-        private readonly string cmdTittle;
-
         private readonly object owner;
 
         private readonly EventHandler<CommandDatabaseCompositeEventArgs> handler;
@@ -126,29 +123,21 @@ namespace IxmeDex.DbAccess
         }
 
         public DatabaseCompositeCommand(DrawingEditor editor, string cmdTittle, object owner, EventHandler<CommandDatabaseCompositeEventArgs> handler, params Command[] commands)
-            : base(editor)
+            : base(editor, cmdTittle, commands)
         {
-            this.cmdTittle = cmdTittle;
             this.owner = owner;
             this.handler = handler;
-            this.commands = commands.Where(a => a != null).ToList();
         }
-
-        public IEnumerable<Command> Commands => commands;
-
-        public override string Title => cmdTittle;
 
         protected override void Execute()
         {
-            foreach (var command in commands)
-                Execute(command);
+            base.Execute();
             handler?.Invoke(editor, new CommandDatabaseCompositeEventArgs(owner, true));
         }
 
         protected override void Cancel()
         {
-            for (int i = commands.Count - 1; i >= 0; i--)
-                Cancel(commands[i]);
+            base.Cancel();
             handler?.Invoke(editor, new CommandDatabaseCompositeEventArgs(owner, false));
         }
     }
