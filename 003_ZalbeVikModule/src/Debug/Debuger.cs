@@ -382,11 +382,17 @@ namespace ZalbeVik.Module.Debug
             {
                 // The core ends when its input closes.
                 process.StandardInput.Close();
+            }
+            catch (IOException)
+            {
+            }
+            try
+            {
                 if (!process.WaitForExit(2000))
-                    process.Kill();
+                    process.Kill(true);
                 process.WaitForExit();
             }
-            catch (Exception)
+            catch (InvalidOperationException)
             {
             }
             process.Dispose();
