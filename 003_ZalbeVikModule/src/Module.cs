@@ -40,7 +40,7 @@ namespace ZalbeVik.Module
         public static string DEV_LIC_FILE_EXTENSION = "lic";
         public static string CERTIFICATE_FILE_TEMPLATE = "*.crt;*.pem;*.der";
         public static string BIN_FILE_EXTENSION = ".bin";
-        public static string CORE_FILE_EXTENSION = ".dll"; // the local core is a .NET program, run through the dotnet host
+        public static string CORE_FILE_EXTENSION = ".exe";
         public static string JPG_FORMAT_EXTENSION = "jpg";
         public static string PNG_FORMAT_EXTENSION = "png";
         public static string BMP_FORMAT_EXTENSION = "bmp";

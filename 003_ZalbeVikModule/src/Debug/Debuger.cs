@@ -59,9 +59,10 @@ namespace ZalbeVik.Module.Debug
 
         /// <summary>
         /// Program of the local core: the device stand-in that the build puts next to the exe. A
-        /// .dll is run through the dotnet host.
+        /// .dll is run through the dotnet host, on every system (so not Module.CORE_FILE_EXTENSION,
+        /// whose static fields would also build the module's views off the UI thread).
         /// </summary>
-        public static string CoreFile { get; set; } = Path.Combine(AppContext.BaseDirectory, "Device" + Module.CORE_FILE_EXTENSION);
+        public static string CoreFile { get; set; } = Path.Combine(AppContext.BaseDirectory, "Device.dll");
 
         /// <summary> Look of a link whose value has a bad quality </summary>
         private static DebugProps badQualityProps = new DebugProps();
@@ -425,10 +426,16 @@ namespace ZalbeVik.Module.Debug
             string error = RunCore();
             if (error == null)
             {
+                // The communicator's first poll after the link opens reads the device and settles
+                // the trace mode; the project and the trace follow it.
+                using ManualResetEventSlim polled = new ManualResetEventSlim();
+                EventHandler onPoll = (s, e) => polled.Set();
+                commDev.OnDeviceHeartbeat += onPoll;
                 if (!commDev.Start(TypeCommExsys.Device, IPAddress.Loopback.ToString(), corePort.ToString()))
                     error = string.Empty;
-                else if (!WaitConnected())
+                else if (!polled.Wait(CONNECT_TIMEOUT))
                     error = string.Format(Strings.CommunicationInitError, Strings.DeviceStateNoConnect);
+                commDev.OnDeviceHeartbeat -= onPoll;
             }
             if (error == null)
             {
@@ -531,18 +538,6 @@ namespace ZalbeVik.Module.Debug
             string root = Path.GetFullPath(Path.Combine(RuntimeEnvironment.GetRuntimeDirectory(), "..", "..", ".."));
             string host = Path.Combine(root, OperatingSystem.IsWindows() ? "dotnet.exe" : "dotnet");
             return File.Exists(host) ? host : "dotnet";
-        }
-
-        private bool WaitConnected()
-        {
-            Stopwatch watch = Stopwatch.StartNew();
-            while (commDev.CommState != StateCommExsys.Connected)
-            {
-                if (watch.ElapsedMilliseconds > CONNECT_TIMEOUT)
-                    return false;
-                Thread.Sleep(10);
-            }
-            return true;
         }
 
         #endregion
