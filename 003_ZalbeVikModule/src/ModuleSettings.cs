@@ -18,6 +18,13 @@ namespace ZalbeVik.Module
         public static string DefaultManifestFile =>
             Path.Combine(AppContext.BaseDirectory, "Manifest", "Devices." + Module.MANIFEST_FILE_EXTENSION);
 
+        /// <summary>The user's documents folder, or the home folder where there is none.</summary>
+        private static string DefaultFolder()
+        {
+            string folder = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+            return Directory.Exists(folder) ? folder : Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+        }
+
         public ModuleSettings()
         {
         }
@@ -40,7 +47,7 @@ namespace ZalbeVik.Module
         public string OpenPath { get; set; } = string.Empty;
 
         [DataMember]
-        public string NewPath { get; set; } = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
+        public string NewPath { get; set; } = DefaultFolder();
 
         [DataMember]
         public int NewWidth { get; set; } = 1600;
