@@ -841,7 +841,7 @@ namespace ZalbeVik.Module
                 }
             }
 
-            Module.Settings.SaveAsPath = path;
+            Module.Settings.SaveAsPath = Path.GetDirectoryName(filename);
 
             //create a new file
             using (var storage = JsonStorage.CreateNew(filename, null, TypeStoragePresentation.GetStoragePresentation(filename)))
@@ -952,7 +952,7 @@ namespace ZalbeVik.Module
                     fileStream.Close();
                 }
 
-                Module.Settings.SavePageImagePath = path;
+                Module.Settings.SavePageImagePath = Path.GetDirectoryName(filename);
             }
             catch (Exception err)
             {
