@@ -158,9 +158,11 @@ namespace ZalbeVik.Tests.Debug
         }
 
         [Fact]
-        public void StepByBlockMakesTheEarlierBlocksLinksOlder()
+        public void StepByBlockMakesTheEarlierBlocksLinksOlderAndIsFollowed()
         {
+            RectShape block2 = Block(document.Pages[0], 300, 100, link8.Source);
             Debuger deb = Make(DebugerType.Local);
+            deb.FollowShape = true;
             // Block 1 runs at once, the next only after a minute: steps come from Step.
             Assert.True(deb.Start(DebugerMode.StepByTag, 60000));
             Assert.True(WaitTrace(link7).Active);
@@ -169,6 +171,10 @@ namespace ZalbeVik.Tests.Debug
             deb.Step();
             Assert.True(WaitTrace(link8).Active);
             Assert.False(((TraceItem)link7.TraceBuffer).Active);
+            // The selection followed block 2 as it ran (the trace then pauses on block 3, which has no shape).
+            for (int i = 0; i < 40 && deb.SelectedShape == null; i++)
+                Thread.Sleep(50);
+            Assert.Same(block2, deb.SelectedShape);
         }
 
         [AvaloniaFact]

@@ -1,0 +1,73 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Xunit;
+using ZalbeVik.Module.Debug;
+using ZalbeVik.Module.Models;
+using ZalbeVik.Module.Views;
+using ZalbeVik.Tests.Module;
+
+namespace ZalbeVik.Tests.Debug
+{
+    public class DebugToolbarTests
+    {
+        /// <summary>
+        /// With the simulator chosen, the document toolbar starts real-time debugging on a local core
+        /// and its Stop ends the core and hands the communicator back.
+        /// </summary>
+        [AvaloniaFact]
+        public void SimulatorDebuggingRunsFromTheToolbarAndStopEndsTheCore()
+        {
+            var host = ModuleHost.Get();
+            var module = host.NewModule("debug");
+            module.TypeCommunication = new TypeCommunicationSimulator();
+            var doc = ((DocView)module.Content).ViewModel;
+            Assert.True(doc.StartRealtimeDebugEnable);
+
+            doc.StartRealtimeDebugCommand.Execute().Subscribe();
+            Assert.True(doc.IsDebuging);
+            Assert.Equal(DebugerMode.Realtime, doc.Debuger.Mode);
+            Assert.True(doc.StopDebugVisible);
+            Assert.True(module.CommDevice.IsActiveDebug);
+            Assert.False(module.TypeCommunicationEnabled);
+            int port = module.CommDevice.TCPPort;
+
+            doc.StopDebugCommand.Execute().Subscribe();
+            Dispatcher.UIThread.RunJobs();
+            Assert.False(doc.IsDebuging);
+            Assert.False(module.CommDevice.IsActiveDebug);
+            Assert.Equal(StateCommExsys.Unactive, module.CommDevice.CommState);
+            Assert.True(module.TypeCommunicationEnabled);
+            Assert.Throws<SocketException>(() => new TcpClient().Connect(IPAddress.Loopback, port));
+            module.FileClose();
+        }
+
+        /// <summary> The step time: a number from 1 to 65535 ms enables the start, 0 or text does not </summary>
+        [AvaloniaTheory]
+        [InlineData("0", false)]
+        [InlineData("abc", false)]
+        [InlineData("250", true)]
+        public void StepByTimeStartsOnlyWithAStepAbove0(string stepTime, bool starts)
+        {
+            var host = ModuleHost.Get();
+            var module = host.NewModule("steptime");
+            module.TypeCommunication = new TypeCommunicationSimulator();
+            var doc = ((DocView)module.Content).ViewModel;
+
+            doc.DebugTime = stepTime;
+            Assert.Equal(starts, doc.DebugTimeBtnEnable);
+            if (starts)
+            {
+                doc.StartStepTimeDebugCommand.Execute().Subscribe();
+                Assert.Equal(DebugerMode.StepByTime, doc.Debuger.Mode);
+                Assert.True(doc.DebugStepVisible);
+                doc.StopDebugCommand.Execute().Subscribe();
+                Dispatcher.UIThread.RunJobs();
+                Assert.False(doc.IsDebuging);
+            }
+            module.FileClose();
+        }
+    }
+}
