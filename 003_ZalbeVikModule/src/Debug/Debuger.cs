@@ -428,7 +428,8 @@ namespace ZalbeVik.Module.Debug
             {
                 // The communicator's first poll after the link opens reads the device and settles
                 // the trace mode; the project and the trace follow it.
-                using ManualResetEventSlim polled = new ManualResetEventSlim();
+                // Not disposed: a poll that is under way may still set it.
+                ManualResetEventSlim polled = new ManualResetEventSlim();
                 EventHandler onPoll = (s, e) => polled.Set();
                 commDev.OnDeviceHeartbeat += onPoll;
                 if (!commDev.Start(TypeCommExsys.Device, IPAddress.Loopback.ToString(), corePort.ToString()))
