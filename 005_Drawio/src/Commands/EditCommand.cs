@@ -70,7 +70,8 @@ namespace Drawio.Commands
     }
 
     /// <summary>
-    /// Several commands as one step: done in order, undone in reverse order.
+    /// Several commands as one step: done in order, undone in reverse order. A base for
+    /// composite commands of applications.
     /// </summary>
     public class CompositeCommand : Command
     {
@@ -80,7 +81,7 @@ namespace Drawio.Commands
         public CompositeCommand(DrawingEditor editor, string title, params Command[] commands) : base(editor)
         {
             this.title = title;
-            this.commands = commands.Where(c => c != null).ToList();
+            this.commands = (commands ?? Array.Empty<Command>()).Where(c => c != null).ToList();
         }
 
         public override string Title => title;
