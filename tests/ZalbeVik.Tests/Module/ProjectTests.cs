@@ -44,5 +44,31 @@ namespace ZalbeVik.Tests.Module
             Assert.Equal(vm.CurrentWidth, opened.Document.Pages[0].Width);
             Assert.True(opened.FileClose());
         }
+
+        /// <summary>
+        /// Info page: author and comment applied as one undoable step; applying unchanged values
+        /// adds no step.
+        /// </summary>
+        [AvaloniaFact]
+        public async Task InfoPage_AppliesAuthorAndCommentAsOneUndoStep()
+        {
+            var host = ModuleHost.Get();
+            var module = host.NewModule("info");
+            module.FileOpenInfo();
+            var info = (HomeInfoViewModel)host.Home.HomeInfoView.DataContext;
+            Assert.Equal("tester", info.Author);
+
+            await info.ApplyCommand.Execute();
+            Assert.False(module.Editor.CommandStack.CanUndo());
+
+            info.Author = "Other";
+            info.Comment = "note";
+            await info.ApplyCommand.Execute();
+            Assert.Equal(("Other", "note"), (module.Document.Author, module.Document.Comment));
+
+            module.EditUndo();
+            Assert.Equal("tester", module.Document.Author);
+            module.FileClose();
+        }
     }
 }
