@@ -9,8 +9,8 @@ namespace ZalbeVik.Tests.Module
     public class UnitsPanelTests
     {
         /// <summary>
-        /// A Task and a GT block drawn and created; the GT's parameter edited in the units panel is
-        /// stored, and undone with the module's Undo.
+        /// A Task and a GT block drawn and created with the template's defaults; the GT's parameter
+        /// edited in the units panel is stored, and undone with the module's Undo.
         /// </summary>
         [AvaloniaFact]
         public void ParameterEdit_IsStoredAndUndone()
@@ -26,15 +26,17 @@ namespace ZalbeVik.Tests.Module
 
             var units = host.PanelModel<UnitViewModel>();
             Assert.Equal("GT", units.SelectedUnit.Tag.UnitType.Label);
+            var tag = units.SelectedUnit.Tag;
+            Assert.Equal("2", editor.Document.Chain.Constants.Single(c => c.Tag == tag && c.TemplProperty.Label == "BType").Value.StringValue);
             var row = units.Parameters.First(p => p.Label == "B");
             row.Value = "42";
 
-            Parameter stored = editor.Document.Chain.Parameters.Single(p => p.Tag == units.SelectedUnit.Tag && p.TemplProperty.Label == "B");
+            Parameter stored = editor.Document.Chain.Parameters.Single(p => p.Tag == tag && p.TemplProperty.Label == "B");
             Assert.Equal(42, stored.Value.Value);
             Assert.Empty(host.Messages);
 
             module.EditUndo();
-            Assert.NotEqual("42", editor.Document.Chain.Parameters.FirstOrDefault(p => p.TemplProperty.Label == "B")?.Value?.StringValue);
+            Assert.Equal("0", editor.Document.Chain.Parameters.Single(p => p.Tag == tag && p.TemplProperty.Label == "B").Value.StringValue);
             module.FileClose();
         }
     }
