@@ -290,7 +290,7 @@ namespace ZalbeVik.Module.Models
 			macro_type.TemplInputs.AddRange(macro_inputs);
 			macro_type.TemplOutputs.AddRange(macro_outputs);
 			macro_chain = DatabaseService.CreateLogicChain();
-			macro_document = mainModule.Editor.Document.NewMacroDocument(mainModule.Editor.Document.FullName, macro_type, macro_chain);
+			macro_document = mainModule.Editor.Document.NewMacroDocument(macro_type.Label, macro_type, macro_chain);
 
 			// The first page copies the size of page 0 of the main document, so the main document
 			// needs at least one page. The formatted name uses page number 1.

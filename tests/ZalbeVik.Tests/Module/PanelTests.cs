@@ -53,12 +53,13 @@ namespace ZalbeVik.Tests.Module
             await macros.CreateMacroTemplateCommand.Execute();
             var item = Assert.Single(macros.MacroTypes);
             Assert.Single(module.Document.MacroTemplDocuments);
-            Assert.Single(module.ChildModules);
+            Assert.EndsWith("\\" + item.MacroTypeLabel, Assert.Single(module.ChildModules).Title);
 
             item.MacroTypeLabel = "MyMacro";
             item.MacroTypeName = "My macro";
             Assert.Equal("MyMacro", item.MacroType.Label);
             Assert.Equal("My macro", item.MacroType.Name);
+            Assert.EndsWith("\\MyMacro", module.ChildModules[0].Title);
 
             item.MacroTypeLabel = "AND";
             Assert.Equal("MyMacro", item.MacroType.Label);
