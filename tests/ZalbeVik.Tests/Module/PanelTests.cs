@@ -43,6 +43,31 @@ namespace ZalbeVik.Tests.Module
             module.FileClose();
         }
 
+        /// <summary>
+        /// Import from another project's file: outside a desktop lifetime no dialog is shown and the
+        /// whole library (the virtual first entry) comes over.
+        /// </summary>
+        [AvaloniaFact]
+        public async Task Library_ImportsTheBooksOfAnotherProject()
+        {
+            var host = ModuleHost.Get();
+            var source = host.NewModule("libsource");
+            var sourceLib = new LibraryViewModel(source, () => Task.FromResult("Shared book"), s => null, host, source.LogService, null);
+            await await sourceLib.NewBookCommand.Execute();
+            Assert.True(source.FileSave());
+            source.FileClose();
+
+            var module = host.NewModule("libimport");
+            var lib = new LibraryViewModel(module, () => Task.FromResult<string>(null), s => null, host, module.LogService, null);
+            host.Files.Enqueue(source.FullFilePath);
+            await await lib.ImportBookCommand.Execute();
+
+            Assert.Contains(lib.Books, b => b.Title == "Shared book");
+            Assert.Contains(module.Document.Library.books, b => b.Title == "Shared book");
+            Assert.Empty(host.Messages);
+            module.FileClose();
+        }
+
         [AvaloniaFact]
         public async Task MacroType_CreateAndRename_DuplicateLabelRefused()
         {
