@@ -13,7 +13,7 @@ namespace ZalbeVik.Tests.Module
     {
         /// <summary>
         /// New page: create a project from the shipped manifest, see it in the folder's list, then
-        /// open it back from the file.
+        /// open it back with the Open page's Browse.
         /// </summary>
         [AvaloniaFact]
         public async Task NewProject_IsCreatedSavedListedAndOpensBack()
@@ -38,7 +38,11 @@ namespace ZalbeVik.Tests.Module
             Assert.True(await ModuleHost.CanExecuteBecomes(vm.CreateCommand.CanExecute, false));
             Assert.True(module.FileClose());
 
-            var opened = ModuleClass.FileOpen(file);
+            var open = (HomeOpenViewModel)host.Home.HomeOpenView.DataContext;
+            host.Files.Enqueue(file);
+            await open.BrowseCommand.Execute();
+            var opened = Assert.IsType<ModuleClass>(host.Loaded.Last());
+            Assert.NotSame(module, opened);
             Assert.Equal("Author A", opened.Document.Author);
             Assert.Single(opened.Document.Pages);
             Assert.Equal(vm.CurrentWidth, opened.Document.Pages[0].Width);
