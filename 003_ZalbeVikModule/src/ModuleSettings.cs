@@ -14,9 +14,11 @@ namespace ZalbeVik.Module
         /// <summary>The grid steps offered for a new project (as the page properties dialog offers them).</summary>
         public static IEnumerable<int> GridSteps { get; } = new[] { 4, 6, 8, 10, 12, 14, 16, 18, 20 };
 
-        /// <summary>The device manifest shipped beside the program.</summary>
-        public static string DefaultManifestFile =>
-            Path.Combine(AppContext.BaseDirectory, "Manifest", "Devices." + Module.MANIFEST_FILE_EXTENSION);
+        /// <summary>
+        /// The device manifest shipped beside the program. (Named here, not through Module's
+        /// statics, whose first use builds the module's views.)
+        /// </summary>
+        public static string DefaultManifestFile => Path.Combine(AppContext.BaseDirectory, "Manifest", "Devices.cfg");
 
         /// <summary>The user's documents folder, or the home folder where there is none.</summary>
         private static string DefaultFolder()
