@@ -20,23 +20,32 @@ namespace ZalbeVik.Tests.Module
     {
         private static ModuleHost host;
 
+        /// <summary>
+        /// The host, joined to the module again when another test has initialised the module with
+        /// a shell of its own.
+        /// </summary>
         public static ModuleHost Get()
         {
             if (host == null)
             {
                 host = new ModuleHost();
-                ZalbeVik.Module.Module.CreateDefaultSettings();
-                ZalbeVik.Module.Module.TrySetSettings(new ModuleSettings("test")
-                {
-                    ManifestFile = ManifestFile,
-                    NewPath = host.Folder
-                });
                 host.Home = new HomeView();
+            }
+            if (ZalbeVik.Module.Module.Shell != host)
+            {
+                ZalbeVik.Module.Module.TrySetSettings(host.settings);
                 if (!ZalbeVik.Module.Module.Initialize(host, host.Home))
                     throw new InvalidOperationException("Module.Initialize");
             }
             host.Messages.Clear();
             return host;
+        }
+
+        private readonly ModuleSettings settings;
+
+        private ModuleHost()
+        {
+            settings = new ModuleSettings("test") { ManifestFile = ManifestFile, NewPath = Folder };
         }
 
         public static string ManifestFile { get; } = Path.Combine(ManifestDataTests.ShippedManifestFolder(), "Devices.cfg");
