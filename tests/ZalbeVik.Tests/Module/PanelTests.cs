@@ -2,7 +2,9 @@ using System.IO;
 using System.Linq;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
+using Avalonia;
 using Avalonia.Headless.XUnit;
+using Avalonia.Media.Imaging;
 using Xunit;
 using ZalbeVik.Module;
 using ZalbeVik.Module.ViewModels;
@@ -13,12 +15,13 @@ namespace ZalbeVik.Tests.Module
     public class PanelTests
     {
         [AvaloniaFact]
-        public async Task Library_NewRenameDeleteBook_AndUndoTheDelete()
+        public async Task Library_BookAndStencil_NewRenameDeleteAndUndo()
         {
             var host = ModuleHost.Get();
             var module = host.NewModule("library");
             string answer = null;
-            var lib = new LibraryViewModel(module, () => Task.FromResult(answer), s => null, host, module.LogService, null);
+            var lib = new LibraryViewModel(module, () => Task.FromResult(answer), s => new WriteableBitmap(new PixelSize(1, 1), new Vector(96, 96)),
+                host, module.LogService, null);
             int before = lib.Books.Count;
 
             answer = lib.GetNewBookName();
@@ -26,6 +29,17 @@ namespace ZalbeVik.Tests.Module
             Assert.Equal(before + 1, lib.Books.Count);
             Assert.Equal(answer, lib.SelectedBook.Title);
             Assert.False(lib.ValidateBookName(answer));
+
+            module.Editor.DrawRectangle(20, 20, 80, 40, true, 0, 0);
+            lib.SelectedBook.AddStencil("Stencil 1");
+            var stencil = Assert.Single(lib.SelectedBook.Stencils);
+            Assert.Equal("Stencil 1", stencil.Title);
+            lib.SelectedBook.Current = stencil;
+            await lib.DeleteStencilCommand.Execute();
+            Assert.Empty(lib.SelectedBook.Stencils);
+            module.EditUndo();
+            Assert.Single(lib.SelectedBook.Book.stencils);
+            Assert.Single(lib.SelectedBook.Stencils);
 
             lib.SetBookNameEditMode(true);
             lib.NewBookName = "  Renamed ";
