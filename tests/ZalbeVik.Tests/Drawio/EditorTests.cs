@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using Drawio;
@@ -110,6 +111,21 @@ namespace ZalbeVik.Tests.Drawio
             Assert.NotNull(conn);
             Assert.Contains(conn, input.conns);
             Assert.Equal(output.GetConnectionPoint().x, conn.points[0].x);
+
+            // A segment dragged gives the connector a new route.
+            var route = conn.points.Select(p => new _Point(p)).ToList();
+            var moved = route.Select(p => new _Point(p)).ToList();
+            global::Drawio.Shapes.ConnShape.ModifySegment(0, 0, 30, moved);
+            editor.ModifyConnector(conn, moved);
+            var custom = conn.points.Select(p => (p.x, p.y)).ToList();
+            Assert.NotEqual(route.Select(p => (p.x, p.y)), custom);
+            // A move routes the connector again; its undo gives the drawn route back.
+            editor.SelectShape(a);
+            editor.MoveSelected(0, 10);
+            editor.Undo(1);
+            Assert.Equal(custom, conn.points.Select(p => (p.x, p.y)));
+            editor.Undo(1);
+            Assert.Equal(route.Select(p => (p.x, p.y)), conn.points.Select(p => (p.x, p.y)));
             string before = State(page);
 
             var deleted = new List<Shape>();
@@ -226,6 +242,127 @@ namespace ZalbeVik.Tests.Drawio
             editor.DrawRectangle(80, 10, 50, 50, true, 0, 0);
             editor.SelectShapes(new Rect(0, 0, 100, 100));
             Assert.Equal(new[] { page.Shapes[0] }, editor.Selected);
+        }
+        [Fact]
+        public void SecondConnectorOfAJackBranchesAtAHub()
+        {
+            var editor = NewEditor(out var page);
+            editor.DrawRectangle(10, 10, 60, 60, true, 0, 0);
+            var output = editor.AddOutput("out", null, "add output");
+            editor.DrawRectangle(300, 10, 60, 60, true, 0, 0);
+            var in1 = editor.AddInput("a", null, "add input");
+            editor.DrawRectangle(300, 200, 60, 60, true, 0, 0);
+            var in2 = editor.AddInput("b", null, "add input");
+
+            var first = editor.DrawConnector(output, in1, null);
+            var second = editor.DrawConnector(output, in2, null);
+            Assert.Null(first.Hub);
+            Assert.Contains(second.Hub, page.Shapes);
+            Assert.Equal(new[] { second.Hub }, output.hubs);
+            // The hub sits where the second route leaves the first one.
+            var hub = second.Hub.Center;
+            Assert.Contains(first.points.Zip(first.points.Skip(1)), s => Math.Abs((s.First.x - hub.x) * (s.Second.y - hub.y) - (s.First.y - hub.y) * (s.Second.x - hub.x)) < 1e-6);
+
+            editor.Undo(1);
+            Assert.DoesNotContain(second, page.Shapes);
+            Assert.Empty(output.hubs);
+            Assert.Equal(new[] { first }, output.conns);
+        }
+        [Fact]
+        public void JumpSourceAndDestinationGoTogether()
+        {
+            var editor = NewEditor(out var page);
+            editor.DrawRectangle(10, 10, 60, 60, true, 0, 0);
+            var output = editor.AddOutput("out", "point", "add output");
+            editor.AddJumpSource(200, 20, output);
+            var src = Assert.Single(page.Shapes.OfType<JumpSrcShape>());
+            Assert.Equal("point", src.Data);
+            Assert.IsType<TextShape>(src.Childs[0]);
+            Assert.Contains(output.conns, c => c.dstJack.Parent == src);
+            editor.AddJumpSource(200, 80, output);
+            Assert.Single(page.Shapes.OfType<JumpSrcShape>());
+
+            var dst = editor.AddJumpDestination(400, 300, src);
+            Assert.Same(src, dst.SrcJump);
+            Assert.Equal(new[] { dst }, src.DestJumps);
+            int count = page.Shapes.Count;
+
+            editor.SelectShape(src);
+            editor.Delete();
+            Assert.DoesNotContain(dst, page.Shapes);
+            Assert.DoesNotContain(output.conns, c => c.dstJack.Parent == src);
+            editor.Undo(1);
+            Assert.Equal(count, page.Shapes.Count);
+            Assert.Equal(new[] { dst }, src.DestJumps);
+        }
+        [Fact]
+        public void GroupRotateUngroupAndUndo()
+        {
+            var editor = NewEditor(out var page);
+            editor.DrawRectangle(10, 10, 20, 20, true, 0, 0);
+            editor.DrawRectangle(50, 10, 20, 20, true, 0, 0);
+            var items = page.Shapes.ToList();
+            string start = State(page);
+            editor.SelectShapes(items.ToArray());
+            Assert.True(editor.GroupSelectedCanExecute);
+
+            editor.GroupSelected();
+            var group = Assert.IsType<GroupShape>(Assert.Single(editor.Selected));
+            Assert.All(items, s => Assert.Same(group, s.Group));
+            editor.RotateSelected(group, 90);
+            editor.UngroupSelected();
+            Assert.DoesNotContain(group, page.Shapes);
+            Assert.All(items, s => Assert.Null(s.Group));
+            Assert.All(items, s => Assert.Equal(90, s.Angle));
+
+            editor.Undo(3);
+            Assert.Equal(start, State(page));
+            Assert.All(items, s => Assert.Null(s.Group));
+        }
+
+        [Fact]
+        public void PagesAddedAndDeleted()
+        {
+            var editor = NewEditor(out var first);
+            var added = editor.AddPage(first.Width, first.Height, "Page 2");
+            Assert.Same(added, editor.ActivePage);
+            editor.DrawRectangle(10, 10, 20, 20, true, 0, 0);
+            Assert.True(editor.DeletePageCanExecute);
+            editor.DeletePage(added);
+            Assert.Equal(new[] { first }, editor.drawing.Pages);
+            Assert.Same(first, editor.ActivePage);
+            editor.Undo(1);
+            Assert.Same(added, editor.ActivePage);
+            Assert.Single(added.Shapes);
+            editor.Undo(2);
+            Assert.Equal(new[] { first }, editor.drawing.Pages);
+            Assert.False(editor.DeletePageCanExecute);
+        }
+
+        [Fact]
+        public void StencilDroppedAndOutlinePulled()
+        {
+            var editor = NewEditor(out var page);
+            editor.DrawEllipse(0, 0, 30, 20, true);
+            var stencil = new global::Drawio.Stencils.Stencil(null, "s", new PageFragment(page.Shapes, true, true));
+            editor.AddStencil(stencil, new _Point(200, 100));
+            var dropped = page.Shapes[1];
+            Assert.Equal((200.0, 100.0), (dropped.X, dropped.Y));
+
+            editor.DrawRectangle(300, 300, 60, 40, true, 0, 0);
+            var target = page.Shapes[2];
+            var jack = editor.AddOutput("out", null, "add output");
+            target.Data = "tag";
+            var frag = new PageFragment(new[] { page.Shapes[0] }, true, true);
+            editor.PullShapeCommand(target, frag, "pull");
+            var pulled = page.Shapes[2];
+            Assert.IsType<ElliShape>(pulled);
+            Assert.Equal((300.0, 300.0, 60.0, 40.0, "tag"), (pulled.X, pulled.Y, pulled.Width, pulled.Height, pulled.Data));
+            Assert.Same(pulled, jack.Parent);
+            editor.Undo(1);
+            Assert.Same(target, page.Shapes[2]);
+            Assert.Same(target, jack.Parent);
+            Assert.Equal("tag", target.Data);
         }
     }
 }

@@ -1,0 +1,229 @@
+using System;
+using System.Linq;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Avalonia.Input;
+using Avalonia.VisualTree;
+using Drawio;
+using Drawio.Shapes;
+using Xunit;
+
+namespace ZalbeVik.Tests.Drawio
+{
+    /// <summary>
+    /// The editor driven by the Drawbox's tools: the canvas follows do and undo.
+    /// </summary>
+    public class EditorDrawboxTests
+    {
+        private static (DrawingEditor, Drawbox, Page) Open()
+        {
+            var drawing = new Drawing(10);
+            var page = new Page(drawing, 800, 600, "Page 1");
+            drawing.Pages.Add(page);
+            var editor = new DrawingEditor(drawing, 50);
+            var box = new Drawbox();
+            var window = new Window { Content = box, Width = 900, Height = 700 };
+            window.Show();
+            box.Editor = editor;
+            return (editor, box, page);
+        }
+
+        /// <summary>
+        /// A mouse drag; layout and rendering catch up before each step, as between real input
+        /// events, so that hit tests see the shapes and handles just drawn.
+        /// </summary>
+        private static void Drag(Drawbox box, double x0, double y0, double x1, double y1)
+        {
+            var driver = box.Driver;
+            Settle(box);
+            driver.MouseDown(x0, y0);
+            Settle(box);
+            driver.MouseMove((x0 + x1) / 2, (y0 + y1) / 2);
+            Settle(box);
+            driver.MouseMove(x1, y1);
+            Settle(box);
+            driver.MouseUp(x1, y1);
+        }
+
+        private static void Settle(Drawbox box)
+        {
+            (box.GetVisualRoot() as Window)?.UpdateLayout();
+            Dispatcher.UIThread.RunJobs();
+            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+        }
+
+        [AvaloniaFact]
+        public void DrawMoveNudgeAndUndoKeepTheCanvasInStep()
+        {
+            var (editor, box, page) = Open();
+            var driver = box.Driver;
+
+            driver.DrawTool = DrawTool.Rectangle;
+            Drag(box, 100, 100, 150, 140);
+            var rect = Assert.IsType<RectShape>(page.Shapes.Single());
+            Assert.Equal((100.0, 100.0, 50.0, 40.0), (rect.X, rect.Y, rect.Width, rect.Height));
+            Assert.Single(box.ImageCanvas.Children);
+
+            driver.DrawTool = DrawTool.Select;
+            editor.SelectShape(rect);
+            Drag(box, 120, 120, 150, 150);
+            Assert.Equal((130.0, 130.0), (rect.X, rect.Y));
+
+            driver.KeybrdDown(new KeyEventArgs { Key = Key.Right });
+            Assert.Equal(131, rect.X);
+
+            // The bottom-right handle resizes; the handle above the shape turns it (5° steps).
+            Drag(box, rect.X + rect.Width, rect.Y + rect.Height, rect.X + rect.Width + 20, rect.Y + rect.Height + 10);
+            Assert.Equal((70.0, 50.0), (rect.Width, rect.Height));
+            Drag(box, rect.X + rect.PinX, rect.Y - 20, rect.X + rect.Width + 40, rect.Y + rect.PinY);
+            Assert.Equal(90, rect.Angle);
+            editor.Undo(2);
+            Assert.Equal((50.0, 40.0, 0.0), (rect.Width, rect.Height, rect.Angle));
+
+            editor.Undo(2);
+            Assert.Equal((100.0, 100.0), (rect.X, rect.Y));
+            editor.Undo(1);
+            Assert.Empty(page.Shapes);
+            Assert.Empty(box.ImageCanvas.Children);
+            editor.Redo(3);
+            Assert.Single(box.ImageCanvas.Children);
+            Assert.Equal((131.0, 130.0), (rect.X, rect.Y));
+        }
+
+        [AvaloniaFact]
+        public void ConnectorFollowsABlockDraggedWithTheSelectTool()
+        {
+            var (editor, box, page) = Open();
+            var driver = box.Driver;
+            editor.DrawRectangle(100, 100, 60, 60, true, 0, 0);
+            var block = editor.Selected.Single();
+            var output = editor.AddOutput("out", null, "add output");
+            editor.DrawRectangle(400, 100, 60, 60, true, 0, 0);
+            var input = editor.AddInput("in", null, "add input");
+            var conn = editor.DrawConnector(input, output, null);
+            Assert.Same(output, conn.srcJack);
+            Assert.Equal(page.Shapes.Count, box.ImageCanvas.Children.Count);
+            var start = conn.points.Select(p => (p.x, p.y)).ToList();
+
+            driver.DrawTool = DrawTool.Select;
+            editor.SelectShape(block);
+            Drag(box, 130, 130, 130, 180);
+            Assert.Equal(150, block.Y);
+            Assert.Equal(output.GetConnectionPoint().y, conn.points[0].y);
+            Assert.Equal(input.GetConnectionPoint().y, conn.points[^1].y);
+
+            editor.Undo(1);
+            Assert.Equal(100, block.Y);
+            Assert.Equal(start, conn.points.Select(p => (p.x, p.y)).ToList());
+            editor.Undo(1);
+            Assert.Empty(output.conns);
+            Assert.Equal(page.Shapes.Count, box.ImageCanvas.Children.Count);
+        }
+        [AvaloniaFact]
+        public void PickersChangeTheSelectedShapes()
+        {
+            var (editor, box, page) = Open();
+            string[] colors = { "#FF000000", "#FFFF0000", "#FF00FF00", "#FF0000FF" };
+            editor.DrawRectangle(10, 10, 50, 50, true, 0, 0);
+            var rect = page.Shapes[0];
+
+            var pen = new PenPicker();
+            pen.BindEditor(editor, colors);
+            var penModel = (PenPickerViewModel)pen.DataContext;
+            penModel.IsChecked = true;
+            penModel.SelectedThick = penModel.Thicks[2];
+            Assert.Equal(3, rect.Pen.Thickness);
+            penModel.IsChecked = true;
+            penModel.SelectedBrush = penModel.Brushes[1];
+            Assert.Equal("FFFF0000", rect.Pen.Color.ToHexString());
+
+            var fill = new FillPicker();
+            fill.BindEditor(editor, colors);
+            var fillModel = (FillPickerViewModel)fill.DataContext;
+            fillModel.IsChecked = true;
+            fillModel.SelectedBrush = fillModel.Brushes[3];
+            Assert.Equal("FF0000FF", rect.Fill.Color.ToHexString());
+
+            editor.TextMeter = (text, f) => new Rect(0, 0, text.Length * f.Size / 2, f.Size);
+            editor.DrawText(100, 100, "abcd");
+            var label = (TextShape)page.Shapes[1];
+            var font = new FontPicker();
+            font.BindEditor(editor, colors);
+            var fontModel = (FontPickerViewModel)font.DataContext;
+            fontModel.IsChecked = true;
+            fontModel.SelectedSize = 20;
+            Assert.Equal((20.0, 40.0), (label.font.Size, label.Width));
+
+            // Font size, text, fill, pen colour and thickness undone.
+            editor.Undo(5);
+            Assert.Equal((1.0, 12.0), (rect.Pen.Thickness, label.font.Size));
+            Assert.Equal("FF000000", rect.Pen.Color.ToHexString());
+            Assert.Equal(page.Shapes.Count, box.ImageCanvas.Children.Count);
+        }
+        [AvaloniaFact]
+        public void PagePropertiesDialogChangesThePage()
+        {
+            var (editor, box, page) = Open();
+            editor.DrawRectangle(10, 10, 300, 50, true, 0, 0);
+            var dialog = new PagePropertiesDialog(page);
+            var model = (PagePropertiesDialogViewModel)dialog.DataContext;
+            PagePropertiesDialogResult result = null;
+            model.OnCloseWindow += (s, e) => result = (e as PagePropertiesResultEventArgs)?.DialogResult;
+
+            model.PageWidth = 50;
+            Assert.Contains("100", model.ClipErrorMessage);
+            model.PageWidth = 200;
+            Assert.Equal(global::DrawioSELRIREN.Controls.Culture.Strings.ExistsGraphicsObjectsMessage, model.ClipErrorMessage);
+            model.PageWidth = 640;
+            model.SelectedGridStep = 20;
+            model.OkCommand.Execute().Subscribe();
+            Assert.NotNull(result);
+
+            editor.ChangePageProperties(result.PageName, result.PageWidth, result.PageHeight, result.SelectedGridStep);
+            box.Render.RestoreMirror();
+            Assert.Equal((640, 20), (page.Width, editor.GridStep));
+            editor.Undo(1);
+            Assert.Equal((800, 10), (page.Width, editor.GridStep));
+            Assert.Equal(page.Shapes.Count, box.ImageCanvas.Children.Count);
+        }
+        [AvaloniaFact]
+        public void TextWrittenAndEditedInPlace()
+        {
+            var (editor, box, page) = Open();
+            var driver = box.Driver;
+            var editBox = box.FindControl<TextBox>("editBox");
+            driver.DrawTool = DrawTool.Text;
+
+            Drag(box, 100, 100, 100, 100);
+            editBox.Text = "hello";
+            Drag(box, 500, 500, 500, 500);
+            var text = Assert.IsType<TextShape>(page.Shapes.Single());
+            Assert.Equal("hello", text.text);
+            Assert.True(text.Width > 0);
+
+            // A click on the text opens it for editing; emptied, it is deleted.
+            Drag(box, text.X + 2, text.Y + 2, text.X + 2, text.Y + 2);
+            Assert.Equal("hello", editBox.Text);
+            editBox.Text = string.Empty;
+            Drag(box, 500, 500, 500, 500);
+            Assert.Empty(page.Shapes);
+            editor.Undo(1);
+            Assert.Same(text, page.Shapes.Single());
+        }
+        [AvaloniaFact]
+        public void PenPickerTakesManyCustomColours()
+        {
+            var (editor, box, page) = Open();
+            for (byte i = 1; i <= 20; i++)
+            {
+                editor.ChangePenColor(new global::Drawio.Media.Color { A = 255, R = i }, null, null);
+                editor.DrawRectangle(i * 30, 10, 20, 20, true, 0, 0);
+                editor.Unselect();
+            }
+            var model = new PenPickerViewModel(editor, new[] { "#FF000000" });
+            Assert.Equal(20, model.CustomBrushes.Count);
+        }
+    }
+}
