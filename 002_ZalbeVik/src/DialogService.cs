@@ -41,7 +41,7 @@ namespace ZalbeVik
             {
                 for (int i = 0; i < filters.Length; i += 2)
                 {
-                    filters4OFD.Add(new FileDialogFilter { Name = filters[i], Extensions = (new string[] { filters[i + 1] }).ToList() });
+                    filters4OFD.Add(new FileDialogFilter { Name = filters[i], Extensions = filters[i + 1].Split(';').Select(e => e.Trim().Replace("*.", "")).ToList() });
                 }
             }
 
@@ -134,7 +134,7 @@ namespace ZalbeVik
             {
                 for (int i = 0; i < filters.Length; i += 2)
                 {
-                    filters4SFD.Add(new FileDialogFilter { Name = filters[i], Extensions = (new string[] { filters[i + 1] }).ToList() });
+                    filters4SFD.Add(new FileDialogFilter { Name = filters[i], Extensions = filters[i + 1].Split(';').Select(e => e.Trim().Replace("*.", "")).ToList() });
                 }
             }
 

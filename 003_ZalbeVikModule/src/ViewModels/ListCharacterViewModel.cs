@@ -30,7 +30,7 @@ namespace ZalbeVik.Module.ViewModels
         {
             if (ConnProperty != null)
             {
-                return Items.FirstOrDefault((a) => a.enumItem.Value.Equals(Convert.ToString(((Constant)ConnProperty).Value)));
+                return Items.FirstOrDefault((a) => a.enumItem.Value.Equals(Convert.ToString(((Character)ConnProperty).Value)));
             }
             else
             {
