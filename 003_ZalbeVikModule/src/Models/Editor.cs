@@ -2198,6 +2198,8 @@ namespace ZalbeVik.Module.Models
       {
         newOrder = maxOrder;
         this.logService.Warning(this, string.Format(Strings.MessageWarningChangeTagOrder, newOrder));
+        if (tag.Order == newOrder)
+          return;
       }
 
       var command = DatabaseCmdCreator.ChangeTagOrder(this, this.logicChain,

@@ -73,7 +73,7 @@ namespace ZalbeVik.Module.ViewModels
                 else return selectedUnit.Tag.Order.ToString();
             }
             // Assumes a unit is selected; with none, selectedUnit is null and this setter throws.
-            set => editor.ChangeTagOrder(selectedUnit.Tag, value);
+            set { editor.ChangeTagOrder(selectedUnit.Tag, value); OnPropertyChanged(nameof(Order)); }
         }
 
         //----------------------------------------------------------------------
