@@ -1,5 +1,7 @@
 using System.Linq;
 using Avalonia.Headless.XUnit;
+using Drawio.Shapes;
+using IxmeDex.Core;
 using IxmeDex.DbAccess;
 using Xunit;
 using ZalbeVik.Module.ViewModels;
@@ -37,6 +39,150 @@ namespace ZalbeVik.Tests.Module
 
             module.EditUndo();
             Assert.Equal("0", editor.Document.Chain.Parameters.Single(p => p.Tag == tag && p.TemplProperty.Label == "B").Value.StringValue);
+            module.FileClose();
+        }
+
+        /// <summary>
+        /// A character shown as a list (an enum view on DI's Name): picking an item stores it, and
+        /// the row reads the stored character back as its item.
+        /// </summary>
+        [AvaloniaFact]
+        public void ListCharacter_StoresAndReadsBackTheItem()
+        {
+            var host = ModuleHost.Get();
+            var module = host.NewModule("listchar");
+            var editor = module.Editor;
+            var types = editor.GetTagTypes();
+            var di = types.First(t => t.Label == "DI");
+            var name = di.TemplCharacters.Single();
+            var template = editor.DBService.Data.Template;
+            template.ViewCtrls.Add(new ViewCtrlItem { OwnerTempl = name, Items = { new ViewCtrlCmdItem { Kind = ViewCtrlKinds.Enum, Val = "" } } });
+            template.Enums.Add(new EnumItem { OwnerTempl = name, Value = "", Descrition = "none" });
+            template.Enums.Add(new EnumItem { OwnerTempl = name, Value = "pump", Descrition = "Pump" });
+            editor.DrawRectangle(20, 20, 80, 40, true, 0, 0);
+            editor.CreateUnit(types.First(t => t.Num == 111));
+            editor.DrawRectangle(200, 20, 80, 40, true, 0, 0);
+            editor.CreateUnit(di);
+            var units = host.PanelModel<UnitViewModel>();
+
+            var row = Assert.IsType<ListCharacterViewModel>(units.Characters.Single());
+            row.Value = row.Items.Single(i => i.enumItem.Value == "pump");
+            Assert.Equal("pump", editor.Document.Chain.Characters.Single(c => c.Tag == units.SelectedUnit.Tag).Value);
+            row = Assert.IsType<ListCharacterViewModel>(units.Characters.Single());
+            Assert.Equal("pump", ((ItemEnumView)row.Value).enumItem.Value);
+
+            row.Value = row.Items.Single(i => i.enumItem.Value == "");
+            Assert.DoesNotContain(editor.Document.Chain.Characters, c => c.Tag == units.SelectedUnit.Tag);
+            module.FileClose();
+        }
+
+        /// <summary>Order 0 is refused; a too big order is clamped to the last one with a warning.</summary>
+        [AvaloniaTheory]
+        [InlineData("0", 2, 2)]
+        [InlineData("99", 2, 3)]
+        [InlineData("99", 3, 3)]
+        [InlineData("1", 3, 1)]
+        public void Order_ZeroRefused_TooBigClamped(string entry, int unit, int expected)
+        {
+            var host = ModuleHost.Get();
+            var module = host.NewModule("order" + entry + unit);
+            var editor = module.Editor;
+            var types = editor.GetTagTypes();
+            editor.DrawRectangle(20, 20, 80, 40, true, 0, 0);
+            editor.CreateUnit(types.First(t => t.Num == 111));
+            for (int i = 0; i < 2; i++)
+            {
+                editor.DrawRectangle(200, 20 + 100 * i, 80, 40, true, 0, 0);
+                editor.CreateUnit(types.First(t => t.Label == "AND"));
+            }
+            var tag = editor.Document.Chain.Tags.Single(t => t.Order == unit);
+            var shape = editor.ActivePage.Shapes.First(s => s.Data == tag);
+            editor.SelectShape(shape);
+            var units = host.PanelModel<UnitViewModel>();
+            var history = host.PanelModel<HistoryViewModel>();
+            int steps = history.UndoCommands.Count;
+
+            units.Order = entry;
+            Assert.Equal(expected, tag.Order);
+            Assert.Equal(expected.ToString(), units.Order);
+            Assert.Equal(steps + (expected == unit ? 0 : 1), history.UndoCommands.Count);
+            module.FileClose();
+        }
+
+        /// <summary>
+        /// Changing GT's BType, on which the B parameter depends, asks first: No keeps both, Yes
+        /// changes the constant and converts the parameter.
+        /// </summary>
+        [AvaloniaTheory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void DependentParameters_ConvertedOnlyOnYes(bool yes)
+        {
+            var host = ModuleHost.Get();
+            var module = host.NewModule("dependent" + yes);
+            var editor = module.Editor;
+            var types = editor.GetTagTypes();
+            editor.DrawRectangle(20, 20, 80, 40, true, 0, 0);
+            editor.CreateUnit(types.First(t => t.Num == 111));
+            editor.DrawRectangle(200, 20, 80, 40, true, 0, 0);
+            editor.CreateUnit(types.First(t => t.Label == "GT"));
+            var units = host.PanelModel<UnitViewModel>();
+            var tag = units.SelectedUnit.Tag;
+            var chain = editor.Document.Chain;
+            var before = chain.Parameters.Single(p => p.Tag == tag).Value.DataType;
+
+            host.Answer = yes ? ShowMessageResult.Yes : ShowMessageResult.No;
+            var row = Assert.IsType<ListConstantViewModel>(units.Constants.Single(c => c.Label == "BType"));
+            row.Value = row.Items.First(i => i.enumItem.Value != "2" && i.enumItem.Value != "0");
+            host.Answer = ShowMessageResult.Yes;
+
+            Assert.Single(host.Messages);
+            var bType = chain.Constants.Single(c => c.Tag == tag && c.TemplProperty.Label == "BType").Value.StringValue;
+            Assert.Equal(yes, bType != "2");
+            Assert.Equal(yes, chain.Parameters.Single(p => p.Tag == tag).Value.DataType != before);
+            module.FileClose();
+        }
+
+        /// <summary>
+        /// A link from DI's OUT to DO's IN: selecting its connector shows it; the Inversion check
+        /// sets prep flag 0 and draws the mark, and the quality checks build the mask.
+        /// </summary>
+        [AvaloniaFact]
+        public void Link_InversionAndQualityMask()
+        {
+            var host = ModuleHost.Get();
+            var module = host.NewModule("link");
+            var editor = module.Editor;
+            var types = editor.GetTagTypes();
+            var units = host.PanelModel<UnitViewModel>();
+            editor.DrawRectangle(20, 20, 80, 40, true, 0, 0);
+            editor.CreateUnit(types.First(t => t.Num == 111));
+            editor.DrawRectangle(20, 200, 80, 40, true, 0, 0);
+            editor.CreateUnit(types.First(t => t.Label == "DI"));
+            units.Outputs.Single().Checked = true;
+            editor.DrawRectangle(300, 200, 80, 40, true, 0, 0);
+            editor.CreateUnit(types.First(t => t.Label == "DO"));
+            units.Inputs.Single().Checked = true;
+            var jacks = editor.ActivePage.Shapes.Where(s => s.Childs != null).SelectMany(s => s.Childs).OfType<JackShape>().ToList();
+            Assert.Equal(2, jacks.Count);
+
+            var conn = editor.DrawConnector(jacks[0], jacks[1], null);
+            Assert.NotNull(conn);
+            var link = Assert.Single(editor.Document.Chain.Associations);
+            editor.SelectShape(conn);
+            var ass = units.AssViewModel;
+            Assert.Same(link, ass.SelectedConn);
+
+            ass.PrepFlagsCheckList[0].Checked = true;
+            Assert.Equal(1, (int)link.PrepFlags);
+            Assert.NotNull(conn.inversion);
+            ass.QualityMaskCheckList[0].Checked = true;
+            ass.QualityMaskCheckList[3].Checked = true;
+            Assert.Equal(9, (int)link.QualityMask);
+            Assert.Equal("0x0009", ass.QualityMask);
+
+            module.EditUndo();
+            Assert.Equal(1, (int)link.QualityMask);
             module.FileClose();
         }
     }
