@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Reactive.Linq;
@@ -5,6 +6,8 @@ using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Headless.XUnit;
 using Avalonia.Media.Imaging;
+using Drawio.Shapes;
+using IxmeDex.DbAccess;
 using Xunit;
 using ZalbeVik.Module;
 using ZalbeVik.Module.ViewModels;
@@ -158,6 +161,140 @@ namespace ZalbeVik.Tests.Module
 
             await log.RestoreAllCommand.Execute();
             Assert.Equal(2, log.LogItems.Count);
+            module.FileClose();
+        }
+
+        /// <summary>
+        /// Importing the library of a project whose macro template has the same label as one here:
+        /// outside a desktop lifetime the clash takes the default answer, add as new, and the
+        /// imported template gets a new label.
+        /// </summary>
+        [AvaloniaFact]
+        public async Task Library_ImportWithTemplateClash_AddsTheTemplateAsNew()
+        {
+            var host = ModuleHost.Get();
+            var source = host.NewModule("clashsource");
+            await host.PanelModel<MacroTypeViewModel>().CreateMacroTemplateCommand.Execute();
+            string label = source.Document.MacroTemplDocuments.Single().Chain.MacroTagType.Label;
+            Assert.True(source.FileSave());
+            source.FileClose();
+
+            var module = host.NewModule("clashimport");
+            await host.PanelModel<MacroTypeViewModel>().CreateMacroTemplateCommand.Execute();
+            var lib = new LibraryViewModel(module, () => Task.FromResult<string>(null), s => null, host, module.LogService, null);
+            host.Files.Enqueue(source.FullFilePath);
+            await await lib.ImportBookCommand.Execute();
+
+            var labels = module.Document.MacroTemplDocuments.Select(d => d.Chain.MacroTagType.Label).OrderBy(l => l).ToList();
+            Assert.Equal(new[] { label, label + "_" }, labels);
+            Assert.Empty(host.Messages);
+            module.FileClose();
+        }
+
+        /// <summary>
+        /// A template placed as a unit in the main chain cannot be deleted and Info lists the use;
+        /// once unused it is deleted with its tab.
+        /// </summary>
+        [AvaloniaFact]
+        public async Task MacroType_DeleteOnlyUnused_InfoListsUses()
+        {
+            var host = ModuleHost.Get();
+            var module = host.NewModule("macrouse");
+            var macros = host.PanelModel<MacroTypeViewModel>();
+            await macros.CreateMacroTemplateCommand.Execute();
+            var macroType = module.Document.MacroTemplDocuments.Single().Chain.MacroTagType;
+            var editor = module.Editor;
+            var types = editor.GetTagTypes();
+            editor.DrawRectangle(20, 20, 80, 40, true, 0, 0);
+            editor.CreateUnit(types.First(t => t.Num == 111));
+            editor.DrawRectangle(200, 20, 80, 40, true, 0, 0);
+            editor.CreateUnit(types.First(t => t.Label == macroType.Label));
+
+            Assert.Same(macroType, macros.SelectedMacroType.MacroType);
+            Assert.True(await ModuleHost.CanExecuteBecomes(macros.DeleteMacroTemplateCommand.CanExecute, false));
+            var info = new MacroTypeInfoViewModel(module, (TemplMacroTagType)macroType);
+            Assert.Single(info.MacroReferences);
+
+            module.EditUndo();
+            Assert.Empty(new MacroTypeInfoViewModel(module, (TemplMacroTagType)macroType).MacroReferences);
+            macros.SelectedMacroType = macros.MacroTypes.Single();
+            Assert.True(await ModuleHost.CanExecuteBecomes(macros.DeleteMacroTemplateCommand.CanExecute, true));
+            await macros.DeleteMacroTemplateCommand.Execute();
+            Assert.Empty(module.Document.MacroTemplDocuments);
+            Assert.Empty(macros.MacroTypes);
+            Assert.Empty(module.ChildModules);
+            module.FileClose();
+        }
+
+        /// <summary>
+        /// A jump source on an output and its target: the tree lists page, source and the
+        /// unconnected target, follows the editor's selection, and with the link switch off a
+        /// click only highlights.
+        /// </summary>
+        [AvaloniaFact]
+        public void Jumps_TreeFollowsTheDrawingAndTheSwitch()
+        {
+            var host = ModuleHost.Get();
+            var module = host.NewModule("jumps");
+            var editor = module.Editor;
+            var types = editor.GetTagTypes();
+            editor.DrawRectangle(20, 200, 80, 40, true, 0, 0);
+            editor.CreateUnit(types.First(t => t.Num == 111));
+            editor.DrawRectangle(20, 20, 80, 40, true, 0, 0);
+            editor.CreateUnit(types.First(t => t.Label == "DI"));
+            host.PanelModel<UnitViewModel>().Outputs.Single().Checked = true;
+            var output = editor.ActivePage.Shapes.Where(s => s.Childs != null).SelectMany(s => s.Childs).OfType<JackShape>().Single();
+            editor.AddJumpSource(200, 20, output);
+            var src = editor.ActivePage.Shapes.OfType<JumpSrcShape>().Single();
+            var dst = editor.AddJumpDestination(400, 300, src);
+            var jumps = host.PanelModel<JumpsViewModel>();
+
+            var page = Assert.Single(jumps.ItemNodes);
+            var srcNode = Assert.Single(page.Nodes);
+            Assert.Same(src, srcNode.Source);
+            var dstNode = Assert.Single(srcNode.Nodes);
+            Assert.Same(dst, dstNode.Source);
+            Assert.Equal(ZalbeVik.Module.Culture.Strings.JumpNotConnected, dstNode.Name);
+
+            editor.SelectShape(src);
+            Assert.Same(srcNode, jumps.SelectedNode);
+            dstNode.IsSelected = true;
+            Assert.Same(dst, editor.Selected.Single());
+
+            jumps.ExpandAllCommand.Execute().Subscribe();
+            Assert.True(page.IsExpanded && srcNode.IsExpanded);
+            jumps.CollapseAllCommand.Execute().Subscribe();
+            Assert.False(page.IsExpanded);
+
+            jumps.SwitchOn = false;
+            editor.Unselect();
+            srcNode.IsSelected = true;
+            Assert.Empty(editor.Selected);
+            Assert.Same(srcNode, jumps.SelectedNode);
+            module.FileClose();
+        }
+
+        /// <summary>An error raises the log panel; clicking its message selects its element.</summary>
+        [AvaloniaFact]
+        public void Log_ErrorRaisesThePanel_MessageSelectsItsElement()
+        {
+            var host = ModuleHost.Get();
+            var module = host.NewModule("logselect");
+            var editor = module.Editor;
+            editor.DrawRectangle(20, 20, 80, 40, true, 0, 0);
+            editor.CreateUnit(editor.GetTagTypes().First(t => t.Num == 111));
+            var shape = editor.Selected.Single();
+            editor.Unselect();
+            int raised = 0;
+            module.EventLogVisibleRegistry((s, e) => raised++);
+            var log = (LogViewModel)module.LogService;
+
+            log.Info(this, "info");
+            Assert.Equal(0, raised);
+            log.Error(this, "bad block", shape.Data);
+            Assert.Equal(1, raised);
+            log.SelectedLogItem = log.LogItems[0];
+            Assert.Same(shape, editor.Selected.Single());
             module.FileClose();
         }
     }
