@@ -1,5 +1,7 @@
 using System;
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
 using IxmeDex.Core;
 using System.Threading;
 using Avalonia.Threading;
@@ -67,9 +69,11 @@ namespace ZalbeVik
                         ofd.Title = caption;
                     }
 
-                    ofd.ShowAsync(Owner as Window).ContinueWith(t =>
+                    var host = ShowHost();
+                    ofd.ShowAsync(host ?? Owner as Window).ContinueWith(t =>
                     {
-                        var fileNames = t.Result;
+                        host?.Close();
+                        var fileNames = t.IsCompletedSuccessfully ? t.Result : null;
                         res = fileNames != null && fileNames.Length != 0 ? t.Result[0] : string.Empty;
                         cancellationTokenSource.Cancel();
                     }, TaskScheduler.FromCurrentSynchronizationContext());
@@ -86,6 +90,25 @@ namespace ZalbeVik
                 }
             }
             return res;
+        }
+
+        /// <summary>
+        /// Avalonia 11 shows no dialog over a window not shown yet (the start-up manifest prompt), so
+        /// a bare host window stands in; while it is up it must not count as the app's last window.
+        /// </summary>
+        Window ShowHost()
+        {
+            if (Owner is not Window owner || owner.IsVisible)
+                return null;
+            var host = new Window { Width = 1, Height = 1, SystemDecorations = SystemDecorations.None, ShowInTaskbar = false };
+            if (Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime lifetime && lifetime.ShutdownMode != ShutdownMode.OnExplicitShutdown)
+            {
+                var mode = lifetime.ShutdownMode;
+                lifetime.ShutdownMode = ShutdownMode.OnExplicitShutdown;
+                host.Closed += (s, e) => Dispatcher.UIThread.Post(() => lifetime.ShutdownMode = mode);
+            }
+            host.Show();
+            return host;
         }
 
         public string GetFolder(bool showNewFolderButton, string selectedPath, string caption = "")
