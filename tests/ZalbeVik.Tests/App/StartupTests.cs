@@ -1,0 +1,101 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Threading;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Headless.XUnit;
+using Avalonia.Threading;
+using Xunit;
+using ZalbeVik.Module.ViewModels;
+using ZalbeVik.ViewModels;
+using ZalbeVik.Views;
+
+namespace ZalbeVik.Tests.App
+{
+    /// <summary>
+    /// Start-up as Program builds it (App.Initialize, then OnFrameworkInitializationCompleted with a
+    /// desktop lifetime), on the headless platform, with the shipped manifest and IxmeDex.cfg in the
+    /// test output folder.
+    /// </summary>
+    public class StartupTests
+    {
+        static (MainWindow window, MainWindowViewModel model) Start()
+        {
+            var lifetime = new ClassicDesktopStyleApplicationLifetime
+            {
+                Args = Array.Empty<string>(),
+                // Closing the window must not stop the test run's dispatcher.
+                ShutdownMode = ShutdownMode.OnExplicitShutdown
+            };
+            var app = new ZalbeVik.App { ApplicationLifetime = lifetime };
+            var culture = Thread.CurrentThread.CurrentUICulture;
+            try
+            {
+                app.Initialize();
+                app.OnFrameworkInitializationCompleted();
+            }
+            finally
+            {
+                // App switches the UI thread to ru-RU; the other tests share that thread.
+                Thread.CurrentThread.CurrentUICulture = culture;
+            }
+            var window = Assert.IsType<MainWindow>(lifetime.MainWindow);
+            return (window, Assert.IsType<MainWindowViewModel>(window.DataContext));
+        }
+
+        [AvaloniaFact]
+        public void Start_ShowsHomeViewWithModuleLoaded()
+        {
+            File.Delete(Settings.ConfigFile);
+            var (window, model) = Start();
+            try
+            {
+                Assert.True(window.IsVisible);
+                Assert.True(model.IsPortalView);
+                Assert.IsType<HomeViewModel>(window.HomeView.DataContext);
+                Assert.Equal(6, model.Views.Count);
+                Assert.Equal(4, model.LeftPanels.Count);
+                Assert.Single(model.RightPanels);
+                Assert.Single(model.BottomPanels);
+                Assert.Equal(model.ApplicationVersion, typeof(ZalbeVik.App).Assembly.GetName().Version.ToString());
+            }
+            finally
+            {
+                window.Close();
+                File.Delete(Settings.ConfigFile);
+            }
+        }
+
+        [AvaloniaFact]
+        public void SettingsWrittenOnClose_AreReadBackOnNextStart()
+        {
+            File.Delete(Settings.ConfigFile);
+            try
+            {
+                var (window, model) = Start();
+                window.Position = new PixelPoint(120, 70);
+                window.Width = 900;
+                window.Height = 640;
+                model.LeftPanelWidth = 310;
+                model.RightPanelWidth = 220;
+                model.BottomPanelHeight = 150;
+                Dispatcher.UIThread.RunJobs();
+                window.Close();
+                Assert.True(File.Exists(Settings.ConfigFile));
+
+                (window, model) = Start();
+                var position = window.Position;
+                window.Close();
+                Assert.Equal(new PixelPoint(120, 70), position);
+                Assert.Equal(new Size(900, 640), new Size(window.Width, window.Height));
+                Assert.Equal((310, 220, 150), (model.LeftPanelWidth, model.RightPanelWidth, model.BottomPanelHeight));
+            }
+            finally
+            {
+                File.Delete(Settings.ConfigFile);
+            }
+        }
+    }
+}
