@@ -38,10 +38,17 @@ namespace ZalbeVik.ViewModels
             };
             psi.ArgumentList.Add(argument);
 
-            using var p = System.Diagnostics.Process.Start(psi);
+            try
+            {
+                using var p = System.Diagnostics.Process.Start(psi);
 
-            if (waitForExit)
-                p.WaitForExit();
+                if (waitForExit)
+                    p.WaitForExit();
+            }
+            catch (System.ComponentModel.Win32Exception)
+            {
+                // No xdg-open on this machine: the link does nothing rather than end the program.
+            }
         }
 
         #endregion Methods
