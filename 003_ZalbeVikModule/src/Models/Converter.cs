@@ -1026,11 +1026,11 @@ namespace ZalbeVik.Module.Models
             {
                 ViewModels.MacroTemplateActionViewModel vmMacroTemplImport = new ViewModels.MacroTemplateActionViewModel();
                 Views.MacroTypeActionDialog dlgMacroTemplImport = new Views.MacroTypeActionDialog();
-                dlgMacroTemplImport.DataContext = vmMacroTemplImport;
                 vmMacroTemplImport.OnCloseWindow += dlgMacroTemplImport.OnCloseWindow;
                 
                 vmMacroTemplImport.MacroTypeLabel = src_macro_type.Label;
                 vmMacroTemplImport.CheckNew = true;
+                dlgMacroTemplImport.DataContext = vmMacroTemplImport;
 
                 // Without a desktop lifetime, no dialog is shown and the defaults apply, so "New"
                 // stays selected.
