@@ -185,5 +185,60 @@ namespace ZalbeVik.Tests.Module
             Assert.Equal(1, (int)link.QualityMask);
             module.FileClose();
         }
+
+        /// <summary>
+        /// Constant rows of SYSTEM: hex text is read as hex, plain text as decimal, and a blank
+        /// entry clears the value to 0.
+        /// </summary>
+        [AvaloniaTheory]
+        [InlineData("NodeAddress", "$20", "32")]
+        [InlineData("NodeAddress", " ", "0")]
+        [InlineData("CycleTime", "250", "250")]
+        [InlineData("CycleTime", "", "0")]
+        public void ConstantEdit_HexTextAndBlank(string label, string entry, string stored)
+        {
+            var host = ModuleHost.Get();
+            var module = host.NewModule("const" + label + stored);
+            var editor = module.Editor;
+            var types = editor.GetTagTypes();
+            editor.DrawRectangle(20, 20, 80, 40, true, 0, 0);
+            editor.CreateUnit(types.First(t => t.Num == 111));
+            editor.DrawRectangle(200, 20, 80, 40, true, 0, 0);
+            editor.CreateUnit(types.First(t => t.Label == "SYSTEM"));
+            var units = host.PanelModel<UnitViewModel>();
+            var tag = units.SelectedUnit.Tag;
+
+            units.Constants.Single(c => c.Label == label).Value = entry;
+            var constant = editor.Document.Chain.Constants.SingleOrDefault(c => c.Tag == tag && c.TemplProperty.Label == label);
+            Assert.Equal(stored, constant?.Value.StringValue ?? "0");
+            Assert.Empty(host.Messages);
+            module.FileClose();
+        }
+
+        /// <summary>
+        /// Create is refused with a reason for two selected shapes, and without a Task block the
+        /// unit is not created and an error box says why.
+        /// </summary>
+        [AvaloniaFact]
+        public void RefusedUnit_HintAndNoTaskError()
+        {
+            var host = ModuleHost.Get();
+            var module = host.NewModule("refused");
+            var editor = module.Editor;
+            var and = editor.GetTagTypes().First(t => t.Label == "AND");
+            editor.DrawRectangle(20, 20, 80, 40, true, 0, 0);
+            editor.DrawRectangle(200, 20, 80, 40, true, 0, 0);
+            editor.SelectShapes(editor.ActivePage.Shapes.ToArray());
+            string hint = null;
+            Assert.False(editor.CreateUnit_CanExecute(and, h => hint = h));
+            Assert.Equal(ZalbeVik.Module.Culture.Strings.ShapeMoreSelectedMessage, hint);
+
+            editor.SelectShape(editor.ActivePage.Shapes[0]);
+            Assert.True(editor.CreateUnit_CanExecute(and, h => hint = h));
+            editor.CreateUnit(and);
+            Assert.Equal(ZalbeVik.Module.Culture.Strings.MessageErrorTaskNotFind, Assert.Single(host.Messages));
+            Assert.Empty(editor.Document.Chain.Tags);
+            module.FileClose();
+        }
     }
 }
