@@ -297,5 +297,41 @@ namespace ZalbeVik.Tests.Module
             Assert.Same(shape, editor.Selected.Single());
             module.FileClose();
         }
+
+        /// <summary>
+        /// A stencil made from a Task block: a blank title is refused, a new one renames it, and
+        /// dropping it on the page pastes a second Task block with its own number.
+        /// </summary>
+        [AvaloniaFact]
+        public async Task Library_RenameStencil_AndPlaceIt()
+        {
+            var host = ModuleHost.Get();
+            var module = host.NewModule("stencilplace");
+            var lib = new LibraryViewModel(module, () => Task.FromResult("Blocks"), s => new WriteableBitmap(new PixelSize(1, 1), new Vector(96, 96)), host, module.LogService, null);
+            await await lib.NewBookCommand.Execute();
+            var editor = module.Editor;
+            editor.DrawRectangle(20, 20, 80, 40, true, 0, 0);
+            editor.CreateUnit(editor.GetTagTypes().First(t => t.Num == 111));
+            lib.SelectedBook.AddStencil("Task");
+            var stencil = lib.SelectedBook.Current = lib.SelectedBook.Stencils.Single();
+
+            stencil.SetTitleEditMode(true);
+            stencil.NewTitle = "  ";
+            lib.SelectedBook.RenameStencil();
+            Assert.Equal("Task", lib.SelectedBook.Stencils.Single().Title);
+            stencil.NewTitle = "Task block ";
+            lib.SelectedBook.RenameStencil();
+            Assert.Equal("Task block", lib.SelectedBook.Stencils.Single().Title);
+
+            editor.AddStencil(lib.SelectedBook.Stencils.Single().Stencil, new global::Drawio._Point(300, 200));
+            var tasks = editor.Document.Chain.Tags.Where(t => t.UnitType.Num == 111).ToList();
+            Assert.Equal(2, tasks.Count);
+            var placed = editor.Selected.Single();
+            Assert.Equal((300.0, 200.0), (placed.X, placed.Y));
+            Assert.Equal(2, editor.Document.Chain.Constants.Where(c => c.TemplProperty.Num == 1 && c.Tag.UnitType.Num == 111).Select(c => c.Value.StringValue).Distinct().Count());
+            module.EditUndo();
+            Assert.Single(editor.Document.Chain.Tags);
+            module.FileClose();
+        }
     }
 }
