@@ -67,6 +67,76 @@ namespace ZalbeVik.Tests.Module
         }
 
         /// <summary>
+        /// With this project running on the device, a link's quality mask and a parameter are
+        /// copied to the device by their Synchro dialogs, and a link value forced and released.
+        /// </summary>
+        [AvaloniaFact]
+        public async Task SynchroAndForce_WriteToTheDeviceRunningThisProject()
+        {
+            var host = ModuleHost.Get();
+            var module = host.NewModule("synchro");
+            var editor = module.Editor;
+            var types = editor.GetTagTypes();
+            editor.DrawRectangle(20, 20, 80, 40, true, 0, 0);
+            editor.CreateUnit(types.First(t => t.Num == 111));
+            editor.DrawRectangle(200, 20, 80, 40, true, 0, 0);
+            editor.CreateUnit(types.First(t => t.Label == "GT"));
+            var source = editor.AddOutput(editor.GetOutput(host.PanelModel<UnitViewModel>().SelectedUnit.Tag).First());
+            editor.DrawRectangle(400, 20, 80, 40, true, 0, 0);
+            editor.CreateUnit(types.First(t => t.Label == "GT"));
+            var units = host.PanelModel<UnitViewModel>();
+            var target = editor.AddInput(editor.GetInputs(units.SelectedUnit.Tag).First());
+            var param = (ParameterViewModel)units.Parameters.First(p => p.Label == "B");
+            var conn = editor.DrawConnector(source, target, null);
+            Assert.NotNull(conn);
+
+            var server = new DeviceServer("ZV-100", "1.1");
+            server.Start(0);
+            var comm = module.CommDevice;
+            try
+            {
+                Assert.True(comm.Start(TypeCommExsys.Device, "127.0.0.1", server.Port.ToString()));
+                Assert.True(await Becomes(() => comm.CommState == StateCommExsys.Connected));
+                comm.UploadProject(module.Document);
+                comm.ApplyDeviceProject();
+                Assert.True(await Becomes(() => comm.DeviceState == StateDeviceExsys.Job && comm.ProjectUniqueID == module.Document.UniqueId.ToString()));
+
+                editor.SelectShape(conn);
+                var links = units.AssViewModel;
+                Assert.Same(conn.Data, links.SelectedConn);
+                Assert.True(links.IsControlButtonEnabled);
+                editor.ChangeQualityMask(links.SelectedConn, 0x5);
+                var synchro = new AssociationSynchroViewModel(editor, comm, links);
+                Assert.NotEqual("0x0005", synchro.QualityDeviceValue);
+                await synchro.QualityToDeviceSynchroCommand.Execute();
+                Assert.Equal("0x0005", synchro.QualityDeviceValue);
+
+                var force = new AssociationForceViewModel(editor, comm, links);
+                Assert.True(force.IsSetButtonEnabled);
+                Assert.False(force.IsResetButtonEnabled);
+                force.ForcedValue = "1";
+                await force.SetForcedCommand.Execute();
+                Assert.True(force.IsResetButtonEnabled);
+                Assert.False(string.IsNullOrEmpty(force.ForcedValue));
+                await force.ResetForcedCommand.Execute();
+                Assert.False(force.IsResetButtonEnabled);
+                Assert.Equal(string.Empty, force.ForcedValue);
+
+                param.Value = "42";
+                var paramSynchro = new ParamSynchroViewModel(editor, comm, param);
+                Assert.NotEqual("42", Convert.ToString(paramSynchro.DeviceValue));
+                await paramSynchro.ToDeviceSynchroCommand.Execute();
+                Assert.Equal("42", Convert.ToString(paramSynchro.DeviceValue));
+            }
+            finally
+            {
+                comm.Stop();
+                server.Stop();
+                module.FileClose();
+            }
+        }
+
+        /// <summary>
         /// The version converter makes a copy of the project for another firmware version, saved
         /// where the save dialog says, with its message log beside it.
         /// </summary>
