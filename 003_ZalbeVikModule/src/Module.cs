@@ -1228,7 +1228,7 @@ namespace ZalbeVik.Module
                 String.Format("{0}.v*{1}", System.IO.Path.GetFileNameWithoutExtension(Document.FullName), fileExt)
                 ).ToList();
 
-            Regex verRegx = new Regex(String.Format("^\\S*.[vV](?<ver>\\d+){0}", fileExt));
+            Regex verRegx = new Regex(String.Format("[vV](?<ver>\\d+){0}$", fileExt));
             for (int i = 0; i < storedFile.Count;)
             {
                 MatchCollection matches = verRegx.Matches(storedFile[i]);

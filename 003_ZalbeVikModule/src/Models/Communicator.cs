@@ -944,6 +944,12 @@ namespace ZalbeVik.Module.Models
             LogService?.Info(this, Strings.RequestProjectUndo, null);
             var response = await commApp.ConfigCtrlCmdAsync((byte)CTRL_CMD_TP.CTRL_ROLLBACK);
             LogService?.Info(this, response.ToString(), null);
+            if (response is CompleteOperation)
+            {
+                // The device is back on its previous project: its info and state are read again.
+                GetDeviceInfoSync();
+                GetDeviceStatePingSync();
+            }
         }
 
 

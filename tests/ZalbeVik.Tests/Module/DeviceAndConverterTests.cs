@@ -67,6 +67,101 @@ namespace ZalbeVik.Tests.Module
         }
 
         /// <summary>
+        /// The device window's pages as the user runs them: a wrong port is reported; the Loader
+        /// refuses a project without a SYSTEM block and loads it once it has one; Apply keeps the
+        /// last two backups; a second load is rolled back by Undo; the key is saved and the
+        /// licence refused; Deactivate closes the link.
+        /// </summary>
+        [AvaloniaFact]
+        public async Task DeviceWindow_ConnectLoadApplyUndoKeyAndLicence()
+        {
+            var host = ModuleHost.Get();
+            Directory.CreateDirectory(Path.Combine(host.Folder, "my projects"));
+            var module = host.NewModule("my projects/loader");
+            var editor = module.Editor;
+            var types = editor.GetTagTypes();
+            editor.DrawRectangle(20, 20, 80, 40, true, 0, 0);
+            editor.CreateUnit(types.First(t => t.Num == 111));
+            module.FileSave();
+            var server = new DeviceServer("ZV-100", "1.1");
+            server.Start(0);
+            var comm = module.CommDevice;
+            var inform = new DeviceInformViewModel(comm);
+            var loader = new DeviceLoaderViewModel(comm, module.Document, editor);
+            var licence = new DeviceLicenseViewModel(comm, module.Document, host);
+            var device = new DeviceViewModel(comm, inform, loader, licence);
+            inform.EventRegistry();
+            loader.EventRegistry();
+            licence.EventRegistry();
+            device.EventRegistry();
+            try
+            {
+                using (var closed = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0))
+                {
+                    closed.Start();
+                    device.TCPPort = ((System.Net.IPEndPoint)closed.LocalEndpoint).Port.ToString();
+                }
+                device.IPAddress = "127.0.0.1";
+                await device.ActivateCommand.Execute();
+                Assert.True(await Becomes(() => device.MessageList.Count > 0 && comm.CommState != StateCommExsys.Connected));
+                await device.DeactivateCommand.Execute();
+                Assert.Equal(StateCommExsys.Unactive, comm.CommState);
+
+                device.TCPPort = server.Port.ToString();
+                await device.ActivateCommand.Execute();
+                Assert.True(await Becomes(() => comm.CommState == StateCommExsys.Connected && comm.DeviceState != StateDeviceExsys.Unknown));
+                Assert.Equal("127.0.0.1", device.IPAddressList[0]);
+                Assert.Equal("ZV-100", inform.DeviceType);
+
+                loader.Visible = true;
+                Assert.False(loader.LoadCommandEnabled);
+                Assert.Equal(ZalbeVik.Module.Culture.Strings.LoaderErrorInvalidSystemTag, loader.ReasonText);
+                editor.DrawRectangle(200, 20, 80, 40, true, 0, 0);
+                editor.CreateUnit(types.First(t => t.Label == "SYSTEM"));
+                module.FileSave();
+                loader.Visible = true;
+                Assert.True(loader.LoadCommandEnabled, loader.ReasonText);
+                await loader.LoadCommand.Execute();
+                Assert.True(inform.ApplyCommandEnabled);
+
+                string Backup(uint version) => Path.Combine(Path.GetDirectoryName(module.Document.FullName), $"loader.v{version}" + IxmeDex.Files.TypeStoragePresentation.DIADEM_BAK_EXTENSION);
+                uint version = module.Document.VersionId;
+                File.WriteAllText(Backup(version - 1), "");
+                File.WriteAllText(Backup(version - 2), "");
+                await inform.ApplyCommand.Execute();
+                Assert.True(await Becomes(() => comm.DeviceState == StateDeviceExsys.Job && File.Exists(Backup(version))));
+                Assert.True(File.Exists(Backup(version - 1)));
+                Assert.False(File.Exists(Backup(version - 2)));
+
+                module.FileSave();
+                await loader.LoadCommand.Execute();
+                Assert.Equal((version + 1).ToString(), comm.ProjectVersion);
+                await inform.UndoCommand.Execute();
+                Assert.True(await Becomes(() => comm.ProjectVersion == version.ToString() && comm.DeviceState == StateDeviceExsys.Job));
+
+                string key = Path.Combine(host.Folder, "device.key");
+                host.Files.Enqueue(key);
+                await licence.DownloadKeyCommand.Execute();
+                Assert.True(new FileInfo(key).Length > 0);
+                string required = licence.RequiredLicCount;
+                host.Files.Enqueue(key);
+                await licence.UploadLicCommand.Execute();
+                Assert.True(await Becomes(() => device.MessageList.Any(m => m.Contains("refused"))));
+                Assert.Equal(required, licence.RequiredLicCount);
+
+                await device.DeactivateCommand.Execute();
+                Assert.Equal(StateCommExsys.Unactive, comm.CommState);
+                Assert.True(device.ActivateCommandEnabled);
+            }
+            finally
+            {
+                comm.Stop();
+                server.Stop();
+                module.FileClose();
+            }
+        }
+
+        /// <summary>
         /// With this project running on the device, a link's quality mask and a parameter are
         /// copied to the device by their Synchro dialogs, and a link value forced and released.
         /// </summary>
