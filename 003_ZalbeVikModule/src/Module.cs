@@ -1257,6 +1257,9 @@ namespace ZalbeVik.Module
 
         private void DoProjectApplyEvent(object sender, EventArgs args)
         {
+            // The simulator's core applies each debugged project: that is no device version to keep.
+            if (this.TypeCommunication is TypeCommunicationSimulator)
+                return;
             LogService.Info(this, String.Format(ZalbeVik.Module.Culture.Strings.ProjectApplyInfo, Document.VersionId), null);
             string file_name = System.IO.Path.Combine(
                 System.IO.Path.GetDirectoryName(Document.FullName),

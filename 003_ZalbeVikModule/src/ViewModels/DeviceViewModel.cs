@@ -176,7 +176,8 @@ namespace ZalbeVik.Module.ViewModels {
 		void CommunicationParamUpdate() {
 			// With no address or port on the communicator, the fields fall back to the most recent
 			// saved address and the saved or default port.
-			if (string.IsNullOrEmpty(commDev.IPAdress) || commDev.TCPPort == 0) {
+			// An inactive communicator may still hold the simulator core's port.
+			if (string.IsNullOrEmpty(commDev.IPAdress) || commDev.TCPPort == 0 || commDev.CommState == StateCommLanlevex.Unactive) {
 				if (Module.Settings.OpenLastIPAddreses != null && Module.Settings.OpenLastIPAddreses.Count > 0)
 					IPAddress = Module.Settings.OpenLastIPAddreses[0];
 				TCPPort = Convert.ToString(Module.Settings.OpenLastTCPPort != 0 ? Module.Settings.OpenLastTCPPort : commDev.TCPPortDefault);

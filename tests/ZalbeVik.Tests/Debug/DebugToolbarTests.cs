@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using Avalonia.Headless.XUnit;
@@ -6,6 +7,7 @@ using Avalonia.Threading;
 using Xunit;
 using ZalbeVik.Module.Debug;
 using ZalbeVik.Module.Models;
+using ZalbeVik.Module.ViewModels;
 using ZalbeVik.Module.Views;
 using ZalbeVik.Tests.Module;
 
@@ -41,6 +43,10 @@ namespace ZalbeVik.Tests.Debug
             Assert.Equal(StateCommExsys.Unactive, module.CommDevice.CommState);
             Assert.True(module.TypeCommunicationEnabled);
             Assert.Throws<SocketException>(() => new TcpClient().Connect(IPAddress.Loopback, port));
+            // The simulator leaves no applied-version backup, and the device window offers the
+            // device's port again, not the core's.
+            Assert.Empty(Directory.GetFiles(host.Folder, "debug.v*"));
+            Assert.NotEqual(port.ToString(), new DeviceViewModel(module.CommDevice, new DeviceInformViewModel(module.CommDevice)).TCPPort);
             module.FileClose();
         }
 
