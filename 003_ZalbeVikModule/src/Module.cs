@@ -1228,7 +1228,7 @@ namespace ZalbeVik.Module
                 String.Format("{0}.v*{1}", System.IO.Path.GetFileNameWithoutExtension(Document.FullName), fileExt)
                 ).ToList();
 
-            Regex verRegx = new Regex(String.Format("^\\S*.[vV](?<ver>\\d+){0}", fileExt));
+            Regex verRegx = new Regex(String.Format("[vV](?<ver>\\d+){0}$", fileExt));
             for (int i = 0; i < storedFile.Count;)
             {
                 MatchCollection matches = verRegx.Matches(storedFile[i]);
@@ -1257,6 +1257,9 @@ namespace ZalbeVik.Module
 
         private void DoProjectApplyEvent(object sender, EventArgs args)
         {
+            // The simulator's core applies each debugged project: that is no device version to keep.
+            if (this.TypeCommunication is TypeCommunicationSimulator)
+                return;
             LogService.Info(this, String.Format(ZalbeVik.Module.Culture.Strings.ProjectApplyInfo, Document.VersionId), null);
             string file_name = System.IO.Path.Combine(
                 System.IO.Path.GetDirectoryName(Document.FullName),
