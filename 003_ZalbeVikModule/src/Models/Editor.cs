@@ -714,6 +714,7 @@ namespace ZalbeVik.Module.Models
         copyTags[i].Order = (ushort)(maxOrder + 1 + i);
 
       List<Command> commandsList = new List<Command>();
+      var taskNumbers = new List<byte>();
       // The list is reused in the second pass to hold the tags that have really been created,
       // which the later connection points and associations look up.
       copyTags.Clear();
@@ -749,7 +750,12 @@ namespace ZalbeVik.Module.Models
                 ConstantValue cv;
                 // Для системного тэга Task
                 if (ctempl_cnst.UnitType.Num == 111 && ctempl_cnst.Num == 1)
-                  cv = new ConstantValue(DBService.NewTaskNumber(logicChain), ctempl_cnst.ConstantType.ConstantType);
+                {
+                  // The tags are created only when the command runs: numbers handed out in this paste count as used.
+                  var taskNumber = DBService.NewTaskNumber(logicChain, taskNumbers);
+                  taskNumbers.Add((byte)taskNumber);
+                  cv = new ConstantValue(taskNumber, ctempl_cnst.ConstantType.ConstantType);
+                }
                 else
                   cv = new ConstantValue(cnst.StringValue, cnst.ValueType);
 

@@ -204,11 +204,11 @@ namespace IxmeDex.DbAccess
         }
 
         /// <summary>
-        /// Smallest task number not yet used (from 1).
+        /// Smallest task number not yet used (from 1) nor already handed out (taken).
         /// </summary>
-        public object NewTaskNumber(LogicChain chain)
+        public object NewTaskNumber(LogicChain chain, IEnumerable<byte> taken = null)
         {
-            var used = new HashSet<byte>(TaskNumbers(chain));
+            var used = new HashSet<byte>(TaskNumbers(chain).Concat(taken ?? Enumerable.Empty<byte>()));
             for (int n = 1; n < TaskNumberEnd(); n++)
             {
                 if (!used.Contains((byte)n))
