@@ -119,6 +119,11 @@ namespace ZalbeVik.Module.ViewModels
             try
             {
                 Module module = Module.FileOpen(fileName);
+                if (module == null)
+                {
+                    // Not a project (a macro-template file): nothing opens.
+                    return;
+                }
 
                 // The recent-list check here is case-sensitive, unlike the one in the create
                 // command.
@@ -148,8 +153,7 @@ namespace ZalbeVik.Module.ViewModels
                 {
                     try
                     {
-                        Module module = Module.FileOpen(item.Source);
-                        Module.Shell.LoadModule(module);
+                        OpenFile(item.Source);
                     }
                     catch (Exception ex)
                     {
@@ -165,14 +169,23 @@ namespace ZalbeVik.Module.ViewModels
                 }
                 try
                 {
-                    Module module = Module.FileOpen(SelectedFile.Source);
-                    Module.Shell.LoadModule(module);
+                    OpenFile(SelectedFile.Source);
                 }
                 catch (Exception ex)
                 {
                     dialogService.ShowMessage(string.Format(Strings.MessageErrorDocumentOpen, ex.Message), ShowBoxButton.OK, ShowBoxImage.ERROR);
                 }
             }
+        }
+
+        /// <summary>
+        /// Opens a recent project in its own tab, unless it is missing or already open (a double
+        /// click does not pass through the Open command's check).
+        /// </summary>
+        private static void OpenFile(string fileName)
+        {
+            if (File.Exists(fileName) && !Module.ProjectEditing(fileName.ToLower()))
+                Module.Shell.LoadModule(Module.FileOpen(fileName));
         }
 
         private ReactiveCommand<Unit, Unit> openCommand;
