@@ -39,6 +39,7 @@ namespace ZalbeVik.Module.ViewModels
             }
 
             ManifestFile = fileName;
+            Module.Shell.SaveSettings();
         }));
         #endregion Commands
 
