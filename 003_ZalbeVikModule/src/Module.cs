@@ -930,7 +930,7 @@ namespace ZalbeVik.Module
                 stream.Position = 0;
 
                 SKEncodedImageFormat format = SKEncodedImageFormat.Png;
-                if (System.IO.Path.GetExtension(filename) == String.Format(".{0}", Module.JPG_FORMAT_EXTENSION))
+                if (string.Equals(System.IO.Path.GetExtension(filename), String.Format(".{0}", Module.JPG_FORMAT_EXTENSION), StringComparison.OrdinalIgnoreCase))
                     format = SKEncodedImageFormat.Jpeg;
 
                 if (format != SKEncodedImageFormat.Png)
