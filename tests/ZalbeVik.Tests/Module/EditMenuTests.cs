@@ -1,7 +1,11 @@
 using System.Linq;
+using System.Reactive.Linq;
+using System.Threading.Tasks;
 using Avalonia.Headless.XUnit;
+using IxmeDex.Core;
 using IxmeDex.DbAccess;
 using Xunit;
+using ZalbeVik.Module.ViewModels;
 using ModuleClass = ZalbeVik.Module.Module;
 
 namespace ZalbeVik.Tests.Module
@@ -15,6 +19,9 @@ namespace ZalbeVik.Tests.Module
             module.Editor.CreateUnit(module.Editor.GetTagTypes().First(t => t.Label == label));
             return (GenericTag)module.Editor.Selected.Single().Data;
         }
+
+        private static void Select(ModuleClass module, params GenericTag[] tags)
+            => module.Editor.SelectShapes(module.Editor.ActivePage.Shapes.Where(s => tags.Contains(s.Data)).ToArray());
 
         private static byte TaskNumber(ModuleClass module, GenericTag tag)
             => System.Convert.ToByte(module.Document.Chain.Constants.Single(c => c.Tag == tag && c.TemplProperty.Num == 1).Value);
@@ -34,7 +41,7 @@ namespace ZalbeVik.Tests.Module
             var third = AddBlock(module, "Task", 280);
             var tags = module.Document.Chain.Tags;
 
-            module.Editor.SelectShapes(module.Editor.ActivePage.Shapes.Where(s => s.Data == second || s.Data == third).ToArray());
+            Select(module, second, third);
             module.EditCut();
             Assert.Equal(new[] { first }, tags);
             module.EditPaste();
@@ -53,6 +60,94 @@ namespace ZalbeVik.Tests.Module
             module.EditUndo();
             Assert.Equal(new[] { first }, tags);
             module.FileClose();
+        }
+
+        /// <summary>
+        /// Delete of a Task whose number another block uses asks OK/Cancel (Cancel keeps it); the
+        /// last Task while other blocks remain stays, with an error in the log. Undo and Redo
+        /// follow; Select all takes every top-level shape.
+        /// </summary>
+        [AvaloniaFact]
+        public void Delete_RiskyDeleteAsks_LastTaskStays()
+        {
+            var host = ModuleHost.Get();
+            var module = host.NewModule("delete");
+            var task1 = AddBlock(module, "Task", 20);
+            var task2 = AddBlock(module, "Task", 150);
+            AddBlock(module, "GT", 280);
+            var tags = module.Document.Chain.Tags;
+
+            Select(module, task1);
+            foreach (var answer in new[] { ShowMessageResult.Cancel, ShowMessageResult.Ok })
+            {
+                host.Answer = answer;
+                try
+                {
+                    module.EditDelete();
+                }
+                finally
+                {
+                    host.Answer = ShowMessageResult.Yes;
+                }
+                Assert.Equal(answer == ShowMessageResult.Cancel, tags.Contains(task1));
+            }
+            Assert.Equal(2, host.Messages.Count);
+
+            Select(module, task2);
+            module.EditDelete();
+            Assert.Contains(task2, tags);
+            Assert.Equal(2, host.Messages.Count);
+            Assert.Contains(((LogViewModel)module.LogService).LogItems, i => i.Text.Contains(ZalbeVik.Module.Culture.Strings.MessageErrorCannotDeleteTask));
+
+            module.EditUndo();
+            Assert.Contains(task1, tags);
+            module.EditRedo();
+            Assert.DoesNotContain(task1, tags);
+            module.EditSelectAll();
+            Assert.Equal(module.Editor.ActivePage.Shapes.Where(s => s.Parent == null && s.Group == null), module.Editor.Selected);
+            module.FileClose();
+        }
+
+        /// <summary>
+        /// Paste refused as a whole: a block into a project without a Task (error box), a block
+        /// type the project's template lacks (reason in the log).
+        /// </summary>
+        [AvaloniaTheory]
+        [InlineData("GT", false, 1)]
+        [InlineData("AO", true, 0)]
+        public async Task Paste_Impossible_IsRefused(string label, bool targetHasTask, int boxes)
+        {
+            var host = ModuleHost.Get();
+            var vm = new HomeNewViewModel(host) { ProjectPath = host.Folder, ProjectName = "zv200-" + label };
+            vm.SelectedDevice = "ZV-200";
+            vm.SelectedDeviceVesrion = "1.0";
+            await vm.CreateCommand.Execute();
+            var source = Assert.IsType<ModuleClass>(host.Loaded.Last());
+            AddBlock(source, "Task", 20);
+            Select(source, AddBlock(source, label, 150));
+            source.EditCopy();
+            source.FileClose();
+
+            var target = host.NewModule("pasteinto-" + label);
+            if (targetHasTask)
+                AddBlock(target, "Task", 20);
+            int shapes = target.Editor.ActivePage.Shapes.Count;
+            host.Messages.Clear();
+            target.EditPaste();
+
+            Assert.Equal(boxes, host.Messages.Count);
+            Assert.Equal(targetHasTask ? 1 : 0, target.Document.Chain.Tags.Count);
+            Assert.Equal(shapes, target.Editor.ActivePage.Shapes.Count);
+            Assert.Contains(((LogViewModel)target.LogService).LogItems, i => i.Text.Contains(ZalbeVik.Module.Culture.Strings.MessageWarningPasteCancel));
+            host.Answer = ShowMessageResult.No;
+            try
+            {
+                target.FileClose();
+            }
+            finally
+            {
+                host.Answer = ShowMessageResult.Yes;
+            }
         }
     }
 }

@@ -99,7 +99,10 @@ namespace ZalbeVik.Tests.Module
 
         public void UpdateTitleModule(IModule module) { }
 
-        public void SaveSettings() { }
+        /// <summary>How many times the module asked the shell to save the settings.</summary>
+        public int SettingsSaved { get; private set; }
+
+        public void SaveSettings() => SettingsSaved++;
 
         public bool IsLoadedModule(IModule module) => Loaded.Contains(module);
 

@@ -1,10 +1,15 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
 using Avalonia.Headless.XUnit;
+using IxmeDex.Core;
+using IxmeDex.DOM;
+using IxmeDex.Files;
 using Xunit;
 using ZalbeVik.Module.ViewModels;
+using ZalbeVik.Tests.DOM;
 using ModuleClass = ZalbeVik.Module.Module;
 
 namespace ZalbeVik.Tests.Module
@@ -72,6 +77,245 @@ namespace ZalbeVik.Tests.Module
 
             module.EditUndo();
             Assert.Equal("tester", module.Document.Author);
+            module.FileClose();
+        }
+
+        private static Document Read(string file)
+        {
+            using (var storage = JsonStorage.CreateExisting(file, null, TypeStoragePresentation.GetStoragePresentation(file)))
+                return storage.Open();
+        }
+
+        /// <summary>
+        /// New page: Create stays disabled while one condition fails (name, folder, free file name,
+        /// page size 100-5000, device, version).
+        /// </summary>
+        [AvaloniaTheory]
+        [InlineData("name")]
+        [InlineData("folder")]
+        [InlineData("file")]
+        [InlineData("width")]
+        [InlineData("height")]
+        [InlineData("device")]
+        [InlineData("version")]
+        public async Task NewPage_CreateDisabledByEachCondition(string broken)
+        {
+            var host = ModuleHost.Get();
+            var vm = new HomeNewViewModel(host) { ProjectPath = host.Folder, ProjectName = "never-created" };
+            vm.SelectedDevice = vm.Devices.First();
+            vm.SelectedDeviceVesrion = vm.DeviceVersions.Last();
+            Assert.True(await ModuleHost.CanExecuteBecomes(vm.CreateCommand.CanExecute, true));
+
+            switch (broken)
+            {
+                case "name": vm.ProjectName = ""; break;
+                case "folder": vm.ProjectPath = Path.Combine(host.Folder, "no-such-folder"); break;
+                case "file": File.WriteAllText(Path.Combine(host.Folder, "taken.dlgx"), ""); vm.ProjectName = "taken"; break;
+                case "width": vm.CurrentWidth = 99; break;
+                case "height": vm.CurrentHeight = 5001; break;
+                case "device": vm.SelectedDevice = null; break;
+                case "version": vm.SelectedDeviceVesrion = null; break;
+            }
+
+            Assert.True(await ModuleHost.CanExecuteBecomes(vm.CreateCommand.CanExecute, false));
+            vm.ProjectPath = host.Folder;
+        }
+
+        /// <summary>
+        /// New page: a template changed after the manifest was made fails its hash: an error box,
+        /// no file, no tab.
+        /// </summary>
+        [AvaloniaFact]
+        public async Task NewPage_BadTemplateHash_ShowsAnErrorAndCreatesNothing()
+        {
+            var host = ModuleHost.Get();
+            string folder = Path.Combine(host.Folder, "manifest");
+            string source = ManifestDataTests.ShippedManifestFolder();
+            foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
+            {
+                string target = Path.Combine(folder, Path.GetRelativePath(source, file));
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Copy(file, target, true);
+            }
+            string template = Path.Combine(folder, "ZV-100", "1.0", "Template.json");
+            File.WriteAllText(template, File.ReadAllText(template).Replace("\"Label\": \"TON\"", "\"Label\": \"TOF\""));
+
+            var settings = ZalbeVik.Module.Module.Settings;
+            HomeNewViewModel vm;
+            settings.ManifestFile = Path.Combine(folder, "Devices.cfg");
+            try
+            {
+                vm = new HomeNewViewModel(host) { ProjectPath = host.Folder, ProjectName = "badhash" };
+            }
+            finally
+            {
+                settings.ManifestFile = ModuleHost.ManifestFile;
+            }
+            vm.SelectedDevice = "ZV-100";
+            vm.SelectedDeviceVesrion = "1.0";
+            int loaded = host.Loaded.Count;
+
+            await vm.CreateCommand.Execute();
+
+            Assert.Single(host.Messages);
+            Assert.Equal(loaded, host.Loaded.Count);
+            Assert.False(File.Exists(Path.Combine(host.Folder, "badhash.dlgx")));
+        }
+
+        /// <summary>
+        /// Open page: a missing recent file is dropped; a project opens by double click, after
+        /// which Open is disabled for it and a second double click opens nothing; the row's remove
+        /// button takes it out of the list.
+        /// </summary>
+        [AvaloniaFact]
+        public async Task RecentProjects_ListedOpenedOnceAndRemoved()
+        {
+            var host = ModuleHost.Get();
+            var created = host.NewModule("recent");
+            string file = created.FullFilePath;
+            Assert.True(created.FileClose());
+            string missing = Path.Combine(host.Folder, "missing.dlgx");
+            var recent = ZalbeVik.Module.Module.Settings.OpenLastFiles;
+            recent.Add(missing);
+            recent.Add(file);
+
+            var open = (HomeOpenViewModel)host.Home.HomeOpenView.DataContext;
+            open.Visible = true;
+            Assert.DoesNotContain(missing, recent);
+            var row = Assert.Single(open.Files, f => f.Source == file);
+            Assert.Equal(("tester", "recent.dlgx"), (row.ProjectAuthor, row.ProjectName));
+
+            open.SelectedFile = row;
+            Assert.True(await ModuleHost.CanExecuteBecomes(open.OpenCommand.CanExecute, true));
+            open.OpenFileCommand();
+            var opened = Assert.IsType<ModuleClass>(host.Loaded.Last());
+            Assert.Equal(file, opened.FullFilePath);
+            int loaded = host.Loaded.Count;
+            Assert.True(await ModuleHost.CanExecuteBecomes(open.OpenCommand.CanExecute, false));
+            open.OpenFileCommand();
+            Assert.Equal(loaded, host.Loaded.Count);
+            Assert.Empty(host.Messages);
+            Assert.True(opened.FileClose());
+
+            await open.DeleteLinkCommand.Execute();
+            Assert.DoesNotContain(row, open.Files);
+            Assert.DoesNotContain(file, recent);
+        }
+
+        /// <summary>
+        /// Browse: a macro-template file (by its extension, or renamed to a project file) opens
+        /// nothing and does not join the recent files.
+        /// </summary>
+        [AvaloniaTheory]
+        [InlineData(".dlgm")]
+        [InlineData(".dlgx")]
+        public async Task Browse_MacroTemplateFile_OpensNothing(string extension)
+        {
+            var host = ModuleHost.Get();
+            var module = host.NewModule("macrofile" + extension.Substring(1));
+            string macro = Path.Combine(host.Folder, "template" + extension.Substring(1) + TypeStoragePresentation.DIADEM_MACRO_EXTENSION);
+            using (var storage = JsonStorage.CreateNew(macro, null, TypeStoragePresentation.GetStoragePresentation(macro)))
+                storage.Save(module.Document);
+            module.FileClose();
+            string file = Path.ChangeExtension(macro, extension);
+            if (file != macro)
+                File.Move(macro, file);
+            int loaded = host.Loaded.Count;
+
+            host.Files.Enqueue(file);
+            await ((HomeOpenViewModel)host.Home.HomeOpenView.DataContext).BrowseCommand.Execute();
+
+            Assert.Equal(loaded, host.Loaded.Count);
+            Assert.Empty(host.Messages);
+            Assert.DoesNotContain(file, ZalbeVik.Module.Module.Settings.OpenLastFiles);
+        }
+
+        /// <summary>
+        /// Options page: the manifest chosen in the dialog is kept in the settings, which are saved.
+        /// </summary>
+        [AvaloniaFact]
+        public async Task Options_ManifestChosenIsKept()
+        {
+            var host = ModuleHost.Get();
+            var options = (HomeOptionsViewModel)host.Home.HomeOptionsView.DataContext;
+            int saved = host.SettingsSaved;
+            string chosen = Path.Combine(host.Folder, "Other.cfg");
+            host.Files.Enqueue(chosen);
+            try
+            {
+                await options.SetManifestCommand.Execute();
+                Assert.Equal(chosen, ZalbeVik.Module.Module.Settings.ManifestFile);
+                Assert.Equal(saved + 1, host.SettingsSaved);
+                await options.SetManifestCommand.Execute();
+                Assert.Equal(chosen, options.ManifestFile);
+            }
+            finally
+            {
+                options.ManifestFile = ModuleHost.ManifestFile;
+            }
+        }
+
+        /// <summary>
+        /// File > Close of a modified project: Yes saves and closes, No closes without saving,
+        /// Cancel keeps it open.
+        /// </summary>
+        [AvaloniaTheory]
+        [InlineData(ShowMessageResult.Yes, true, 1)]
+        [InlineData(ShowMessageResult.No, true, 0)]
+        [InlineData(ShowMessageResult.Cancel, false, 0)]
+        public void Close_ModifiedProject_AsksToSave(ShowMessageResult answer, bool closed, int savedShapes)
+        {
+            var host = ModuleHost.Get();
+            var module = host.NewModule("close" + answer);
+            module.Editor.DrawRectangle(20, 20, 80, 40, true, 0, 0);
+            host.Answer = answer;
+            try
+            {
+                Assert.Equal(closed, module.FileClose());
+            }
+            finally
+            {
+                host.Answer = ShowMessageResult.Yes;
+            }
+            Assert.Single(host.Messages);
+            Assert.Equal(savedShapes, Read(module.FullFilePath).Pages[0].Shapes.Count);
+            if (!closed)
+            {
+                module.EditUndo();
+                Assert.True(module.FileClose());
+            }
+        }
+
+        /// <summary>
+        /// Save writes the project with a new version; Save As writes a copy where the dialog
+        /// says, while the tab keeps the original file and its identity.
+        /// </summary>
+        [AvaloniaFact]
+        public void SaveAndSaveAs()
+        {
+            var host = ModuleHost.Get();
+            var module = host.NewModule("save");
+            var document = module.Document;
+            uint version = document.VersionId;
+            module.Editor.DrawRectangle(20, 20, 80, 40, true, 0, 0);
+            Assert.True(module.FileSaveCanExecute());
+
+            Assert.True(module.FileSave());
+            Assert.False(module.FileSaveCanExecute());
+            Assert.Equal(version + 1, document.VersionId);
+            var saved = Read(module.FullFilePath);
+            Assert.Equal((document.UniqueId, version + 1, 1), (saved.UniqueId, saved.VersionId, saved.Pages[0].Shapes.Count));
+
+            string copy = Path.Combine(host.Folder, "sub", "save-copy.dlgx");
+            Directory.CreateDirectory(Path.GetDirectoryName(copy));
+            host.Files.Enqueue(copy);
+            Assert.True(module.FileSaveAs());
+            Assert.Equal(Path.Combine(host.Folder, "save.dlgx"), module.FullFilePath);
+            Assert.Equal((version + 1, "save"), (document.VersionId, module.Title));
+            var written = Read(copy);
+            Assert.NotEqual(document.UniqueId, written.UniqueId);
+            Assert.Single(written.Pages[0].Shapes);
+            Assert.Equal(Path.GetDirectoryName(copy), ZalbeVik.Module.Module.Settings.SaveAsPath);
             module.FileClose();
         }
     }
