@@ -10,6 +10,11 @@ using ZalbeVik.Module;
 using ZalbeVik.Module.Views;
 using ZalbeVik.Tests.DOM;
 
+// The module is one static instance that every test class shares through ModuleHost, and the
+// async tests yield the one UI thread at their awaits: classes run in parallel would step into
+// each other's dialog answers and messages.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace ZalbeVik.Tests.Module
 {
     /// <summary>

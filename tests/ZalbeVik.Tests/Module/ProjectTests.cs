@@ -80,6 +80,32 @@ namespace ZalbeVik.Tests.Module
             module.FileClose();
         }
 
+        /// <summary>
+        /// Start-up with the manifest file gone: a *.cfg dialog asks for one (Cancel stops the
+        /// start-up, a chosen file is kept); no manifest path at all stops it with an error.
+        /// </summary>
+        [AvaloniaFact]
+        public void Initialize_MissingManifest_AsksForOne()
+        {
+            var host = ModuleHost.Get();
+            var settings = ZalbeVik.Module.Module.Settings;
+            try
+            {
+                settings.ManifestFile = Path.Combine(host.Folder, "gone.cfg");
+                Assert.False(ZalbeVik.Module.Module.Initialize(host, host.Home));
+                host.Files.Enqueue(ModuleHost.ManifestFile);
+                Assert.True(ZalbeVik.Module.Module.Initialize(host, host.Home));
+                Assert.Equal(ModuleHost.ManifestFile, settings.ManifestFile);
+
+                settings.ManifestFile = "";
+                Assert.ThrowsAny<Exception>(() => ZalbeVik.Module.Module.Initialize(host, host.Home));
+            }
+            finally
+            {
+                settings.ManifestFile = ModuleHost.ManifestFile;
+            }
+        }
+
         private static Document Read(string file)
         {
             using (var storage = JsonStorage.CreateExisting(file, null, TypeStoragePresentation.GetStoragePresentation(file)))
