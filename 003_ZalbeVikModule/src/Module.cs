@@ -760,8 +760,6 @@ namespace ZalbeVik.Module
 
                 this.StopDebuging();
 
-                this.storage.Close();
-
                 while (this.ChildModules.Count > 0)
                 {
                     Module module = this.ChildModules[this.ChildModules.Count - 1];
@@ -776,6 +774,8 @@ namespace ZalbeVik.Module
                     }
                 }
 
+                // Closed after the template tabs, which save through it.
+                this.storage.Close();
                 Module.modules.Remove(this);
             }
 

@@ -313,6 +313,27 @@ namespace ZalbeVik.Tests.Module
         }
 
         /// <summary>
+        /// Closing a project closes its template tabs too: a template changed since the last save
+        /// asks, and Yes writes it into the project file.
+        /// </summary>
+        [AvaloniaFact]
+        public async Task Close_SavesAChangedTemplateTab()
+        {
+            var host = ModuleHost.Get();
+            var module = host.NewModule("closetemplate");
+            await host.PanelModel<MacroTypeViewModel>().CreateMacroTemplateCommand.Execute();
+            Assert.True(module.FileSave());
+            var template = Assert.Single(module.ChildModules);
+            template.Editor.DrawRectangle(20, 20, 80, 40, true, 0, 0);
+
+            Assert.True(module.FileClose());
+
+            Assert.Single(host.Messages);
+            Assert.Empty(module.ChildModules);
+            Assert.Single(Read(module.FullFilePath).MacroTemplDocuments.Single().Pages[0].Shapes);
+        }
+
+        /// <summary>
         /// Save writes the project with a new version; Save As writes a copy where the dialog
         /// says, while the tab keeps the original file and its identity.
         /// </summary>
