@@ -816,6 +816,10 @@ namespace ZalbeVik.Module
 
         public bool FileSaveAs()
         {
+            // A template tab's copy is a copy of its project, as its Save saves the project.
+            if (this.MainModule != null)
+                return this.MainModule.FileSaveAs();
+
             var path = Module.Settings.SaveAsPath;
             var filename = Module.Shell.DialogService.SaveFile(path, string.Empty,
                 string.Format(ZalbeVik.Module.Culture.Strings.AppFilesTemplate, Module.DIADEM_FILE_EXTENSION));

@@ -335,10 +335,11 @@ namespace ZalbeVik.Tests.Module
 
         /// <summary>
         /// Save writes the project with a new version; Save As writes a copy where the dialog
-        /// says, while the tab keeps the original file and its identity.
+        /// says, while the tab keeps the original file and its identity; a template tab's Save As
+        /// copies its project.
         /// </summary>
         [AvaloniaFact]
-        public void SaveAndSaveAs()
+        public async Task SaveAndSaveAs()
         {
             var host = ModuleHost.Get();
             var module = host.NewModule("save");
@@ -363,6 +364,15 @@ namespace ZalbeVik.Tests.Module
             Assert.NotEqual(document.UniqueId, written.UniqueId);
             Assert.Single(written.Pages[0].Shapes);
             Assert.Equal(Path.GetDirectoryName(copy), ZalbeVik.Module.Module.Settings.SaveAsPath);
+
+            // From a template tab, Save As writes a copy of its project too.
+            await host.PanelModel<MacroTypeViewModel>().CreateMacroTemplateCommand.Execute();
+            string fromTemplate = Path.Combine(host.Folder, "save-template.dlgx");
+            host.Files.Enqueue(fromTemplate);
+            Assert.True(Assert.Single(module.ChildModules).FileSaveAs());
+            written = Read(fromTemplate);
+            Assert.Single(written.Pages[0].Shapes);
+            Assert.Single(written.MacroTemplDocuments);
             module.FileClose();
         }
     }
