@@ -63,6 +63,43 @@ namespace ZalbeVik.Tests.Module
         }
 
         /// <summary>
+        /// Copy takes a link only with both its blocks: the pair and its link pasted bring a new
+        /// link between the copies; one block with the link brings none.
+        /// </summary>
+        [AvaloniaFact]
+        public void CopyPaste_LinkOnlyWithBothEnds()
+        {
+            var host = ModuleHost.Get();
+            var module = host.NewModule("copylink");
+            var editor = module.Editor;
+            AddBlock(module, "Task", 20);
+            var a = AddBlock(module, "AND", 150);
+            var output = editor.AddOutput(new ConnectionPoint(a, a.UnitType.TemplOutputs[0]));
+            var b = AddBlock(module, "AND", 300);
+            var input = editor.AddInput(new ConnectionPoint(b, b.UnitType.TemplInputs[0]));
+            var conn = editor.DrawConnector(output, input, null);
+            var links = module.Document.Chain.Associations;
+            Assert.Single(links);
+
+            module.Editor.SelectShapes(module.Editor.ActivePage.Shapes.Where(s => s == conn || s.Data == a || s.Data == b).ToArray());
+            module.EditCopy();
+            module.EditPaste();
+            Assert.Equal(5, module.Document.Chain.Tags.Count);
+            var link = links[1];
+            Assert.DoesNotContain(link.Source, new[] { a, b });
+            Assert.DoesNotContain(link.Destination, new[] { a, b });
+            Assert.Contains(module.Editor.ActivePage.Shapes, s => s != conn && s.Data == link);
+
+            module.Editor.SelectShapes(module.Editor.ActivePage.Shapes.Where(s => s == conn || s.Data == a).ToArray());
+            module.EditCopy();
+            module.EditPaste();
+            Assert.Equal(6, module.Document.Chain.Tags.Count);
+            Assert.Equal(2, links.Count);
+            Assert.Empty(host.Messages);
+            module.FileClose();
+        }
+
+        /// <summary>
         /// Delete of a Task whose number another block uses asks OK/Cancel (Cancel keeps it); the
         /// last Task while other blocks remain stays, with an error in the log. Undo and Redo
         /// follow; Select all takes every top-level shape.
