@@ -89,12 +89,15 @@ namespace ZalbeVik.Tests.Module
             Assert.DoesNotContain(link.Source, new[] { a, b });
             Assert.DoesNotContain(link.Destination, new[] { a, b });
             Assert.Contains(module.Editor.ActivePage.Shapes, s => s != conn && s.Data == link);
+            module.EditPaste();
+            Assert.Equal((7, 3), (module.Document.Chain.Tags.Count, links.Count));
+            Assert.Equal(7, module.Document.Chain.Tags.Select(t => t.ID).Distinct().Count());
 
             module.Editor.SelectShapes(module.Editor.ActivePage.Shapes.Where(s => s == conn || s.Data == a).ToArray());
             module.EditCopy();
             module.EditPaste();
-            Assert.Equal(6, module.Document.Chain.Tags.Count);
-            Assert.Equal(2, links.Count);
+            Assert.Equal(8, module.Document.Chain.Tags.Count);
+            Assert.Equal(3, links.Count);
             Assert.Empty(host.Messages);
             module.FileClose();
         }
