@@ -760,8 +760,6 @@ namespace ZalbeVik.Module
 
                 this.StopDebuging();
 
-                this.storage.Close();
-
                 while (this.ChildModules.Count > 0)
                 {
                     Module module = this.ChildModules[this.ChildModules.Count - 1];
@@ -776,6 +774,8 @@ namespace ZalbeVik.Module
                     }
                 }
 
+                // Closed after the template tabs, which save through it.
+                this.storage.Close();
                 Module.modules.Remove(this);
             }
 
@@ -816,6 +816,10 @@ namespace ZalbeVik.Module
 
         public bool FileSaveAs()
         {
+            // A template tab's copy is a copy of its project, as its Save saves the project.
+            if (this.MainModule != null)
+                return this.MainModule.FileSaveAs();
+
             var path = Module.Settings.SaveAsPath;
             var filename = Module.Shell.DialogService.SaveFile(path, string.Empty,
                 string.Format(ZalbeVik.Module.Culture.Strings.AppFilesTemplate, Module.DIADEM_FILE_EXTENSION));
@@ -930,7 +934,7 @@ namespace ZalbeVik.Module
                 stream.Position = 0;
 
                 SKEncodedImageFormat format = SKEncodedImageFormat.Png;
-                if (System.IO.Path.GetExtension(filename) == String.Format(".{0}", Module.JPG_FORMAT_EXTENSION))
+                if (string.Equals(System.IO.Path.GetExtension(filename), String.Format(".{0}", Module.JPG_FORMAT_EXTENSION), StringComparison.OrdinalIgnoreCase))
                     format = SKEncodedImageFormat.Jpeg;
 
                 if (format != SKEncodedImageFormat.Png)

@@ -10,6 +10,11 @@ using ZalbeVik.Module;
 using ZalbeVik.Module.Views;
 using ZalbeVik.Tests.DOM;
 
+// The module is one static instance that every test class shares through ModuleHost, and the
+// async tests yield the one UI thread at their awaits: classes run in parallel would step into
+// each other's dialog answers and messages.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace ZalbeVik.Tests.Module
 {
     /// <summary>
@@ -99,7 +104,10 @@ namespace ZalbeVik.Tests.Module
 
         public void UpdateTitleModule(IModule module) { }
 
-        public void SaveSettings() { }
+        /// <summary>How many times the module asked the shell to save the settings.</summary>
+        public int SettingsSaved { get; private set; }
+
+        public void SaveSettings() => SettingsSaved++;
 
         public bool IsLoadedModule(IModule module) => Loaded.Contains(module);
 
