@@ -458,8 +458,8 @@ namespace Drawio
         }
 
         /// <summary>
-        /// Hit-tests the four corners of a HitTestLimit square centred on (x, y) and returns the
-        /// first matching model shape, or null. With no type filter, shapes whose Selectable is
+        /// Hit-tests (x, y), a cross of HitTestLimit around it and the four corners of that square,
+        /// and returns the first matching model shape, or null. With no type filter, shapes whose Selectable is
         /// false are skipped. With a filter the runtime type must match exactly, so subclasses do
         /// not match. Example: (100, 50) probes (97, 47), (103, 47), (103, 53) and (97, 53).
         /// </summary>
@@ -473,6 +473,16 @@ namespace Drawio
             double ht = System.Math.Round(y + HitTestLimit / 2);
 
             List<Avalonia.Point> points = new List<Avalonia.Point>();
+            // The point itself and a cross around it come first, nearest first, so a thin line
+            // (a jack stub) is hit on it and under a label drawn just beside it.
+            points.Add(new Avalonia.Point(x, y));
+            for (int d = 1; d <= HitTestLimit / 2; d++)
+            {
+                points.Add(new Avalonia.Point(x, y - d));
+                points.Add(new Avalonia.Point(x, y + d));
+                points.Add(new Avalonia.Point(x - d, y));
+                points.Add(new Avalonia.Point(x + d, y));
+            }
             points.Add(new Avalonia.Point(ox, oy));
             points.Add(new Avalonia.Point(wh, oy));
             points.Add(new Avalonia.Point(wh, ht));
