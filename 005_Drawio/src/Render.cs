@@ -489,31 +489,20 @@ namespace Drawio
             points.Add(new Avalonia.Point(ox, ht));
             foreach (var item in points)
             {
-                if (canvas.InputHitTest(item) is InputElement xx)
+                // Every element at the point counts, top first, so a shape that does not count
+                // there (a jack's label over its stub) does not hide the one beneath it. Only
+                // visuals whose DataContext is a model shape count.
+                foreach (var element in canvas.GetInputElementsAt(item))
                 {
-                    // Only visuals whose DataContext is a model shape count; other controls hit by
-                    // the probe are ignored.
-                    if (xx.DataContext is Shape s)
+                    if (element is InputElement xx && xx.DataContext is Shape s
+                        && (testedShape == null ? s.Selectable : s.GetType() == testedShape))
                     {
-                        if (testedShape == null)
-                        {
-                            if (!s.Selectable)
-                            {
-                                continue;
-                            }
-                            shape = s;
-                            break;
-                        }
-                        else
-                        {
-                            if (s.GetType() == testedShape)
-                            {
-                                shape = s;
-                                break;
-                            }
-                        }
+                        shape = s;
+                        break;
                     }
                 }
+                if (shape != null)
+                    break;
             }
 
             return shape;

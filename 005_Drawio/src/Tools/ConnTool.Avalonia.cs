@@ -125,7 +125,8 @@ namespace Drawio.Tools
             {
                 if(!captured || beginJack == null)
                     return;
-                var sh = render.GetShapeFromPoint(x, y);
+                // A jack under the pointer wins over its label drawn over it.
+                var sh = render.GetShapeFromPoint(x, y, typeof(JackShape)) ?? render.GetShapeFromPoint(x, y);
                 bool b = false;
                 if(beginJack.conns != null)
                 {
@@ -478,6 +479,16 @@ namespace Drawio.Tools
         /// <summary>
         /// Hide an aim rectangle while moving
         /// </summary>
+        /// <summary>
+        /// The aim left over a jack goes with the tool.
+        /// </summary>
+        public override void Deactivate()
+        {
+            base.Deactivate();
+            aimVisible = false;
+            HideAim();
+        }
+
         public void HideAim()
         {
             if(canvas.Children.Contains(aim))
