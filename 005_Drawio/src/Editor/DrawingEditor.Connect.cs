@@ -49,6 +49,9 @@ namespace Drawio
         /// </summary>
         public ConnectorCommand MakeConnectorCommand(JackShape src, JackShape dst, ConnectorType type, TargetConnector tc)
         {
+            // The source is the output side, whichever jack the drag began at.
+            if (src.side == JackSide.Left && dst.side != JackSide.Left)
+                (src, dst) = (dst, src);
             var page = activePage;
             var conn = new ConnShape { srcJack = src, dstJack = dst, Type = type, Pen = ActivePen.Clone(), Fill = ActiveFill.Clone() };
             var prev = selected.ToList();

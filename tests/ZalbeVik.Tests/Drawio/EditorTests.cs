@@ -1,9 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Avalonia.Headless.XUnit;
 using Drawio;
 using Drawio.Shapes;
+using IxmeDex.Core;
+using IxmeDex.DbAccess;
 using Xunit;
+using ZalbeVik.Module.ViewModels;
+using ZalbeVik.Tests.Module;
 
 namespace ZalbeVik.Tests.Drawio
 {
@@ -363,6 +368,49 @@ namespace ZalbeVik.Tests.Drawio
             Assert.Same(target, page.Shapes[2]);
             Assert.Same(target, jack.Parent);
             Assert.Equal("tag", target.Data);
+        }
+
+        /// <summary>
+        /// In a project a link dragged from an input runs from the output all the same (the hub of
+        /// a branch sits on the output's routes); an input that replaces a parameter asks first:
+        /// No makes no link, Yes drops the parameter with the link made.
+        /// </summary>
+        [AvaloniaFact]
+        public void ProjectLinkRunsFromTheOutputAndDropsTheExcludedParameterOnYes()
+        {
+            var host = ModuleHost.Get();
+            var module = host.NewModule("links");
+            var editor = module.Editor;
+            var units = host.PanelModel<UnitViewModel>();
+            var types = editor.GetTagTypes();
+            JackShape Block(double x, double y, string label, bool output)
+            {
+                editor.DrawRectangle(x, y, 80, 40, true, 0, 0);
+                editor.CreateUnit(types.First(t => t.Label == label));
+                (output ? units.Outputs.First() : units.Inputs.Last()).Checked = true;
+                return editor.ActivePage.Shapes.OfType<JackShape>().Last();
+            }
+            editor.DrawRectangle(20, 400, 80, 40, true, 0, 0);
+            editor.CreateUnit(types.First(t => t.Num == 111));
+            var source = Block(20, 20, "AI", true);
+            var gtB = Block(300, 20, "GT", false);
+            var gt = (GenericTag)gtB.Parent.Data;
+            editor.DrawRectangle(300, 200, 80, 40, true, 0, 0);
+            editor.CreateUnit(types.First(t => t.Label == "GT"));
+            units.Inputs.First().Checked = true;
+            var other = editor.ActivePage.Shapes.OfType<JackShape>().Last();
+
+            var first = editor.DrawConnector(other, source, null);
+            Assert.Same(source, first.srcJack);
+            host.Answer = ShowMessageResult.No;
+            Assert.Null(editor.DrawConnector(gtB, source, new TargetConnector { Conn = first, X = 200, Y = 40 }));
+            Assert.Contains(editor.Document.Chain.Parameters, p => p.Tag == gt && p.TemplProperty.Label == "B");
+            host.Answer = ShowMessageResult.Yes;
+            var second = editor.DrawConnector(gtB, source, new TargetConnector { Conn = first, X = 200, Y = 40 });
+            Assert.Same(source, second.srcJack);
+            Assert.DoesNotContain(editor.Document.Chain.Parameters, p => p.Tag == gt && p.TemplProperty.Label == "B");
+            Assert.Equal(new[] { first, second }, source.conns);
+            module.FileClose();
         }
     }
 }
