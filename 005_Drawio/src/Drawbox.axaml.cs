@@ -366,12 +366,10 @@ namespace Drawio
                 Scale -= 0.25;
             }
 
-            // All three canvases get the same transform so the grid, the drawing and the mouse
-            // coordinates stay aligned.
-            gridCanvas.RenderTransform
-                = renderCanvas.RenderTransform
-                = markerCanvas.RenderTransform
-                = new ScaleTransform(Scale, Scale);
+            // The three canvases are scaled together, from the page's top-left corner, so the grid,
+            // the drawing and the mouse coordinates stay aligned; as a layout transform the scale
+            // also sizes the scrolled area.
+            this.FindControl<LayoutTransformControl>("zoom").LayoutTransform = new ScaleTransform(Scale, Scale);
 
             // The scale is reported as a whole percent.
             OnScaleChanged?.Invoke(this, (int)(Scale * 100));

@@ -121,6 +121,45 @@ namespace ZalbeVik.Tests.Drawio
             Assert.Empty(output.conns);
             Assert.Equal(page.Shapes.Count, box.ImageCanvas.Children.Count);
         }
+        /// <summary>
+        /// Ctrl+wheel zooms from the page's top-left corner in 25 % steps between 25 and 500 %,
+        /// and the scrolled area follows; the grid is drawn as dots or lines, or not at all; with
+        /// snap on a drawn shape lands on the grid.
+        /// </summary>
+        [AvaloniaFact]
+        public void ZoomGridAndSnap()
+        {
+            var (editor, box, page) = Open();
+            var window = (Window)box.GetVisualRoot();
+            var zoom = box.FindControl<LayoutTransformControl>("zoom");
+            int reported = 0;
+            box.OnScaleChanged += (s, percent) => reported = percent;
+            for (int i = 0; i < 3; i++)
+                window.MouseWheel(new Avalonia.Point(300, 300), new Avalonia.Vector(0, 1), RawInputModifiers.Control);
+            Settle(box);
+            Assert.Equal((1.75, 175), (box.Scale, reported));
+            Assert.Equal(new Avalonia.Point(175, 175), Avalonia.VisualExtensions.TranslatePoint(box.ImageCanvas, new Avalonia.Point(100, 100), zoom));
+            Assert.Equal(800 * 1.75, zoom.Bounds.Width);
+            for (int i = 0; i < 10; i++)
+                window.MouseWheel(new Avalonia.Point(300, 300), new Avalonia.Vector(0, -1), RawInputModifiers.Control);
+            Assert.Equal(0.25, box.Scale);
+
+            var grid = box.FindControl<Canvas>("GridCanvas");
+            box.GridVisible = false;
+            int bare = grid.Children.Count;
+            box.GridVisible = true;
+            box.GridStyle = GridStyle.Dot;
+            int dots = grid.Children.Count;
+            box.GridStyle = GridStyle.Line;
+            Assert.True(bare < dots && dots < grid.Children.Count);
+
+            box.SnapToGrid = true;
+            editor.Unselect();
+            box.Driver.DrawTool = DrawTool.Rectangle;
+            Drag(box, 103, 104, 151, 139);
+            var rect = page.Shapes.Single();
+            Assert.Equal((0.0, 0.0), (rect.X % 10, rect.Y % 10));
+        }
         [AvaloniaFact]
         public void PickersChangeTheSelectedShapes()
         {
