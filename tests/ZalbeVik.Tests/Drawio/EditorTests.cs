@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reactive.Linq;
 using Avalonia.Headless.XUnit;
 using Drawio;
 using Drawio.Shapes;
@@ -410,6 +411,50 @@ namespace ZalbeVik.Tests.Drawio
             Assert.Same(source, second.srcJack);
             Assert.DoesNotContain(editor.Document.Chain.Parameters, p => p.Tag == gt && p.TemplProperty.Label == "B");
             Assert.Equal(new[] { first, second }, source.conns);
+            module.FileClose();
+        }
+
+        /// <summary>
+        /// The document toolbar of a project: a page added as "Page N" sized like the first,
+        /// renamed in the page box (blank or a taken name refused) and deleted; a shape holding a
+        /// block is not grouped; a shape's outline taken and pulled onto a block keeps the block.
+        /// </summary>
+        [AvaloniaFact]
+        public void ProjectToolbarPagesGroupingAndOutline()
+        {
+            var host = ModuleHost.Get();
+            var module = host.NewModule("toolbar");
+            var editor = module.Editor;
+            var doc = ((ZalbeVik.Module.Views.DocView)module.Content).ViewModel;
+            var first = editor.drawing.Pages[0];
+            doc.AddPageCommand.Execute().Subscribe();
+            var added = editor.drawing.Pages[1];
+            Assert.Equal(("Page 2", first.Width, first.Height), (added.Name, added.Width, added.Height));
+            doc.SelectedPage = doc.Pages[1];
+            foreach (var name in new[] { " ", first.Name, "Main" })
+            {
+                doc.PageText = name;
+                doc.RenamePage();
+            }
+            Assert.Equal(("Main", "Main"), (added.Name, doc.SelectedPage.PageSummary));
+            doc.DeletePageCommand.Execute().Subscribe();
+            Assert.Equal(new[] { first }, editor.drawing.Pages);
+
+            editor.DrawRectangle(20, 20, 80, 40, true, 0, 0);
+            editor.CreateUnit(editor.GetTagTypes().First(t => t.Num == 111));
+            var block = editor.Selected.Single();
+            var tag = block.Data;
+            editor.DrawEllipse(200, 20, 40, 40, true);
+            editor.SelectAll();
+            Assert.False(editor.GroupSelectedCanExecute);
+            editor.SelectShape(editor.ActivePage.Shapes.OfType<ElliShape>().Single());
+            editor.TakeShape();
+            editor.SelectShape(block);
+            Assert.True(editor.PullShapeCanExecute);
+            editor.PullShape();
+            var pulled = editor.ActivePage.Shapes.Single(s => s.Data == tag);
+            Assert.Equal((20.0, 20.0, 80.0, 40.0), (pulled.X, pulled.Y, pulled.Width, pulled.Height));
+            Assert.IsType<ElliShape>(pulled);
             module.FileClose();
         }
     }
