@@ -253,6 +253,8 @@ namespace Drawio
                 {
                     SetSelection(done ? new List<Shape> { group } : items);
                     RaiseShapesGrouped(new ShapeEventArgs { Shape = group, Executed = done, PrevSelected = items });
+                    // The panels follow the new selection.
+                    RaiseSelected();
                 }));
         }
 
@@ -277,6 +279,8 @@ namespace Drawio
                 {
                     SetSelection(done ? items : new List<Shape> { group });
                     RaiseShapesUngrouped(new ShapeEventArgs { Shape = group, Executed = done, PrevSelected = done ? new List<Shape> { group } : items });
+                    // The panels follow the new selection.
+                    RaiseSelected();
                 }));
         }
         #endregion

@@ -312,8 +312,11 @@ namespace ZalbeVik.Tests.Drawio
             editor.SelectShapes(items.ToArray());
             Assert.True(editor.GroupSelectedCanExecute);
 
+            IList<Shape> told = null;
+            editor.OnSelected += (s, e) => told = e.Selected;
             editor.GroupSelected();
             var group = Assert.IsType<GroupShape>(Assert.Single(editor.Selected));
+            Assert.Equal(new Shape[] { group }, told);
             Assert.All(items, s => Assert.Same(group, s.Group));
             editor.RotateSelected(group, 90);
             editor.UngroupSelected();
