@@ -98,7 +98,9 @@ namespace Drawio
         /// </summary>
         public void SizeSelected(int id, double dx, double dy)
         {
-            if (selected.Count == 0 || (dx == 0 && dy == 0))
+            // A connector has no frame to resize: its dragged segment is already committed
+            // (ModifyConnector) when the driver finishes the drag here.
+            if (selected.Count == 0 || (dx == 0 && dy == 0) || selected.All(s => s is ConnShape))
                 return;
             var roots = selected.ToList();
             var changed = new List<Shape>();

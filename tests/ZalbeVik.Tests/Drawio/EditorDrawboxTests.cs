@@ -160,6 +160,25 @@ namespace ZalbeVik.Tests.Drawio
             var rect = page.Shapes.Single();
             Assert.Equal((0.0, 0.0), (rect.X % 10, rect.Y % 10));
         }
+        /// <summary>
+        /// A connector's segment dragged by its handle takes the new route as one step.
+        /// </summary>
+        [AvaloniaFact]
+        public void ConnectorSegmentDraggedByItsHandle()
+        {
+            var (editor, box, page) = Open();
+            editor.DrawRectangle(100, 100, 60, 60, true, 0, 0);
+            var output = editor.AddOutput("out", null, "add output");
+            editor.DrawRectangle(400, 100, 60, 60, true, 0, 0);
+            var input = editor.AddInput("in", null, "add input");
+            var conn = editor.DrawConnector(output, input, null);
+            box.Driver.DrawTool = DrawTool.Select;
+            editor.SelectShape(conn);
+            Drag(box, 280, 110, 280, 150);
+            Assert.Equal(new[] { (180.0, 110.0), (180.0, 150.0), (380.0, 150.0), (380.0, 110.0) }, conn.points.Select(p => (p.x, p.y)));
+            editor.Undo(1);
+            Assert.Equal(new[] { (180.0, 110.0), (380.0, 110.0) }, conn.points.Select(p => (p.x, p.y)));
+        }
         [AvaloniaFact]
         public void PickersChangeTheSelectedShapes()
         {
