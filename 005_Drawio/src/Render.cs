@@ -458,8 +458,8 @@ namespace Drawio
         }
 
         /// <summary>
-        /// Hit-tests the four corners of a HitTestLimit square centred on (x, y) and returns the
-        /// first matching model shape, or null. With no type filter, shapes whose Selectable is
+        /// Hit-tests (x, y), a cross of HitTestLimit around it and the four corners of that square,
+        /// and returns the first matching model shape, or null. With no type filter, shapes whose Selectable is
         /// false are skipped. With a filter the runtime type must match exactly, so subclasses do
         /// not match. Example: (100, 50) probes (97, 47), (103, 47), (103, 53) and (97, 53).
         /// </summary>
@@ -473,37 +473,36 @@ namespace Drawio
             double ht = System.Math.Round(y + HitTestLimit / 2);
 
             List<Avalonia.Point> points = new List<Avalonia.Point>();
+            // The point itself and a cross around it come first, nearest first, so a thin line
+            // (a jack stub) is hit on it and under a label drawn just beside it.
+            points.Add(new Avalonia.Point(x, y));
+            for (int d = 1; d <= HitTestLimit / 2; d++)
+            {
+                points.Add(new Avalonia.Point(x, y - d));
+                points.Add(new Avalonia.Point(x, y + d));
+                points.Add(new Avalonia.Point(x - d, y));
+                points.Add(new Avalonia.Point(x + d, y));
+            }
             points.Add(new Avalonia.Point(ox, oy));
             points.Add(new Avalonia.Point(wh, oy));
             points.Add(new Avalonia.Point(wh, ht));
             points.Add(new Avalonia.Point(ox, ht));
             foreach (var item in points)
             {
-                if (canvas.InputHitTest(item) is InputElement xx)
+                // Every element at the point counts, top first, so a shape that does not count
+                // there (a jack's label over its stub) does not hide the one beneath it. Only
+                // visuals whose DataContext is a model shape count.
+                foreach (var element in canvas.GetInputElementsAt(item))
                 {
-                    // Only visuals whose DataContext is a model shape count; other controls hit by
-                    // the probe are ignored.
-                    if (xx.DataContext is Shape s)
+                    if (element is InputElement xx && xx.DataContext is Shape s
+                        && (testedShape == null ? s.Selectable : s.GetType() == testedShape))
                     {
-                        if (testedShape == null)
-                        {
-                            if (!s.Selectable)
-                            {
-                                continue;
-                            }
-                            shape = s;
-                            break;
-                        }
-                        else
-                        {
-                            if (s.GetType() == testedShape)
-                            {
-                                shape = s;
-                                break;
-                            }
-                        }
+                        shape = s;
+                        break;
                     }
                 }
+                if (shape != null)
+                    break;
             }
 
             return shape;

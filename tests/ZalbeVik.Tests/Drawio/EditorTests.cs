@@ -1,9 +1,15 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reactive.Linq;
+using Avalonia.Headless.XUnit;
 using Drawio;
 using Drawio.Shapes;
+using IxmeDex.Core;
+using IxmeDex.DbAccess;
 using Xunit;
+using ZalbeVik.Module.ViewModels;
+using ZalbeVik.Tests.Module;
 
 namespace ZalbeVik.Tests.Drawio
 {
@@ -306,8 +312,11 @@ namespace ZalbeVik.Tests.Drawio
             editor.SelectShapes(items.ToArray());
             Assert.True(editor.GroupSelectedCanExecute);
 
+            IList<Shape> told = null;
+            editor.OnSelected += (s, e) => told = e.Selected;
             editor.GroupSelected();
             var group = Assert.IsType<GroupShape>(Assert.Single(editor.Selected));
+            Assert.Equal(new Shape[] { group }, told);
             Assert.All(items, s => Assert.Same(group, s.Group));
             editor.RotateSelected(group, 90);
             editor.UngroupSelected();
@@ -363,6 +372,93 @@ namespace ZalbeVik.Tests.Drawio
             Assert.Same(target, page.Shapes[2]);
             Assert.Same(target, jack.Parent);
             Assert.Equal("tag", target.Data);
+        }
+
+        /// <summary>
+        /// In a project a link dragged from an input runs from the output all the same (the hub of
+        /// a branch sits on the output's routes); an input that replaces a parameter asks first:
+        /// No makes no link, Yes drops the parameter with the link made.
+        /// </summary>
+        [AvaloniaFact]
+        public void ProjectLinkRunsFromTheOutputAndDropsTheExcludedParameterOnYes()
+        {
+            var host = ModuleHost.Get();
+            var module = host.NewModule("links");
+            var editor = module.Editor;
+            var units = host.PanelModel<UnitViewModel>();
+            var types = editor.GetTagTypes();
+            JackShape Block(double x, double y, string label, bool output)
+            {
+                editor.DrawRectangle(x, y, 80, 40, true, 0, 0);
+                editor.CreateUnit(types.First(t => t.Label == label));
+                (output ? units.Outputs.First() : units.Inputs.Last()).Checked = true;
+                return editor.ActivePage.Shapes.OfType<JackShape>().Last();
+            }
+            editor.DrawRectangle(20, 400, 80, 40, true, 0, 0);
+            editor.CreateUnit(types.First(t => t.Num == 111));
+            var source = Block(20, 20, "AI", true);
+            var gtB = Block(300, 20, "GT", false);
+            var gt = (GenericTag)gtB.Parent.Data;
+            editor.DrawRectangle(300, 200, 80, 40, true, 0, 0);
+            editor.CreateUnit(types.First(t => t.Label == "GT"));
+            units.Inputs.First().Checked = true;
+            var other = editor.ActivePage.Shapes.OfType<JackShape>().Last();
+
+            var first = editor.DrawConnector(other, source, null);
+            Assert.Same(source, first.srcJack);
+            host.Answer = ShowMessageResult.No;
+            Assert.Null(editor.DrawConnector(gtB, source, new TargetConnector { Conn = first, X = 200, Y = 40 }));
+            Assert.Contains(editor.Document.Chain.Parameters, p => p.Tag == gt && p.TemplProperty.Label == "B");
+            host.Answer = ShowMessageResult.Yes;
+            var second = editor.DrawConnector(gtB, source, new TargetConnector { Conn = first, X = 200, Y = 40 });
+            Assert.Same(source, second.srcJack);
+            Assert.DoesNotContain(editor.Document.Chain.Parameters, p => p.Tag == gt && p.TemplProperty.Label == "B");
+            Assert.Equal(new[] { first, second }, source.conns);
+            module.FileClose();
+        }
+
+        /// <summary>
+        /// The document toolbar of a project: a page added as "Page N" sized like the first,
+        /// renamed in the page box (blank or a taken name refused) and deleted; a shape holding a
+        /// block is not grouped; a shape's outline taken and pulled onto a block keeps the block.
+        /// </summary>
+        [AvaloniaFact]
+        public void ProjectToolbarPagesGroupingAndOutline()
+        {
+            var host = ModuleHost.Get();
+            var module = host.NewModule("toolbar");
+            var editor = module.Editor;
+            var doc = ((ZalbeVik.Module.Views.DocView)module.Content).ViewModel;
+            var first = editor.drawing.Pages[0];
+            doc.AddPageCommand.Execute().Subscribe();
+            var added = editor.drawing.Pages[1];
+            Assert.Equal(("Page 2", first.Width, first.Height), (added.Name, added.Width, added.Height));
+            doc.SelectedPage = doc.Pages[1];
+            foreach (var name in new[] { " ", first.Name, "Main" })
+            {
+                doc.PageText = name;
+                doc.RenamePage();
+            }
+            Assert.Equal(("Main", "Main"), (added.Name, doc.SelectedPage.PageSummary));
+            doc.DeletePageCommand.Execute().Subscribe();
+            Assert.Equal(new[] { first }, editor.drawing.Pages);
+
+            editor.DrawRectangle(20, 20, 80, 40, true, 0, 0);
+            editor.CreateUnit(editor.GetTagTypes().First(t => t.Num == 111));
+            var block = editor.Selected.Single();
+            var tag = block.Data;
+            editor.DrawEllipse(200, 20, 40, 40, true);
+            editor.SelectAll();
+            Assert.False(editor.GroupSelectedCanExecute);
+            editor.SelectShape(editor.ActivePage.Shapes.OfType<ElliShape>().Single());
+            editor.TakeShape();
+            editor.SelectShape(block);
+            Assert.True(editor.PullShapeCanExecute);
+            editor.PullShape();
+            var pulled = editor.ActivePage.Shapes.Single(s => s.Data == tag);
+            Assert.Equal((20.0, 20.0, 80.0, 40.0), (pulled.X, pulled.Y, pulled.Width, pulled.Height));
+            Assert.IsType<ElliShape>(pulled);
+            module.FileClose();
         }
     }
 }
