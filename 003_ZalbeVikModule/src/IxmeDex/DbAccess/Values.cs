@@ -96,12 +96,38 @@ namespace IxmeDex.DbAccess
     }
 
     /// <summary>
+    /// IConvertible of a stored value: conversions go to the value it holds, text is its StringValue.
+    /// </summary>
+    public abstract class ConvertibleValue : IConvertible
+    {
+        protected abstract IConvertible Inner { get; }
+
+        public TypeCode GetTypeCode() => TypeCode.Object;
+        public bool ToBoolean(IFormatProvider provider) => Inner.ToBoolean(provider);
+        public byte ToByte(IFormatProvider provider) => Inner.ToByte(provider);
+        public char ToChar(IFormatProvider provider) => Inner.ToChar(provider);
+        public DateTime ToDateTime(IFormatProvider provider) => Inner.ToDateTime(provider);
+        public decimal ToDecimal(IFormatProvider provider) => Inner.ToDecimal(provider);
+        public double ToDouble(IFormatProvider provider) => Inner.ToDouble(provider);
+        public short ToInt16(IFormatProvider provider) => Inner.ToInt16(provider);
+        public int ToInt32(IFormatProvider provider) => Inner.ToInt32(provider);
+        public long ToInt64(IFormatProvider provider) => Inner.ToInt64(provider);
+        public sbyte ToSByte(IFormatProvider provider) => Inner.ToSByte(provider);
+        public float ToSingle(IFormatProvider provider) => Inner.ToSingle(provider);
+        public string ToString(IFormatProvider provider) => ToString();
+        public object ToType(Type conversionType, IFormatProvider provider) => Inner.ToType(conversionType, provider);
+        public ushort ToUInt16(IFormatProvider provider) => Inner.ToUInt16(provider);
+        public uint ToUInt32(IFormatProvider provider) => Inner.ToUInt32(provider);
+        public ulong ToUInt64(IFormatProvider provider) => Inner.ToUInt64(provider);
+    }
+
+    /// <summary>
     /// Value of a constant, kept as its canonical text so that it stores and compares plainly.
     /// Value gives it in its storage type (byte, ushort, uint or string). Stored as an object
     /// (the JsonObject mark keeps Json.NET from writing an IConvertible as a bare string).
     /// </summary>
     [JsonObject]
-    public class ConstantValue : IConvertible
+    public class ConstantValue : ConvertibleValue
     {
         public ConstantValue()
         {
@@ -195,25 +221,7 @@ namespace IxmeDex.DbAccess
 
         public override string ToString() => StringValue;
 
-        private IConvertible Inner => (IConvertible)Value;
-
-        public TypeCode GetTypeCode() => TypeCode.Object;
-        public bool ToBoolean(IFormatProvider provider) => Inner.ToBoolean(provider);
-        public byte ToByte(IFormatProvider provider) => Inner.ToByte(provider);
-        public char ToChar(IFormatProvider provider) => Inner.ToChar(provider);
-        public DateTime ToDateTime(IFormatProvider provider) => Inner.ToDateTime(provider);
-        public decimal ToDecimal(IFormatProvider provider) => Inner.ToDecimal(provider);
-        public double ToDouble(IFormatProvider provider) => Inner.ToDouble(provider);
-        public short ToInt16(IFormatProvider provider) => Inner.ToInt16(provider);
-        public int ToInt32(IFormatProvider provider) => Inner.ToInt32(provider);
-        public long ToInt64(IFormatProvider provider) => Inner.ToInt64(provider);
-        public sbyte ToSByte(IFormatProvider provider) => Inner.ToSByte(provider);
-        public float ToSingle(IFormatProvider provider) => Inner.ToSingle(provider);
-        public string ToString(IFormatProvider provider) => StringValue;
-        public object ToType(Type conversionType, IFormatProvider provider) => Inner.ToType(conversionType, provider);
-        public ushort ToUInt16(IFormatProvider provider) => Inner.ToUInt16(provider);
-        public uint ToUInt32(IFormatProvider provider) => Inner.ToUInt32(provider);
-        public ulong ToUInt64(IFormatProvider provider) => Inner.ToUInt64(provider);
+        protected override IConvertible Inner => (IConvertible)Value;
     }
 
     /// <summary>
@@ -221,7 +229,7 @@ namespace IxmeDex.DbAccess
     /// Kept as canonical invariant text ("5", "2.5"); stored as an object like ConstantValue.
     /// </summary>
     [JsonObject]
-    public class DataValue : IConvertible
+    public class DataValue : ConvertibleValue
     {
         public DataValue()
         {
@@ -251,24 +259,6 @@ namespace IxmeDex.DbAccess
 
         public override string ToString() => StringValue;
 
-        private IConvertible Inner => Value;
-
-        public TypeCode GetTypeCode() => TypeCode.Object;
-        public bool ToBoolean(IFormatProvider provider) => Inner.ToBoolean(provider);
-        public byte ToByte(IFormatProvider provider) => Inner.ToByte(provider);
-        public char ToChar(IFormatProvider provider) => Inner.ToChar(provider);
-        public DateTime ToDateTime(IFormatProvider provider) => Inner.ToDateTime(provider);
-        public decimal ToDecimal(IFormatProvider provider) => Inner.ToDecimal(provider);
-        public double ToDouble(IFormatProvider provider) => Value;
-        public short ToInt16(IFormatProvider provider) => Inner.ToInt16(provider);
-        public int ToInt32(IFormatProvider provider) => Inner.ToInt32(provider);
-        public long ToInt64(IFormatProvider provider) => Inner.ToInt64(provider);
-        public sbyte ToSByte(IFormatProvider provider) => Inner.ToSByte(provider);
-        public float ToSingle(IFormatProvider provider) => Inner.ToSingle(provider);
-        public string ToString(IFormatProvider provider) => StringValue;
-        public object ToType(Type conversionType, IFormatProvider provider) => Inner.ToType(conversionType, provider);
-        public ushort ToUInt16(IFormatProvider provider) => Inner.ToUInt16(provider);
-        public uint ToUInt32(IFormatProvider provider) => Inner.ToUInt32(provider);
-        public ulong ToUInt64(IFormatProvider provider) => Inner.ToUInt64(provider);
+        protected override IConvertible Inner => Value;
     }
 }
