@@ -165,6 +165,22 @@ namespace Drawio
         }
 
         /// <summary>
+        /// Sets X/Y/Width/Height to the extent of the points (none: left as it is), the pin in its middle.
+        /// </summary>
+        protected void FrameTo(List<_Point> points)
+        {
+            if (points == null || points.Count == 0)
+                return;
+            var b = BoundOf(points);
+            X = b.X;
+            Y = b.Y;
+            Width = b.Width;
+            Height = b.Height;
+            PinX = Width / 2;
+            PinY = Height / 2;
+        }
+
+        /// <summary>
         /// True when the page point lies on the shape, within tolerance pixels.
         /// </summary>
         public bool HitTest(double x, double y, double tolerance = 3)

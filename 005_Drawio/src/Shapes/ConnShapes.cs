@@ -187,18 +187,7 @@ namespace Drawio.Shapes
         /// <summary>
         /// Keeps X/Y/Width/Height equal to the extent of the route, the pin in its middle.
         /// </summary>
-        public void UpdateFrame()
-        {
-            if (points == null || points.Count == 0)
-                return;
-            var b = BoundOf(points);
-            X = b.X;
-            Y = b.Y;
-            Width = b.Width;
-            Height = b.Height;
-            PinX = Width / 2;
-            PinY = Height / 2;
-        }
+        public void UpdateFrame() => FrameTo(points);
 
         protected override void OnMoved(double dx, double dy)
         {

@@ -25,18 +25,7 @@ namespace Drawio.Shapes
         public List<_Point> points = new List<_Point>();
         public bool closed;
 
-        public void UpdateFrame()
-        {
-            if (points == null || points.Count == 0)
-                return;
-            var b = BoundOf(points);
-            X = b.X;
-            Y = b.Y;
-            Width = b.Width;
-            Height = b.Height;
-            PinX = Width / 2;
-            PinY = Height / 2;
-        }
+        public void UpdateFrame() => FrameTo(points);
 
         public bool IsHorisontal() => points.Count == 2 && points[0].y == points[1].y;
         public bool IsVertical() => points.Count == 2 && points[0].x == points[1].x;
