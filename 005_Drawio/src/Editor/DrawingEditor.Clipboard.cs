@@ -166,15 +166,7 @@ namespace Drawio
             return PageEdit(sel.Count == 1 ? "Delete shape" : "Delete shapes", () => touched,
                 () =>
                 {
-                    foreach (var s in page.Shapes.Where(delete.Contains))
-                        indexes[s] = page.Shapes.IndexOf(s);
-                    foreach (var c in conns)
-                    {
-                        c.srcJack?.RemoveConnector(c);
-                        c.dstJack?.RemoveConnector(c);
-                        if (c.Hub != null)
-                            c.srcJack?.RemoveHub(c.Hub);
-                    }
+                    Detach(page, delete, conns, indexes);
                     foreach (var s in delete)
                     {
                         if (s.Parent != null && !delete.Contains(s.Parent))
@@ -195,6 +187,22 @@ namespace Drawio
                     foreach (var c in conns.Where(c => c.srcJack != null && !delete.Contains(c.srcJack)))
                         RaiseConnDeleted(c);
                 });
+        }
+
+        /// <summary>
+        /// Notes the page index of each shape to delete and unhooks the connectors to delete from their jacks.
+        /// </summary>
+        private static void Detach(Page page, List<Shape> delete, List<ConnShape> conns, Dictionary<Shape, int> indexes)
+        {
+            foreach (var s in page.Shapes.Where(delete.Contains))
+                indexes[s] = page.Shapes.IndexOf(s);
+            foreach (var c in conns)
+            {
+                c.srcJack?.RemoveConnector(c);
+                c.dstJack?.RemoveConnector(c);
+                if (c.Hub != null)
+                    c.srcJack?.RemoveHub(c.Hub);
+            }
         }
 
         /// <summary>

@@ -273,15 +273,7 @@ namespace Drawio
             PushCommand(PageEdit(cmdTitle, () => touched,
                 () =>
                 {
-                    foreach (var s in page.Shapes.Where(delete.Contains))
-                        indexes[s] = page.Shapes.IndexOf(s);
-                    foreach (var c in conns)
-                    {
-                        c.srcJack?.RemoveConnector(c);
-                        c.dstJack?.RemoveConnector(c);
-                        if (c.Hub != null)
-                            c.srcJack?.RemoveHub(c.Hub);
-                    }
+                    Detach(page, delete, conns, indexes);
                     jack.Parent?.RemoveChild(jack);
                     page.Shapes.RemoveAll(delete.Contains);
                 },
