@@ -1,6 +1,4 @@
-using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
-using IxmeDex.Core;
 
 namespace ZalbeVik.Module.Views
 {
@@ -8,10 +6,8 @@ namespace ZalbeVik.Module.Views
     /// Dockable panel listing the project's macro templates (MacroTypeViewModel) with create, open,
     /// delete and info commands; it exposes itself as the panel body.
     /// </summary>
-    public class MacroTypeView : UserControl, IView
+    public class MacroTypeView : PanelView
     {
-        private bool visible = false;
-
         public MacroTypeView()
         {
             InitializeComponent();
@@ -22,21 +18,6 @@ namespace ZalbeVik.Module.Views
             AvaloniaXamlLoader.Load(this);
         }
 
-        public string Title => Culture.Strings.MacroTypesTitleWindow;
-
-        public object Body => this;
-
-        /// <summary>
-        /// IsVisible follows the flag, so hiding the panel also removes it from layout.
-        /// </summary>
-        public bool Visible
-        {
-            get => visible;
-            set
-            {
-                IsVisible = value;
-                visible = value;
-            }
-        }
+        public override string Title => Culture.Strings.MacroTypesTitleWindow;
     }
 }

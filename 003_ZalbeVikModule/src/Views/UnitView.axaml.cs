@@ -1,7 +1,6 @@
 using System;
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
-using IxmeDex.Core;
 
 namespace ZalbeVik.Module.Views
 {
@@ -9,10 +8,8 @@ namespace ZalbeVik.Module.Views
     /// Dockable units panel (UnitViewModel): unit type tree and Create, the selected unit's id,
     /// order, property grids and jacks, and in GrdAss the selected link (AssociationViewModel).
     /// </summary>
-    public class UnitView : UserControl, IView
+    public class UnitView : PanelView
     {
-        private bool visible = false;
-
         public UnitView()
         {
             InitializeComponent();
@@ -29,21 +26,6 @@ namespace ZalbeVik.Module.Views
         /// </summary>
         public Grid GrdAss { get; }
 
-        public string Title => Culture.Strings.UnitTitleWindow;
-
-        public object Body => this;
-
-        /// <summary>
-        /// IsVisible follows the flag, so hiding the panel also removes it from layout.
-        /// </summary>
-        public bool Visible
-        {
-            get => visible;
-            set
-            {
-                IsVisible = value;
-                visible = value;
-            }
-        }
+        public override string Title => Culture.Strings.UnitTitleWindow;
     }
 }
