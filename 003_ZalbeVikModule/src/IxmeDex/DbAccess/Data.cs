@@ -106,37 +106,30 @@ namespace IxmeDex.DbAccess
         public ushort Order { get; set; }
     }
 
-    public class Constant
+    /// <summary>
+    /// A value a block holds for one property template of its type.
+    /// </summary>
+    public abstract class TagProperty<TTempl, TValue>
     {
         public ushort ID { get; set; }
 
         public GenericTag Tag { get; set; }
 
-        public TemplConstant TemplProperty { get; set; }
+        public TTempl TemplProperty { get; set; }
 
-        public ConstantValue Value { get; set; }
+        public TValue Value { get; set; }
     }
 
-    public class Character
+    public class Constant : TagProperty<TemplConstant, ConstantValue>
     {
-        public ushort ID { get; set; }
-
-        public GenericTag Tag { get; set; }
-
-        public TemplCharacter TemplProperty { get; set; }
-
-        public string Value { get; set; }
     }
 
-    public class Parameter
+    public class Character : TagProperty<TemplCharacter, string>
     {
-        public ushort ID { get; set; }
+    }
 
-        public GenericTag Tag { get; set; }
-
-        public TemplParam TemplProperty { get; set; }
-
-        public DataValue Value { get; set; }
+    public class Parameter : TagProperty<TemplParam, DataValue>
+    {
     }
 
     /// <summary>

@@ -239,39 +239,48 @@ namespace IxmeDex.DbAccess
     }
 
     /// <summary>
-    /// Sets a constant of a block. A constant the block already holds for that template gets the
+    /// Sets a property of a block. A property the block already holds for that template gets the
     /// new value instead (and it back on Cancel).
     /// </summary>
-    public class CreateConstantCommand : DatabaseCommand
+    public abstract class CreatePropertyCommand<TProp, TTempl, TValue> : DatabaseCommand
+        where TProp : TagProperty<TTempl, TValue>, new()
+        where TTempl : CustomTemplProperty
     {
         private readonly GenericTag tag;
 
-        private readonly TemplConstant templ;
+        private readonly TTempl templ;
 
-        private readonly ConstantValue value;
+        private readonly TValue value;
 
         private readonly EventHandler<CommandPropertyEventArgs> handler;
 
-        private Constant existing;
+        private TProp existing;
 
-        private ConstantValue saveValue;
+        private TValue saveValue;
 
-        public CreateConstantCommand(DrawingEditor editor, DatabaseService databaseService, LogicChain logicChain, string cmdTittle, GenericTag tag, TemplConstant templ, ConstantValue value, EventHandler<CommandPropertyEventArgs> handler = null)
+        protected CreatePropertyCommand(DrawingEditor editor, DatabaseService databaseService, LogicChain logicChain, string cmdTittle, GenericTag tag, TTempl templ, TValue value, EventHandler<CommandPropertyEventArgs> handler)
             : base(editor, databaseService, logicChain, cmdTittle)
         {
             this.tag = tag ?? throw new ArgumentNullException(nameof(tag));
             this.templ = templ ?? throw new ArgumentNullException(nameof(templ));
             this.value = value;
             this.handler = handler;
-            CurrentConstant = new Constant { Tag = tag, TemplProperty = templ, Value = value };
+            Current = new TProp { Tag = tag, TemplProperty = templ, Value = value };
         }
 
-        public Constant CurrentConstant { get; }
+        protected TProp Current { get; }
+
+        /// <summary>
+        /// The chain's list of such properties.
+        /// </summary>
+        protected abstract List<TProp> Items { get; }
+
+        protected abstract ushort GenerateID();
 
         protected override void Execute()
         {
-            existing = logicChain.Constants.Find(a => a.Tag.Equals(tag) && a.TemplProperty.Equals(templ));
-            Constant result;
+            existing = Items.Find(a => a.Tag.Equals(tag) && a.TemplProperty.Equals(templ));
+            TProp result;
             if (existing != null)
             {
                 saveValue = existing.Value;
@@ -280,10 +289,10 @@ namespace IxmeDex.DbAccess
             }
             else
             {
-                if (CurrentConstant.ID == 0 || logicChain.Constants.Any(a => a.ID == CurrentConstant.ID))
-                    CurrentConstant.ID = databaseService.GenerateConstantID(logicChain);
-                logicChain.Constants.Add(CurrentConstant);
-                result = CurrentConstant;
+                if (Current.ID == 0 || Items.Any(a => a.ID == Current.ID))
+                    Current.ID = GenerateID();
+                Items.Add(Current);
+                result = Current;
             }
             handler?.Invoke(editor, new CommandPropertyEventArgs(tag, templ, result, true));
         }
@@ -293,301 +302,181 @@ namespace IxmeDex.DbAccess
             if (existing != null)
                 existing.Value = saveValue;
             else
-                logicChain.Constants.Remove(CurrentConstant);
+                Items.Remove(Current);
             handler?.Invoke(editor, new CommandPropertyEventArgs(tag, templ, existing, false));
         }
     }
 
-    public class UpdateConstantCommand : DatabaseCommand
+    public abstract class UpdatePropertyCommand<TProp, TTempl, TValue> : DatabaseCommand
+        where TProp : TagProperty<TTempl, TValue>
+        where TTempl : CustomTemplProperty
     {
-        private readonly Constant constant;
+        private readonly TProp property;
 
-        private readonly ConstantValue value;
+        private readonly TValue value;
 
         private readonly EventHandler<CommandPropertyEventArgs> handler;
 
-        private ConstantValue saveValue;
+        private TValue saveValue;
 
-        public UpdateConstantCommand(DrawingEditor editor, DatabaseService databaseService, LogicChain logicChain, string cmdTittle, Constant constant, ConstantValue value, EventHandler<CommandPropertyEventArgs> handler = null)
+        protected UpdatePropertyCommand(DrawingEditor editor, DatabaseService databaseService, LogicChain logicChain, string cmdTittle, TProp property, string name, TValue value, EventHandler<CommandPropertyEventArgs> handler)
             : base(editor, databaseService, logicChain, cmdTittle)
         {
-            this.constant = constant ?? throw new ArgumentNullException(nameof(constant));
+            this.property = property ?? throw new ArgumentNullException(name);
             this.value = value;
             this.handler = handler;
         }
 
         protected override void Execute()
         {
-            saveValue = constant.Value;
-            constant.Value = value;
-            handler?.Invoke(editor, new CommandPropertyEventArgs(constant.Tag, constant.TemplProperty, constant, true));
+            saveValue = property.Value;
+            property.Value = value;
+            handler?.Invoke(editor, new CommandPropertyEventArgs(property.Tag, property.TemplProperty, property, true));
         }
 
         protected override void Cancel()
         {
-            constant.Value = saveValue;
-            handler?.Invoke(editor, new CommandPropertyEventArgs(constant.Tag, constant.TemplProperty, constant, false));
+            property.Value = saveValue;
+            handler?.Invoke(editor, new CommandPropertyEventArgs(property.Tag, property.TemplProperty, property, false));
         }
     }
 
-    public class DeleteConstantCommand : DatabaseCommand
+    public abstract class DeletePropertyCommand<TProp, TTempl, TValue> : DatabaseCommand
+        where TProp : TagProperty<TTempl, TValue>
+        where TTempl : CustomTemplProperty
     {
-        private readonly Constant constant;
+        private readonly TProp property;
 
         private readonly EventHandler<CommandPropertyEventArgs> handler;
 
-        public DeleteConstantCommand(DrawingEditor editor, DatabaseService databaseService, LogicChain logicChain, string cmdTittle, Constant constant, EventHandler<CommandPropertyEventArgs> handler = null)
+        protected DeletePropertyCommand(DrawingEditor editor, DatabaseService databaseService, LogicChain logicChain, string cmdTittle, TProp property, string name, EventHandler<CommandPropertyEventArgs> handler)
             : base(editor, databaseService, logicChain, cmdTittle)
         {
-            this.constant = constant ?? throw new ArgumentNullException(nameof(constant));
+            this.property = property ?? throw new ArgumentNullException(name);
             this.handler = handler;
         }
 
+        /// <summary>
+        /// The chain's list of such properties.
+        /// </summary>
+        protected abstract List<TProp> Items { get; }
+
         protected override void Execute()
         {
-            logicChain.Constants.Remove(constant);
-            handler?.Invoke(editor, new CommandPropertyEventArgs(constant.Tag, constant.TemplProperty, null, true));
+            Items.Remove(property);
+            handler?.Invoke(editor, new CommandPropertyEventArgs(property.Tag, property.TemplProperty, null, true));
         }
 
         protected override void Cancel()
         {
-            logicChain.Constants.Add(constant);
-            handler?.Invoke(editor, new CommandPropertyEventArgs(constant.Tag, constant.TemplProperty, constant, false));
+            Items.Add(property);
+            handler?.Invoke(editor, new CommandPropertyEventArgs(property.Tag, property.TemplProperty, property, false));
         }
+    }
+
+    /// <summary>
+    /// Sets a constant of a block, or changes the one it holds.
+    /// </summary>
+    public class CreateConstantCommand : CreatePropertyCommand<Constant, TemplConstant, ConstantValue>
+    {
+        public CreateConstantCommand(DrawingEditor editor, DatabaseService databaseService, LogicChain logicChain, string cmdTittle, GenericTag tag, TemplConstant templ, ConstantValue value, EventHandler<CommandPropertyEventArgs> handler = null)
+            : base(editor, databaseService, logicChain, cmdTittle, tag, templ, value, handler)
+        {
+        }
+
+        public Constant CurrentConstant => Current;
+
+        protected override List<Constant> Items => logicChain.Constants;
+
+        protected override ushort GenerateID() => databaseService.GenerateConstantID(logicChain);
+    }
+
+    public class UpdateConstantCommand : UpdatePropertyCommand<Constant, TemplConstant, ConstantValue>
+    {
+        public UpdateConstantCommand(DrawingEditor editor, DatabaseService databaseService, LogicChain logicChain, string cmdTittle, Constant constant, ConstantValue value, EventHandler<CommandPropertyEventArgs> handler = null)
+            : base(editor, databaseService, logicChain, cmdTittle, constant, nameof(constant), value, handler)
+        {
+        }
+    }
+
+    public class DeleteConstantCommand : DeletePropertyCommand<Constant, TemplConstant, ConstantValue>
+    {
+        public DeleteConstantCommand(DrawingEditor editor, DatabaseService databaseService, LogicChain logicChain, string cmdTittle, Constant constant, EventHandler<CommandPropertyEventArgs> handler = null)
+            : base(editor, databaseService, logicChain, cmdTittle, constant, nameof(constant), handler)
+        {
+        }
+
+        protected override List<Constant> Items => logicChain.Constants;
     }
 
     /// <summary>
     /// Sets a character (text) of a block, or changes the one it holds.
     /// </summary>
-    public class CreateCharacterCommand : DatabaseCommand
+    public class CreateCharacterCommand : CreatePropertyCommand<Character, TemplCharacter, string>
     {
-        private readonly GenericTag tag;
-
-        private readonly TemplCharacter templ;
-
-        private readonly string value;
-
-        private readonly EventHandler<CommandPropertyEventArgs> handler;
-
-        private Character existing;
-
-        private string saveValue;
-
         public CreateCharacterCommand(DrawingEditor editor, DatabaseService databaseService, LogicChain logicChain, string cmdTittle, GenericTag tag, TemplCharacter templ, object value, EventHandler<CommandPropertyEventArgs> handler = null)
-            : base(editor, databaseService, logicChain, cmdTittle)
+            : base(editor, databaseService, logicChain, cmdTittle, tag, templ, Convert.ToString(value, CultureInfo.InvariantCulture), handler)
         {
-            this.tag = tag ?? throw new ArgumentNullException(nameof(tag));
-            this.templ = templ ?? throw new ArgumentNullException(nameof(templ));
-            this.value = Convert.ToString(value, CultureInfo.InvariantCulture);
-            this.handler = handler;
-            CurrentCharacter = new Character { Tag = tag, TemplProperty = templ, Value = this.value };
         }
 
-        public Character CurrentCharacter { get; }
+        public Character CurrentCharacter => Current;
 
-        protected override void Execute()
-        {
-            existing = logicChain.Characters.Find(a => a.Tag.Equals(tag) && a.TemplProperty.Equals(templ));
-            Character result;
-            if (existing != null)
-            {
-                saveValue = existing.Value;
-                existing.Value = value;
-                result = existing;
-            }
-            else
-            {
-                if (CurrentCharacter.ID == 0 || logicChain.Characters.Any(a => a.ID == CurrentCharacter.ID))
-                    CurrentCharacter.ID = databaseService.GenerateCharacterID(logicChain);
-                logicChain.Characters.Add(CurrentCharacter);
-                result = CurrentCharacter;
-            }
-            handler?.Invoke(editor, new CommandPropertyEventArgs(tag, templ, result, true));
-        }
+        protected override List<Character> Items => logicChain.Characters;
 
-        protected override void Cancel()
-        {
-            if (existing != null)
-                existing.Value = saveValue;
-            else
-                logicChain.Characters.Remove(CurrentCharacter);
-            handler?.Invoke(editor, new CommandPropertyEventArgs(tag, templ, existing, false));
-        }
+        protected override ushort GenerateID() => databaseService.GenerateCharacterID(logicChain);
     }
 
-    public class UpdateCharacterCommand : DatabaseCommand
+    public class UpdateCharacterCommand : UpdatePropertyCommand<Character, TemplCharacter, string>
     {
-        private readonly Character character;
-
-        private readonly string value;
-
-        private readonly EventHandler<CommandPropertyEventArgs> handler;
-
-        private string saveValue;
-
         public UpdateCharacterCommand(DrawingEditor editor, DatabaseService databaseService, LogicChain logicChain, string cmdTittle, Character character, object value, EventHandler<CommandPropertyEventArgs> handler = null)
-            : base(editor, databaseService, logicChain, cmdTittle)
+            : base(editor, databaseService, logicChain, cmdTittle, character, nameof(character), Convert.ToString(value, CultureInfo.InvariantCulture), handler)
         {
-            this.character = character ?? throw new ArgumentNullException(nameof(character));
-            this.value = Convert.ToString(value, CultureInfo.InvariantCulture);
-            this.handler = handler;
-        }
-
-        protected override void Execute()
-        {
-            saveValue = character.Value;
-            character.Value = value;
-            handler?.Invoke(editor, new CommandPropertyEventArgs(character.Tag, character.TemplProperty, character, true));
-        }
-
-        protected override void Cancel()
-        {
-            character.Value = saveValue;
-            handler?.Invoke(editor, new CommandPropertyEventArgs(character.Tag, character.TemplProperty, character, false));
         }
     }
 
-    public class DeleteCharacterCommand : DatabaseCommand
+    public class DeleteCharacterCommand : DeletePropertyCommand<Character, TemplCharacter, string>
     {
-        private readonly Character character;
-
-        private readonly EventHandler<CommandPropertyEventArgs> handler;
-
         public DeleteCharacterCommand(DrawingEditor editor, DatabaseService databaseService, LogicChain logicChain, string cmdTittle, Character character, EventHandler<CommandPropertyEventArgs> handler = null)
-            : base(editor, databaseService, logicChain, cmdTittle)
+            : base(editor, databaseService, logicChain, cmdTittle, character, nameof(character), handler)
         {
-            this.character = character ?? throw new ArgumentNullException(nameof(character));
-            this.handler = handler;
         }
 
-        protected override void Execute()
-        {
-            logicChain.Characters.Remove(character);
-            handler?.Invoke(editor, new CommandPropertyEventArgs(character.Tag, character.TemplProperty, null, true));
-        }
-
-        protected override void Cancel()
-        {
-            logicChain.Characters.Add(character);
-            handler?.Invoke(editor, new CommandPropertyEventArgs(character.Tag, character.TemplProperty, character, false));
-        }
+        protected override List<Character> Items => logicChain.Characters;
     }
 
     /// <summary>
     /// Sets a parameter of a block, or changes the one it holds.
     /// </summary>
-    public class CreateParameterCommand : DatabaseCommand
+    public class CreateParameterCommand : CreatePropertyCommand<Parameter, TemplParam, DataValue>
     {
-        private readonly GenericTag tag;
-
-        private readonly TemplParam templ;
-
-        private readonly DataValue value;
-
-        private readonly EventHandler<CommandPropertyEventArgs> handler;
-
-        private Parameter existing;
-
-        private DataValue saveValue;
-
         public CreateParameterCommand(DrawingEditor editor, DatabaseService databaseService, LogicChain logicChain, string cmdTittle, GenericTag tag, TemplParam templ, DataValue value, EventHandler<CommandPropertyEventArgs> handler = null)
-            : base(editor, databaseService, logicChain, cmdTittle)
+            : base(editor, databaseService, logicChain, cmdTittle, tag, templ, value, handler)
         {
-            this.tag = tag ?? throw new ArgumentNullException(nameof(tag));
-            this.templ = templ ?? throw new ArgumentNullException(nameof(templ));
-            this.value = value;
-            this.handler = handler;
-            CurrentParameter = new Parameter { Tag = tag, TemplProperty = templ, Value = value };
         }
 
-        public Parameter CurrentParameter { get; }
+        public Parameter CurrentParameter => Current;
 
-        protected override void Execute()
-        {
-            existing = logicChain.Parameters.Find(a => a.Tag.Equals(tag) && a.TemplProperty.Equals(templ));
-            Parameter result;
-            if (existing != null)
-            {
-                saveValue = existing.Value;
-                existing.Value = value;
-                result = existing;
-            }
-            else
-            {
-                if (CurrentParameter.ID == 0 || logicChain.Parameters.Any(a => a.ID == CurrentParameter.ID))
-                    CurrentParameter.ID = databaseService.GenerateParameterID(logicChain);
-                logicChain.Parameters.Add(CurrentParameter);
-                result = CurrentParameter;
-            }
-            handler?.Invoke(editor, new CommandPropertyEventArgs(tag, templ, result, true));
-        }
+        protected override List<Parameter> Items => logicChain.Parameters;
 
-        protected override void Cancel()
-        {
-            if (existing != null)
-                existing.Value = saveValue;
-            else
-                logicChain.Parameters.Remove(CurrentParameter);
-            handler?.Invoke(editor, new CommandPropertyEventArgs(tag, templ, existing, false));
-        }
+        protected override ushort GenerateID() => databaseService.GenerateParameterID(logicChain);
     }
 
-    public class UpdateParameterCommand : DatabaseCommand
+    public class UpdateParameterCommand : UpdatePropertyCommand<Parameter, TemplParam, DataValue>
     {
-        private readonly Parameter parameter;
-
-        private readonly DataValue value;
-
-        private readonly EventHandler<CommandPropertyEventArgs> handler;
-
-        private DataValue saveValue;
-
         public UpdateParameterCommand(DrawingEditor editor, DatabaseService databaseService, LogicChain logicChain, string cmdTittle, Parameter parameter, DataValue value, EventHandler<CommandPropertyEventArgs> handler = null)
-            : base(editor, databaseService, logicChain, cmdTittle)
+            : base(editor, databaseService, logicChain, cmdTittle, parameter, nameof(parameter), value, handler)
         {
-            this.parameter = parameter ?? throw new ArgumentNullException(nameof(parameter));
-            this.value = value;
-            this.handler = handler;
-        }
-
-        protected override void Execute()
-        {
-            saveValue = parameter.Value;
-            parameter.Value = value;
-            handler?.Invoke(editor, new CommandPropertyEventArgs(parameter.Tag, parameter.TemplProperty, parameter, true));
-        }
-
-        protected override void Cancel()
-        {
-            parameter.Value = saveValue;
-            handler?.Invoke(editor, new CommandPropertyEventArgs(parameter.Tag, parameter.TemplProperty, parameter, false));
         }
     }
 
-    public class DeleteParameterCommand : DatabaseCommand
+    public class DeleteParameterCommand : DeletePropertyCommand<Parameter, TemplParam, DataValue>
     {
-        private readonly Parameter parameter;
-
-        private readonly EventHandler<CommandPropertyEventArgs> handler;
-
         public DeleteParameterCommand(DrawingEditor editor, DatabaseService databaseService, LogicChain logicChain, string cmdTittle, Parameter parameter, EventHandler<CommandPropertyEventArgs> handler = null)
-            : base(editor, databaseService, logicChain, cmdTittle)
+            : base(editor, databaseService, logicChain, cmdTittle, parameter, nameof(parameter), handler)
         {
-            this.parameter = parameter ?? throw new ArgumentNullException(nameof(parameter));
-            this.handler = handler;
         }
 
-        protected override void Execute()
-        {
-            logicChain.Parameters.Remove(parameter);
-            handler?.Invoke(editor, new CommandPropertyEventArgs(parameter.Tag, parameter.TemplProperty, null, true));
-        }
-
-        protected override void Cancel()
-        {
-            logicChain.Parameters.Add(parameter);
-            handler?.Invoke(editor, new CommandPropertyEventArgs(parameter.Tag, parameter.TemplProperty, parameter, false));
-        }
+        protected override List<Parameter> Items => logicChain.Parameters;
     }
 
     /// <summary>
