@@ -20,6 +20,23 @@ namespace Drawio
         /// </summary>
         public const double PinHeadOffset = 20;
 
+        protected Shape()
+        {
+        }
+
+        /// <summary>
+        /// A shape of this frame, the pin in its middle.
+        /// </summary>
+        protected Shape(double x, double y, double width, double height)
+        {
+            X = x;
+            Y = y;
+            Width = width;
+            Height = height;
+            PinX = width / 2;
+            PinY = height / 2;
+        }
+
         public double X { get; set; }
         public double Y { get; set; }
         public double Width { get; set; }

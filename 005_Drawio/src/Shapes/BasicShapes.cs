@@ -12,13 +12,8 @@ namespace Drawio.Shapes
         }
 
         public RectShape(double x, double y, double width, double height)
+            : base(x, y, width, height)
         {
-            X = x;
-            Y = y;
-            Width = width;
-            Height = height;
-            PinX = width / 2;
-            PinY = height / 2;
         }
 
         public override void Apply(IShapeVisitor visitor, params object[] list) => visitor.Visit(this, list);
@@ -32,13 +27,8 @@ namespace Drawio.Shapes
         }
 
         public ElliShape(double x, double y, double width, double height)
+            : base(x, y, width, height)
         {
-            X = x;
-            Y = y;
-            Width = width;
-            Height = height;
-            PinX = width / 2;
-            PinY = height / 2;
         }
 
         public override void Apply(IShapeVisitor visitor, params object[] list) => visitor.Visit(this, list);
