@@ -189,6 +189,7 @@ namespace ZalbeVik.Tests.Drawio
             var conn = frag.selList.OfType<ConnShape>().Single();
             var ca = frag.selList[0];
             var cb = frag.selList[1];
+            Assert.NotSame(b, cb);
             Assert.NotSame(a, ca);
             Assert.Same(Jack(ca, JackSide.Right), conn.srcJack);
             Assert.Same(Jack(cb, JackSide.Left), conn.dstJack);
