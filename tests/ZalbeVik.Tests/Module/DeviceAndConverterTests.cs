@@ -172,10 +172,7 @@ namespace ZalbeVik.Tests.Module
             var module = host.NewModule("synchro");
             var editor = module.Editor;
             var types = editor.GetTagTypes();
-            editor.DrawRectangle(20, 20, 80, 40, true, 0, 0);
-            editor.CreateUnit(types.First(t => t.Num == 111));
-            editor.DrawRectangle(200, 20, 80, 40, true, 0, 0);
-            editor.CreateUnit(types.First(t => t.Label == "GT"));
+            ModuleHost.CreateTaskAnd(editor, "GT");
             var source = editor.AddOutput(editor.GetOutput(host.PanelModel<UnitViewModel>().SelectedUnit.Tag).First());
             editor.DrawRectangle(400, 20, 80, 40, true, 0, 0);
             editor.CreateUnit(types.First(t => t.Label == "GT"));

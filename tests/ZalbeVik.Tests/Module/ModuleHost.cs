@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using Avalonia.Threading;
 using IxmeDex.Core;
 using ZalbeVik.Module;
+using ZalbeVik.Module.Models;
 using ZalbeVik.Module.Views;
 using ZalbeVik.Tests.DOM;
 
@@ -123,6 +124,16 @@ namespace ZalbeVik.Tests.Module
         {
             Messages.Add(message);
             return Answer;
+        }
+
+        /// <summary>The Task block, then a block of the type with this label beside it (selected).</summary>
+        public static void CreateTaskAnd(Editor editor, string label)
+        {
+            var types = editor.GetTagTypes();
+            editor.DrawRectangle(20, 20, 80, 40, true, 0, 0);
+            editor.CreateUnit(types.First(t => t.Num == 111));
+            editor.DrawRectangle(200, 20, 80, 40, true, 0, 0);
+            editor.CreateUnit(types.First(t => t.Label == label));
         }
 
         /// <summary>

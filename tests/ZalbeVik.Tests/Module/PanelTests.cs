@@ -204,11 +204,7 @@ namespace ZalbeVik.Tests.Module
             await macros.CreateMacroTemplateCommand.Execute();
             var macroType = module.Document.MacroTemplDocuments.Single().Chain.MacroTagType;
             var editor = module.Editor;
-            var types = editor.GetTagTypes();
-            editor.DrawRectangle(20, 20, 80, 40, true, 0, 0);
-            editor.CreateUnit(types.First(t => t.Num == 111));
-            editor.DrawRectangle(200, 20, 80, 40, true, 0, 0);
-            editor.CreateUnit(types.First(t => t.Label == macroType.Label));
+            ModuleHost.CreateTaskAnd(editor, macroType.Label);
 
             Assert.Same(macroType, macros.SelectedMacroType.MacroType);
             Assert.True(await ModuleHost.CanExecuteBecomes(macros.DeleteMacroTemplateCommand.CanExecute, false));

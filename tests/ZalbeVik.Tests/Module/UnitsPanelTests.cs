@@ -4,23 +4,12 @@ using Drawio.Shapes;
 using IxmeDex.Core;
 using IxmeDex.DbAccess;
 using Xunit;
-using ZalbeVik.Module.Models;
 using ZalbeVik.Module.ViewModels;
 
 namespace ZalbeVik.Tests.Module
 {
     public class UnitsPanelTests
     {
-        /// <summary>The Task block, then a block of the type with this label beside it (selected).</summary>
-        private static void CreateTaskAnd(Editor editor, string label)
-        {
-            var types = editor.GetTagTypes();
-            editor.DrawRectangle(20, 20, 80, 40, true, 0, 0);
-            editor.CreateUnit(types.First(t => t.Num == 111));
-            editor.DrawRectangle(200, 20, 80, 40, true, 0, 0);
-            editor.CreateUnit(types.First(t => t.Label == label));
-        }
-
         /// <summary>
         /// A Task and a GT block drawn and created with the template's defaults; the GT's parameter
         /// edited in the units panel is stored, and undone with the module's Undo.
@@ -31,7 +20,7 @@ namespace ZalbeVik.Tests.Module
             var host = ModuleHost.Get();
             var module = host.NewModule("units");
             var editor = module.Editor;
-            CreateTaskAnd(editor, "GT");
+            ModuleHost.CreateTaskAnd(editor, "GT");
 
             var units = host.PanelModel<UnitViewModel>();
             Assert.Equal("GT", units.SelectedUnit.Tag.UnitType.Label);
@@ -128,7 +117,7 @@ namespace ZalbeVik.Tests.Module
             var host = ModuleHost.Get();
             var module = host.NewModule("dependent" + yes);
             var editor = module.Editor;
-            CreateTaskAnd(editor, "GT");
+            ModuleHost.CreateTaskAnd(editor, "GT");
             var units = host.PanelModel<UnitViewModel>();
             var tag = units.SelectedUnit.Tag;
             var chain = editor.Document.Chain;
@@ -203,7 +192,7 @@ namespace ZalbeVik.Tests.Module
             var host = ModuleHost.Get();
             var module = host.NewModule("const" + label + stored);
             var editor = module.Editor;
-            CreateTaskAnd(editor, "SYSTEM");
+            ModuleHost.CreateTaskAnd(editor, "SYSTEM");
             var units = host.PanelModel<UnitViewModel>();
             var tag = units.SelectedUnit.Tag;
 
