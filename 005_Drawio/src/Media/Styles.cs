@@ -136,9 +136,5 @@ namespace Drawio.Media
         [JsonIgnore] public bool IsBold => Style.HasFlag(FontStyles.Bold);
 
         public Font Clone() => (Font)MemberwiseClone();
-
-        public bool SameAs(Font f)
-            => f != null && f.Face == Face && f.Size == Size && f.Foreground == Foreground && f.Background == Background
-               && f.Style == Style && f.Weight == Weight;
     }
 }

@@ -58,9 +58,6 @@ namespace Drawio
         public bool Contains(Rect r)
             => r.X >= X && r.Y >= Y && r.Right <= Right && r.Bottom <= Bottom;
 
-        public bool IntersectsWith(Rect r)
-            => !IsNull && !r.IsNull && r.X <= Right && r.Right >= X && r.Y <= Bottom && r.Bottom >= Y;
-
         /// <summary>
         /// Smallest rectangle holding both; a NullRect side is ignored.
         /// </summary>
