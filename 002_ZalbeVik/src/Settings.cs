@@ -128,7 +128,14 @@ namespace ZalbeVik
             // Проверка файла настроек, если ошибка, то настройки будут взяты по умолчанию.
             if (File.Exists(filename))
             {
-                settings = JsonConvert.DeserializeObject<Settings>(File.ReadAllText(filename), new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Auto });
+                try
+                {
+                    settings = JsonConvert.DeserializeObject<Settings>(File.ReadAllText(filename), new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Auto });
+                }
+                catch (JsonException)
+                {
+                    settings = null;
+                }
 
                 if (settings?.Modules != null)
                 {

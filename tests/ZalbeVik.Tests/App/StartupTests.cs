@@ -7,6 +7,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
+using Newtonsoft.Json.Linq;
 using Xunit;
 using ZalbeVik.Module.ViewModels;
 using ZalbeVik.ViewModels;
@@ -64,6 +65,23 @@ namespace ZalbeVik.Tests.App
             finally
             {
                 window.Close();
+                File.Delete(Settings.ConfigFile);
+            }
+        }
+
+        [AvaloniaFact]
+        public void DamagedSettingsFile_StartsWithDefaultsAndIsWrittenAnewOnClose()
+        {
+            File.WriteAllText(Settings.ConfigFile, "not a settings file");
+            try
+            {
+                var (window, model) = Start();
+                window.Close();
+                Assert.Equal((250, 200, 100), (model.LeftPanelWidth, model.RightPanelWidth, model.BottomPanelHeight));
+                Assert.Equal(250, (int)JObject.Parse(File.ReadAllText(Settings.ConfigFile))["LeftPanelWidth"]);
+            }
+            finally
+            {
                 File.Delete(Settings.ConfigFile);
             }
         }
