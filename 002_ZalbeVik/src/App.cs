@@ -79,7 +79,7 @@ namespace ZalbeVik
                             var reactiveVersion = Module.Module.ReactiveVersion();
                             if (!version.Equals(reactiveVersion))
                             {
-                                ds.ShowMessage(string.Format(MSC.Strings.MessageErrorAssemblyVersion, Module.Module.ReactiveVersion(), version), ShowBoxButton.Ok, ShowBoxImage.Error);
+                                ds.ShowMessage(string.Format(MSC.Strings.MessageErrorAssemblyVersion, Module.Module.ReactiveAssemblyName(), version), ShowBoxButton.Ok, ShowBoxImage.Error);
                                 stop = true;
                             }
                             else
