@@ -1,4 +1,6 @@
 using System;
+using System.Globalization;
+using System.Threading;
 using Avalonia;
 using Avalonia.ReactiveUI;
 
@@ -15,6 +17,8 @@ namespace ZalbeVik
             // With no X display Avalonia fails before App can check for a screen: the message goes to the console.
             if (OperatingSystem.IsLinux() && string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")))
             {
+                // App, which sets the UI to Russian, is not reached here.
+                Thread.CurrentThread.CurrentUICulture = CultureInfo.GetCultureInfo("ru-RU");
                 Console.Error.WriteLine(Culture.AppStrings.DisplayNotFoundError);
                 Environment.ExitCode = 1;
                 return;
