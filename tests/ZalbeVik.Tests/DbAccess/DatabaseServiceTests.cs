@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
+using System.Threading;
 using IxmeDex.DbAccess;
 using Newtonsoft.Json;
 using Xunit;
@@ -167,6 +169,25 @@ namespace ZalbeVik.Tests.DbAccess
             Assert.Equal(new DataValue("40", ValueTypes.HiddenRW), converted);
             Assert.Equal(40u, Convert.ToUInt32(converted));
             Assert.Throws<OverflowException>(() => f.Db.BuildDataValue(new DataValue(400, ValueTypes.RO), ValueTypes.RW, f.Main, and, f.P1, null));
+        }
+
+        [Fact]
+        public void Refusal_ReadsInRussianUnderRussianUI()
+        {
+            var f = new DbFixture();
+            var log = new ListLog();
+            var and = f.AddTag(f.Main, f.And);
+            var culture = Thread.CurrentThread.CurrentUICulture;
+            Thread.CurrentThread.CurrentUICulture = CultureInfo.GetCultureInfo("ru-RU");
+            try
+            {
+                Assert.Null(f.Db.CheckDataValue("101", f.Main, and, f.P1, log));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentUICulture = culture;
+            }
+            Assert.Equal("101 вне диапазона 0..100.", Assert.Single(log.Errors));
         }
 
         [Fact]

@@ -5,30 +5,31 @@ namespace IxmeDex.DbAccess
     using System.Globalization;
     using System.Linq;
     using IxmeDex.Core;
+    using ZalbeVik.Module.Culture;
 
     /// <summary>
     /// Texts of the refusals and errors of the data rules.
     /// </summary>
     internal static class DbMessages
     {
-        public const string NotInteger = "'{0}' is not a whole number.";
-        public const string NotNumber = "'{0}' is not a number.";
-        public const string ValueOutOfRange = "{0} is outside the range {1}..{2}.";
-        public const string TypeNotInTemplate = "The type '{0}' is not in the templates of this project.";
-        public const string MainChainOnly = "A '{0}' block may only be placed in the main document.";
-        public const string MacroInItself = "The macro '{0}' cannot be placed in its own template.";
-        public const string MacroCycle = "The macro '{0}' contains this template, directly or through another macro.";
-        public const string InstanceLimit = "At most {1} '{0}' blocks are allowed.";
-        public const string SystemExists = "The document already has a system block.";
-        public const string NoFreeId = "No free {0} identifier is left.";
-        public const string NoFreeMacroId = "No free macro type number is left.";
-        public const string NotInEnum = "'{0}' is not one of the values of '{1}'.";
-        public const string NoSuchTask = "There is no Task block number {0}.";
-        public const string TaskNumberUsed = "Task number {0} is already used.";
-        public const string WrongPropertyKind = "'{0}' is not a {1}.";
-        public const string LinksDeleted = "The block {0} {1} has {2} link(s) that will be deleted with it.";
-        public const string TaskInUse = "{0} block(s) run in task {1}.";
-        public const string AssociationUnknown = "The link {0} is not in this document.";
+        public static string NotInteger => Strings.NotInteger;
+        public static string NotNumber => Strings.NotNumber;
+        public static string ValueOutOfRange => Strings.ValueOutOfRange;
+        public static string TypeNotInTemplate => Strings.TypeNotInTemplate;
+        public static string MainChainOnly => Strings.MainChainOnly;
+        public static string MacroInItself => Strings.MacroInItself;
+        public static string MacroCycle => Strings.MacroCycle;
+        public static string InstanceLimit => Strings.InstanceLimit;
+        public static string SystemExists => Strings.SystemExists;
+        public static string NoFreeId => Strings.NoFreeId;
+        public static string NoFreeMacroId => Strings.NoFreeMacroId;
+        public static string NotInEnum => Strings.NotInEnum;
+        public static string NoSuchTask => Strings.NoSuchTask;
+        public static string TaskNumberUsed => Strings.TaskNumberUsed;
+        public static string WrongPropertyKind => Strings.WrongPropertyKind;
+        public static string LinksDeleted => Strings.LinksDeleted;
+        public static string TaskInUse => Strings.TaskInUse;
+        public static string AssociationUnknown => Strings.AssociationUnknown;
         public const string MacroLabel = "Macro{0}";
         public const string MacroName = "Macro template {0}";
         public const string MacroTaskConst = "Task";
