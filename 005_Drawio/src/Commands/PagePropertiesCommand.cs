@@ -1,4 +1,5 @@
 using System;
+using DrawioSELRIREN.Controls.Culture;
 
 namespace Drawio.Commands
 {
@@ -20,7 +21,7 @@ namespace Drawio.Commands
             this.notify = notify;
         }
 
-        public override string Title => "Page properties";
+        public override string Title => Strings.CmdPageProperties;
 
         protected internal override void Execute()
         {

@@ -4,6 +4,7 @@ using System.Linq;
 using Drawio.Commands;
 using Drawio.Shapes;
 using Drawio.Stencils;
+using DrawioSELRIREN.Controls.Culture;
 
 namespace Drawio
 {
@@ -58,7 +59,7 @@ namespace Drawio
         {
             var page = activePage;
             var prev = selected.ToList();
-            return PageEdit("Paste", () => new object[] { page.Shapes }.Concat(frag.deepList).Concat(frag.pastList),
+            return PageEdit(Strings.CmdPaste, () => new object[] { page.Shapes }.Concat(frag.deepList).Concat(frag.pastList),
                 () => frag.pastList.ForEach(s =>
                 {
                     s.Owner = page;
@@ -163,7 +164,7 @@ namespace Drawio
             }
             var indexes = new Dictionary<Shape, int>();
             var conns = delete.OfType<ConnShape>().ToList();
-            return PageEdit(sel.Count == 1 ? "Delete shape" : "Delete shapes", () => touched,
+            return PageEdit(sel.Count == 1 ? Strings.CmdDeleteShape : Strings.CmdDeleteShapes, () => touched,
                 () =>
                 {
                     Detach(page, delete, conns, indexes);
@@ -250,7 +251,7 @@ namespace Drawio
             var page = activePage;
             var items = selected.ToList();
             GroupShape group = null;
-            PushCommand(PageEdit("Group", () => new object[] { page.Shapes, group }.Concat(Deep(items)),
+            PushCommand(PageEdit(Strings.CmdGroup, () => new object[] { page.Shapes, group }.Concat(Deep(items)),
                 () =>
                 {
                     group = new GroupShape(items) { Owner = page, Pen = ActivePen.Clone(), Fill = ActiveFill.Clone() };
@@ -276,7 +277,7 @@ namespace Drawio
             var page = activePage;
             var group = (GroupShape)selected[0];
             var items = group.items.ToList();
-            PushCommand(PageEdit("Ungroup", () => new object[] { page.Shapes, group }.Concat(Deep(items)),
+            PushCommand(PageEdit(Strings.CmdUngroup, () => new object[] { page.Shapes, group }.Concat(Deep(items)),
                 () =>
                 {
                     group.Ungroup();

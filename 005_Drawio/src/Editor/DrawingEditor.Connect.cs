@@ -4,6 +4,7 @@ using System.Linq;
 using Drawio.Commands;
 using Drawio.Media;
 using Drawio.Shapes;
+using DrawioSELRIREN.Controls.Culture;
 
 namespace Drawio
 {
@@ -60,7 +61,7 @@ namespace Drawio
             HubShape hub = tc?.Conn != null || (src.conns?.Count ?? 0) > 0
                 ? new HubShape { Pen = conn.Pen.Clone(), Fill = new Fill(conn.Pen.Color) }
                 : null;
-            return new ConnectorCommand(this, "Draw connector", conn,
+            return new ConnectorCommand(this, Strings.CmdDrawConnector, conn,
                 () => new object[] { page.Shapes, src, dst, conn, hub }.Concat(src.conns ?? new List<ConnShape>()).Concat((src.conns ?? new List<ConnShape>()).Select(c => (object)c.Hub)),
                 () =>
                 {
@@ -97,7 +98,7 @@ namespace Drawio
             if (conn == null || points == null || points.Count < 2)
                 return;
             var route = points.Select(p => new _Point(p)).ToList();
-            PushCommand(PageEdit("Change connector", () => Touched(new[] { conn }),
+            PushCommand(PageEdit(Strings.CmdChangeConnector, () => Touched(new[] { conn }),
                 () =>
                 {
                     conn.points = route.Select(p => new _Point(p)).ToList();
@@ -163,7 +164,7 @@ namespace Drawio
             jump.AddChild(label);
             jump.AddChild(jumpJack);
             var conn = new ConnShape { srcJack = jack, dstJack = jumpJack, Type = ConnectorType.Connection, Pen = ActivePen.Clone(), Fill = ActiveFill.Clone() };
-            PushCommand(PageEdit("Add jump", () => new object[] { page.Shapes, jack, conn }.Concat(jump.DeepList()),
+            PushCommand(PageEdit(Strings.CmdAddJump, () => new object[] { page.Shapes, jack, conn }.Concat(jump.DeepList()),
                 () =>
                 {
                     AddToPage(page, jump);
@@ -198,7 +199,7 @@ namespace Drawio
             jump.AddChild(label);
             var jack = new JackShape(JackSide.Right, jump.X + jump.Width, jump.Y + jump.Height / 2, GridStep) { Data = src.Data, Pen = ActivePen.Clone(), Fill = ActiveFill.Clone() };
             jump.AddChild(jack);
-            PushCommand(PageEdit("Add jump target", () => new object[] { page.Shapes, src }.Concat(jump.DeepList()),
+            PushCommand(PageEdit(Strings.CmdAddJumpTarget, () => new object[] { page.Shapes, src }.Concat(jump.DeepList()),
                 () =>
                 {
                     AddToPage(page, jump);

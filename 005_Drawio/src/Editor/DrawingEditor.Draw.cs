@@ -5,6 +5,7 @@ using Drawio.Commands;
 using Drawio.Common;
 using Drawio.Media;
 using Drawio.Shapes;
+using DrawioSELRIREN.Controls.Culture;
 
 namespace Drawio
 {
@@ -60,14 +61,14 @@ namespace Drawio
         {
             var shape = new RectShape(x, y, w, h);
             Style(shape);
-            AddNewShape(shape, "Draw rectangle", select);
+            AddNewShape(shape, Strings.CmdDrawRectangle, select);
         }
 
         public void DrawEllipse(double x, double y, double w, double h, bool select)
         {
             var shape = new ElliShape(x, y, w, h);
             Style(shape);
-            AddNewShape(shape, "Draw ellipse", select);
+            AddNewShape(shape, Strings.CmdDrawEllipse, select);
         }
 
         /// <summary>
@@ -82,7 +83,7 @@ namespace Drawio
                 points.Add(new _Point(coords[i], coords[i + 1]));
             var shape = new LineShape(points);
             Style(shape);
-            AddNewShape(shape, "Draw line");
+            AddNewShape(shape, Strings.CmdDrawLine);
         }
 
         /// <summary>
@@ -92,7 +93,7 @@ namespace Drawio
         {
             if (!(selected.FirstOrDefault() is LineShape line) || pt == null)
                 return;
-            PushCommand(PageEdit("Extend line", () => new object[] { line },
+            PushCommand(PageEdit(Strings.CmdExtendLine, () => new object[] { line },
                 () => line.AddPoint(pt, fromId),
                 done => RaiseShapeModified(new ShapeEventArgs { Shape = line, Executed = done, PrevSelected = null })));
         }
@@ -104,7 +105,7 @@ namespace Drawio
         {
             if (!(selected.FirstOrDefault() is LineShape line) || pt == null)
                 return;
-            PushCommand(PageEdit("Change line", () => new object[] { line },
+            PushCommand(PageEdit(Strings.CmdChangeLine, () => new object[] { line },
                 () => line.MovePoint(id, pt),
                 done => RaiseShapeModified(new ShapeEventArgs { Shape = line, Executed = done, PrevSelected = null })));
         }
@@ -119,7 +120,7 @@ namespace Drawio
             var shape = new TextShape(x, y, text, ActiveFont.Clone());
             shape.Pen = ActivePen.Clone();
             Measure(shape);
-            AddNewShape(shape, "Draw text");
+            AddNewShape(shape, Strings.CmdDrawText);
         }
 
         /// <summary>
@@ -129,7 +130,7 @@ namespace Drawio
         {
             if (shape == null || text == null || text == shape.text)
                 return;
-            PushCommand(PageEdit("Change text", () => new object[] { shape },
+            PushCommand(PageEdit(Strings.CmdChangeText, () => new object[] { shape },
                 () =>
                 {
                     shape.text = text;

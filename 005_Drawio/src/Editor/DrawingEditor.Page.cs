@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Drawio.Commands;
 using Drawio.Shapes;
+using DrawioSELRIREN.Controls.Culture;
 
 namespace Drawio
 {
@@ -28,7 +29,7 @@ namespace Drawio
             if (activePage != null)
                 page.Color = activePage.Color;
             var prev = activePage;
-            PushCommand(new EditCommand(this, "Add page", () => new object[] { drawing.Pages },
+            PushCommand(new EditCommand(this, Strings.CmdAddPage, () => new object[] { drawing.Pages },
                 () => drawing.Pages.Add(page),
                 done =>
                 {
@@ -49,7 +50,7 @@ namespace Drawio
                 return;
             int index = drawing.Pages.IndexOf(page);
             var next = drawing.Pages[index > 0 ? index - 1 : 1];
-            PushCommand(new EditCommand(this, "Delete page", () => new object[] { drawing.Pages },
+            PushCommand(new EditCommand(this, Strings.CmdDeletePage, () => new object[] { drawing.Pages },
                 () => drawing.Pages.Remove(page),
                 done =>
                 {

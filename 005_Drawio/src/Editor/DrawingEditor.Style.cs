@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Drawio.Media;
 using Drawio.Shapes;
+using DrawioSELRIREN.Controls.Culture;
 
 namespace Drawio
 {
@@ -85,7 +86,7 @@ namespace Drawio
             if (shapes.Count == 0)
                 return;
             var old = shapes.ToDictionary(s => s, s => s.Fill);
-            PushCommand(PageEdit("Change fill", () => shapes,
+            PushCommand(PageEdit(Strings.CmdChangeFill, () => shapes,
                 () => shapes.ForEach(s => s.Fill = new Fill(color)),
                 done => RaiseFillChanged(new FillEventArgs { OldFills = old, Executed = done })));
         }
@@ -103,15 +104,15 @@ namespace Drawio
         /// on do and redo, undone the colour before on undo.
         /// </summary>
         public void ChangePenColor(Color color, Action<Color> done, Action<Color> undone)
-            => ChangePen("Change pen colour", s => Policy.Pen.ColoredShapes(s), p => p.Color = color,
+            => ChangePen(Strings.CmdChangePenColour, s => Policy.Pen.ColoredShapes(s), p => p.Color = color,
                 d => { if (d) done?.Invoke(color); }, old => undone?.Invoke(old.Color));
 
         public void ChangePenThickness(int thickness, Action<int> done, Action<int> undone)
-            => ChangePen("Change pen thickness", s => Policy.Pen.ThicknessedShapes(s), p => p.Thickness = thickness,
+            => ChangePen(Strings.CmdChangePenThickness, s => Policy.Pen.ThicknessedShapes(s), p => p.Thickness = thickness,
                 d => { if (d) done?.Invoke(thickness); }, old => undone?.Invoke((int)old.Thickness));
 
         public void ChangePenStyle(LineType lineType, Action<LineType> done)
-            => ChangePen("Change pen style", s => Policy.Pen.StyledShapes(s), p => p.LineType = lineType,
+            => ChangePen(Strings.CmdChangePenStyle, s => Policy.Pen.StyledShapes(s), p => p.LineType = lineType,
                 d => { if (d) done?.Invoke(lineType); }, null);
 
         private void ChangePen(string title, Func<Shape, bool> allowed, Action<Pen> change, Action<bool> done, Action<Pen> undone)
@@ -153,17 +154,17 @@ namespace Drawio
 
         public bool CanChangeFont() => selected.Count == 0 || Styled(s => s is TextShape).Any();
 
-        public void ChangeFontFace(string face) => ChangeFont("Change font", f => f.Face = face);
+        public void ChangeFontFace(string face) => ChangeFont(Strings.CmdChangeFont, f => f.Face = face);
 
-        public void ChangeFontSize(double size) => ChangeFont("Change font size", f => f.Size = size);
+        public void ChangeFontSize(double size) => ChangeFont(Strings.CmdChangeFontSize, f => f.Size = size);
 
-        public void ChangeFontStyle(FontStyles style) => ChangeFont("Change font style", f =>
+        public void ChangeFontStyle(FontStyles style) => ChangeFont(Strings.CmdChangeFontStyle, f =>
         {
             f.Style = style;
             f.Weight = (style & FontStyles.Bold) != 0 ? FontWeight.Bold : FontWeight.Normal;
         });
 
-        public void ChangeFontColor(Color color) => ChangeFont("Change font colour", f => f.Foreground = color);
+        public void ChangeFontColor(Color color) => ChangeFont(Strings.CmdChangeFontColour, f => f.Foreground = color);
 
         /// <summary>
         /// Changes the font of the selected texts (their size follows), or the active font when

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Drawio.Shapes;
+using DrawioSELRIREN.Controls.Culture;
 
 namespace Drawio
 {
@@ -79,7 +80,7 @@ namespace Drawio
                 return;
             var roots = selected.ToList();
             List<Shape> changed = null;
-            PushCommand(PageEdit("Move", () => Touched(roots),
+            PushCommand(PageEdit(Strings.CmdMove, () => Touched(roots),
                 () =>
                 {
                     changed = Shape.MoveShapes(roots, dx, dy);
@@ -104,7 +105,7 @@ namespace Drawio
                 return;
             var roots = selected.ToList();
             var changed = new List<Shape>();
-            PushCommand(PageEdit("Resize", () => Touched(roots),
+            PushCommand(PageEdit(Strings.CmdResize, () => Touched(roots),
                 () =>
                 {
                     foreach (var s in roots)
@@ -131,7 +132,7 @@ namespace Drawio
             var roots = new List<Shape> { shape };
             var deep = Deep(roots);
             var sel = selected.ToList();
-            PushCommand(PageEdit("Rotate", () => Touched(roots),
+            PushCommand(PageEdit(Strings.CmdRotate, () => Touched(roots),
                 () =>
                 {
                     shape.Rotate(angle);
@@ -157,7 +158,7 @@ namespace Drawio
             var roots = selected.ToList();
             var deep = Deep(roots);
             Rect reference = roots[0].PageBound;
-            PushCommand(PageEdit("Align", () => Touched(roots),
+            PushCommand(PageEdit(Strings.CmdAlign, () => Touched(roots),
                 () =>
                 {
                     foreach (var s in roots.Skip(1))
@@ -214,7 +215,7 @@ namespace Drawio
                 return;
             var page = activePage;
             var roots = selected.ToList();
-            PushCommand(PageEdit("Change order", () => new object[] { page.Shapes },
+            PushCommand(PageEdit(Strings.CmdChangeOrder, () => new object[] { page.Shapes },
                 () => page.SetOrder(roots, order),
                 done =>
                 {

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Reactive.Linq;
+using System.Threading;
 using Avalonia.Headless.XUnit;
 using Drawio;
 using Drawio.Shapes;
@@ -49,6 +51,24 @@ namespace ZalbeVik.Tests.Drawio
             Assert.Same(rect, page.Shapes.Single());
             Assert.Equal(new[] { true, false, true }, events);
             Assert.True(editor.IsModified);
+        }
+
+        [Fact]
+        public void HistoryCaptionsReadInRussianUnderRussianUI()
+        {
+            var editor = NewEditor(out _);
+            var culture = Thread.CurrentThread.CurrentUICulture;
+            Thread.CurrentThread.CurrentUICulture = CultureInfo.GetCultureInfo("ru-RU");
+            try
+            {
+                editor.DrawRectangle(10, 20, 50, 40, true, 0, 0);
+                editor.MoveSelected(10, 20);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentUICulture = culture;
+            }
+            Assert.Equal(new[] { "Рисование прямоугольника", "Перемещение" }, editor.CommandStack.Commands.Select(c => c.Title));
         }
 
         [Fact]

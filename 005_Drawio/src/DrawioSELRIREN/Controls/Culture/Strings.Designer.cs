@@ -75,6 +75,294 @@ namespace DrawioSELRIREN.Controls.Culture {
         }
         
         /// <summary>
+        ///   Ищет локализованную строку, похожую на Add jump.
+        /// </summary>
+        public static string CmdAddJump {
+            get {
+                return ResourceManager.GetString("CmdAddJump", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Ищет локализованную строку, похожую на Add jump target.
+        /// </summary>
+        public static string CmdAddJumpTarget {
+            get {
+                return ResourceManager.GetString("CmdAddJumpTarget", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Ищет локализованную строку, похожую на Add page.
+        /// </summary>
+        public static string CmdAddPage {
+            get {
+                return ResourceManager.GetString("CmdAddPage", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Ищет локализованную строку, похожую на Align.
+        /// </summary>
+        public static string CmdAlign {
+            get {
+                return ResourceManager.GetString("CmdAlign", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Ищет локализованную строку, похожую на Change connector.
+        /// </summary>
+        public static string CmdChangeConnector {
+            get {
+                return ResourceManager.GetString("CmdChangeConnector", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Ищет локализованную строку, похожую на Change fill.
+        /// </summary>
+        public static string CmdChangeFill {
+            get {
+                return ResourceManager.GetString("CmdChangeFill", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Ищет локализованную строку, похожую на Change font.
+        /// </summary>
+        public static string CmdChangeFont {
+            get {
+                return ResourceManager.GetString("CmdChangeFont", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Ищет локализованную строку, похожую на Change font colour.
+        /// </summary>
+        public static string CmdChangeFontColour {
+            get {
+                return ResourceManager.GetString("CmdChangeFontColour", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Ищет локализованную строку, похожую на Change font size.
+        /// </summary>
+        public static string CmdChangeFontSize {
+            get {
+                return ResourceManager.GetString("CmdChangeFontSize", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Ищет локализованную строку, похожую на Change font style.
+        /// </summary>
+        public static string CmdChangeFontStyle {
+            get {
+                return ResourceManager.GetString("CmdChangeFontStyle", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Ищет локализованную строку, похожую на Change line.
+        /// </summary>
+        public static string CmdChangeLine {
+            get {
+                return ResourceManager.GetString("CmdChangeLine", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Ищет локализованную строку, похожую на Change order.
+        /// </summary>
+        public static string CmdChangeOrder {
+            get {
+                return ResourceManager.GetString("CmdChangeOrder", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Ищет локализованную строку, похожую на Change pen colour.
+        /// </summary>
+        public static string CmdChangePenColour {
+            get {
+                return ResourceManager.GetString("CmdChangePenColour", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Ищет локализованную строку, похожую на Change pen style.
+        /// </summary>
+        public static string CmdChangePenStyle {
+            get {
+                return ResourceManager.GetString("CmdChangePenStyle", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Ищет локализованную строку, похожую на Change pen thickness.
+        /// </summary>
+        public static string CmdChangePenThickness {
+            get {
+                return ResourceManager.GetString("CmdChangePenThickness", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Ищет локализованную строку, похожую на Change text.
+        /// </summary>
+        public static string CmdChangeText {
+            get {
+                return ResourceManager.GetString("CmdChangeText", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Ищет локализованную строку, похожую на Delete page.
+        /// </summary>
+        public static string CmdDeletePage {
+            get {
+                return ResourceManager.GetString("CmdDeletePage", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Ищет локализованную строку, похожую на Delete shape.
+        /// </summary>
+        public static string CmdDeleteShape {
+            get {
+                return ResourceManager.GetString("CmdDeleteShape", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Ищет локализованную строку, похожую на Delete shapes.
+        /// </summary>
+        public static string CmdDeleteShapes {
+            get {
+                return ResourceManager.GetString("CmdDeleteShapes", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Ищет локализованную строку, похожую на Draw connector.
+        /// </summary>
+        public static string CmdDrawConnector {
+            get {
+                return ResourceManager.GetString("CmdDrawConnector", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Ищет локализованную строку, похожую на Draw ellipse.
+        /// </summary>
+        public static string CmdDrawEllipse {
+            get {
+                return ResourceManager.GetString("CmdDrawEllipse", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Ищет локализованную строку, похожую на Draw line.
+        /// </summary>
+        public static string CmdDrawLine {
+            get {
+                return ResourceManager.GetString("CmdDrawLine", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Ищет локализованную строку, похожую на Draw rectangle.
+        /// </summary>
+        public static string CmdDrawRectangle {
+            get {
+                return ResourceManager.GetString("CmdDrawRectangle", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Ищет локализованную строку, похожую на Draw text.
+        /// </summary>
+        public static string CmdDrawText {
+            get {
+                return ResourceManager.GetString("CmdDrawText", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Ищет локализованную строку, похожую на Extend line.
+        /// </summary>
+        public static string CmdExtendLine {
+            get {
+                return ResourceManager.GetString("CmdExtendLine", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Ищет локализованную строку, похожую на Group.
+        /// </summary>
+        public static string CmdGroup {
+            get {
+                return ResourceManager.GetString("CmdGroup", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Ищет локализованную строку, похожую на Move.
+        /// </summary>
+        public static string CmdMove {
+            get {
+                return ResourceManager.GetString("CmdMove", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Ищет локализованную строку, похожую на Page properties.
+        /// </summary>
+        public static string CmdPageProperties {
+            get {
+                return ResourceManager.GetString("CmdPageProperties", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Ищет локализованную строку, похожую на Paste.
+        /// </summary>
+        public static string CmdPaste {
+            get {
+                return ResourceManager.GetString("CmdPaste", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Ищет локализованную строку, похожую на Resize.
+        /// </summary>
+        public static string CmdResize {
+            get {
+                return ResourceManager.GetString("CmdResize", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Ищет локализованную строку, похожую на Rotate.
+        /// </summary>
+        public static string CmdRotate {
+            get {
+                return ResourceManager.GetString("CmdRotate", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Ищет локализованную строку, похожую на Ungroup.
+        /// </summary>
+        public static string CmdUngroup {
+            get {
+                return ResourceManager.GetString("CmdUngroup", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Ищет локализованную строку, похожую на Color:.
         /// </summary>
         public static string ColorsText {
