@@ -680,7 +680,7 @@ namespace ZalbeVik.Module.Models
           TemplTagType tempTagType = DBService.Data.Template.TemplTagTypes.Find(a => a.Label.Equals(sourceTag.UnitType.Label));
           if (tempTagType == null)
           {
-            logService.Error(this, $"{string.Format(Strings.InvalidUntypeError, sourceTag.UnitType.Label)} {string.Format(Strings.TagNotTransferError, sourceTag.UnitType.Label, sourceTag.Tag.ID)}");
+            logService.Error(this, $"{string.Format(Strings.InvalidUntypeError, sourceTag.UnitType.Label)} {string.Format(Strings.TagNotTransferError, sourceTag.UnitType.Label, sourceTag.Tag?.ID)}");
             isError = true;
             break;
           }

@@ -176,18 +176,38 @@ namespace ZalbeVik.Tests.Module
             var source = host.NewModule("clashsource");
             await host.PanelModel<MacroTypeViewModel>().CreateMacroTemplateCommand.Execute();
             string label = source.Document.MacroTemplDocuments.Single().Chain.MacroTagType.Label;
+            ModuleHost.CreateTaskAnd(source.Editor, label);
+            var sourceLib = new LibraryViewModel(source, () => Task.FromResult("Clash book"), s => new WriteableBitmap(new PixelSize(1, 1), new Vector(96, 96)),
+                host, source.LogService, null);
+            await await sourceLib.NewBookCommand.Execute();
+            sourceLib.SelectedBook.AddStencil("Macro");
             Assert.True(source.FileSave());
             source.FileClose();
 
             var module = host.NewModule("clashimport");
-            await host.PanelModel<MacroTypeViewModel>().CreateMacroTemplateCommand.Execute();
-            var lib = new LibraryViewModel(module, () => Task.FromResult<string>(null), s => null, host, module.LogService, null);
+            var macros = host.PanelModel<MacroTypeViewModel>();
+            await macros.CreateMacroTemplateCommand.Execute();
+            var lib = new LibraryViewModel(module, () => Task.FromResult<string>(null), s => new WriteableBitmap(new PixelSize(1, 1), new Vector(96, 96)),
+                host, module.LogService, null);
             host.Files.Enqueue(source.FullFilePath);
             await await lib.ImportBookCommand.Execute();
 
             var labels = module.Document.MacroTemplDocuments.Select(d => d.Chain.MacroTagType.Label).OrderBy(l => l).ToList();
             Assert.Equal(new[] { label, label + "_" }, labels);
+            Assert.Contains(lib.Books, b => b.Title == "Clash book");
+            Assert.Contains(macros.MacroTypes, m => m.MacroTypeLabel == label + "_");
             Assert.Empty(host.Messages);
+
+            macros.SelectedMacroType = macros.MacroTypes.Single(m => m.MacroTypeLabel == label + "_");
+            Assert.True(await ModuleHost.CanExecuteBecomes(macros.DeleteMacroTemplateCommand.CanExecute, true));
+            await macros.DeleteMacroTemplateCommand.Execute();
+            var editor = module.Editor;
+            ModuleHost.CreateTaskAnd(editor, label);
+            int shapes = editor.ActivePage.Shapes.Count;
+            var log = host.PanelModel<LogViewModel>();
+            editor.AddStencil(module.Document.Library.books.Single(b => b.Title == "Clash book").stencils.Single(), new global::Drawio._Point(300, 200));
+            Assert.Equal(shapes, editor.ActivePage.Shapes.Count);
+            Assert.Contains(log.LogItems, i => i.IsError && i.Text.Contains(string.Format(ZalbeVik.Module.Culture.Strings.InvalidUntypeError, label + "_")));
             module.FileClose();
         }
 
