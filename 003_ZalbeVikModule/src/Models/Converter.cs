@@ -1112,7 +1112,7 @@ namespace ZalbeVik.Module.Models
         /// Stops at the first macro template that is cancelled or fails, and then does not transfer
         /// the library.
         /// </summary>
-        public async void ImportLibrary()
+        public async Task ImportLibrary()
         {
             if (srcDocum.MacroTemplDocuments != null)
             {

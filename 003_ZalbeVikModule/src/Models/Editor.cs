@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using ZalbeVik.Module.Culture;
 using Avalonia.Controls;
 using Avalonia.Media;
@@ -1923,11 +1924,11 @@ namespace ZalbeVik.Module.Models
     /// Импортирует все книги из библиотеки
     /// </summary>
     /// <param name="srcDocument">Источник (документ с библиотекой)</param>
-    public void ImportLibrary(Document srcDocument)
+    public async Task ImportLibrary(Document srcDocument)
     {
       var converter = new Converter(srcDocument, this.Document, dialogService, logService);
       converter.OnMacroDocumentDel += OnMacroDocumentDel;
-      converter.ImportLibrary();
+      await converter.ImportLibrary();
       IsModified = true;
     }
 
@@ -1946,13 +1947,13 @@ namespace ZalbeVik.Module.Models
     /// </summary>
     /// <param name="srcDocument">Источник (документ с библиотекой)</param>
     /// <param name="book">Книга библиотеки</param>
-    public void ImportBookLibrary(Document srcDocument, Book book)
+    public async Task ImportBookLibrary(Document srcDocument, Book book)
     {
       var converter = new Converter(srcDocument, this.Document, dialogService, logService);
       converter.OnMacroDocumentDel += OnMacroDocumentDel;
-      // The import is waited on synchronously through Result, which blocks the caller until it
-      // finishes. A failed import leaves the modified flag as it was.
-      IsModified |= converter.ImportBook(book).Result;
+      // The import is awaited, so the clash dialog it may open keeps the UI thread. A failed
+      // import leaves the modified flag as it was.
+      IsModified |= await converter.ImportBook(book);
     }
     #endregion
 

@@ -301,11 +301,11 @@ namespace ZalbeVik.Module.ViewModels
                         // just that book.
                         if (vmBookImport.SelectedBookItem is VirtualBook)
                         {
-                            ownerModule.Editor.ImportLibrary(srcDocum);
+                            await ownerModule.Editor.ImportLibrary(srcDocum);
                         }
                         else
                         {
-                            ownerModule.Editor.ImportBookLibrary(srcDocum, vmBookImport.SelectedBookItem);
+                            await ownerModule.Editor.ImportBookLibrary(srcDocum, vmBookImport.SelectedBookItem);
                         }
 
                         // The book list and macro type lists are rebuilt because the import
