@@ -167,7 +167,9 @@ namespace ZalbeVik.Tests.Module
         /// <summary>
         /// Importing the library of a project whose macro template has the same label as one here:
         /// outside a desktop lifetime the clash takes the default answer, add as new, and the
-        /// imported template gets a new label.
+        /// imported template gets a new label; the Library and Macro types panels list the import.
+        /// Once that template is deleted, the imported stencil of its block (which, like one read
+        /// from a file, has no source block) is refused with a logged reason.
         /// </summary>
         [AvaloniaFact]
         public async Task Library_ImportWithTemplateClash_AddsTheTemplateAsNew()
