@@ -13,6 +13,24 @@ namespace ZalbeVik.Reactive
 
             this.RaisePropertyChanged(propName);
         }
+        private string resettingProperty = null;
+        // A binding does not put a value equal to the last one it read over what its control holds, so
+        // a setter that may refuse or change the value posts this: the change is raised once with the
+        // getter giving another value (IsResetting), then with the stored one.
+        protected void PostPropertyChanged(string propName)
+        {
+            Dispatcher.UIThread.Post(() =>
+            {
+                resettingProperty = propName;
+                this.RaisePropertyChanged(propName);
+                resettingProperty = null;
+                this.RaisePropertyChanged(propName);
+            });
+        }
+        protected bool IsResetting(string propName)
+        {
+            return resettingProperty == propName;
+        }
     }
     public class ReactivePropertyManager
     {

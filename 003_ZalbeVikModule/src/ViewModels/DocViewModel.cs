@@ -888,14 +888,14 @@ namespace ZalbeVik.Module.ViewModels
     /// </summary>
     public bool LockMacroTemplateChecked
     {
-      get => module.IsLockPassword();
+      get => module.IsLockPassword() != IsResetting("LockMacroTemplateChecked");
       set
       {
         if (value)
           module.SetLockPassword();
         else
           module.ResetLockPassword();
-        OnPropertyChanged("LockMacroTemplateChecked");
+        PostPropertyChanged("LockMacroTemplateChecked");
         OnPropertyChanged("LockMacroTemplateToolTip");
       }
     }

@@ -20,7 +20,7 @@ namespace ZalbeVik.Module.ViewModels
 
         public string MacroTypeLabel
         {
-            get => this.macroTagType.Label;
+            get => this.IsResetting("MacroTypeLabel") ? null : this.macroTagType.Label;
             set
             {
                 // A null value throws when Trim is called on it.
@@ -29,29 +29,30 @@ namespace ZalbeVik.Module.ViewModels
                 {
                     // An empty or unchanged value is rejected by raising a change for the old
                     // label, so the bound editor goes back to the stored text.
-                    this.OnPropertyChanged("MacroTypeLabel");
+                    this.PostPropertyChanged("MacroTypeLabel");
                     return;
                 }
 
-                // No change is raised here; the new text shows only after UpdateView or another
-                // property-change notice.
+                // A refused rename keeps the stored label, which the posted change shows again.
                 this.module.RenameMacroTemplateLabel(this.macroTagType, newLabel);
+                this.PostPropertyChanged("MacroTypeLabel");
             }
         }
         
         public string MacroTypeName
         {
-            get => this.macroTagType.Name;
+            get => this.IsResetting("MacroTypeName") ? null : this.macroTagType.Name;
             set
             {
                 string newName = value.Trim();
                 if (string.IsNullOrEmpty(newName) || this.macroTagType.Name.Equals(newName))
                 {
-                    this.OnPropertyChanged("MacroTypeName");
+                    this.PostPropertyChanged("MacroTypeName");
                     return;
                 }
                 
                 this.module.RenameMacroTemplateName(this.macroTagType, newName);
+                this.PostPropertyChanged("MacroTypeName");
             }
         }
 

@@ -68,12 +68,12 @@ namespace ZalbeVik.Module.ViewModels
         {
             get
             {
-                if (selectedUnit == null)
+                if (selectedUnit == null || IsResetting(nameof(Order)))
                     return string.Empty;
                 else return selectedUnit.Tag.Order.ToString();
             }
             // Assumes a unit is selected; with none, selectedUnit is null and this setter throws.
-            set { editor.ChangeTagOrder(selectedUnit.Tag, value); OnPropertyChanged(nameof(Order)); }
+            set { editor.ChangeTagOrder(selectedUnit.Tag, value); PostPropertyChanged(nameof(Order)); }
         }
 
         //----------------------------------------------------------------------

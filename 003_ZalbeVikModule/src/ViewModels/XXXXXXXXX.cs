@@ -188,10 +188,11 @@ namespace ZalbeVik.Module.ViewModels
 
         public object Value
         {
-            get => GetPropertyValue();
+            get => IsResetting(nameof(Value)) ? null : GetPropertyValue();
             set
             {
                 SetPropertyValue(value);
+                PostPropertyChanged(nameof(Value));
             }
         }
         protected virtual object GetPropertyValue()

@@ -4,6 +4,10 @@ using System.IO;
 using System.Linq;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Data;
 using Avalonia.Threading;
 using IxmeDex.Core;
 using ZalbeVik.Module;
@@ -150,6 +154,21 @@ namespace ZalbeVik.Tests.Module
                 await Task.Delay(100);
             }
             return false;
+        }
+
+        /// <summary>
+        /// What the control the views bind to the model's property (a toggle button for a flag, a
+        /// text box for text) shows once an entry made on it is written and the dispatcher has run.
+        /// </summary>
+        public static object ShownAfterEntry(object model, string property, object entry)
+        {
+            Control control = entry is bool ? new ToggleButton() : new TextBox();
+            AvaloniaProperty shown = entry is bool ? ToggleButton.IsCheckedProperty : TextBox.TextProperty;
+            control.DataContext = model;
+            control.Bind(shown, new Binding(property, BindingMode.TwoWay));
+            control.SetCurrentValue(shown, entry);
+            Dispatcher.UIThread.RunJobs();
+            return control.GetValue(shown);
         }
 
         private string Next() => Files.Count > 0 ? Files.Dequeue() : null;

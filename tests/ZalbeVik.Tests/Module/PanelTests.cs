@@ -103,8 +103,9 @@ namespace ZalbeVik.Tests.Module
             Assert.Equal("My macro", item.MacroType.Name);
             Assert.EndsWith("\\MyMacro", module.ChildModules[0].Title);
 
-            item.MacroTypeLabel = "AND";
+            Assert.Equal("MyMacro", ModuleHost.ShownAfterEntry(item, "MacroTypeLabel", "AND"));
             Assert.Equal("MyMacro", item.MacroType.Label);
+            Assert.Equal("My macro", ModuleHost.ShownAfterEntry(item, "MacroTypeName", " "));
 
             module.EditUndo();
             Assert.Equal("MyMacro", item.MacroType.Label);

@@ -9,6 +9,7 @@ using IxmeDex.DOM;
 using IxmeDex.Files;
 using Xunit;
 using ZalbeVik.Module.ViewModels;
+using ZalbeVik.Module.Views;
 using ZalbeVik.Tests.DOM;
 using ModuleClass = ZalbeVik.Module.Module;
 
@@ -331,6 +332,27 @@ namespace ZalbeVik.Tests.Module
             Assert.Single(host.Messages);
             Assert.Empty(module.ChildModules);
             Assert.Single(Read(module.FullFilePath).MacroTemplDocuments.Single().Pages[0].Shapes);
+        }
+
+        /// <summary>
+        /// A locked template tab whose lock removal is answered No keeps its password, and the
+        /// toggle shows it locked again.
+        /// </summary>
+        [AvaloniaFact]
+        public async Task TemplateLock_RemovalRefused_ToggleReadsTheLockBack()
+        {
+            var host = ModuleHost.Get();
+            var module = host.NewModule("lock");
+            await host.PanelModel<MacroTypeViewModel>().CreateMacroTemplateCommand.Execute();
+            var template = Assert.Single(module.ChildModules);
+            template.Editor.SetDocumentLockPassword("hash");
+            var doc = ((DocView)template.Content).ViewModel;
+
+            host.Answer = ShowMessageResult.No;
+            Assert.Equal(true, ModuleHost.ShownAfterEntry(doc, "LockMacroTemplateChecked", false));
+            host.Answer = ShowMessageResult.Yes;
+            Assert.True(doc.LockMacroTemplateChecked);
+            module.FileClose();
         }
 
         /// <summary>

@@ -12,7 +12,8 @@ namespace ZalbeVik.Tests.Module
     {
         /// <summary>
         /// A Task and a GT block drawn and created with the template's defaults; the GT's parameter
-        /// edited in the units panel is stored, and undone with the module's Undo.
+        /// edited in the units panel is stored, and undone with the module's Undo; a refused entry
+        /// leaves the row showing the stored value.
         /// </summary>
         [AvaloniaFact]
         public void ParameterEdit_IsStoredAndUndone()
@@ -27,6 +28,7 @@ namespace ZalbeVik.Tests.Module
             var tag = units.SelectedUnit.Tag;
             Assert.Equal("2", editor.Document.Chain.Constants.Single(c => c.Tag == tag && c.TemplProperty.Label == "BType").Value.StringValue);
             var row = units.Parameters.First(p => p.Label == "B");
+            Assert.Equal("0", ModuleHost.ShownAfterEntry(row, "Value", "abc"));
             row.Value = "42";
 
             Parameter stored = editor.Document.Chain.Parameters.Single(p => p.Tag == tag && p.TemplProperty.Label == "B");
@@ -72,7 +74,10 @@ namespace ZalbeVik.Tests.Module
             module.FileClose();
         }
 
-        /// <summary>Order 0 is refused; a too big order is clamped to the last one with a warning.</summary>
+        /// <summary>
+        /// Order 0 is refused; a too big order is clamped to the last one with a warning; the box
+        /// shows the stored order after each.
+        /// </summary>
         [AvaloniaTheory]
         [InlineData("0", 2, 2)]
         [InlineData("99", 2, 3)]
@@ -98,7 +103,7 @@ namespace ZalbeVik.Tests.Module
             var history = host.PanelModel<HistoryViewModel>();
             int steps = history.UndoCommands.Count;
 
-            units.Order = entry;
+            Assert.Equal(expected.ToString(), ModuleHost.ShownAfterEntry(units, "Order", entry));
             Assert.Equal(expected, tag.Order);
             Assert.Equal(expected.ToString(), units.Order);
             Assert.Equal(steps + (expected == unit ? 0 : 1), history.UndoCommands.Count);
