@@ -2094,7 +2094,7 @@ namespace ZalbeVik.Module.Models
 
       // For each of the last count executed commands, undoing a tag deletion creates the tag
       // again. Undo is refused if that tag type can no longer be created.
-      if (CommandStack.Current > -1 && CommandStack.Current >= count)
+      if (CommandStack.Current > -1 && CommandStack.Current + 1 >= count)
       {
         for (int i = CommandStack.Current; i > CommandStack.Current - count; i--)
         {
@@ -2130,11 +2130,9 @@ namespace ZalbeVik.Module.Models
     {
       Boolean result = true;
 
-      if (CommandStack.Size > 0 && CommandStack.Current >= count)
+      if (CommandStack.Size > 0 && CommandStack.Size - 1 - CommandStack.Current >= count)
       {
-        // Indices 0 to count-1 are read from the bottom of the stack, not the commands after
-        // Current.
-        for (int i = 0; i < count; i++)
+        for (int i = CommandStack.Current + 1; i <= CommandStack.Current + count; i++)
         {
           if (CommandStack.Commands[i] is DatabaseCompositeCommand)
           {

@@ -63,6 +63,31 @@ namespace ZalbeVik.Tests.Module
         }
 
         /// <summary>
+        /// With the limit of three Task blocks reached by pastes, a rectangle drawn and undone is
+        /// redone: Redo looks at the command after the current one, not at the oldest pastes.
+        /// </summary>
+        [AvaloniaFact]
+        public void Redo_AtTheTaskLimit_RedoesTheRectangle()
+        {
+            var host = ModuleHost.Get();
+            var source = host.NewModule("tasksource");
+            Select(source, AddBlock(source, "Task", 20));
+            source.EditCopy();
+            source.FileClose();
+
+            var module = host.NewModule("redo");
+            for (int i = 0; i < 3; i++)
+                module.EditPaste();
+            module.Editor.DrawRectangle(300, 200, 80, 40, false, 0, 0);
+            int shapes = module.Editor.ActivePage.Shapes.Count;
+            module.EditUndo();
+            Assert.True(module.EditRedoCanExecute());
+            module.EditRedo();
+            Assert.Equal(shapes, module.Editor.ActivePage.Shapes.Count);
+            module.FileClose();
+        }
+
+        /// <summary>
         /// Copy takes a link only with both its blocks: the pair and its link pasted bring a new
         /// link between the copies; one block with the link brings none.
         /// </summary>

@@ -193,7 +193,8 @@ namespace ZalbeVik.Tests.Module
 
         /// <summary>
         /// A template placed as a unit in the main chain cannot be deleted and Info lists the use;
-        /// once unused it is deleted with its tab.
+        /// once unused it is deleted with its tab, and then an undo of the whole history, which
+        /// would bring the deleted unit back, is refused.
         /// </summary>
         [AvaloniaFact]
         public async Task MacroType_DeleteOnlyUnused_InfoListsUses()
@@ -211,7 +212,7 @@ namespace ZalbeVik.Tests.Module
             var info = new MacroTypeInfoViewModel(module, (TemplMacroTagType)macroType);
             Assert.Single(info.MacroReferences);
 
-            module.EditUndo();
+            module.EditDelete();
             Assert.Empty(new MacroTypeInfoViewModel(module, (TemplMacroTagType)macroType).MacroReferences);
             macros.SelectedMacroType = macros.MacroTypes.Single();
             Assert.True(await ModuleHost.CanExecuteBecomes(macros.DeleteMacroTemplateCommand.CanExecute, true));
@@ -219,6 +220,7 @@ namespace ZalbeVik.Tests.Module
             Assert.Empty(module.Document.MacroTemplDocuments);
             Assert.Empty(macros.MacroTypes);
             Assert.Empty(module.ChildModules);
+            Assert.False(module.EditUndoCanExecute(module.Editor.CommandStack.Size));
             module.FileClose();
         }
 
