@@ -41,6 +41,8 @@ namespace ZalbeVik.Module
 
         bool VersionConvertCanExecute();
 
+        bool EditAddPageCanExecute();
+
         void StartRealtimeDebuging();
 
         void StartStepTimeDebuging(uint timeStep);

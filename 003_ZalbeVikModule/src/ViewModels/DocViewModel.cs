@@ -518,7 +518,8 @@ namespace ZalbeVik.Module.ViewModels
                                                   { Page page = editor.drawing.Pages[0];
                                                     string pageName = string.Format(Strings.PageDefaultName, editor.drawing.Pages.Count + 1);
                                                     editor.AddPage(page.Width, page.Height, pageName); 
-                                                  });
+                                                  },
+                                                new PropertyBool(this, (object a) => module.EditAddPageCanExecute()).WhenAnyValue(x => x.IsTrue));
         };
         return addPageCommand;
       }

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading.Tasks;
 using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using Xunit;
@@ -17,10 +18,10 @@ namespace ZalbeVik.Tests.Debug
     {
         /// <summary>
         /// With the simulator chosen, the document toolbar starts real-time debugging on a local core
-        /// and its Stop ends the core and hands the communicator back.
+        /// and its Stop ends the core and hands the communicator back. Add page waits for the Stop.
         /// </summary>
         [AvaloniaFact]
-        public void SimulatorDebuggingRunsFromTheToolbarAndStopEndsTheCore()
+        public async Task SimulatorDebuggingRunsFromTheToolbarAndStopEndsTheCore()
         {
             var host = ModuleHost.Get();
             var module = host.NewModule("debug");
@@ -34,6 +35,7 @@ namespace ZalbeVik.Tests.Debug
             Assert.True(doc.StopDebugVisible);
             Assert.True(module.CommDevice.IsActiveDebug);
             Assert.False(module.TypeCommunicationEnabled);
+            Assert.True(await ModuleHost.CanExecuteBecomes(doc.AddPageCommand.CanExecute, false));
             int port = module.CommDevice.TCPPort;
 
             doc.StopDebugCommand.Execute().Subscribe();
@@ -42,6 +44,7 @@ namespace ZalbeVik.Tests.Debug
             Assert.False(module.CommDevice.IsActiveDebug);
             Assert.Equal(StateCommExsys.Unactive, module.CommDevice.CommState);
             Assert.True(module.TypeCommunicationEnabled);
+            Assert.True(await ModuleHost.CanExecuteBecomes(doc.AddPageCommand.CanExecute, true));
             Assert.Throws<SocketException>(() => new TcpClient().Connect(IPAddress.Loopback, port));
             // The simulator leaves no applied-version backup, and the device window offers the
             // device's port again, not the core's.
