@@ -17,6 +17,7 @@ namespace Drawio
                 Unselect();
                 return;
             }
+            ActivePage = shape.Root.Owner;
             selected = new List<Shape> { shape };
             RaiseSelected(true);
         }

@@ -225,9 +225,9 @@ namespace ZalbeVik.Tests.Module
         }
 
         /// <summary>
-        /// A jump source on an output and its target: the tree lists page, source and the
-        /// unconnected target, follows the editor's selection, and with the link switch off a
-        /// click only highlights.
+        /// A jump source on an output and its target on a second page: the tree lists the pages,
+        /// the source and the unconnected target, follows the editor's selection, a click on the
+        /// target shows its page, and with the link switch off a click only highlights.
         /// </summary>
         [AvaloniaFact]
         public void Jumps_TreeFollowsTheDrawingAndTheSwitch()
@@ -236,6 +236,9 @@ namespace ZalbeVik.Tests.Module
             var module = host.NewModule("jumps");
             var editor = module.Editor;
             var types = editor.GetTagTypes();
+            var first = editor.ActivePage;
+            var second = editor.AddPage(800, 600, "2");
+            editor.ActivePage = first;
             editor.DrawRectangle(20, 200, 80, 40, true, 0, 0);
             editor.CreateUnit(types.First(t => t.Num == 111));
             editor.DrawRectangle(20, 20, 80, 40, true, 0, 0);
@@ -244,10 +247,13 @@ namespace ZalbeVik.Tests.Module
             var output = editor.ActivePage.Shapes.Where(s => s.Childs != null).SelectMany(s => s.Childs).OfType<JackShape>().Single();
             editor.AddJumpSource(200, 20, output);
             var src = editor.ActivePage.Shapes.OfType<JumpSrcShape>().Single();
+            editor.ActivePage = second;
             var dst = editor.AddJumpDestination(400, 300, src);
+            editor.ActivePage = first;
             var jumps = host.PanelModel<JumpsViewModel>();
 
-            var page = Assert.Single(jumps.ItemNodes);
+            Assert.Equal(2, jumps.ItemNodes.Count);
+            var page = jumps.ItemNodes[0];
             var srcNode = Assert.Single(page.Nodes);
             Assert.Same(src, srcNode.Source);
             var dstNode = Assert.Single(srcNode.Nodes);
@@ -258,6 +264,8 @@ namespace ZalbeVik.Tests.Module
             Assert.Same(srcNode, jumps.SelectedNode);
             dstNode.IsSelected = true;
             Assert.Same(dst, editor.Selected.Single());
+            Assert.Same(second, editor.ActivePage);
+            Assert.Same(dstNode, jumps.SelectedNode);
 
             jumps.ExpandAllCommand.Execute().Subscribe();
             Assert.True(page.IsExpanded && srcNode.IsExpanded);
