@@ -226,6 +226,7 @@ namespace ZalbeVik.Tests.Drawio
             var (editor, box, page) = Open();
             editor.DrawRectangle(10, 10, 300, 50, true, 0, 0);
             var dialog = new PagePropertiesDialog(page);
+            Assert.All(new[] { "orgPage", "newPage" }, name => Assert.True(dialog.FindControl<Avalonia.Controls.Shapes.Rectangle>(name).StrokeThickness > 0));
             var model = (PagePropertiesDialogViewModel)dialog.DataContext;
             PagePropertiesDialogResult result = null;
             model.OnCloseWindow += (s, e) => result = (e as PagePropertiesResultEventArgs)?.DialogResult;
