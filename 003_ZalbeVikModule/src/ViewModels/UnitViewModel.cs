@@ -25,7 +25,7 @@ namespace ZalbeVik.Module.ViewModels
 
         private bool isEnabledOrder;
         private TagTypeNodeViewModel selectedTreeTypeNode = null;
-        private bool isEnabledUnitTypes;
+        private bool isEnabledUnitTypes = true;
         private TagTypeNodeViewModel selectedUnitType;
         private TagViewModel selectedUnit;
 

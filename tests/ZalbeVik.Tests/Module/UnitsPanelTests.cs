@@ -204,8 +204,9 @@ namespace ZalbeVik.Tests.Module
         }
 
         /// <summary>
-        /// Create is refused with a reason for two selected shapes, and without a Task block the
-        /// unit is not created and an error box says why.
+        /// The type picker is enabled on the first shape of a new project. Create is refused with
+        /// a reason for two selected shapes, and without a Task block the unit is not created and
+        /// an error box says why.
         /// </summary>
         [AvaloniaFact]
         public void RefusedUnit_HintAndNoTaskError()
@@ -215,6 +216,7 @@ namespace ZalbeVik.Tests.Module
             var editor = module.Editor;
             var and = editor.GetTagTypes().First(t => t.Label == "AND");
             editor.DrawRectangle(20, 20, 80, 40, true, 0, 0);
+            Assert.True(host.PanelModel<UnitViewModel>().IsEnabledUnitTypes);
             editor.DrawRectangle(200, 20, 80, 40, true, 0, 0);
             editor.SelectShapes(editor.ActivePage.Shapes.ToArray());
             string hint = null;
