@@ -268,7 +268,7 @@ namespace Drawio
 
         private void MarkerCanvas_PointerReleased(object sender, PointerReleasedEventArgs e)
         {
-            if (e.GetCurrentPoint(this).Properties.IsLeftButtonPressed)
+            if (e.InitialPressMouseButton == MouseButton.Left)
             {
                 mouseIsDown = false;
             }
@@ -276,6 +276,13 @@ namespace Drawio
             // Every release ends the current operation, whichever button was released.
             var p = e.GetPosition(markerCanvas);
             StopOperation(p);
+        }
+
+        private void MarkerCanvas_PointerCaptureLost(object sender, PointerCaptureLostEventArgs e)
+        {
+            // A canvas that has lost the pointer (a dialog opened during a drag) sees no release,
+            // so the button counts as up and Activated finishes the operation.
+            mouseIsDown = false;
         }
 
         private void MarkerCanvas_PointerLeave(object sender, PointerEventArgs e)

@@ -92,6 +92,36 @@ namespace ZalbeVik.Tests.Drawio
             Assert.Equal((131.0, 130.0), (rect.X, rect.Y));
         }
 
+        /// <summary>
+        /// A drag whose release the canvas never sees (a dialog took the pointer and the window's
+        /// activation) ends when the window is activated again, where the pointer last was.
+        /// </summary>
+        [AvaloniaFact]
+        public void DragLeftPendingEndsWhenTheWindowIsActivatedAgain()
+        {
+            var (editor, box, page) = Open();
+            editor.DrawRectangle(100, 100, 60, 40, true, 0, 0);
+            var rect = page.Shapes.Single();
+            var window = (Window)box.GetVisualRoot();
+            var canvas = box.FindControl<Canvas>("MarkerCanvas");
+            IPointer pointer = null;
+            canvas.AddHandler(InputElement.PointerPressedEvent, (s, e) => pointer = e.Pointer, handledEventsToo: true);
+            Avalonia.Point At(double x, double y) => Avalonia.VisualExtensions.TranslatePoint(canvas, new Avalonia.Point(x, y), window).Value;
+
+            Settle(box);
+            window.MouseDown(At(130, 120), MouseButton.Left);
+            Settle(box);
+            window.MouseMove(At(180, 170), RawInputModifiers.LeftMouseButton);
+            Settle(box);
+            pointer.Capture(null);
+            box.Deactivated();
+            box.Activated();
+            window.MouseMove(At(300, 300), RawInputModifiers.None);
+            Assert.Equal((150.0, 150.0), (rect.X, rect.Y));
+            editor.Undo(1);
+            Assert.Equal((100.0, 100.0), (rect.X, rect.Y));
+        }
+
         [AvaloniaFact]
         public void ConnectorFollowsABlockDraggedWithTheSelectTool()
         {
