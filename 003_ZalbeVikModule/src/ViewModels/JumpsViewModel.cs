@@ -37,7 +37,11 @@ namespace ZalbeVik.Module.ViewModels
                 };
             
             editor.OnShapesDeleted += (_, __) => { RebuildTree(); };
-            editor.OnPageAdded += (_, __) => { RebuildTree(); };
+            // A page change leaves the editor's selection without telling it: the highlight is
+            // brought up to date first, so that the rebuild does not select again a jump of the
+            // page left.
+            editor.OnPageAdded += (_, __) => { Select(); RebuildTree(); };
+            editor.OnActivePageChanged += (_, __) => { Select(); };
             editor.OnPageDeleted += (_, __) => { RebuildTree(); };
             editor.OnSelected += Editor_OnSelected;
             editor.OnPageRenamed += (_, __) => { this.RebuildTree(); };

@@ -225,9 +225,11 @@ namespace ZalbeVik.Tests.Module
         }
 
         /// <summary>
-        /// A jump source on an output and its target on a second page: the tree lists the pages,
-        /// the source and the unconnected target, follows the editor's selection, a click on the
-        /// target shows its page, and with the link switch off a click only highlights.
+        /// A jump source on an output and its target on a second page: a page added while the
+        /// source is selected is shown with nothing selected; the tree lists the pages, the source
+        /// and the unconnected target, follows the editor's selection, a click on the target shows
+        /// its page, and with the link switch off a click only highlights. A shape drawn on the
+        /// page shown after the source's page keeps that page.
         /// </summary>
         [AvaloniaFact]
         public void Jumps_TreeFollowsTheDrawingAndTheSwitch()
@@ -237,8 +239,6 @@ namespace ZalbeVik.Tests.Module
             var editor = module.Editor;
             var types = editor.GetTagTypes();
             var first = editor.ActivePage;
-            var second = editor.AddPage(800, 600, "2");
-            editor.ActivePage = first;
             editor.DrawRectangle(20, 200, 80, 40, true, 0, 0);
             editor.CreateUnit(types.First(t => t.Num == 111));
             editor.DrawRectangle(20, 20, 80, 40, true, 0, 0);
@@ -247,7 +247,9 @@ namespace ZalbeVik.Tests.Module
             var output = editor.ActivePage.Shapes.Where(s => s.Childs != null).SelectMany(s => s.Childs).OfType<JackShape>().Single();
             editor.AddJumpSource(200, 20, output);
             var src = editor.ActivePage.Shapes.OfType<JumpSrcShape>().Single();
-            editor.ActivePage = second;
+            var second = editor.AddPage(800, 600, "2");
+            Assert.Same(second, editor.ActivePage);
+            Assert.Empty(editor.Selected);
             var dst = editor.AddJumpDestination(400, 300, src);
             editor.ActivePage = first;
             var jumps = host.PanelModel<JumpsViewModel>();
@@ -277,6 +279,12 @@ namespace ZalbeVik.Tests.Module
             srcNode.IsSelected = true;
             Assert.Empty(editor.Selected);
             Assert.Same(srcNode, jumps.SelectedNode);
+
+            jumps.SwitchOn = true;
+            editor.SelectShape(src);
+            editor.ActivePage = second;
+            editor.DrawRectangle(500, 100, 40, 40, true, 0, 0);
+            Assert.Same(second, editor.ActivePage);
             module.FileClose();
         }
 
