@@ -216,7 +216,8 @@ namespace ZalbeVik.Tests.Module
 
         /// <summary>
         /// A template placed as a unit in the main chain cannot be deleted and Info lists the use;
-        /// once unused it is deleted with its tab.
+        /// once unused it is deleted with its tab, and then an undo of the whole history, which
+        /// would bring the deleted unit back, is refused.
         /// </summary>
         [AvaloniaFact]
         public async Task MacroType_DeleteOnlyUnused_InfoListsUses()
@@ -234,7 +235,7 @@ namespace ZalbeVik.Tests.Module
             var info = new MacroTypeInfoViewModel(module, (TemplMacroTagType)macroType);
             Assert.Single(info.MacroReferences);
 
-            module.EditUndo();
+            module.EditDelete();
             Assert.Empty(new MacroTypeInfoViewModel(module, (TemplMacroTagType)macroType).MacroReferences);
             macros.SelectedMacroType = macros.MacroTypes.Single();
             Assert.True(await ModuleHost.CanExecuteBecomes(macros.DeleteMacroTemplateCommand.CanExecute, true));
@@ -242,13 +243,16 @@ namespace ZalbeVik.Tests.Module
             Assert.Empty(module.Document.MacroTemplDocuments);
             Assert.Empty(macros.MacroTypes);
             Assert.Empty(module.ChildModules);
+            Assert.False(module.EditUndoCanExecute(module.Editor.CommandStack.Size));
             module.FileClose();
         }
 
         /// <summary>
-        /// A jump source on an output and its target: the tree lists page, source and the
-        /// unconnected target, follows the editor's selection, and with the link switch off a
-        /// click only highlights.
+        /// A jump source on an output and its target on a second page: a page added while the
+        /// source is selected is shown with nothing selected; the tree lists the pages, the source
+        /// and the unconnected target, follows the editor's selection, a click on the target shows
+        /// its page, and with the link switch off a click only highlights. A shape drawn on the
+        /// page shown after the source's page keeps that page.
         /// </summary>
         [AvaloniaFact]
         public void Jumps_TreeFollowsTheDrawingAndTheSwitch()
@@ -257,6 +261,7 @@ namespace ZalbeVik.Tests.Module
             var module = host.NewModule("jumps");
             var editor = module.Editor;
             var types = editor.GetTagTypes();
+            var first = editor.ActivePage;
             editor.DrawRectangle(20, 200, 80, 40, true, 0, 0);
             editor.CreateUnit(types.First(t => t.Num == 111));
             editor.DrawRectangle(20, 20, 80, 40, true, 0, 0);
@@ -265,10 +270,15 @@ namespace ZalbeVik.Tests.Module
             var output = editor.ActivePage.Shapes.Where(s => s.Childs != null).SelectMany(s => s.Childs).OfType<JackShape>().Single();
             editor.AddJumpSource(200, 20, output);
             var src = editor.ActivePage.Shapes.OfType<JumpSrcShape>().Single();
+            var second = editor.AddPage(800, 600, "2");
+            Assert.Same(second, editor.ActivePage);
+            Assert.Empty(editor.Selected);
             var dst = editor.AddJumpDestination(400, 300, src);
+            editor.ActivePage = first;
             var jumps = host.PanelModel<JumpsViewModel>();
 
-            var page = Assert.Single(jumps.ItemNodes);
+            Assert.Equal(2, jumps.ItemNodes.Count);
+            var page = jumps.ItemNodes[0];
             var srcNode = Assert.Single(page.Nodes);
             Assert.Same(src, srcNode.Source);
             var dstNode = Assert.Single(srcNode.Nodes);
@@ -279,6 +289,8 @@ namespace ZalbeVik.Tests.Module
             Assert.Same(srcNode, jumps.SelectedNode);
             dstNode.IsSelected = true;
             Assert.Same(dst, editor.Selected.Single());
+            Assert.Same(second, editor.ActivePage);
+            Assert.Same(dstNode, jumps.SelectedNode);
 
             jumps.ExpandAllCommand.Execute().Subscribe();
             Assert.True(page.IsExpanded && srcNode.IsExpanded);
@@ -290,6 +302,12 @@ namespace ZalbeVik.Tests.Module
             srcNode.IsSelected = true;
             Assert.Empty(editor.Selected);
             Assert.Same(srcNode, jumps.SelectedNode);
+
+            jumps.SwitchOn = true;
+            editor.SelectShape(src);
+            editor.ActivePage = second;
+            editor.DrawRectangle(500, 100, 40, 40, true, 0, 0);
+            Assert.Same(second, editor.ActivePage);
             module.FileClose();
         }
 
