@@ -1570,7 +1570,7 @@ namespace ZalbeVik.Module
                 {
                     foreach (var shape in s.Page.Shapes)
                     {
-                        if (shape.Data is PackedTag && (shape.Data as PackedTag).Label.Equals(macroTagType.Label))
+                        if (shape.Data is PackedTag && (shape.Data as PackedTag).UnitType.Equals(macroTagType))
                             return true;
                     }
                 }

@@ -856,8 +856,8 @@ namespace ZalbeVik.Module.Models
       }
 
       // All commands go into one composite, so a single undo removes the shapes, tags and
-      // associations together.
-      var command = new DatabaseCompositeCommand(this, Strings.CmdPasteFragment, commandsList.ToArray());
+      // associations together. Its shapes are selected again once the tags are bound (on redo too).
+      var command = new DatabaseCompositeCommand(this, Strings.CmdPasteFragment, frag, (s, e) => { if (e.Executed) SelectShapes(frag.selList.ToArray()); }, commandsList.ToArray());
       this.PushCommand(command);
 
       return true;
@@ -1929,7 +1929,7 @@ namespace ZalbeVik.Module.Models
       var converter = new Converter(srcDocument, this.Document, dialogService, logService);
       converter.OnMacroDocumentDel += OnMacroDocumentDel;
       await converter.ImportLibrary();
-      IsModified = true;
+      base.IsModified = true;
     }
 
     /// <summary>
@@ -1953,7 +1953,7 @@ namespace ZalbeVik.Module.Models
       converter.OnMacroDocumentDel += OnMacroDocumentDel;
       // The import is awaited, so the clash dialog it may open keeps the UI thread. A failed
       // import leaves the modified flag as it was.
-      IsModified |= await converter.ImportBook(book);
+      base.IsModified |= await converter.ImportBook(book);
     }
     #endregion
 

@@ -68,7 +68,7 @@ namespace ZalbeVik.Module.ViewModels
     /// </summary>
     public PageViewModel SelectedPage
     {
-      get => selectedPage;
+      get => IsResetting("SelectedPage") ? null : selectedPage;
       set
       {
         if (value != null)
@@ -310,6 +310,9 @@ namespace ZalbeVik.Module.ViewModels
     {
       if (SelectedPage != null)
         editor.RenameActivePage(pageText);
+      // A refused name leaves the box as typed: the page and its name are shown again.
+      PostPropertyChanged("SelectedPage");
+      PostPropertyChanged("PageText");
     }
 
     ReactiveCommand<Unit, Unit> cutCommand;
@@ -908,7 +911,7 @@ namespace ZalbeVik.Module.ViewModels
     private string pageText;
     public string PageText
     {
-      get => selectedPage.PageSummary;
+      get => IsResetting("PageText") ? null : selectedPage.PageSummary;
       set {
         pageText = value;
       }

@@ -57,6 +57,15 @@ namespace ZalbeVik.Module.ViewModels
 
         public Node SelectedNode => _selectedNode;
 
+        /// <summary>
+        /// The page the editor shows.
+        /// </summary>
+        public Page ShownPage
+        {
+            get => _editor.ActivePage;
+            set => _editor.ActivePage = value;
+        }
+
         public ObservableCollection<Node> ItemNodes = new ObservableCollection<Node>();
 
         private Node _selectedNode = null;

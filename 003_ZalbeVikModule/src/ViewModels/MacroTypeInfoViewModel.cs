@@ -142,6 +142,6 @@ namespace ZalbeVik.Module.ViewModels
         {
         }
 
-        public string Password { get; set; }
+        public string Password { get; set; } = string.Empty;
     }
 }

@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using IxmeDex.Core;
 using ZalbeVik.Module.ViewModels;
@@ -17,6 +18,8 @@ namespace ZalbeVik.Module.Views
 
         private TreeView treeView;
 
+        private Drawio.Page pressPage;
+
         public JumpsView()
         {
             InitializeComponent();
@@ -26,6 +29,8 @@ namespace ZalbeVik.Module.Views
             {
                 throw new System.ArgumentNullException(nameof(treeView));
             }
+            // Noted before the press selects a node, which may show the page of its jump.
+            treeView.AddHandler(PointerPressedEvent, (s, e) => pressPage = (DataContext as JumpsViewModel)?.ShownPage, RoutingStrategies.Tunnel);
         }
 
         private void InitializeComponent()
@@ -99,6 +104,8 @@ namespace ZalbeVik.Module.Views
                     DataObject data = new DataObject();
                     // The drop target must read the shape back under the same "JumpSrcShape" key.
                     data.Set("JumpSrcShape", node.Source);
+                    // The target goes on the page that was shown when the drag began.
+                    ((JumpsViewModel)DataContext).ShownPage = pressPage;
                     DragDrop.DoDragDrop(e, data, DragDropEffects.Copy);
                 }
             }

@@ -183,6 +183,7 @@ namespace Drawio
                 {
                     var list = indexes.OrderBy(p => p.Value).Select(p => p.Key).ToList();
                     list.ForEach(s => s.SavedIndex = indexes[s]);
+                    conns.ForEach(c => UpdateJumpSigns(c.srcJack));
                     SetSelection(done ? new List<Shape>() : sel);
                     RaiseShapesDeleted(new ShapesDeletedEventArgs { Executed = done, DelList = list, SelList = sel });
                     foreach (var c in conns.Where(c => c.srcJack != null && !delete.Contains(c.srcJack)))

@@ -82,6 +82,7 @@ namespace Drawio
                 },
                 done =>
                 {
+                    UpdateJumpSigns(src);
                     SetSelection(done ? new List<Shape> { conn } : prev);
                     RaiseShapeAdded(new ShapeEventArgs { Shape = conn, Executed = done, PrevSelected = prev });
                     // Hubs of the other branches are drawn (or removed) with the source's hubs.
@@ -145,6 +146,18 @@ namespace Drawio
         protected virtual string GetJumpSourceText(JackShape src) => src?.Parent?.GetType().Name ?? string.Empty;
 
         protected virtual string GetJumpDestinationText(JackShape src) => GetJumpSourceText(src);
+
+        /// <summary>
+        /// When the jack is a jump destination's, rebuilds its signs (the inputs its connectors
+        /// feed) and the label of its source.
+        /// </summary>
+        private void UpdateJumpSigns(JackShape jack)
+        {
+            if (!(jack?.Parent is JumpDstShape jump))
+                return;
+            jump.Signs = (jack.conns ?? new List<ConnShape>()).Select(c => GetJumpDestinationText(c.dstJack)).ToList();
+            jump.SrcJump?.UpdateDestSigns();
+        }
 
         /// <summary>
         /// A jump source at (x, y), joined to the output jack: its link goes on at the jump's

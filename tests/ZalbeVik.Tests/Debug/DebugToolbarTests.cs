@@ -1,9 +1,12 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading.Tasks;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using Xunit;
 using ZalbeVik.Module.Debug;
@@ -18,7 +21,8 @@ namespace ZalbeVik.Tests.Debug
     {
         /// <summary>
         /// With the simulator chosen, the document toolbar starts real-time debugging on a local core
-        /// and its Stop ends the core and hands the communicator back. Add page waits for the Stop.
+        /// and its Stop ends the core and hands the communicator back. Add page and the drawing tools
+        /// wait for the Stop.
         /// </summary>
         [AvaloniaFact]
         public async Task SimulatorDebuggingRunsFromTheToolbarAndStopEndsTheCore()
@@ -28,6 +32,8 @@ namespace ZalbeVik.Tests.Debug
             module.TypeCommunication = new TypeCommunicationSimulator();
             var doc = ((DocView)module.Content).ViewModel;
             Assert.True(doc.StartRealtimeDebugEnable);
+            var drawTools = ((DocView)module.Content).GetLogicalDescendants().OfType<RadioButton>().Where(b => b.Command != doc.SelectToolCommand).ToList();
+            Assert.Equal(5, drawTools.Count);
 
             doc.StartRealtimeDebugCommand.Execute().Subscribe();
             Assert.True(doc.IsDebuging);
@@ -36,6 +42,7 @@ namespace ZalbeVik.Tests.Debug
             Assert.True(module.CommDevice.IsActiveDebug);
             Assert.False(module.TypeCommunicationEnabled);
             Assert.True(await ModuleHost.CanExecuteBecomes(doc.AddPageCommand.CanExecute, false));
+            Assert.DoesNotContain(drawTools, b => b.IsEnabled);
             int port = module.CommDevice.TCPPort;
 
             doc.StopDebugCommand.Execute().Subscribe();
@@ -45,6 +52,7 @@ namespace ZalbeVik.Tests.Debug
             Assert.Equal(StateCommExsys.Unactive, module.CommDevice.CommState);
             Assert.True(module.TypeCommunicationEnabled);
             Assert.True(await ModuleHost.CanExecuteBecomes(doc.AddPageCommand.CanExecute, true));
+            Assert.All(drawTools, b => Assert.True(b.IsEnabled));
             Assert.Throws<SocketException>(() => new TcpClient().Connect(IPAddress.Loopback, port));
             // The simulator leaves no applied-version backup, and the device window offers the
             // device's port again, not the core's.

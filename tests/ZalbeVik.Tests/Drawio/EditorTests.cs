@@ -439,8 +439,9 @@ namespace ZalbeVik.Tests.Drawio
 
         /// <summary>
         /// The document toolbar of a project: a page added as "Page N" sized like the first,
-        /// renamed in the page box (blank or a taken name refused) and deleted; a shape holding a
-        /// block is not grouped; a shape's outline taken and pulled onto a block keeps the block.
+        /// renamed in the page box (blank, the box then showing the page again, or a taken name
+        /// refused) and deleted; a shape holding a block is not grouped; a shape's outline taken
+        /// and pulled onto a block keeps the block.
         /// </summary>
         [AvaloniaFact]
         public void ProjectToolbarPagesGroupingAndOutline()
@@ -454,6 +455,11 @@ namespace ZalbeVik.Tests.Drawio
             var added = editor.drawing.Pages[1];
             Assert.Equal(("Page 2", first.Width, first.Height), (added.Name, added.Width, added.Height));
             doc.SelectedPage = doc.Pages[1];
+            var box = Avalonia.Controls.ControlExtensions.FindControl<Avalonia.Controls.ComboBox>((ZalbeVik.Module.Views.DocView)module.Content, "cbPages");
+            box.Text = "";
+            doc.RenamePage();
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            Assert.Equal((doc.Pages[1], added.Name), (box.SelectedItem, box.Text));
             foreach (var name in new[] { " ", first.Name, "Main" })
             {
                 doc.PageText = name;

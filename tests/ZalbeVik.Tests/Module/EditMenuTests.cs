@@ -29,7 +29,8 @@ namespace ZalbeVik.Tests.Module
         /// <summary>
         /// Two Task blocks cut and pasted back at once get new IDs, new orders after the highest
         /// one and two different free task numbers; one Undo takes the paste away. With every task
-        /// number taken, a further paste is refused.
+        /// number taken, a further paste is refused. Redo of an undone paste shows the pasted block
+        /// in the Units panel.
         /// </summary>
         [AvaloniaFact]
         public void CutPaste_GivesNewIdsOrdersAndTaskNumbers()
@@ -59,6 +60,14 @@ namespace ZalbeVik.Tests.Module
 
             module.EditUndo();
             Assert.Equal(new[] { first }, tags);
+
+            Select(module, first);
+            module.EditCopy();
+            module.EditPaste();
+            module.EditUndo();
+            module.EditRedo();
+            var redone = (GenericTag)module.Editor.Selected.Single().Data;
+            Assert.Same(redone, host.PanelModel<UnitViewModel>().SelectedUnit?.Tag);
             module.FileClose();
         }
 

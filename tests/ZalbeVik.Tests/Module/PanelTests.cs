@@ -62,7 +62,8 @@ namespace ZalbeVik.Tests.Module
 
         /// <summary>
         /// Import from another project's file: outside a desktop lifetime no dialog is shown and the
-        /// whole library (the virtual first entry) comes over.
+        /// whole library (the virtual first entry) comes over. Made right after a save, it leaves
+        /// the project modified.
         /// </summary>
         [AvaloniaFact]
         public async Task Library_ImportsTheBooksOfAnotherProject()
@@ -75,9 +76,12 @@ namespace ZalbeVik.Tests.Module
             source.FileClose();
 
             var module = host.NewModule("libimport");
+            module.Editor.DrawRectangle(20, 20, 80, 40, true, 0, 0);
+            Assert.True(module.FileSave());
             var lib = new LibraryViewModel(module, () => Task.FromResult<string>(null), s => null, host, module.LogService, null);
             host.Files.Enqueue(source.FullFilePath);
             await await lib.ImportBookCommand.Execute();
+            Assert.True(module.FileSaveCanExecute());
 
             Assert.Contains(lib.Books, b => b.Title == "Shared book");
             Assert.Contains(module.Document.Library.books, b => b.Title == "Shared book");
@@ -169,8 +173,9 @@ namespace ZalbeVik.Tests.Module
         /// Importing the library of a project whose macro template has the same label as one here:
         /// outside a desktop lifetime the clash takes the default answer, add as new, and the
         /// imported template gets a new label; the Library and Macro types panels list the import.
-        /// Once that template is deleted, the imported stencil of its block (which, like one read
-        /// from a file, has no source block) is refused with a logged reason.
+        /// The imported stencil's block counts as a use of the new template, not of the old label's.
+        /// Once that template is deleted all the same, the imported stencil of its block (which,
+        /// like one read from a file, has no source block) is refused with a logged reason.
         /// </summary>
         [AvaloniaFact]
         public async Task Library_ImportWithTemplateClash_AddsTheTemplateAsNew()
@@ -201,9 +206,11 @@ namespace ZalbeVik.Tests.Module
             Assert.Contains(macros.MacroTypes, m => m.MacroTypeLabel == label + "_");
             Assert.Empty(host.Messages);
 
-            macros.SelectedMacroType = macros.MacroTypes.Single(m => m.MacroTypeLabel == label + "_");
+            macros.SelectedMacroType = macros.MacroTypes.Single(m => m.MacroTypeLabel == label);
             Assert.True(await ModuleHost.CanExecuteBecomes(macros.DeleteMacroTemplateCommand.CanExecute, true));
-            await macros.DeleteMacroTemplateCommand.Execute();
+            macros.SelectedMacroType = macros.MacroTypes.Single(m => m.MacroTypeLabel == label + "_");
+            Assert.True(await ModuleHost.CanExecuteBecomes(macros.DeleteMacroTemplateCommand.CanExecute, false));
+            module.DeleteMacroTemplate();
             var editor = module.Editor;
             ModuleHost.CreateTaskAnd(editor, label);
             int shapes = editor.ActivePage.Shapes.Count;
@@ -309,6 +316,46 @@ namespace ZalbeVik.Tests.Module
             editor.DrawRectangle(500, 100, 40, 40, true, 0, 0);
             Assert.Same(second, editor.ActivePage);
             module.FileClose();
+        }
+
+        /// <summary>
+        /// A jump target wired to an AND input: the tree names the input and the source's label
+        /// lists it, after undo and redo of the link and of its delete too, and in the reopened file.
+        /// </summary>
+        [AvaloniaFact]
+        public void Jumps_WiredTargetShowsItsInput()
+        {
+            var host = ModuleHost.Get();
+            var module = host.NewModule("jumpsigns");
+            var editor = module.Editor;
+            ModuleHost.CreateTaskAnd(editor, "AND");
+            var and = (GenericTag)editor.Selected.Single().Data;
+            var input = editor.AddInput(new ConnectionPoint(and, and.UnitType.TemplInputs[0]));
+            editor.DrawRectangle(20, 300, 80, 40, true, 0, 0);
+            editor.CreateUnit(editor.GetTagTypes().First(t => t.Label == "DI"));
+            host.PanelModel<UnitViewModel>().Outputs.Single().Checked = true;
+            editor.AddJumpSource(400, 300, editor.ActivePage.Shapes.Where(s => s.Data is GenericTag { UnitType.Label: "DI" }).SelectMany(s => s.Childs).OfType<JackShape>().Single());
+            var src = editor.ActivePage.Shapes.OfType<JumpSrcShape>().Single();
+            var dst = editor.AddJumpDestination(100, 150, src);
+            var conn = editor.DrawConnector(dst.Childs.OfType<JackShape>().Single(), input, null);
+            string DstNode() => host.PanelModel<JumpsViewModel>().ItemNodes[0].Nodes.Single().Nodes.Single().Name;
+
+            string sign = Assert.Single(dst.Signs);
+            Assert.Contains(and.UnitType.TemplInputs[0].Label, sign);
+            Assert.Equal((sign, sign), (DstNode(), src.Label.text));
+            foreach (var step in new Action[] { module.EditUndo, module.EditRedo, () => { editor.SelectShape(conn); module.EditDelete(); }, module.EditUndo })
+            {
+                bool wired = editor.ActivePage.Shapes.Contains(conn);
+                step();
+                Assert.Equal(!wired, editor.ActivePage.Shapes.Contains(conn));
+                Assert.Equal(wired ? (ZalbeVik.Module.Culture.Strings.JumpNotConnected, src.Caption) : (sign, sign), (DstNode(), src.Label.text));
+            }
+
+            Assert.True(module.FileSave());
+            module.FileClose();
+            var reopened = ZalbeVik.Module.Module.FileOpen(Path.Combine(host.Folder, "jumpsigns.dlgx"));
+            Assert.Equal(sign, DstNode());
+            reopened.FileClose();
         }
 
         /// <summary>An error raises the log panel; clicking its message selects its element.</summary>
