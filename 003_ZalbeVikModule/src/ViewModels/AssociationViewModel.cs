@@ -341,6 +341,12 @@ namespace ZalbeVik.Module.ViewModels
         /// </summary>
         private void DoAddedShape(object sender, ShapeEventArgs e)
         {
+            // An undone add shows the selection that the editor has put back.
+            if (!e.Executed)
+            {
+                DoSelectedShape(sender, e);
+                return;
+            }
             if (SelectedConn != null)
             {
                 SelectedConn = null;

@@ -131,6 +131,9 @@ namespace ZalbeVik.Module.ViewModels
 
             }
 
+            // The old highlight goes first: the tree view, dropping it with the old nodes, would
+            // write it back as a click on the node.
+            _selectedNode?.SetSelect(false);
             this.ItemNodes.Clear();
 
             foreach (Page page in this._editor.drawing.Pages)
@@ -162,10 +165,12 @@ namespace ZalbeVik.Module.ViewModels
                         if (oldSrc != null)
                         {
                             sn.IsExpanded = oldSrc.IsExpanded;
-                            // Setting IsSelected raises OnSelected when the value changes, so
-                            // carrying over a selection can move the editor or debugger selection
-                            // during the rebuild.
-                            sn.IsSelected = oldSrc.IsSelected;
+                            // The highlight is carried over through SetSelect, which selects
+                            // nothing in the editor or the debugger; the node becomes the
+                            // highlighted one, so that the next Select clears it.
+                            sn.SetSelect(oldSrc.IsSelected);
+                            if (oldSrc.IsSelected)
+                                _selectedNode = sn;
                         }
 
                         var dstShapes = new List<JumpDstShape>();

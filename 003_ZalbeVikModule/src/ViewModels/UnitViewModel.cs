@@ -646,6 +646,12 @@ namespace ZalbeVik.Module.ViewModels
         //-----------------
         private void DoAddedShape(object sender, ShapeEventArgs e)
         {
+            // An undone add shows the selection that the editor has put back.
+            if (!e.Executed)
+            {
+                DoSelectedShape(sender, e);
+                return;
+            }
             if (SelectedUnit != null)
                 SelectedUnit = null;
 

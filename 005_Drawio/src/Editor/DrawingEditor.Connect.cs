@@ -57,8 +57,9 @@ namespace Drawio
             var conn = new ConnShape { srcJack = src, dstJack = dst, Type = type, Pen = ActivePen.Clone(), Fill = ActiveFill.Clone() };
             var prev = selected.ToList();
             // A further connector of a source jack branches off the ones it has: a hub marks the
-            // branch.
-            HubShape hub = tc?.Conn != null || (src.conns?.Count ?? 0) > 0
+            // branch. The connector holds its hub from the start, so that after an undo the view
+            // still finds the hub to take off the page.
+            HubShape hub = conn.Hub = tc?.Conn != null || (src.conns?.Count ?? 0) > 0
                 ? new HubShape { Pen = conn.Pen.Clone(), Fill = new Fill(conn.Pen.Color) }
                 : null;
             return new ConnectorCommand(this, Strings.CmdDrawConnector, conn,
@@ -70,7 +71,6 @@ namespace Drawio
                     conn.Route();
                     if (hub != null)
                     {
-                        conn.Hub = hub;
                         src.AddHub(hub);
                         hub.Owner = page;
                         page.Shapes.Add(hub);

@@ -122,6 +122,10 @@ namespace ZalbeVik.Tests.Drawio
             Assert.Equal((100.0, 100.0), (rect.X, rect.Y));
         }
 
+        /// <summary>
+        /// A connector follows its block's drag and its undo; the hub dot of a branch goes with the
+        /// branch's undo.
+        /// </summary>
         [AvaloniaFact]
         public void ConnectorFollowsABlockDraggedWithTheSelectTool()
         {
@@ -132,8 +136,13 @@ namespace ZalbeVik.Tests.Drawio
             var output = editor.AddOutput("out", null, "add output");
             editor.DrawRectangle(400, 100, 60, 60, true, 0, 0);
             var input = editor.AddInput("in", null, "add input");
+            var branchInput = editor.AddInput("in2", null, "add input");
             var conn = editor.DrawConnector(input, output, null);
             Assert.Same(output, conn.srcJack);
+            Assert.Equal(page.Shapes.Count, box.ImageCanvas.Children.Count);
+            // A branch's hub dot leaves the canvas with the branch's undo.
+            Assert.NotNull(editor.DrawConnector(output, branchInput, null).Hub);
+            editor.Undo(1);
             Assert.Equal(page.Shapes.Count, box.ImageCanvas.Children.Count);
             var start = conn.points.Select(p => (p.x, p.y)).ToList();
 

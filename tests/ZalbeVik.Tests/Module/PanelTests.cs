@@ -259,7 +259,8 @@ namespace ZalbeVik.Tests.Module
         /// source is selected is shown with nothing selected; the tree lists the pages, the source
         /// and the unconnected target, follows the editor's selection, a click on the target shows
         /// its page, and with the link switch off a click only highlights. A shape drawn on the
-        /// page shown after the source's page keeps that page.
+        /// page shown after the source's page keeps that page; in the tree view, one drawn after a
+        /// click on the source is the one selected.
         /// </summary>
         [AvaloniaFact]
         public void Jumps_TreeFollowsTheDrawingAndTheSwitch()
@@ -315,6 +316,19 @@ namespace ZalbeVik.Tests.Module
             editor.ActivePage = second;
             editor.DrawRectangle(500, 100, 40, 40, true, 0, 0);
             Assert.Same(second, editor.ActivePage);
+
+            var window = new Avalonia.Controls.Window { Content = host.Views.First(v => ((Avalonia.Controls.Control)v).DataContext == jumps) };
+            window.Show();
+            editor.ActivePage = first;
+            jumps.ExpandAllCommand.Execute().Subscribe();
+            window.UpdateLayout();
+            jumps.ItemNodes[0].Nodes.Single().IsSelected = true;
+            Assert.Same(src, editor.Selected.Single());
+            editor.DrawRectangle(500, 300, 40, 40, true, 0, 0);
+            window.UpdateLayout();
+            Assert.IsType<RectShape>(editor.Selected.Single());
+            window.Content = null;
+            window.Close();
             module.FileClose();
         }
 

@@ -141,8 +141,9 @@ namespace ZalbeVik.Tests.Module
         }
 
         /// <summary>
-        /// A link from DI's OUT to DO's IN: selecting its connector shows it; the Inversion check
-        /// sets prep flag 0 and draws the mark, and the quality checks build the mask.
+        /// A link from DI's OUT to DO's IN: selecting its connector shows it, and so does the undo
+        /// of a shape drawn after (as the undo of the link shows DO); the Inversion check sets prep
+        /// flag 0 and draws the mark, and the quality checks build the mask.
         /// </summary>
         [AvaloniaFact]
         public void Link_InversionAndQualityMask()
@@ -163,11 +164,19 @@ namespace ZalbeVik.Tests.Module
             var jacks = editor.ActivePage.Shapes.Where(s => s.Childs != null).SelectMany(s => s.Childs).OfType<JackShape>().ToList();
             Assert.Equal(2, jacks.Count);
 
+            var doTag = units.SelectedUnit.Tag;
             var conn = editor.DrawConnector(jacks[0], jacks[1], null);
             Assert.NotNull(conn);
             var link = Assert.Single(editor.Document.Chain.Associations);
+            // Undo of the drawn link shows the block selected before it again.
+            module.EditUndo();
+            Assert.Same(doTag, units.SelectedUnit?.Tag);
+            module.EditRedo();
             editor.SelectShape(conn);
             var ass = units.AssViewModel;
+            Assert.Same(link, ass.SelectedConn);
+            editor.DrawRectangle(500, 20, 40, 40, true, 0, 0);
+            module.EditUndo();
             Assert.Same(link, ass.SelectedConn);
 
             ass.PrepFlagsCheckList[0].Checked = true;
