@@ -1,7 +1,9 @@
 using System;
 using System.ComponentModel;
+using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Input;
 using ZalbeVik.Module.Views;
 using ZalbeVik.ViewModels;
 
@@ -14,6 +16,9 @@ namespace ZalbeVik.Views
     public partial class MainWindow : Window
     {
         const int SplitterSize = 4;
+
+        // The keys a focused text box edits its text with.
+        static readonly KeyGesture[] TextKeys = new[] { "Delete", "Ctrl+A", "Ctrl+Z", "Ctrl+Y", "Ctrl+X", "Ctrl+C", "Ctrl+V" }.Select(KeyGesture.Parse).ToArray();
 
         // Geometry of the normal (not maximized) window, kept while it is open because Position
         // reads as 0,0 once the window is closed.
@@ -38,6 +43,19 @@ namespace ZalbeVik.Views
             Activated += (s, e) => viewModel?.Activated();
             Deactivated += (s, e) => viewModel?.Deactivated();
             Closing += MainWindow_Closing;
+
+            // Avalonia tries the window's key bindings before the focused control sees the key:
+            // the bindings of the text keys leave the window while a text box has the focus, so
+            // that they edit its text, and act on the drawing otherwise.
+            var textKeyBindings = KeyBindings.Where(b => TextKeys.Contains(b.Gesture)).ToList();
+            void FollowFocus()
+            {
+                textKeyBindings.ForEach(b => KeyBindings.Remove(b));
+                if (!(FocusManager?.GetFocusedElement() is TextBox))
+                    KeyBindings.AddRange(textKeyBindings);
+            }
+            GotFocus += (s, e) => FollowFocus();
+            LostFocus += (s, e) => FollowFocus();
 
             leftSplitter.DragCompleted += (s, e) => StorePanelSizes();
             rightSplitter.DragCompleted += (s, e) => StorePanelSizes();

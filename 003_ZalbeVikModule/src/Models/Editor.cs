@@ -2250,8 +2250,8 @@ namespace ZalbeVik.Module.Models
     {
       Document.LockPassword = lockPassword;
       // The password is set directly rather than through a command, so it cannot be undone. Only
-      // the modified flag records the change.
-      IsModified = true;
+      // the base modified flag records the change, which a save point does not mask.
+      base.IsModified = true;
     }
 
     /// <summary>

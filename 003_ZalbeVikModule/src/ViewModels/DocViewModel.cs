@@ -395,7 +395,7 @@ namespace ZalbeVik.Module.ViewModels
       {
         if (moveBackCommand == null)
           moveBackCommand = ReactiveCommand.Create(() => { editor.SetOrder(ZOrder.MoveBackward); },
-                                                new PropertyBool(this, (object a) => editor.SetOrderCanExecute(ZOrder.MoveBackward)).WhenAnyValue(x => x.IsTrue));
+                                                new PropertyBool(this, (object a) => IsEditing && editor.SetOrderCanExecute(ZOrder.MoveBackward)).WhenAnyValue(x => x.IsTrue));
         return moveBackCommand;
       }
     }
@@ -407,7 +407,7 @@ namespace ZalbeVik.Module.ViewModels
       {
         if (moveFrontCommand == null)
           moveFrontCommand = ReactiveCommand.Create(() => { editor.SetOrder(ZOrder.MoveForward); },
-                                                new PropertyBool(this, (object a) => editor.SetOrderCanExecute(ZOrder.MoveForward)).WhenAnyValue(x => x.IsTrue));
+                                                new PropertyBool(this, (object a) => IsEditing && editor.SetOrderCanExecute(ZOrder.MoveForward)).WhenAnyValue(x => x.IsTrue));
         return moveFrontCommand;
       }
     }
@@ -419,7 +419,7 @@ namespace ZalbeVik.Module.ViewModels
       {
         if (toBackCommand == null)
           toBackCommand = ReactiveCommand.Create(() => { editor.SetOrder(ZOrder.SendBack); },
-                                                new PropertyBool(this, (object a) => editor.SetOrderCanExecute(ZOrder.SendBack)).WhenAnyValue(x => x.IsTrue));
+                                                new PropertyBool(this, (object a) => IsEditing && editor.SetOrderCanExecute(ZOrder.SendBack)).WhenAnyValue(x => x.IsTrue));
         return toBackCommand;
       }
     }
@@ -431,7 +431,7 @@ namespace ZalbeVik.Module.ViewModels
       {
         if (toFrontCommand == null)
           toFrontCommand = ReactiveCommand.Create(() => { editor.SetOrder(ZOrder.BringToFront); },
-                                                new PropertyBool(this, (object a) => editor.SetOrderCanExecute(ZOrder.BringToFront)).WhenAnyValue(x => x.IsTrue));
+                                                new PropertyBool(this, (object a) => IsEditing && editor.SetOrderCanExecute(ZOrder.BringToFront)).WhenAnyValue(x => x.IsTrue));
         return toFrontCommand;
       }
     }

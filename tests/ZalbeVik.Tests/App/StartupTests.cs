@@ -1,12 +1,18 @@
 using System;
 using System.Globalization;
 using System.IO;
+using System.Linq;
+using System.Reactive.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using ZalbeVik.Module.ViewModels;
@@ -112,6 +118,56 @@ namespace ZalbeVik.Tests.App
             }
             finally
             {
+                File.Delete(Settings.ConfigFile);
+            }
+        }
+
+        /// <summary>
+        /// Delete and Ctrl+A typed in the New page's project name box, with a project open behind
+        /// it, edit the text and leave the drawing as it was; with the page focused they delete and
+        /// select all.
+        /// </summary>
+        [AvaloniaFact]
+        public async Task EditKeys_EditAFocusedTextBox_AndTheDrawingOtherwise()
+        {
+            File.Delete(Settings.ConfigFile);
+            var (window, model) = Start();
+            try
+            {
+                var home = (HomeNewViewModel)window.HomeView.HomeNewView.DataContext;
+                home.ProjectPath = Directory.CreateTempSubdirectory("zv-keys-").FullName;
+                home.ProjectName = "keys";
+                home.SelectedDevice = home.Devices.First();
+                home.SelectedDeviceVesrion = home.DeviceVersions.Last();
+                await home.CreateCommand.Execute();
+                var module = (ZalbeVik.Module.Module)model.Current.Module;
+                var page = module.Editor.ActivePage;
+                module.Editor.DrawRectangle(20, 20, 80, 40, true, 0, 0);
+                module.Editor.DrawRectangle(200, 20, 80, 40, true, 0, 0);
+
+                model.FileNew.Execute().Subscribe();
+                window.UpdateLayout();
+                var name = window.HomeView.HomeNewView.GetVisualDescendants().OfType<TextBox>().First(t => t.IsEffectivelyVisible);
+                name.Text = "abc";
+                name.Focus();
+                window.KeyPress(Key.A, RawInputModifiers.Control);
+                Assert.Equal("abc", name.SelectedText);
+                window.KeyPress(Key.Delete, RawInputModifiers.None);
+                Assert.Equal("", name.Text);
+                Assert.Equal((2, 1), (page.Shapes.Count, module.Editor.Selected.Count()));
+
+                model.BackCommand.Execute().Subscribe();
+                window.UpdateLayout();
+                window.GetVisualDescendants().OfType<ScrollViewer>().First(v => v.Name == "ScrollViewer").Focus();
+                window.KeyPress(Key.Delete, RawInputModifiers.None);
+                window.KeyPress(Key.A, RawInputModifiers.Control);
+                Assert.Same(page.Shapes.Single(), module.Editor.Selected.Single());
+            }
+            finally
+            {
+                // Saved, so that closing the window asks nothing.
+                (model.Current?.Module as ZalbeVik.Module.Module)?.FileSave();
+                window.Close();
                 File.Delete(Settings.ConfigFile);
             }
         }

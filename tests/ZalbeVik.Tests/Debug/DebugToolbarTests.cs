@@ -21,8 +21,8 @@ namespace ZalbeVik.Tests.Debug
     {
         /// <summary>
         /// With the simulator chosen, the document toolbar starts real-time debugging on a local core
-        /// and its Stop ends the core and hands the communicator back. Add page and the drawing tools
-        /// wait for the Stop.
+        /// and its Stop ends the core and hands the communicator back. Add page, the six tool
+        /// buttons and the stacking order, even of a shape selected meanwhile, wait for the Stop.
         /// </summary>
         [AvaloniaFact]
         public async Task SimulatorDebuggingRunsFromTheToolbarAndStopEndsTheCore()
@@ -32,8 +32,12 @@ namespace ZalbeVik.Tests.Debug
             module.TypeCommunication = new TypeCommunicationSimulator();
             var doc = ((DocView)module.Content).ViewModel;
             Assert.True(doc.StartRealtimeDebugEnable);
-            var drawTools = ((DocView)module.Content).GetLogicalDescendants().OfType<RadioButton>().Where(b => b.Command != doc.SelectToolCommand).ToList();
-            Assert.Equal(5, drawTools.Count);
+            var drawTools = ((DocView)module.Content).GetLogicalDescendants().OfType<RadioButton>().ToList();
+            Assert.Equal(6, drawTools.Count);
+            module.Editor.DrawRectangle(20, 20, 80, 40, true, 0, 0);
+            module.Editor.DrawRectangle(40, 30, 80, 40, true, 0, 0);
+            var front = module.Editor.Selected.Single();
+            Assert.True(await ModuleHost.CanExecuteBecomes(doc.MoveBackCommand.CanExecute, true));
 
             doc.StartRealtimeDebugCommand.Execute().Subscribe();
             Assert.True(doc.IsDebuging);
@@ -43,6 +47,8 @@ namespace ZalbeVik.Tests.Debug
             Assert.False(module.TypeCommunicationEnabled);
             Assert.True(await ModuleHost.CanExecuteBecomes(doc.AddPageCommand.CanExecute, false));
             Assert.DoesNotContain(drawTools, b => b.IsEnabled);
+            module.Editor.SelectShape(front);
+            Assert.False(await ModuleHost.CanExecuteBecomes(doc.MoveBackCommand.CanExecute, true));
             int port = module.CommDevice.TCPPort;
 
             doc.StopDebugCommand.Execute().Subscribe();

@@ -335,8 +335,9 @@ namespace ZalbeVik.Tests.Module
         }
 
         /// <summary>
-        /// A locked template tab whose lock removal is answered No keeps its password, and the
-        /// toggle shows it locked again.
+        /// A lock set right after a save leaves the template tab modified; a locked template tab
+        /// whose lock removal is answered No keeps its password, and the toggle shows it locked
+        /// again.
         /// </summary>
         [AvaloniaFact]
         public async Task TemplateLock_RemovalRefused_ToggleReadsTheLockBack()
@@ -345,7 +346,10 @@ namespace ZalbeVik.Tests.Module
             var module = host.NewModule("lock");
             await host.PanelModel<MacroTypeViewModel>().CreateMacroTemplateCommand.Execute();
             var template = Assert.Single(module.ChildModules);
+            template.Editor.DrawRectangle(20, 20, 80, 40, true, 0, 0);
+            Assert.True(template.FileSave());
             template.Editor.SetDocumentLockPassword("hash");
+            Assert.True(template.FileSaveCanExecute());
             var doc = ((DocView)template.Content).ViewModel;
 
             host.Answer = ShowMessageResult.No;
