@@ -135,6 +135,8 @@ namespace MessageBox.Avalonia
             root.Children.Add(panel);
             root.Children.Add(body);
             window.Content = root;
+            // The box takes the keyboard focus, so that keys reach it and not the window behind it.
+            window.Opened += (s, e) => panel.Children[0].Focus();
 
             // Enter presses the first button, Escape closes the box as the close button does.
             window.KeyDown += (s, e) =>

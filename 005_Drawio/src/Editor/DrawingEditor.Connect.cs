@@ -83,11 +83,12 @@ namespace Drawio
                 done =>
                 {
                     UpdateJumpSigns(src);
-                    SetSelection(done ? new List<Shape> { conn } : prev);
-                    RaiseShapeAdded(new ShapeEventArgs { Shape = conn, Executed = done, PrevSelected = prev });
-                    // Hubs of the other branches are drawn (or removed) with the source's hubs.
+                    // Hubs of the other branches are drawn (or removed) with the source's hubs;
+                    // the view marks each one, so the selection is marked after them.
                     foreach (var other in src.conns.Where(c => c != conn))
                         RaiseConnResized(other);
+                    SetSelection(done ? new List<Shape> { conn } : prev);
+                    RaiseShapeAdded(new ShapeEventArgs { Shape = conn, Executed = done, PrevSelected = prev });
                 });
         }
 

@@ -124,7 +124,7 @@ namespace ZalbeVik.Tests.Drawio
 
         /// <summary>
         /// A connector follows its block's drag and its undo; the hub dot of a branch goes with the
-        /// branch's undo.
+        /// branch's undo, and the canvas marks the selection after the branch's do and undo.
         /// </summary>
         [AvaloniaFact]
         public void ConnectorFollowsABlockDraggedWithTheSelectTool()
@@ -140,8 +140,24 @@ namespace ZalbeVik.Tests.Drawio
             var conn = editor.DrawConnector(input, output, null);
             Assert.Same(output, conn.srcJack);
             Assert.Equal(page.Shapes.Count, box.ImageCanvas.Children.Count);
-            // A branch's hub dot leaves the canvas with the branch's undo.
+            // A branch's hub dot leaves the canvas with the branch's undo. Drawn, undone and
+            // redone, the branch leaves the canvas marking what the editor has selected (the
+            // block before it), as a fresh selection of it does, and not the other branch.
+            var marks = box.FindControl<Canvas>("MarkerCanvas").Children;
+            void MarksTheSelection()
+            {
+                var shown = marks.Select(m => (Canvas.GetLeft(m), Canvas.GetTop(m))).ToList();
+                editor.SelectShapes(editor.Selected.ToArray());
+                Assert.Equal(marks.Select(m => (Canvas.GetLeft(m), Canvas.GetTop(m))), shown);
+            }
+            editor.SelectShape(block);
             Assert.NotNull(editor.DrawConnector(output, branchInput, null).Hub);
+            MarksTheSelection();
+            editor.Undo(1);
+            Assert.Equal(new[] { block }, editor.Selected);
+            MarksTheSelection();
+            editor.Redo(1);
+            MarksTheSelection();
             editor.Undo(1);
             Assert.Equal(page.Shapes.Count, box.ImageCanvas.Children.Count);
             var start = conn.points.Select(p => (p.x, p.y)).ToList();
