@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Avalonia.Controls;
 using Avalonia.Headless;
@@ -144,11 +145,12 @@ namespace ZalbeVik.Tests.Drawio
             // redone, the branch leaves the canvas marking what the editor has selected (the
             // block before it), as a fresh selection of it does, and not the other branch.
             var marks = box.FindControl<Canvas>("MarkerCanvas").Children;
+            List<(double, double)> Shown() => marks.Select(m => (Canvas.GetLeft(m), Canvas.GetTop(m))).ToList();
             void MarksTheSelection()
             {
-                var shown = marks.Select(m => (Canvas.GetLeft(m), Canvas.GetTop(m))).ToList();
+                var shown = Shown();
                 editor.SelectShapes(editor.Selected.ToArray());
-                Assert.Equal(marks.Select(m => (Canvas.GetLeft(m), Canvas.GetTop(m))), shown);
+                Assert.Equal(Shown(), shown);
             }
             editor.SelectShape(block);
             Assert.NotNull(editor.DrawConnector(output, branchInput, null).Hub);
