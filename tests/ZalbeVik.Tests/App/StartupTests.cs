@@ -159,6 +159,9 @@ namespace ZalbeVik.Tests.App
                 model.BackCommand.Execute().Subscribe();
                 window.UpdateLayout();
                 window.GetVisualDescendants().OfType<ScrollViewer>().First(v => v.Name == "ScrollViewer").Focus();
+                // The window's commands see the open project at the next scan of their conditions.
+                foreach (var binding in window.KeyBindings.Where(b => b.Gesture.Key == Key.Delete || b.Gesture.Key == Key.A))
+                    Assert.True(await ZalbeVik.Tests.Module.ModuleHost.CanExecuteBecomes(((ReactiveUI.ReactiveCommand<System.Reactive.Unit, System.Reactive.Unit>)binding.Command).CanExecute, true));
                 window.KeyPress(Key.Delete, RawInputModifiers.None);
                 window.KeyPress(Key.A, RawInputModifiers.Control);
                 Assert.Same(page.Shapes.Single(), module.Editor.Selected.Single());
