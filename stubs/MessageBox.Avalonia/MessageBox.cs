@@ -46,7 +46,8 @@ namespace MessageBox.Avalonia
     }
 
     /// <summary>
-    /// One message box; closing it without a button gives Cancel where the box has one, else None.
+    /// One message box; closing it without a button gives its refusing button: Cancel where the box
+    /// has one, else No, else None.
     /// </summary>
     public class MessageBoxWindow
     {
@@ -100,7 +101,8 @@ namespace MessageBox.Avalonia
                 case ButtonEnum.OkAbort: buttons.Add(("OK", ButtonResult.Ok)); buttons.Add(("Abort", ButtonResult.Abort)); break;
                 case ButtonEnum.YesNoCancel: buttons.Add(("Yes", ButtonResult.Yes)); buttons.Add(("No", ButtonResult.No)); buttons.Add(("Cancel", ButtonResult.Cancel)); break;
             }
-            box.Value = buttons.Exists(b => b.Item2 == ButtonResult.Cancel) ? ButtonResult.Cancel : ButtonResult.None;
+            box.Value = buttons.Exists(b => b.Item2 == ButtonResult.Cancel) ? ButtonResult.Cancel
+                : buttons.Exists(b => b.Item2 == ButtonResult.No) ? ButtonResult.No : ButtonResult.None;
 
             var window = new Window
             {
@@ -135,8 +137,9 @@ namespace MessageBox.Avalonia
             root.Children.Add(panel);
             root.Children.Add(body);
             window.Content = root;
-            // The box takes the keyboard focus, so that keys reach it and not the window behind it.
-            window.Opened += (s, e) => panel.Children[0].Focus();
+            // The box becomes the active window and takes the keyboard focus, so that keys reach it
+            // (also when a mouse click opened it) and not the window behind it.
+            window.Opened += (s, e) => { window.Activate(); panel.Children[0].Focus(); };
 
             // Enter presses the first button, Escape closes the box as the close button does.
             window.KeyDown += (s, e) =>
