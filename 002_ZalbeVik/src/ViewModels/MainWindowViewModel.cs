@@ -386,11 +386,6 @@ namespace ZalbeVik.ViewModels
                 {
                     // Start track Module
                     trackedModule.TypeCommunication = TypeCommunicationList[0];
-                    // The Current setter has already attached these same handlers, so this module
-                    // receives each of them a second time.
-                    trackedModule.EventCommunicatorRegistry(DoCommunicatorAction);
-                    trackedModule.EventLogVisibleRegistry(DoLogShowAction);
-                    trackedModule.EventPanelVisibleRegistry(DoTabPanelVisible);
                 }
                 UpdateCommunicationControls();
 

@@ -123,6 +123,43 @@ namespace ZalbeVik.Tests.App
         }
 
         /// <summary>
+        /// An error logged in a project whose tab is behind leaves the log panel as it is; logged in
+        /// the current tab, it raises the panel.
+        /// </summary>
+        [AvaloniaFact]
+        public async Task ErrorLoggedBehind_RaisesTheLogPanelOnlyFromTheCurrentTab()
+        {
+            File.Delete(Settings.ConfigFile);
+            var (window, model) = Start();
+            try
+            {
+                var home = (HomeNewViewModel)window.HomeView.HomeNewView.DataContext;
+                home.ProjectPath = Directory.CreateTempSubdirectory("zv-tabs-").FullName;
+                foreach (var name in new[] { "first", "second" })
+                {
+                    home.ProjectName = name;
+                    home.SelectedDevice = home.Devices.First();
+                    home.SelectedDeviceVesrion = home.DeviceVersions.Last();
+                    await home.CreateCommand.Execute();
+                }
+                var first = model.Modules[0];
+                model.BottomPanelHeight = 50;
+                ((ZalbeVik.Module.Module)first.Module).LogService.Error(this, "behind");
+                Assert.Equal(50, model.BottomPanelHeight);
+                model.Current = first;
+                ((ZalbeVik.Module.Module)first.Module).LogService.Error(this, "in front");
+                Assert.Equal(200, model.BottomPanelHeight);
+            }
+            finally
+            {
+                foreach (var tab in model.Modules)
+                    (tab.Module as ZalbeVik.Module.Module)?.FileSave();
+                window.Close();
+                File.Delete(Settings.ConfigFile);
+            }
+        }
+
+        /// <summary>
         /// Delete and Ctrl+A typed in the New page's project name box, with a project open behind
         /// it, edit the text and leave the drawing as it was; with the page focused they delete and
         /// select all.
