@@ -747,8 +747,8 @@ namespace ZalbeVik.Module
                     ShowBoxButton.YesNoCancel,
                     ShowBoxImage.Warning);
 
-                if (result == ShowMessageResult.Yes)
-                    FileSave();
+                if (result == ShowMessageResult.Yes && !FileSave())
+                    return false;
 
                 if (result == ShowMessageResult.Cancel)
                     return false;
@@ -803,6 +803,7 @@ namespace ZalbeVik.Module
             catch (StorageFileNotLockedExeption ex)
             {
                 LogService.Error(this, ex.Message, null);
+                return false;
             }
 
             this.Editor.Save();

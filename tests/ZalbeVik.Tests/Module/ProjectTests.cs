@@ -314,6 +314,32 @@ namespace ZalbeVik.Tests.Module
         }
 
         /// <summary>
+        /// A project whose file was removed from the disk is not saved: Save reports it, the
+        /// change stays unsaved, and Close answered Yes keeps the project open.
+        /// </summary>
+        [AvaloniaFact]
+        public void Save_FileRemoved_KeepsTheChangeAndTheProjectOpen()
+        {
+            var host = ModuleHost.Get();
+            var module = host.NewModule("removed");
+            module.Editor.DrawRectangle(20, 20, 80, 40, true, 0, 0);
+            File.Delete(module.FullFilePath);
+
+            Assert.False(module.FileSave());
+            Assert.True(module.FileSaveCanExecute());
+            Assert.False(module.FileClose());
+            host.Answer = ShowMessageResult.No;
+            try
+            {
+                Assert.True(module.FileClose());
+            }
+            finally
+            {
+                host.Answer = ShowMessageResult.Yes;
+            }
+        }
+
+        /// <summary>
         /// Closing a project closes its template tabs too: a template changed since the last save
         /// asks, and Yes writes it into the project file.
         /// </summary>
