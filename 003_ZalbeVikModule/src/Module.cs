@@ -443,6 +443,8 @@ namespace ZalbeVik.Module
         private void StartMainDebuging(DebugerType type, DebugerMode mode, uint timeStep = 0)
         {
             this.StartDebuging(type, mode, timeStep);
+            if (this.DocDebuger == null)
+                return;
 
             foreach (var item in ChildModules)
             {

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reactive.Linq;
 using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
@@ -64,6 +65,25 @@ namespace ZalbeVik.Tests.Debug
             // device's port again, not the core's.
             Assert.Empty(Directory.GetFiles(host.Folder, "debug.v*"));
             Assert.NotEqual(port.ToString(), new DeviceViewModel(module.CommDevice, new DeviceInformViewModel(module.CommDevice)).TCPPort);
+            module.FileClose();
+        }
+
+        /// <summary>
+        /// With a template tab open, a start on the device refused (no device connected) leaves
+        /// the project and its template tab out of debugging.
+        /// </summary>
+        [AvaloniaFact]
+        public async Task DeviceStartRefused_WithATemplateTabOpen()
+        {
+            var host = ModuleHost.Get();
+            var module = host.NewModule("debugrefused");
+            await host.PanelModel<MacroTypeViewModel>().CreateMacroTemplateCommand.Execute();
+            var template = Assert.Single(module.ChildModules);
+            module.TypeCommunication = new TypeCommunicationDevice();
+
+            module.StartRealtimeDebuging();
+            Assert.False(((DocView)module.Content).ViewModel.IsDebuging);
+            Assert.False(((DocView)template.Content).ViewModel.IsDebuging);
             module.FileClose();
         }
 
