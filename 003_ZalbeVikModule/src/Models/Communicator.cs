@@ -120,8 +120,8 @@ namespace ZalbeVik.Module.Models
         public void SetTraceMode(TraceModeType traceModeType, uint traceInterval = 0)
         {
             // What is kept depends on the connection state. When Connected, the mode and interval
-            // are stored and sent at once. When Disconnected, only the mode is stored, and the
-            // previous interval stays. When Unactive, only NoneMode is accepted and any other mode
+            // are stored and sent at once. When Disconnected, both are stored, to be sent on
+            // reconnect. When Unactive, only NoneMode is accepted and any other mode
             // is silently ignored.
             switch (commState)
             {
@@ -134,6 +134,7 @@ namespace ZalbeVik.Module.Models
                     // The device is not contacted here. The stored mode is applied by
                     // DeviceTimerProc on the first tick after the connection opens.
                     this.traceModeType = traceModeType;
+                    this.traceInterval = traceInterval;
                     break;
                 case StateCommExsys.Unactive:
                     switch(traceModeType)
@@ -1346,10 +1347,12 @@ namespace ZalbeVik.Module.Models
                 
         protected virtual void Dispose(bool disposing)
         {
-            // Disposing releases the protocol application, which owns the connection.
+            // Disposing releases the heartbeat timer and the protocol application, which owns the
+            // connection.
             if (disposing)
             {
                 // Release managed resources
+                hbTimer.Dispose();
                 commApp.Dispose();
             }
         }

@@ -67,6 +67,39 @@ namespace ZalbeVik.Tests.Module
         }
 
         /// <summary>
+        /// A step by time chosen while the link to the device is down is set on the device, with
+        /// its step, once the link is back.
+        /// </summary>
+        [AvaloniaFact]
+        public async Task Communicator_TraceChosenWhileTheLinkIsDown_IsSetOnReconnect()
+        {
+            var host = ModuleHost.Get();
+            var module = host.NewModule("retrace");
+            var server = new DeviceServer("ZV-100", "1.1");
+            server.Start(0);
+            var comm = module.CommDevice;
+            var log = (LogViewModel)module.LogService;
+            try
+            {
+                Assert.True(comm.Start(TypeCommExsys.Device, "127.0.0.1", server.Port.ToString()));
+                Assert.True(await Becomes(() => comm.CommState == StateCommExsys.Connected && comm.DeviceType == "ZV-100"));
+                server.Stop();
+                Assert.True(await Becomes(() => comm.CommState == StateCommExsys.Disconnected));
+                comm.SetTraceMode(IxmeDex.Translator.TraceModeType.TimeMode, 500);
+                int port = server.Port;
+                server = new DeviceServer("ZV-100", "1.1");
+                server.Start(port);
+                Assert.True(await Becomes(() => log.LogItems.Any(i => i.Text.Contains(ZalbeVik.Module.Culture.Strings.TraceByTimeOn))));
+            }
+            finally
+            {
+                comm.Stop();
+                server.Stop();
+                module.FileClose();
+            }
+        }
+
+        /// <summary>
         /// The device window's pages as the user runs them: a wrong port is reported; the Loader
         /// refuses a project without a SYSTEM block and loads it once it has one; Apply keeps the
         /// last two backups; a second load is rolled back by Undo; the key is saved and the
