@@ -866,6 +866,8 @@ namespace ZalbeVik.Module
                 }
                 catch (Exception err)
                 {
+                    this.document.UniqueId = documentUniqueId;
+                    this.document.VersionId = documentVersionId;
                     Module.Shell.DialogService.ShowMessage(err.Message, ShowBoxButton.Ok, ShowBoxImage.Error);
                     return false;
                 }
