@@ -183,7 +183,7 @@ namespace ZalbeVik.Module.Models
             if (sourceTag.Label.Equals("Task"))
             {
                 ViewCtrlItem viewCtrl = editor.DBService.Data.Template.ViewCtrls.Find(a => a.OwnerTempl.Equals(new_unit_type));
-                Constant cnstNumTask = sourceTag.Constants.Find(a => a.Label.Equals("NumTask")).constant;
+                Constant cnstNumTask = sourceTag.Constants.Find(a => a.Label.Equals("NumTask"))?.constant;
                 if (cnstNumTask != null && cnstNumTask.Value != null && viewCtrl != null && viewCtrl.HasInstanceMaxAttribute() != null)
                 {
                     // Convert.ToByte throws OverflowException for values outside 0..255.
