@@ -944,7 +944,8 @@ namespace ZalbeVik.Module
 
                 if (format != SKEncodedImageFormat.Png)
                 {
-                    using (var image = SKImage.FromBitmap(SKBitmap.Decode(stream.ToArray())))
+                    using (var bitmap = SKBitmap.Decode(stream.ToArray()))
+                    using (var image = SKImage.FromBitmap(bitmap))
                     using (var data = image.Encode(format, 80))
                     {
                         stream = new MemoryStream();

@@ -2378,7 +2378,7 @@ namespace ZalbeVik.Module.Models
       //from https://github.com/AvaloniaUI/Avalonia/wiki/How-to-Render-a-Control-to-a-Bitmap
       var width = drawbox.Scale > 1 ? (int)(ActivePage.Width * drawbox.Scale) : ActivePage.Width;
       var height = drawbox.Scale > 1 ? (int)(ActivePage.Height * drawbox.Scale) : ActivePage.Height;
-      var bitmap = new RenderTargetBitmap(new PixelSize(width, height), new Vector(96, 96));
+      using var bitmap = new RenderTargetBitmap(new PixelSize(width, height), new Vector(96, 96));
       canvas.Measure(new Size((int)canvas.Width, (int)canvas.Height));
       canvas.Arrange(new Rect(new Size((int)canvas.Width, (int)canvas.Height)));
       bitmap.Render(canvas);
