@@ -443,6 +443,8 @@ namespace ZalbeVik.Module
         private void StartMainDebuging(DebugerType type, DebugerMode mode, uint timeStep = 0)
         {
             this.StartDebuging(type, mode, timeStep);
+            if (this.DocDebuger == null)
+                return;
 
             foreach (var item in ChildModules)
             {
@@ -747,8 +749,8 @@ namespace ZalbeVik.Module
                     ShowBoxButton.YesNoCancel,
                     ShowBoxImage.Warning);
 
-                if (result == ShowMessageResult.Yes)
-                    FileSave();
+                if (result == ShowMessageResult.Yes && !FileSave())
+                    return false;
 
                 if (result == ShowMessageResult.Cancel)
                     return false;
@@ -803,6 +805,7 @@ namespace ZalbeVik.Module
             catch (StorageFileNotLockedExeption ex)
             {
                 LogService.Error(this, ex.Message, null);
+                return false;
             }
 
             this.Editor.Save();
@@ -863,6 +866,8 @@ namespace ZalbeVik.Module
                 }
                 catch (Exception err)
                 {
+                    this.document.UniqueId = documentUniqueId;
+                    this.document.VersionId = documentVersionId;
                     Module.Shell.DialogService.ShowMessage(err.Message, ShowBoxButton.Ok, ShowBoxImage.Error);
                     return false;
                 }
@@ -939,7 +944,8 @@ namespace ZalbeVik.Module
 
                 if (format != SKEncodedImageFormat.Png)
                 {
-                    using (var image = SKImage.FromBitmap(SKBitmap.Decode(stream.ToArray())))
+                    using (var bitmap = SKBitmap.Decode(stream.ToArray()))
+                    using (var image = SKImage.FromBitmap(bitmap))
                     using (var data = image.Encode(format, 80))
                     {
                         stream = new MemoryStream();
