@@ -324,12 +324,14 @@ namespace Drawio
                         }
 
                         // This removes the source label even when it is shared with other
-                        // connectors on the same jack. The TVSrc and TVDst references themselves
-                        // are kept.
+                        // connectors on the same jack. The references go with the labels, so a
+                        // later Update makes and adds them again.
                         render._canvas.Children.Remove(shape.DebugInfo.TVSrc as Border);
+                        shape.DebugInfo.TVSrc = null;
 
                         if (!(shape.DebugInfo.TVDst is null))
                             render._canvas.Children.Remove(shape.DebugInfo.TVDst as Border);
+                        shape.DebugInfo.TVDst = null;
                         break;
                 }
             }

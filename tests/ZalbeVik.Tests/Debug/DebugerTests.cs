@@ -194,6 +194,7 @@ namespace ZalbeVik.Tests.Debug
             Debuger deb = Make(DebugerType.Local);
             DebugerHint hint = new DebugerHint(comm, document);
             box.SetDebuger(deb, hint, new HintOptions());
+            Border label = null;
             try
             {
                 Assert.True(deb.Start(DebugerMode.Realtime));
@@ -206,9 +207,15 @@ namespace ZalbeVik.Tests.Debug
                 // The link is drawn as current, with its value beside its input.
                 Assert.True(conn.DebugInfo.IsActive);
                 Assert.Same(DebugRender.ActiveStroke, ((Polyline)conn.Visual).Stroke);
-                Border label = Assert.IsType<Border>(conn.DebugInfo.TVDst);
+                label = Assert.IsType<Border>(conn.DebugInfo.TVDst);
                 Assert.Contains(label, box.ImageCanvas.Children);
                 Assert.Equal(conn.DebugInfo.Value, ((TextBlock)label.Child).Text);
+
+                // Restored and then updated again, the link shows a value label again.
+                box.DebugRender.Restore(conn);
+                box.DebugRender.Update(conn);
+                label = Assert.IsType<Border>(conn.DebugInfo.TVDst);
+                Assert.Contains(label, box.ImageCanvas.Children);
 
                 string text = null;
                 hint.Subscribe(conn, t => text = t);
@@ -221,7 +228,7 @@ namespace ZalbeVik.Tests.Debug
                 box.SetDebuger(null, null, null);
                 window.Close();
             }
-            Assert.DoesNotContain(conn.DebugInfo.TVDst as Border, box.ImageCanvas.Children);
+            Assert.DoesNotContain(label, box.ImageCanvas.Children);
         }
 
         private static RectShape Block(Page page, double x, double y, GenericTag tag)
