@@ -416,8 +416,8 @@ namespace Drawio
 
 
         /// <summary>
-        /// An exact comparison, not a flag test: only the plain Italic value maps to Italic. Any
-        /// other combination, Bold included, becomes Oblique.
+        /// A flag test, as SetFont draws the text: any style with Italic maps to Italic, every
+        /// other one (Bold, Underline, Strikethrough) to Normal.
         /// </summary>
         private Avalonia.Media.FontStyle ToSystem(Drawio.Media.FontStyles s) 
         {
@@ -425,11 +425,11 @@ namespace Drawio
             {
                 return Avalonia.Media.FontStyle.Normal;
             }
-            else if (s == FontStyles.Italic)
+            else if (s.HasFlag(FontStyles.Italic))
             {
                 return Avalonia.Media.FontStyle.Italic;
             }
-            return Avalonia.Media.FontStyle.Oblique;
+            return Avalonia.Media.FontStyle.Normal;
         }
         public TextDecorationCollection ToSystem(Drawio.Shapes.TextDecorations decor)
         {
