@@ -1258,9 +1258,10 @@ namespace Drawio
                     render.page?.Drawing.JumpDstPonts.ForEach(p => widget.Points.Add(new Avalonia.Point(p.x + 0.5 + shape.X, p.y + 0.5 + shape.Y)));
                     if (shape.Angle != 0)
                     {
-                        Avalonia.Controls.Canvas.SetLeft(widget, shape.X);
-                        Avalonia.Controls.Canvas.SetTop(widget, shape.Y);
+                        // The points already hold the position, so the element stays at the
+                        // canvas origin and turns about the pin where the shape is.
                         render.BaseRotate(widget, shape);
+                        widget.RenderTransformOrigin = new RelativePoint(shape.X, shape.Y, RelativeUnit.Absolute);
                     }
                     if (mode == ApplyMode.Map)
                     {
@@ -1325,9 +1326,10 @@ namespace Drawio
                     render.page?.Drawing.JumpSrcPonts.ForEach(p => widget.Points.Add(new Avalonia.Point(p.x + 0.5 + shape.X, p.y + 0.5 + shape.Y)));
                     if (shape.Angle != 0)
                     {
-                        Avalonia.Controls.Canvas.SetLeft(widget, shape.X);
-                        Avalonia.Controls.Canvas.SetTop(widget, shape.Y);
+                        // The points already hold the position, so the element stays at the
+                        // canvas origin and turns about the pin where the shape is.
                         render.BaseRotate(widget, shape);
+                        widget.RenderTransformOrigin = new RelativePoint(shape.X, shape.Y, RelativeUnit.Absolute);
                     }
                     if (mode == ApplyMode.Map)
                     {

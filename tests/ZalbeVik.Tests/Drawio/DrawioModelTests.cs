@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using Avalonia.Headless.XUnit;
 using Drawio;
 using Drawio.Shapes;
 using Xunit;
@@ -218,6 +219,31 @@ namespace ZalbeVik.Tests.Drawio
             Assert.True(page.SetOrder(new[] { top }, ZOrder.MoveForward));
             Assert.Equal(new Shape[] { r1, r2, g, top }, page.Shapes);
             Assert.Equal(3, top._index);
+        }
+
+        /// <summary>
+        /// Jump marks read with an angle are drawn turned about their own pins.
+        /// </summary>
+        [AvaloniaFact]
+        public void TurnedJumpMarks_AreDrawnWhereTheyAre()
+        {
+            var drawing = new global::Drawio.Drawing(10);
+            var page = new Page(drawing, 800, 600, "p");
+            drawing.Pages.Add(page);
+            var src = new JumpSrcShape { X = 200, Y = 100, Width = 20, Height = 16, PinX = 10, PinY = 8, Angle = 180 };
+            var dst = new JumpDstShape { X = 400, Y = 100, Width = 20, Height = 16, PinX = 10, PinY = 8, Angle = 90 };
+            page.Add(src);
+            page.Add(dst);
+            var box = new Drawbox();
+            var window = new Avalonia.Controls.Window { Content = box, Width = 900, Height = 700 };
+            window.Show();
+            box.Editor = new DrawingEditor(drawing, 50);
+            window.UpdateLayout();
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+            Avalonia.Headless.AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+
+            Assert.Same(src, box.Render.GetShapeFromPoint(src.Pin.x, src.Pin.y));
+            Assert.Same(dst, box.Render.GetShapeFromPoint(dst.Pin.x, dst.Pin.y));
         }
 
         [Fact]
