@@ -892,6 +892,7 @@ namespace Drawio
                                     pgon.Points = new List<Avalonia.Point>();
                                     shape.points.ForEach(p => pgon.Points.Add(new Avalonia.Point(p.x + 0.5 - shape.X, p.y + 0.5 - shape.Y)));
                                     render.canvas.Children.Insert(j, pgon);
+                                    shape.Visual = elem = pgon;
                                 }
                             }
                         }
@@ -921,6 +922,7 @@ namespace Drawio
                                     pline.Points = new List<Avalonia.Point>();
                                     shape.points.ForEach(p => pline.Points.Add(new Avalonia.Point(p.x + 0.5 - shape.X, p.y + 0.5 - shape.Y)));
                                     render.canvas.Children.Insert(j, pline);
+                                    shape.Visual = elem = pline;
                                 }
                             }
                         }
@@ -1407,9 +1409,11 @@ namespace Drawio
                 {
                     // An inversion marker only follows its position; its stroke and fill are not
                     // refreshed here.
-                    var widget = render.ElementFromShape(shape) as Avalonia.Controls.Shapes.Ellipse;
-                    Avalonia.Controls.Canvas.SetLeft(widget, shape.X);
-                    Avalonia.Controls.Canvas.SetTop(widget, shape.Y);
+                    if (render.ElementFromShape(shape) is Avalonia.Controls.Shapes.Ellipse widget)
+                    {
+                        Avalonia.Controls.Canvas.SetLeft(widget, shape.X);
+                        Avalonia.Controls.Canvas.SetTop(widget, shape.Y);
+                    }
                 }
             }
 
