@@ -892,6 +892,7 @@ namespace Drawio
                                     pgon.Points = new List<Avalonia.Point>();
                                     shape.points.ForEach(p => pgon.Points.Add(new Avalonia.Point(p.x + 0.5 - shape.X, p.y + 0.5 - shape.Y)));
                                     render.canvas.Children.Insert(j, pgon);
+                                    shape.Visual = elem = pgon;
                                 }
                             }
                         }
@@ -921,6 +922,7 @@ namespace Drawio
                                     pline.Points = new List<Avalonia.Point>();
                                     shape.points.ForEach(p => pline.Points.Add(new Avalonia.Point(p.x + 0.5 - shape.X, p.y + 0.5 - shape.Y)));
                                     render.canvas.Children.Insert(j, pline);
+                                    shape.Visual = elem = pline;
                                 }
                             }
                         }
@@ -1258,9 +1260,10 @@ namespace Drawio
                     render.page?.Drawing.JumpDstPonts.ForEach(p => widget.Points.Add(new Avalonia.Point(p.x + 0.5 + shape.X, p.y + 0.5 + shape.Y)));
                     if (shape.Angle != 0)
                     {
-                        Avalonia.Controls.Canvas.SetLeft(widget, shape.X);
-                        Avalonia.Controls.Canvas.SetTop(widget, shape.Y);
+                        // The points already hold the position, so the element stays at the
+                        // canvas origin and turns about the pin where the shape is.
                         render.BaseRotate(widget, shape);
+                        widget.RenderTransformOrigin = new RelativePoint(shape.X, shape.Y, RelativeUnit.Absolute);
                     }
                     if (mode == ApplyMode.Map)
                     {
@@ -1325,9 +1328,10 @@ namespace Drawio
                     render.page?.Drawing.JumpSrcPonts.ForEach(p => widget.Points.Add(new Avalonia.Point(p.x + 0.5 + shape.X, p.y + 0.5 + shape.Y)));
                     if (shape.Angle != 0)
                     {
-                        Avalonia.Controls.Canvas.SetLeft(widget, shape.X);
-                        Avalonia.Controls.Canvas.SetTop(widget, shape.Y);
+                        // The points already hold the position, so the element stays at the
+                        // canvas origin and turns about the pin where the shape is.
                         render.BaseRotate(widget, shape);
+                        widget.RenderTransformOrigin = new RelativePoint(shape.X, shape.Y, RelativeUnit.Absolute);
                     }
                     if (mode == ApplyMode.Map)
                     {
@@ -1405,9 +1409,11 @@ namespace Drawio
                 {
                     // An inversion marker only follows its position; its stroke and fill are not
                     // refreshed here.
-                    var widget = render.ElementFromShape(shape) as Avalonia.Controls.Shapes.Ellipse;
-                    Avalonia.Controls.Canvas.SetLeft(widget, shape.X);
-                    Avalonia.Controls.Canvas.SetTop(widget, shape.Y);
+                    if (render.ElementFromShape(shape) is Avalonia.Controls.Shapes.Ellipse widget)
+                    {
+                        Avalonia.Controls.Canvas.SetLeft(widget, shape.X);
+                        Avalonia.Controls.Canvas.SetTop(widget, shape.Y);
+                    }
                 }
             }
 
