@@ -104,15 +104,15 @@ namespace ZalbeVik.Module.ViewModels {
 			() => {
 				object? value = null;
 				if (vmParameter is BtnTextParameterViewModel) {
-					// An empty or blank text entry is sent as 0.
-					if (deviceValue.ToString().Trim().Equals(string.Empty))
+					// An empty, blank or unread text entry is sent as 0.
+					if (deviceValue == null || deviceValue.ToString().Trim().Equals(string.Empty))
 						value = 0;
 					else
 						value = deviceValue;
 				}
 				if (vmParameter is BtnListParameterViewModel) {
-					// A list item with an empty value is sent as 0.
-					if (((ItemEnumView)deviceValue).enumItem.Value.Equals(string.Empty))
+					// No item, or an item with an empty value, is sent as 0.
+					if (deviceValue == null || ((ItemEnumView)deviceValue).enumItem.Value.Equals(string.Empty))
 						value = 0;
 					else
 						value = ((ItemEnumView)deviceValue).enumItem.Value;

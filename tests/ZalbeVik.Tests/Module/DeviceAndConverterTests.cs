@@ -219,6 +219,16 @@ namespace ZalbeVik.Tests.Module
                 Assert.NotEqual("42", Convert.ToString(paramSynchro.DeviceValue));
                 await paramSynchro.ToDeviceSynchroCommand.Execute();
                 Assert.Equal("42", Convert.ToString(paramSynchro.DeviceValue));
+
+                // While tracing, a block newer than the loaded project has no value on the device:
+                // Write sends the empty entry as 0, which the device refuses.
+                comm.SetTraceMode(IxmeDex.Translator.TraceModeType.RealtimeMode);
+                editor.DrawRectangle(600, 20, 80, 40, true, 0, 0);
+                editor.CreateUnit(types.First(t => t.Label == "GT"));
+                var unread = new ParamSynchroViewModel(editor, comm, (ParameterViewModel)units.Parameters.First(p => p.Label == "B"));
+                Assert.Null(unread.DeviceValue);
+                await unread.SetParameterCommand.Execute();
+                Assert.Null(unread.DeviceValue);
             }
             finally
             {
