@@ -198,7 +198,8 @@ namespace ZalbeVik.Module.ViewModels {
 		/// <params name="e">\~english The event data
 		/// <para>\~russian Данные события</para></param>
 		void DoCommunicatorAction(object sender, CommunicatorEventArgs e) {
-			CommunicationStateUpdate();
+			if (Dispatcher.UIThread.CheckAccess()) CommunicationStateUpdate();
+			else Dispatcher.UIThread.InvokeAsync(CommunicationStateUpdate, DispatcherPriority.Normal);
 		}
 
 		ReactiveCommand<Unit, Unit>? activateCommand;

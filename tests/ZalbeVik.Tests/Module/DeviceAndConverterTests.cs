@@ -94,6 +94,8 @@ namespace ZalbeVik.Tests.Module
             loader.EventRegistry();
             licence.EventRegistry();
             device.EventRegistry();
+            bool offThread = false;
+            device.PropertyChanged += (s, e) => offThread |= !Dispatcher.UIThread.CheckAccess();
             try
             {
                 using (var closed = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0))
@@ -152,6 +154,7 @@ namespace ZalbeVik.Tests.Module
                 await device.DeactivateCommand.Execute();
                 Assert.Equal(StateCommExsys.Unactive, comm.CommState);
                 Assert.True(device.ActivateCommandEnabled);
+                Assert.False(offThread);
             }
             finally
             {
