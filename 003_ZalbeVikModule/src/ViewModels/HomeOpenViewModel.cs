@@ -88,11 +88,11 @@ namespace ZalbeVik.Module.ViewModels
 
         /// <summary>
         /// Tracks multi-selection only when more than one item is selected. A single selection is
-        /// left to SelectedFile, and a non-empty list replaces the previous selection.
+        /// left to SelectedFile, and each list, an empty one too, replaces the previous selection.
         /// </summary>
         public void SelectedFiles(System.Collections.IList files)
         {
-            if(files.Count > 0 && selectedFiles.Count > 0)
+            if(selectedFiles.Count > 0)
             {
                 selectedFiles.Clear();
             }

@@ -230,6 +230,33 @@ namespace ZalbeVik.Tests.Module
         }
 
         /// <summary>
+        /// Open page: rows selected together and then dropped from the grid, as when the page is
+        /// shown again and the list re-read, are not opened by Open or a double click.
+        /// </summary>
+        [AvaloniaFact]
+        public void RecentProjects_SelectionGoneWithTheRows_OpensNothing()
+        {
+            var host = ModuleHost.Get();
+            foreach (string name in new[] { "recentA", "recentB" })
+            {
+                var created = host.NewModule(name);
+                ZalbeVik.Module.Module.Settings.OpenLastFiles.Add(created.FullFilePath);
+                Assert.True(created.FileClose());
+            }
+            var open = (HomeOpenViewModel)host.Home.HomeOpenView.DataContext;
+            open.Visible = true;
+            var window = new Avalonia.Controls.Window { Content = host.Home };
+            window.Show();
+            Avalonia.VisualTree.VisualExtensions.FindDescendantOfType<Avalonia.Controls.DataGrid>(host.Home.HomeOpenView).SelectAll();
+            open.Visible = true;
+            int loaded = host.Loaded.Count;
+            open.OpenFileCommand();
+            window.Content = null;
+            window.Close();
+            Assert.Equal(loaded, host.Loaded.Count);
+        }
+
+        /// <summary>
         /// Browse: a macro-template file (by its extension, or renamed to a project file) opens
         /// nothing and does not join the recent files.
         /// </summary>
