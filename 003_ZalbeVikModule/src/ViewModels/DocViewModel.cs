@@ -299,7 +299,7 @@ namespace ZalbeVik.Module.ViewModels
     private void MakePageViewModel(Page p)
     {
       int ind = editor.drawing.Pages.IndexOf(p);
-      Pages.Add(new PageViewModel() { Page = p, PageSummary =  p.Name});
+      Pages.Insert(ind, new PageViewModel() { Page = p, PageSummary =  p.Name});
     }
 
     /// <summary>

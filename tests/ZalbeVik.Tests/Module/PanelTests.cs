@@ -397,6 +397,25 @@ namespace ZalbeVik.Tests.Module
         }
 
         /// <summary>
+        /// Document toolbar: the delete of a middle page undone puts the page back in its place in
+        /// the page list too.
+        /// </summary>
+        [AvaloniaFact]
+        public void Pages_UndoneDeleteOfAMiddlePage_KeepsTheListInDrawingOrder()
+        {
+            var host = ModuleHost.Get();
+            var module = host.NewModule("pageorder");
+            var doc = ((ZalbeVik.Module.Views.DocView)module.Content).ViewModel;
+            doc.AddPageCommand.Execute().Subscribe();
+            doc.AddPageCommand.Execute().Subscribe();
+            doc.SelectedPage = doc.Pages[1];
+            doc.DeletePageCommand.Execute().Subscribe();
+            module.EditUndo();
+            Assert.Equal(module.Editor.drawing.Pages, doc.Pages.Select(p => p.Page));
+            module.FileClose();
+        }
+
+        /// <summary>
         /// A stencil made from a Task block: a blank title is refused, a new one renames it, and
         /// dropping it on the page pastes a second Task block with its own number.
         /// </summary>
