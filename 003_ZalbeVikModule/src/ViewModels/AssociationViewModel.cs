@@ -47,6 +47,7 @@ namespace ZalbeVik.Module.ViewModels
                 else
                 {
                     HasAss = false;
+                    DoUpdateViewState();
                 }
             }
         }
