@@ -102,16 +102,12 @@ namespace ZalbeVik.Module.ViewModels
             Select();
         }
 
-        /// <summary>
-        /// The setter ignores the value given and flips the current state, so assigning true while
-        /// it is already on turns it off.
-        /// </summary>
         public bool SwitchOn
         {
             get => _switchOn;
             set
             {
-                this._switchOn = !this._switchOn;
+                this._switchOn = value;
                 this.OnPropertyChanged(nameof(this.SwitchOn));
             }
         }
