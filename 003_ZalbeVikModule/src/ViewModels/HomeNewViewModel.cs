@@ -327,19 +327,23 @@ namespace ZalbeVik.Module.ViewModels
 
         #region Preview members
 
+        private Bitmap deviceImage;
+
         /// <summary>
         /// Returns null when no device is chosen or the image cannot be loaded; any exception from
-        /// loading is swallowed.
+        /// loading is swallowed. Each read releases the bitmap the read before returned.
         /// </summary>
         public Bitmap DeviceImage
         {
             get
             {
+                deviceImage?.Dispose();
+                deviceImage = null;
                 if (!string.IsNullOrEmpty(currentDevice))
                 {
                     try
                     {
-                        return new Bitmap(manifest.GetDeviceImageFileName(currentDevice));
+                        return deviceImage = new Bitmap(manifest.GetDeviceImageFileName(currentDevice));
                     }
                     catch { }
                 }
