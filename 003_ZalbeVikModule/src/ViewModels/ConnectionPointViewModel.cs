@@ -43,6 +43,11 @@ namespace ZalbeVik.Module.ViewModels
             commDevice.OnDebugerState += DoDebugerStateEvent;
         }
 
+        public void EventDeregistry()
+        {
+            commDevice.OnDebugerState -= DoDebugerStateEvent;
+        }
+
         /// <summary>
         /// Setting Checked does not store the value; the handler decides and UpdateCheckState
         /// applies it.

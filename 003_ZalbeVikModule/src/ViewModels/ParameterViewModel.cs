@@ -195,10 +195,16 @@ namespace ZalbeVik.Module.ViewModels
                                     GenericTag tag, CustomTemplProperty templProperty, object connProperty)
             : base(unitViewModel, editor, commDevice, tag, templProperty, connProperty)
         {
-            // These handlers are never unsubscribed in the shown code, so the communicator keeps
-            // every created view model alive.
+            // UnitViewModel removes these handlers (EventDeregistry) when it drops the view model.
             commDevice.OnDeviceHeartbeat += DoDeviceHeartbeat;
             commDevice.OnCommunicatorEvent += DoCommunicatorEvent;
+        }
+
+        public override void EventDeregistry()
+        {
+            base.EventDeregistry();
+            commDevice.OnDeviceHeartbeat -= DoDeviceHeartbeat;
+            commDevice.OnCommunicatorEvent -= DoCommunicatorEvent;
         }
 
         private void DoCommunicatorEvent(object sender, CommunicatorEventArgs e)

@@ -234,6 +234,7 @@ namespace ZalbeVik.Module.ViewModels
         //----------------------------------------------------------------------
         private void DoUpdateConstants()
         {
+            foreach (var item in Constants) item.EventDeregistry();
             Constants.Clear();
             if (selectedUnit != null)
             {
@@ -250,6 +251,7 @@ namespace ZalbeVik.Module.ViewModels
         //----------------------------------------------------------------------
         private void DoUpdateCharacters()
         {
+            foreach (var item in Characters) item.EventDeregistry();
             Characters.Clear();
             if (selectedUnit != null)
             {
@@ -266,6 +268,7 @@ namespace ZalbeVik.Module.ViewModels
         //----------------------------------------------------------------------
         private void DoUpdateParameters()
         {
+            foreach (var item in Parameters) item.EventDeregistry();
             Parameters.Clear();
             if (selectedUnit != null)
             {
@@ -282,7 +285,9 @@ namespace ZalbeVik.Module.ViewModels
         //----------------------------------------------------------------------
         private void DoUpdateConnectionPoints()
         {
+            foreach (var item in Inputs) item.EventDeregistry();
             Inputs.Clear();
+            foreach (var item in Outputs) item.EventDeregistry();
             Outputs.Clear();
 
             if (selectedUnit != null)

@@ -175,6 +175,11 @@ namespace ZalbeVik.Module.ViewModels
             commDevice.OnDebugerState += DoDebugerStateEvent;
         }
 
+        public virtual void EventDeregistry()
+        {
+            commDevice.OnDebugerState -= DoDebugerStateEvent;
+        }
+
         public bool IsControlButtonEnabled { get => GetControlButtonEnabled();  }
         public bool IsHintControlButton { get => true; }
         protected virtual bool GetControlButtonView()

@@ -37,6 +37,13 @@ namespace ZalbeVik.Tests.Module
 
             module.EditUndo();
             Assert.Equal("0", editor.Document.Chain.Parameters.Single(p => p.Tag == tag && p.TemplProperty.Label == "B").Value.StringValue);
+
+            // Rows the panel has dropped no longer follow the device link.
+            int raised = 0;
+            row.PropertyChanged += (s, e) => raised++;
+            editor.SelectShape(editor.ActivePage.Shapes.First());
+            module.CommDevice.Stop();
+            Assert.Equal(0, raised);
             module.FileClose();
         }
 
