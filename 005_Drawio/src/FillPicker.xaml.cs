@@ -94,7 +94,7 @@ namespace Drawio {
 				// the popup.
 				if (isInitOnOpen) {
 					this.IsChecked = false;
-					if (value.Fill is SolidColorBrush b) 
+					if (value?.Fill is SolidColorBrush b) 
 						drawEditor.ChangeFillColor(Helper.ToDrawio(b.Color) );
 					 
 				}

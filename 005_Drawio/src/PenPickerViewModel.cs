@@ -311,6 +311,30 @@ namespace Drawio
             {
                 this.selectedCustomBrush = value;
                 this.OnPropertyChanged(nameof(this.SelectedCustomBrush));
+
+                // A custom swatch is picked as a standard one is.
+                if (this.isInitOnOpen)
+                {
+                    this.IsChecked = false;
+
+                    if (this.selectedCustomBrush?.Fill is SolidColorBrush brush)
+                    {
+                        this.drawEditor
+                            .ChangePenColor(
+                                brush.Color.ToDrawio(), color =>
+                                {
+                                    this.ActiveBrush =
+                                        new SolidColorBrush(
+                                            color.ToSys(), 1);
+                                },
+                                color =>
+                                {
+                                    this.ActiveBrush =
+                                        new SolidColorBrush(
+                                            color.ToSys(), 1);
+                                });
+                    }
+                }
             }
         }
 

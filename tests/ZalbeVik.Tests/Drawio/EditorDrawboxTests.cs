@@ -253,12 +253,19 @@ namespace ZalbeVik.Tests.Drawio
             penModel.IsChecked = true;
             penModel.SelectedBrush = penModel.Brushes[1];
             Assert.Equal("FFFF0000", rect.Pen.Color.ToHexString());
+            penModel.IsChecked = true;
+            penModel.SelectedCustomBrush = penModel.CustomBrushes[0];
+            Assert.Equal("FFFFFFFF", rect.Pen.Color.ToHexString());
 
             var fill = new FillPicker();
             fill.BindEditor(editor, colors);
             var fillModel = (FillPickerViewModel)fill.DataContext;
             fillModel.IsChecked = true;
             fillModel.SelectedBrush = fillModel.Brushes[3];
+            Assert.Equal("FF0000FF", rect.Fill.Color.ToHexString());
+            // A swatch list cleared while the popup is open changes nothing.
+            fillModel.IsChecked = true;
+            fillModel.SelectedBrush = null;
             Assert.Equal("FF0000FF", rect.Fill.Color.ToHexString());
 
             editor.TextMeter = (text, f) => new Rect(0, 0, text.Length * f.Size / 2, f.Size);
@@ -271,8 +278,8 @@ namespace ZalbeVik.Tests.Drawio
             fontModel.SelectedSize = 20;
             Assert.Equal((20.0, 40.0), (label.font.Size, label.Width));
 
-            // Font size, text, fill, pen colour and thickness undone.
-            editor.Undo(5);
+            // Font size, text, fill, pen colours and thickness undone.
+            editor.Undo(6);
             Assert.Equal((1.0, 12.0), (rect.Pen.Thickness, label.font.Size));
             Assert.Equal("FF000000", rect.Pen.Color.ToHexString());
             Assert.Equal(page.Shapes.Count, box.ImageCanvas.Children.Count);
