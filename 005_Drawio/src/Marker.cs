@@ -560,7 +560,7 @@ namespace Drawio
                     }
                     else if (shape.IsVertical())
                     {
-                        var p3 = GetPoint(2, rect, shape);
+                        var p3 = GetPoint(1, rect, shape);
                         var anchor1 = new MarkerAnchor(shape, 1, p3.x, p3.y, marker.anchorSize,
                             DefineCursor(shape.Angle, 1), MarkerStyle.Circle,
                             MarkerAction.Size, true, true);
@@ -590,10 +590,10 @@ namespace Drawio
                     var element = marker.FrameFromShape(shape);
                     if (element == null)
                         return;
-                    Canvas.SetLeft(element, shape.X + point.X);
-                    // The frame is moved up by half the line height relative to the shape
-                    // position.
-                    Canvas.SetTop(element, shape.Y + point.Y - shape.Height / 2.0);
+                    // The frame is drawn from the line's page points, so, as for a connector, it
+                    // is placed at the offset itself.
+                    Canvas.SetLeft(element, point.X);
+                    Canvas.SetTop(element, point.Y);
                 }
             }
 
@@ -890,7 +890,7 @@ namespace Drawio
 
         /// <summary>
         /// dx and dy are passed on as an offset that each visitor adds to the shape position.
-        /// Connectors are the exception and use it as an absolute position.
+        /// Connectors and lines, whose frames are drawn from page points, place the frame at it.
         /// </summary>
         public void Move(Shape shape, double dx, double dy)
         {

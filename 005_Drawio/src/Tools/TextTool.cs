@@ -251,7 +251,7 @@ namespace Drawio.Tools
                         editor.UpdateText(editingShape, text, new TextMeter(render.GetTextSize));
                 }
                 else
-                    editor.DrawText(startX + charact.BorderThickness.Left, startY + charact.BorderThickness.Top, text);
+                    editor.DrawText(Canvas.GetLeft(charact) + charact.BorderThickness.Left, Canvas.GetTop(charact) + charact.BorderThickness.Top, text);
                 if (editingShape != null)
                     render.ShowShape(editingShape);
                 text = string.Empty;
@@ -288,7 +288,7 @@ namespace Drawio.Tools
                         case 1: // N
                             break;
                         case 2: // NE
-                            Canvas.SetTop(charact, sizeRect.Y + dy);
+                            Canvas.SetTop(charact, Math.Min(sizeRect.Y + sizeRect.Height - editor.GridStep, sizeRect.Y + dy));
                             charact.Height = Math.Max(editor.GridStep, sizeRect.Height - dy);
                             charact.Width = Math.Max(editor.GridStep, sizeRect.Width + dx);
                             break;
@@ -303,7 +303,7 @@ namespace Drawio.Tools
                         case 5: // S
                             break;
                         case 6: // SW
-                            Canvas.SetLeft(charact, sizeRect.X + dx);
+                            Canvas.SetLeft(charact, Math.Min(sizeRect.X + sizeRect.Width - editor.GridStep, sizeRect.X + dx));
                             charact.Width = Math.Max(editor.GridStep, sizeRect.Width - dx);
                             charact.Height = Math.Max(editor.GridStep, sizeRect.Height + dy);
                             break;

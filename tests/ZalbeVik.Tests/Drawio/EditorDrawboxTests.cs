@@ -94,6 +94,29 @@ namespace ZalbeVik.Tests.Drawio
         }
 
         /// <summary>
+        /// A line dragged with the Select tool keeps its frame, which the pointer grabs, on it.
+        /// </summary>
+        [AvaloniaFact]
+        public void DraggedLineKeepsItsFrameOnIt()
+        {
+            var (editor, box, page) = Open();
+            var driver = box.Driver;
+            editor.DrawLine(new double[] { 100, 100, 200, 100, 150, 150 });
+            // Closed, as a project file may hold it: the headless platform hits only filled shapes.
+            var line = (LineShape)page.Shapes.Single();
+            line.closed = true;
+            box.Render.RestoreMirror();
+            driver.DrawTool = DrawTool.Select;
+            editor.SelectShape(line);
+            Settle(box);
+            driver.MouseDown(150, 120);
+            driver.MouseMove(150, 170);
+            Avalonia.Point Start(Control c) => ((Avalonia.Controls.Shapes.Polygon)c).Points[0] + new Avalonia.Point(Canvas.GetLeft(c), Canvas.GetTop(c));
+            var frame = box.FindControl<Canvas>("MarkerCanvas").Children.OfType<Avalonia.Controls.Shapes.Polygon>().Single();
+            Assert.Equal(Start(box.ImageCanvas.Children.Single()), Start(frame));
+        }
+
+        /// <summary>
         /// A drag whose release the canvas never sees (a dialog took the pointer and the window's
         /// activation) ends when the window is activated again, where the pointer last was.
         /// </summary>
@@ -319,11 +342,13 @@ namespace ZalbeVik.Tests.Drawio
             var editBox = box.FindControl<TextBox>("editBox");
             driver.DrawTool = DrawTool.Text;
 
-            Drag(box, 100, 100, 100, 100);
+            // The box dragged up and left is where the text lands.
+            Drag(box, 150, 130, 100, 100);
             editBox.Text = "hello";
             Drag(box, 500, 500, 500, 500);
             var text = Assert.IsType<TextShape>(page.Shapes.Single());
             Assert.Equal("hello", text.text);
+            Assert.Equal((100.0, 100.0), (text.X - editBox.BorderThickness.Left, text.Y - editBox.BorderThickness.Top));
             Assert.True(text.Width > 0);
 
             // A click on the text opens it for editing; emptied, it is deleted.
