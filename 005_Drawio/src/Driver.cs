@@ -907,6 +907,8 @@ namespace Drawio
             {
                 markCanvas.Cursor = marker.ActiveCursor;
                 marker.HideAnchors();
+                startX = x;
+                startY = y;
                 tmpTools.Clear();
                 if (marker.CurrentShape != null)
                 {

@@ -33,6 +33,7 @@ namespace Drawio
             {
                 this.sh = sh;
                 this.updateHint = updateHint;
+                _timer?.Dispose();
                 // First tick after 100 ms, then every 200 ms on a thread-pool thread, so
                 // updateHint must marshal to the UI thread itself.
                 _timer = new Timer(Process, null, 100, 200);

@@ -228,7 +228,7 @@ namespace Drawio
 
             ang = (int)(ang - shape.Angle); // const factor to settle appropriate angle to shape rotates around pin not pin head
             // Normalises negative angles into 0..359; for example, -30 becomes 330.
-            if (ang < 0)
+            while (ang < 0)
                 ang = 360 + ang;
             if (Multiple != 0)
                 ang = ang - (ang % Multiple); // multiple step

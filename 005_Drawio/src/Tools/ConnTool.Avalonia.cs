@@ -441,11 +441,11 @@ namespace Drawio.Tools
                     {
                         ShapeTools.SetHubsPositions(conn.srcJack);
                         render.HubsUpdate(conn.srcJack, true);
-                        if (conn.inversion != null)
-                        {
-                            var point = conn.pts[conn.pts.Count - 1];
-                            render.InversionUpdate(conn.inversion, point.x - 3, point.y - 3);
-                        }
+                    }
+                    if (conn.inversion != null)
+                    {
+                        var point = conn.pts[conn.pts.Count - 1];
+                        render.InversionUpdate(conn.inversion, point.x - 3, point.y - 3);
                     }
                     break;
                 case DrawState.Stop:

@@ -126,7 +126,7 @@ namespace Drawio.Tools {
 			int ang = (int)((Math.Atan2(v2.Y, v2.X) - Math.Atan2(v1.Y, v1.X)) * 180 / Math.PI);
 			ang = (int)(ang - shape.Angle);
 			// A negative difference is wrapped into 0..359, e.g. -30 becomes 330.
-			if (ang < 0) { ang = 360 + ang; }
+			while (ang < 0) { ang = 360 + ang; }
 			if (Multiple != 0) {
 				// Snaps down to a multiple, e.g. 47 with Multiple 15 becomes 45.
 				ang -= ang % Multiple;
