@@ -94,6 +94,29 @@ namespace ZalbeVik.Tests.Drawio
         }
 
         /// <summary>
+        /// A line dragged with the Select tool keeps its frame, which the pointer grabs, on it.
+        /// </summary>
+        [AvaloniaFact]
+        public void DraggedLineKeepsItsFrameOnIt()
+        {
+            var (editor, box, page) = Open();
+            var driver = box.Driver;
+            editor.DrawLine(new double[] { 100, 100, 200, 100, 150, 150 });
+            // Closed, as a project file may hold it: the headless platform hits only filled shapes.
+            var line = (LineShape)page.Shapes.Single();
+            line.closed = true;
+            box.Render.RestoreMirror();
+            driver.DrawTool = DrawTool.Select;
+            editor.SelectShape(line);
+            Settle(box);
+            driver.MouseDown(150, 120);
+            driver.MouseMove(150, 170);
+            Avalonia.Point Start(Control c) => ((Avalonia.Controls.Shapes.Polygon)c).Points[0] + new Avalonia.Point(Canvas.GetLeft(c), Canvas.GetTop(c));
+            var frame = box.FindControl<Canvas>("MarkerCanvas").Children.OfType<Avalonia.Controls.Shapes.Polygon>().Single();
+            Assert.Equal(Start(box.ImageCanvas.Children.Single()), Start(frame));
+        }
+
+        /// <summary>
         /// A drag whose release the canvas never sees (a dialog took the pointer and the window's
         /// activation) ends when the window is activated again, where the pointer last was.
         /// </summary>
@@ -253,12 +276,19 @@ namespace ZalbeVik.Tests.Drawio
             penModel.IsChecked = true;
             penModel.SelectedBrush = penModel.Brushes[1];
             Assert.Equal("FFFF0000", rect.Pen.Color.ToHexString());
+            penModel.IsChecked = true;
+            penModel.SelectedCustomBrush = penModel.CustomBrushes[0];
+            Assert.Equal("FFFFFFFF", rect.Pen.Color.ToHexString());
 
             var fill = new FillPicker();
             fill.BindEditor(editor, colors);
             var fillModel = (FillPickerViewModel)fill.DataContext;
             fillModel.IsChecked = true;
             fillModel.SelectedBrush = fillModel.Brushes[3];
+            Assert.Equal("FF0000FF", rect.Fill.Color.ToHexString());
+            // A swatch list cleared while the popup is open changes nothing.
+            fillModel.IsChecked = true;
+            fillModel.SelectedBrush = null;
             Assert.Equal("FF0000FF", rect.Fill.Color.ToHexString());
 
             editor.TextMeter = (text, f) => new Rect(0, 0, text.Length * f.Size / 2, f.Size);
@@ -271,8 +301,8 @@ namespace ZalbeVik.Tests.Drawio
             fontModel.SelectedSize = 20;
             Assert.Equal((20.0, 40.0), (label.font.Size, label.Width));
 
-            // Font size, text, fill, pen colour and thickness undone.
-            editor.Undo(5);
+            // Font size, text, fill, pen colours and thickness undone.
+            editor.Undo(6);
             Assert.Equal((1.0, 12.0), (rect.Pen.Thickness, label.font.Size));
             Assert.Equal("FF000000", rect.Pen.Color.ToHexString());
             Assert.Equal(page.Shapes.Count, box.ImageCanvas.Children.Count);
@@ -312,11 +342,13 @@ namespace ZalbeVik.Tests.Drawio
             var editBox = box.FindControl<TextBox>("editBox");
             driver.DrawTool = DrawTool.Text;
 
-            Drag(box, 100, 100, 100, 100);
+            // The box dragged up and left is where the text lands.
+            Drag(box, 150, 130, 100, 100);
             editBox.Text = "hello";
             Drag(box, 500, 500, 500, 500);
             var text = Assert.IsType<TextShape>(page.Shapes.Single());
             Assert.Equal("hello", text.text);
+            Assert.Equal((100.0, 100.0), (text.X - editBox.BorderThickness.Left, text.Y - editBox.BorderThickness.Top));
             Assert.True(text.Width > 0);
 
             // A click on the text opens it for editing; emptied, it is deleted.
