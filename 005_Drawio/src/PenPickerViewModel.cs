@@ -316,24 +316,10 @@ namespace Drawio
                 if (this.isInitOnOpen)
                 {
                     this.IsChecked = false;
-
                     if (this.selectedCustomBrush?.Fill is SolidColorBrush brush)
-                    {
-                        this.drawEditor
-                            .ChangePenColor(
-                                brush.Color.ToDrawio(), color =>
-                                {
-                                    this.ActiveBrush =
-                                        new SolidColorBrush(
-                                            color.ToSys(), 1);
-                                },
-                                color =>
-                                {
-                                    this.ActiveBrush =
-                                        new SolidColorBrush(
-                                            color.ToSys(), 1);
-                                });
-                    }
+                        this.drawEditor.ChangePenColor(brush.Color.ToDrawio(),
+                            color => this.ActiveBrush = new SolidColorBrush(color.ToSys(), 1),
+                            color => this.ActiveBrush = new SolidColorBrush(color.ToSys(), 1));
                 }
             }
         }
