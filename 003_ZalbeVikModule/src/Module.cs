@@ -851,7 +851,17 @@ namespace ZalbeVik.Module
             Module.Settings.SaveAsPath = Path.GetDirectoryName(filename);
 
             //create a new file
-            using (var storage = JsonStorage.CreateNew(filename, null, TypeStoragePresentation.GetStoragePresentation(filename)))
+            JsonStorage created;
+            try
+            {
+                created = JsonStorage.CreateNew(filename, null, TypeStoragePresentation.GetStoragePresentation(filename));
+            }
+            catch (Exception err)
+            {
+                Module.Shell.DialogService.ShowMessage(err.Message, ShowBoxButton.Ok, ShowBoxImage.Error);
+                return false;
+            }
+            using (var storage = created)
             {
                 var documentUniqueId = this.document.UniqueId;
                 this.document.UniqueId = Guid.Empty;

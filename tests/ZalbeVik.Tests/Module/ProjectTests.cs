@@ -415,7 +415,7 @@ namespace ZalbeVik.Tests.Module
         /// <summary>
         /// Save writes the project with a new version; Save As writes a copy where the dialog
         /// says, while the tab keeps the original file and its identity; a template tab's Save As
-        /// copies its project.
+        /// copies its project; a copy that cannot be made is reported.
         /// </summary>
         [AvaloniaFact]
         public async Task SaveAndSaveAs()
@@ -443,6 +443,11 @@ namespace ZalbeVik.Tests.Module
             Assert.NotEqual(document.UniqueId, written.UniqueId);
             Assert.Single(written.Pages[0].Shapes);
             Assert.Equal(Path.GetDirectoryName(copy), ZalbeVik.Module.Module.Settings.SaveAsPath);
+
+            // A copy whose file can't be made is reported, not thrown.
+            host.Files.Enqueue(Path.Combine(host.Folder, "missing", "save-copy.dlgx"));
+            Assert.False(module.FileSaveAs());
+            Assert.Single(host.Messages);
 
             // From a template tab, Save As writes a copy of its project too.
             await host.PanelModel<MacroTypeViewModel>().CreateMacroTemplateCommand.Execute();
