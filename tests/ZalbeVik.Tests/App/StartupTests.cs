@@ -52,6 +52,17 @@ namespace ZalbeVik.Tests.App
             return (window, Assert.IsType<MainWindowViewModel>(window.DataContext));
         }
 
+        /// <summary>A project of the first device's newest version, made with the New page's Create.</summary>
+        static async Task CreateProject(MainWindow window, string folder, string name)
+        {
+            var home = (HomeNewViewModel)window.HomeView.HomeNewView.DataContext;
+            home.ProjectPath = folder;
+            home.ProjectName = name;
+            home.SelectedDevice = home.Devices.First();
+            home.SelectedDeviceVesrion = home.DeviceVersions.Last();
+            await home.CreateCommand.Execute();
+        }
+
         [AvaloniaFact]
         public void Start_ShowsHomeViewWithModuleLoaded()
         {
@@ -133,15 +144,9 @@ namespace ZalbeVik.Tests.App
             var (window, model) = Start();
             try
             {
-                var home = (HomeNewViewModel)window.HomeView.HomeNewView.DataContext;
-                home.ProjectPath = Directory.CreateTempSubdirectory("zv-tabs-").FullName;
-                foreach (var name in new[] { "first", "second" })
-                {
-                    home.ProjectName = name;
-                    home.SelectedDevice = home.Devices.First();
-                    home.SelectedDeviceVesrion = home.DeviceVersions.Last();
-                    await home.CreateCommand.Execute();
-                }
+                string folder = Directory.CreateTempSubdirectory("zv-tabs-").FullName;
+                await CreateProject(window, folder, "first");
+                await CreateProject(window, folder, "second");
                 var first = model.Modules[0];
                 model.BottomPanelHeight = 50;
                 ((ZalbeVik.Module.Module)first.Module).LogService.Error(this, "behind");
@@ -171,12 +176,7 @@ namespace ZalbeVik.Tests.App
             var (window, model) = Start();
             try
             {
-                var home = (HomeNewViewModel)window.HomeView.HomeNewView.DataContext;
-                home.ProjectPath = Directory.CreateTempSubdirectory("zv-keys-").FullName;
-                home.ProjectName = "keys";
-                home.SelectedDevice = home.Devices.First();
-                home.SelectedDeviceVesrion = home.DeviceVersions.Last();
-                await home.CreateCommand.Execute();
+                await CreateProject(window, Directory.CreateTempSubdirectory("zv-keys-").FullName, "keys");
                 var module = (ZalbeVik.Module.Module)model.Current.Module;
                 var page = module.Editor.ActivePage;
                 module.Editor.DrawRectangle(20, 20, 80, 40, true, 0, 0);
