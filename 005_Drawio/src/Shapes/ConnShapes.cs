@@ -213,7 +213,7 @@ namespace Drawio.Shapes
         }
 
         /// <summary>
-        /// Lays the route again from the jacks' connection points.
+        /// Lays the route again from the jacks' connection points; the inversion mark goes to its end.
         /// </summary>
         public void Route()
         {
@@ -222,6 +222,8 @@ namespace Drawio.Shapes
             if (a == null || b == null)
                 return;
             points = MakeRoute(a, srcJack.side, b, dstJack.side);
+            if (inversion != null)
+                inversion.Center = points[points.Count - 1];
             UpdateFrame();
         }
 

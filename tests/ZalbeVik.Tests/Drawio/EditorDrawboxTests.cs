@@ -202,6 +202,29 @@ namespace ZalbeVik.Tests.Drawio
             Assert.Equal(page.Shapes.Count, box.ImageCanvas.Children.Count);
         }
         /// <summary>
+        /// A link's inversion mark follows its end when the block at that end is dragged, and
+        /// the drag's undo and redo.
+        /// </summary>
+        [AvaloniaFact]
+        public void InversionMarkFollowsTheDraggedBlockAtItsEnd()
+        {
+            var (editor, box, page) = Open();
+            editor.DrawRectangle(100, 100, 60, 60, true, 0, 0);
+            var output = editor.AddOutput("out", null, "add output");
+            editor.DrawRectangle(400, 100, 60, 60, true, 0, 0);
+            var block = editor.Selected.Single();
+            var conn = editor.DrawConnector(output, editor.AddInput("in", null, "add input"), null);
+            editor.SetConnectorInversion(page, conn, true);
+            box.Driver.DrawTool = DrawTool.Select;
+            editor.SelectShape(block);
+            Drag(box, 430, 130, 430, 180);
+            Assert.Equal((380.0, 160.0), (conn.inversion.Center.x, conn.inversion.Center.y));
+            editor.Undo(1);
+            editor.Redo(1);
+            var mark = box.ImageCanvas.Children.OfType<Avalonia.Controls.Shapes.Ellipse>().Single();
+            Assert.Equal((377.0, 157.0), (Canvas.GetLeft(mark), Canvas.GetTop(mark)));
+        }
+        /// <summary>
         /// Ctrl+wheel zooms from the page's top-left corner in 25 % steps between 25 and 500 %,
         /// and the scrolled area follows; the grid is drawn as dots or lines, or not at all; with
         /// snap on a drawn shape lands on the grid.
