@@ -421,7 +421,7 @@ namespace Drawio
                 render.Update(s);
                 JackShape js = s as JackShape;
                 if (js != null && js.conns != null)
-                    js.conns.ForEach(conn => render.Update(conn));
+                    js.conns.ForEach(conn => { render.Update(conn); if (conn.inversion != null) render.Update(conn.inversion); });
             });
 
             marker.Select(e.SelList);

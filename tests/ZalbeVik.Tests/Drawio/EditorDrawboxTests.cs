@@ -223,6 +223,12 @@ namespace ZalbeVik.Tests.Drawio
             editor.Redo(1);
             var mark = box.ImageCanvas.Children.OfType<Avalonia.Controls.Shapes.Ellipse>().Single();
             Assert.Equal((377.0, 157.0), (Canvas.GetLeft(mark), Canvas.GetTop(mark)));
+
+            // A resize of the block (id 4: its bottom-right corner) and its undo redraw the mark too.
+            editor.SizeSelected(4, 0, 40);
+            Assert.Equal((conn.inversion.Center.x - 3, conn.inversion.Center.y - 3), (Canvas.GetLeft(mark), Canvas.GetTop(mark)));
+            editor.Undo(1);
+            Assert.Equal((377.0, 157.0), (Canvas.GetLeft(mark), Canvas.GetTop(mark)));
         }
         /// <summary>
         /// Ctrl+wheel zooms from the page's top-left corner in 25 % steps between 25 and 500 %,
