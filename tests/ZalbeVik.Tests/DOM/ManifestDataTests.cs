@@ -13,16 +13,16 @@ namespace ZalbeVik.Tests.DOM
     {
         private readonly string temp = Path.Combine(Path.GetTempPath(), "zv-manifest-" + Guid.NewGuid().ToString("N"));
 
-        /// <summary>The manifest folder the program ships (002_ZalbeVik/Manifest).</summary>
+        /// <summary>The manifest folder the program ships (ZalbeVik/Manifest).</summary>
         internal static string ShippedManifestFolder()
         {
             for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir != null; dir = dir.Parent)
             {
-                string candidate = Path.Combine(dir.FullName, "002_ZalbeVik", "Manifest");
+                string candidate = Path.Combine(dir.FullName, "ZalbeVik", "Manifest");
                 if (File.Exists(Path.Combine(candidate, "Devices.cfg")))
                     return candidate;
             }
-            throw new DirectoryNotFoundException("002_ZalbeVik/Manifest");
+            throw new DirectoryNotFoundException("ZalbeVik/Manifest");
         }
 
         internal static List<DeviceInfoCfg> ReadManifest(string folder)
