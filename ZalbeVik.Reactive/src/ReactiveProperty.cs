@@ -115,15 +115,15 @@ namespace ZalbeVik.Reactive
             if (currentState != lastState)
             {
                 lastState = currentState;
-                UpdateShapeDispatch(nameof(IsTrue));
+                OnPropertyChangedDispatch(nameof(IsTrue));
             }
         }
-        private void UpdateShapeDispatch(string PropertyName)
+        private void OnPropertyChangedDispatch(string PropertyName)
         {
             if (Dispatcher.UIThread.CheckAccess()) { OnPropertyChanged(PropertyName); return; }
             // Re-enters this method on the UI thread, where CheckAccess succeeds and the
             // notification is raised.
-            try { Dispatcher.UIThread.InvokeAsync(() => UpdateShapeDispatch(PropertyName), Avalonia.Threading.DispatcherPriority.Normal); } catch { }
+            try { Dispatcher.UIThread.InvokeAsync(() => OnPropertyChangedDispatch(PropertyName), Avalonia.Threading.DispatcherPriority.Normal); } catch { }
         }
 
         public void Dispose()
