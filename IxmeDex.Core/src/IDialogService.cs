@@ -13,9 +13,7 @@ namespace IxmeDex.Core {
     /// </summary>
     public enum ShowBoxButton {
         OK = 0x0,               // MessageBoxButtons.OK
-        Ok = OK,
         OKCancel = 0x1,         // MessageBoxButtons.OKCancel
-        OkCancel = OKCancel,
         YesNoCancel = 0x3,      // MessageBoxButtons.YesNoCancel
         YesNo = 0x4,            // MessageBoxButtons.YesNo
 
@@ -29,7 +27,6 @@ namespace IxmeDex.Core {
         Hand = 0x10,            // MessageBoxIcon.Hand
         Stop = 0x10,            // MessageBoxIcon.Stop
         Error = 0x10,           // MessageBoxIcon.Error
-        ERROR = Error,
         Question = 0x20,        // MessageBoxIcon.Question
         Exclamation = 0x30,     // MessageBoxIcon.Exclamation
         Warning = 0x30,         // MessageBoxIcon.Warning

@@ -843,7 +843,7 @@ namespace ZalbeVik.Module
                 }
                 catch (Exception err)
                 {
-                    Module.Shell.DialogService.ShowMessage(err.Message, ShowBoxButton.Ok, ShowBoxImage.Error);
+                    Module.Shell.DialogService.ShowMessage(err.Message, ShowBoxButton.OK, ShowBoxImage.Error);
                     return false;
                 }
             }
@@ -858,7 +858,7 @@ namespace ZalbeVik.Module
             }
             catch (Exception err)
             {
-                Module.Shell.DialogService.ShowMessage(err.Message, ShowBoxButton.Ok, ShowBoxImage.Error);
+                Module.Shell.DialogService.ShowMessage(err.Message, ShowBoxButton.OK, ShowBoxImage.Error);
                 return false;
             }
             using (var storage = created)
@@ -878,7 +878,7 @@ namespace ZalbeVik.Module
                 {
                     this.document.UniqueId = documentUniqueId;
                     this.document.VersionId = documentVersionId;
-                    Module.Shell.DialogService.ShowMessage(err.Message, ShowBoxButton.Ok, ShowBoxImage.Error);
+                    Module.Shell.DialogService.ShowMessage(err.Message, ShowBoxButton.OK, ShowBoxImage.Error);
                     return false;
                 }
 
@@ -937,7 +937,7 @@ namespace ZalbeVik.Module
                 }
                 catch (Exception err)
                 {
-                    Module.Shell.DialogService.ShowMessage(err.Message, ShowBoxButton.Ok, ShowBoxImage.Error);
+                    Module.Shell.DialogService.ShowMessage(err.Message, ShowBoxButton.OK, ShowBoxImage.Error);
                     return;
                 }
             }
@@ -976,7 +976,7 @@ namespace ZalbeVik.Module
             }
             catch (Exception err)
             {
-                Module.Shell.DialogService.ShowMessage(err.Message, ShowBoxButton.Ok, ShowBoxImage.Error);
+                Module.Shell.DialogService.ShowMessage(err.Message, ShowBoxButton.OK, ShowBoxImage.Error);
             }
         }
 
@@ -1463,7 +1463,7 @@ namespace ZalbeVik.Module
 
                 if (!hash.Equals(macroDoc.LockPassword) && !hash.Equals(BAK_LOCK_PASSWORD_HASH))
                 {
-                    Shell.DialogService.ShowMessage(Culture.Strings.MacroDocPasswordError, ShowBoxButton.Ok, ShowBoxImage.Error);
+                    Shell.DialogService.ShowMessage(Culture.Strings.MacroDocPasswordError, ShowBoxButton.OK, ShowBoxImage.Error);
                     return false;
                 }
             }

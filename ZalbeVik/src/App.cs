@@ -49,7 +49,7 @@ namespace ZalbeVik
                 }
                 if (screen == null)
                 {
-                    ds.ShowMessage(AppStrings.DisplayNotFoundError, IxmeDex.Core.ShowBoxButton.Ok, ShowBoxImage.Error);
+                    ds.ShowMessage(AppStrings.DisplayNotFoundError, IxmeDex.Core.ShowBoxButton.OK, ShowBoxImage.Error);
                     stop = true;
                 }
                 else
@@ -71,7 +71,7 @@ namespace ZalbeVik
                         var version = typeof(App).Assembly?.GetName().Version?.ToString();
                         if (version == null)
                         {
-                            ds.ShowMessage(MSC.Strings.MessageErrorApplicationAssemblyVersion, IxmeDex.Core.ShowBoxButton.Ok, ShowBoxImage.Error);
+                            ds.ShowMessage(MSC.Strings.MessageErrorApplicationAssemblyVersion, IxmeDex.Core.ShowBoxButton.OK, ShowBoxImage.Error);
                             stop = true;
                         }
                         else
@@ -79,7 +79,7 @@ namespace ZalbeVik
                             var reactiveVersion = Module.Module.ReactiveVersion();
                             if (!version.Equals(reactiveVersion))
                             {
-                                ds.ShowMessage(string.Format(MSC.Strings.MessageErrorAssemblyVersion, Module.Module.ReactiveAssemblyName(), version), ShowBoxButton.Ok, ShowBoxImage.Error);
+                                ds.ShowMessage(string.Format(MSC.Strings.MessageErrorAssemblyVersion, Module.Module.ReactiveAssemblyName(), version), ShowBoxButton.OK, ShowBoxImage.Error);
                                 stop = true;
                             }
                             else
@@ -87,7 +87,7 @@ namespace ZalbeVik
                                 var drawioVersion = Module.Module.DrawioVersion();
                                 if (!version.Equals(drawioVersion))
                                 {
-                                    ds.ShowMessage(string.Format(MSC.Strings.MessageErrorAssemblyVersion, Module.Module.DrawioAssemblyName(), version), IxmeDex.Core.ShowBoxButton.Ok, ShowBoxImage.Error);
+                                    ds.ShowMessage(string.Format(MSC.Strings.MessageErrorAssemblyVersion, Module.Module.DrawioAssemblyName(), version), IxmeDex.Core.ShowBoxButton.OK, ShowBoxImage.Error);
                                     stop = true;
                                 }
                                 else
@@ -95,7 +95,7 @@ namespace ZalbeVik
                                     var drawioControlsVersion = Module.Module.DrawioControlsVersion();
                                     if (!version.Equals(drawioControlsVersion))
                                     {
-                                        ds.ShowMessage(string.Format(MSC.Strings.MessageErrorAssemblyVersion, Module.Module.DrawioControlsAssemblyName(), version), IxmeDex.Core.ShowBoxButton.Ok, ShowBoxImage.Error);
+                                        ds.ShowMessage(string.Format(MSC.Strings.MessageErrorAssemblyVersion, Module.Module.DrawioControlsAssemblyName(), version), IxmeDex.Core.ShowBoxButton.OK, ShowBoxImage.Error);
                                         stop = true;
                                     }
                                     else
@@ -103,7 +103,7 @@ namespace ZalbeVik
                                         var moduleVersion = Module.Module.ModuleVersion();
                                         if (!version.Equals(moduleVersion))
                                         {
-                                            ds.ShowMessage(string.Format(MSC.Strings.MessageErrorAssemblyVersion, Module.Module.ModuleAssemblyName(), version), IxmeDex.Core.ShowBoxButton.Ok, ShowBoxImage.Error);
+                                            ds.ShowMessage(string.Format(MSC.Strings.MessageErrorAssemblyVersion, Module.Module.ModuleAssemblyName(), version), IxmeDex.Core.ShowBoxButton.OK, ShowBoxImage.Error);
                                             stop = true;
                                         }
                                         else
@@ -111,7 +111,7 @@ namespace ZalbeVik
                                             var bdAccessVersion = Module.Module.DbAccessVersion();
                                             if (!version.Equals(bdAccessVersion))
                                             {
-                                                ds.ShowMessage(string.Format(MSC.Strings.MessageErrorAssemblyVersion, Module.Module.DbAccessAssemblyName(), version), IxmeDex.Core.ShowBoxButton.Ok, ShowBoxImage.Error);
+                                                ds.ShowMessage(string.Format(MSC.Strings.MessageErrorAssemblyVersion, Module.Module.DbAccessAssemblyName(), version), IxmeDex.Core.ShowBoxButton.OK, ShowBoxImage.Error);
                                                 stop = true;
                                             }
                                             else
@@ -119,7 +119,7 @@ namespace ZalbeVik
                                                 var domVersion = Module.Module.DOMVersion();
                                                 if (!version.Equals(domVersion))
                                                 {
-                                                    ds.ShowMessage(string.Format(MSC.Strings.MessageErrorAssemblyVersion, Module.Module.DOMAssemblyName(), version), IxmeDex.Core.ShowBoxButton.Ok, ShowBoxImage.Error);
+                                                    ds.ShowMessage(string.Format(MSC.Strings.MessageErrorAssemblyVersion, Module.Module.DOMAssemblyName(), version), IxmeDex.Core.ShowBoxButton.OK, ShowBoxImage.Error);
                                                     stop = true;
                                                 }
                                                 else
@@ -127,7 +127,7 @@ namespace ZalbeVik
                                                     var trVersion = Module.Module.TranslatorVersion();
                                                     if (!version.Equals(trVersion))
                                                     {
-                                                        ds.ShowMessage(string.Format(MSC.Strings.MessageErrorAssemblyVersion, Module.Module.TranslatorAssemblyName(), version), IxmeDex.Core.ShowBoxButton.Ok, ShowBoxImage.Error);
+                                                        ds.ShowMessage(string.Format(MSC.Strings.MessageErrorAssemblyVersion, Module.Module.TranslatorAssemblyName(), version), IxmeDex.Core.ShowBoxButton.OK, ShowBoxImage.Error);
                                                         stop = true;
                                                     }
                                                     else
@@ -169,7 +169,7 @@ namespace ZalbeVik
                                                                 }
                                                                 catch (Exception ex)
                                                                 {
-                                                                    ds.ShowMessage(string.Format(MSC.Strings.MessageErrorDocumentOpen, ex.Message), IxmeDex.Core.ShowBoxButton.Ok, ShowBoxImage.Error);
+                                                                    ds.ShowMessage(string.Format(MSC.Strings.MessageErrorDocumentOpen, ex.Message), IxmeDex.Core.ShowBoxButton.OK, ShowBoxImage.Error);
                                                                 }
                                                             }
                                                             lifetime.MainWindow = window;

@@ -203,7 +203,7 @@ namespace ZalbeVik
             ButtonEnum res = ButtonEnum.OkAbort;
             switch (button)
             {
-                case ShowBoxButton.Ok:
+                case ShowBoxButton.OK:
                     res = ButtonEnum.Ok;
                     break;
                 case ShowBoxButton.YesNo:
@@ -212,7 +212,7 @@ namespace ZalbeVik
                 case ShowBoxButton.YesNoCancel:
                     res = ButtonEnum.YesNoCancel;
                     break;
-                case ShowBoxButton.OkCancel:
+                case ShowBoxButton.OKCancel:
                     res = ButtonEnum.OkCancel;
                     break;
             }

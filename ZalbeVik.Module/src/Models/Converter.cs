@@ -930,7 +930,7 @@ namespace ZalbeVik.Module.Models
                     }
                     catch (DatabaseGenerationUsedMacroIDExeption ex)
                     {
-                        dialogSrvc.ShowMessage(ex.Message, ShowBoxButton.Ok, ShowBoxImage.Error);
+                        dialogSrvc.ShowMessage(ex.Message, ShowBoxButton.OK, ShowBoxImage.Error);
                         return string.Empty;
                     }
                     // Library stencils that referenced the old label are retargeted to the renamed
@@ -986,7 +986,7 @@ namespace ZalbeVik.Module.Models
                 }
                 catch (Exception ex1)
                 {
-                    dialogSrvc.ShowMessage(ex1.Message, ShowBoxButton.Ok, ShowBoxImage.Error);
+                    dialogSrvc.ShowMessage(ex1.Message, ShowBoxButton.OK, ShowBoxImage.Error);
                     return string.Empty;
                 }
             }
@@ -1001,7 +1001,7 @@ namespace ZalbeVik.Module.Models
                 }
                 catch (Exception ex2)
                 {
-                    dialogSrvc.ShowMessage(ex2.Message, ShowBoxButton.Ok, ShowBoxImage.Error);
+                    dialogSrvc.ShowMessage(ex2.Message, ShowBoxButton.OK, ShowBoxImage.Error);
                     return string.Empty;
                 }
 
@@ -1082,7 +1082,7 @@ namespace ZalbeVik.Module.Models
                 }
                 catch (DatabaseGenerationUsedMacroIDExeption ex)
                 {
-                    dialogSrvc.ShowMessage(ex.Message, ShowBoxButton.Ok, ShowBoxImage.Error);
+                    dialogSrvc.ShowMessage(ex.Message, ShowBoxButton.OK, ShowBoxImage.Error);
                     return false;
                 }
                 if (!src_macro_type.Label.Equals(dst_macro_type.Label))
@@ -1120,7 +1120,7 @@ namespace ZalbeVik.Module.Models
                 {
                     if (!(await ImportMacroTemplDocument(srcMacroDoc)))
                     {
-                        dialogSrvc.ShowMessage(Culture.Strings.MessageWarningLibImportCancel, ShowBoxButton.Ok, ShowBoxImage.Warning);
+                        dialogSrvc.ShowMessage(Culture.Strings.MessageWarningLibImportCancel, ShowBoxButton.OK, ShowBoxImage.Warning);
                         return;
                     }
                 }
@@ -1184,7 +1184,7 @@ namespace ZalbeVik.Module.Models
             {
                 if(!await ImportMacroTemplDocument(macroDoc))
                 {
-                    dialogSrvc.ShowMessage(Culture.Strings.MessageWarningLibImportCancel, ShowBoxButton.Ok, ShowBoxImage.Warning);
+                    dialogSrvc.ShowMessage(Culture.Strings.MessageWarningLibImportCancel, ShowBoxButton.OK, ShowBoxImage.Warning);
                     return true;
                 }
             }

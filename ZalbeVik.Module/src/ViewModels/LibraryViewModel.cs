@@ -252,7 +252,7 @@ namespace ZalbeVik.Module.ViewModels
                 var sp = TypeStoragePresentation.GetStoragePresentation(storname);
                 if (sp == null)
                 {
-                    dialogService.ShowMessage(Strings.MessageErrorNoIxmeDexFormat, ShowBoxButton.Ok, ShowBoxImage.Error);
+                    dialogService.ShowMessage(Strings.MessageErrorNoIxmeDexFormat, ShowBoxButton.OK, ShowBoxImage.Error);
                     return;
                 }
 
@@ -268,7 +268,7 @@ namespace ZalbeVik.Module.ViewModels
                     }
                     catch (Exception e)
                     {
-                        dialogService.ShowMessage(string.Format(Strings.DocumenErrorOpen, e.Message), ShowBoxButton.Ok, ShowBoxImage.Error);
+                        dialogService.ShowMessage(string.Format(Strings.DocumenErrorOpen, e.Message), ShowBoxButton.OK, ShowBoxImage.Error);
                     }
 
                     if (srcDocum != null)
