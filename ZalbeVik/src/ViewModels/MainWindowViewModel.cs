@@ -733,7 +733,7 @@ namespace ZalbeVik.ViewModels
         {
             get
             {
-                MenuItemViewModel tempMenuItem = new MenuItemViewModel
+                return new MenuItemViewModel
                 {
                     Header = AppStrings.FileSave,
                     Key = new Avalonia.Input.KeyGesture(Avalonia.Input.Key.S, Avalonia.Input.KeyModifiers.Control),
@@ -749,7 +749,6 @@ namespace ZalbeVik.ViewModels
                         return Current != null && Current.Module.FileSaveCanExecute();
                     }).WhenAnyValue(x => x.IsTrue))
                 };
-                return tempMenuItem;
             }
         }
 
@@ -831,7 +830,7 @@ namespace ZalbeVik.ViewModels
         {
             get
             {
-                MenuItemViewModel tempMenuItem = new MenuItemViewModel
+                return new MenuItemViewModel
                 {
                     Header = AppStrings.FilePrint,
                     Key = new Avalonia.Input.KeyGesture(Avalonia.Input.Key.P, Avalonia.Input.KeyModifiers.Control),
@@ -847,7 +846,6 @@ namespace ZalbeVik.ViewModels
                         return Current != null && Current.Module.FilePrintCanExecute();
                     }).WhenAnyValue(x => x.IsTrue))
                 };
-                return tempMenuItem;
             }
         }
 
@@ -887,7 +885,7 @@ namespace ZalbeVik.ViewModels
         {
             get
             {
-                MenuItemViewModel tempMenuItem = new MenuItemViewModel
+                return new MenuItemViewModel
                 {
                     Header = AppStrings.EditUndo,
                     Key = new Avalonia.Input.KeyGesture(Avalonia.Input.Key.Z, Avalonia.Input.KeyModifiers.Control),
@@ -903,7 +901,6 @@ namespace ZalbeVik.ViewModels
                         return Current != null && Current.Module.EditUndoCanExecute(1);
                     }).WhenAnyValue(x => x.IsTrue))
                 };
-                return tempMenuItem;
             }
         }
 
@@ -911,7 +908,7 @@ namespace ZalbeVik.ViewModels
         {
             get
             {
-                MenuItemViewModel tempMenuItem = new MenuItemViewModel
+                return new MenuItemViewModel
                 {
                     Header = AppStrings.EditRedo,
                     Key = new Avalonia.Input.KeyGesture(Avalonia.Input.Key.Y, Avalonia.Input.KeyModifiers.Control),
@@ -927,7 +924,6 @@ namespace ZalbeVik.ViewModels
                         return Current != null && Current.Module.EditRedoCanExecute(1);
                     }).WhenAnyValue(x => x.IsTrue))
                 };
-                return tempMenuItem;
             }
         }
 
@@ -935,7 +931,7 @@ namespace ZalbeVik.ViewModels
         {
             get
             {
-                MenuItemViewModel tempMenuItem = new MenuItemViewModel
+                return new MenuItemViewModel
                 {
                     Header = AppStrings.EditCut,
                     Key = new Avalonia.Input.KeyGesture(Avalonia.Input.Key.X, Avalonia.Input.KeyModifiers.Control),
@@ -951,7 +947,6 @@ namespace ZalbeVik.ViewModels
                         return Current != null && Current.Module.EditCutCanExecute();
                     }).WhenAnyValue(x => x.IsTrue))
                 };
-                return tempMenuItem;
             }
         }
 
@@ -959,7 +954,7 @@ namespace ZalbeVik.ViewModels
         {
             get
             {
-                MenuItemViewModel tempMenuItem = new MenuItemViewModel
+                return new MenuItemViewModel
                 {
                     Header = AppStrings.EditCopy,
                     Key = new Avalonia.Input.KeyGesture(Avalonia.Input.Key.C, Avalonia.Input.KeyModifiers.Control),
@@ -975,7 +970,6 @@ namespace ZalbeVik.ViewModels
                         return Current != null && Current.Module.EditCopyCanExecute();
                     }).WhenAnyValue(x => x.IsTrue))
                 };
-                return tempMenuItem;
             }
         }
 
@@ -983,7 +977,7 @@ namespace ZalbeVik.ViewModels
         {
             get
             {
-                MenuItemViewModel tempMenuItem = new MenuItemViewModel
+                return new MenuItemViewModel
                 {
                     Header = AppStrings.EditPaste,
                     Key = new Avalonia.Input.KeyGesture(Avalonia.Input.Key.V, Avalonia.Input.KeyModifiers.Control),
@@ -999,7 +993,6 @@ namespace ZalbeVik.ViewModels
                         return Current != null && Current.Module.EditPasteCanExecute();
                     }).WhenAnyValue(x => x.IsTrue))
                 };
-                return tempMenuItem;
             }
         }
 
@@ -1007,7 +1000,7 @@ namespace ZalbeVik.ViewModels
         {
             get
             {
-                MenuItemViewModel tempMenuItem = new MenuItemViewModel
+                return new MenuItemViewModel
                 {
                     Header = AppStrings.EditDelete,
                     Key = new Avalonia.Input.KeyGesture(Avalonia.Input.Key.Delete, Avalonia.Input.KeyModifiers.None),
@@ -1023,7 +1016,6 @@ namespace ZalbeVik.ViewModels
                         return Current != null && Current.Module.EditDeleteCanExecute();
                     }).WhenAnyValue(x => x.IsTrue))
                 };
-                return tempMenuItem;
             }
         }
 
@@ -1031,7 +1023,7 @@ namespace ZalbeVik.ViewModels
         {
             get
             {
-                MenuItemViewModel tempMenuItem = new MenuItemViewModel
+                return new MenuItemViewModel
                 {
                     Header = AppStrings.EditSelectAll,
                     Key = new Avalonia.Input.KeyGesture(Avalonia.Input.Key.A, Avalonia.Input.KeyModifiers.Control),
@@ -1047,7 +1039,6 @@ namespace ZalbeVik.ViewModels
                         return Current != null && Current.Module.EditSelectAllCanExecute();
                     }).WhenAnyValue(x => x.IsTrue))
                 };
-                return tempMenuItem;
             }
         }
 
