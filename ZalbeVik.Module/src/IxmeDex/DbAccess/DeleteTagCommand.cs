@@ -143,7 +143,7 @@ namespace IxmeDex.DbAccess
                     }
                 }
                 //处理间隔转发的order值模板的数据
-                if (this.bindingTag.UnitType.Num == 111)
+                if (this.bindingTag.UnitType.Num == (ushort)TagType.TaskTag)
                 {
                     // The template property with Num 1 holds the order value of this kind of tag.
                     // If no such constant exists, no order values are adjusted.
@@ -154,7 +154,7 @@ namespace IxmeDex.DbAccess
                         // delete then stops before anything is removed.
                         byte u8OrginOrder = Convert.ToByte(order_orgin.Value);
                         //处理等于的Order
-                        List<Constant> eq_order = this.logicChain.Constants.FindAll(a => (!a.Tag.Equals(this.bindingTag) && a.Tag.UnitType.Num != 111 && a.TemplProperty.Num == 1));
+                        List<Constant> eq_order = this.logicChain.Constants.FindAll(a => (!a.Tag.Equals(this.bindingTag) && a.Tag.UnitType.Num != (ushort)TagType.TaskTag && a.TemplProperty.Num == 1));
 
                         // Tags of other kinds that point at the deleted order are reset to 0, and
                         // those pointing above it move down by one. With a deleted order of 3, a
@@ -191,7 +191,7 @@ namespace IxmeDex.DbAccess
                         }
 
                         //处理大于的Order
-                        eq_order = this.logicChain.Constants.FindAll(a => (!a.Tag.Equals(this.bindingTag) && a.Tag.UnitType.Num == 111 && a.TemplProperty.Num == 1));
+                        eq_order = this.logicChain.Constants.FindAll(a => (!a.Tag.Equals(this.bindingTag) && a.Tag.UnitType.Num == (ushort)TagType.TaskTag && a.TemplProperty.Num == 1));
                         // Other tags of the same kind are only shifted above the deleted order.
                         // None of them shares the deleted value, so none is reset.
                         foreach (Constant eq_item in eq_order)
