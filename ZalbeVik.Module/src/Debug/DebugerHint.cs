@@ -166,13 +166,13 @@ namespace ZalbeVik.Module.Debug
             // before that point is still dispatched.
             while (debugHint.IsActive)
             {
-                while (debugHint.queueHint.TryDequeue(out string tmpHint))
+                while (debugHint.queueHint.TryDequeue(out string hintText))
                 {
-                    debugHint.UpdateHintDispatch(tmpHint);
+                    debugHint.UpdateHintDispatch(hintText);
                 }
                 Thread.Sleep(1);
             }
-            while(debugHint.queueHint.TryDequeue(out string tmpHint));
+            while(debugHint.queueHint.TryDequeue(out string hintText));
         }
 
         private void OnTraceData(object sender, ResponseEventArgs e)
