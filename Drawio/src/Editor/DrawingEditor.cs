@@ -39,7 +39,7 @@ namespace Drawio
             this.drawing = drawing ?? throw new ArgumentNullException(nameof(drawing));
             CommandStack = new CommandStack(cmdStackCapacity);
             // Any change of the history (push, undo, redo) may change the modified state; the
-            // setter decides (003's editor compares with its save point).
+            // setter decides (the module's editor compares with its save point).
             CommandStack.OnChanged += (s, e) => IsModified = true;
             activePage = drawing.Pages.FirstOrDefault();
         }
