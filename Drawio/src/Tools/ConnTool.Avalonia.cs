@@ -477,9 +477,6 @@ namespace Drawio.Tools
         }
 
         /// <summary>
-        /// Hide an aim rectangle while moving
-        /// </summary>
-        /// <summary>
         /// The aim left over a jack goes with the tool.
         /// </summary>
         public override void Deactivate()
@@ -489,6 +486,9 @@ namespace Drawio.Tools
             HideAim();
         }
 
+        /// <summary>
+        /// Hide an aim rectangle while moving
+        /// </summary>
         public void HideAim()
         {
             if(canvas.Children.Contains(aim))
