@@ -261,8 +261,8 @@ namespace Drawio.Tools
             // Only handles moves of a multi-selection; a connector moved alone is ignored here.
             if(editor.Selected.Count() > 1 && editor.Selected.Contains(shape))
             { // if move group of shapes
-                var src = (conn.srcJack as Shape).Parent;
-                var dst = (conn.dstJack as Shape).Parent;
+                var src = conn.srcJack.Parent;
+                var dst = conn.dstJack.Parent;
                 switch(state)
                 {
                     case DrawState.Start:

@@ -94,8 +94,8 @@ namespace Drawio.Tools
             {
                 startX = x;
                 startY = y;
-                Canvas.SetLeft(charact, (double)x);
-                Canvas.SetTop(charact, (double)y);
+                Canvas.SetLeft(charact, x);
+                Canvas.SetTop(charact, y);
                 charact.Width = 0;
                 charact.Height = 0;
                 // Add action

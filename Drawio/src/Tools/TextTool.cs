@@ -116,8 +116,8 @@ namespace Drawio.Tools
             {
                 startX = x;
                 startY = y;
-                Canvas.SetLeft(charact, (double)x);
-                Canvas.SetTop(charact, (double)y);
+                Canvas.SetLeft(charact, x);
+                Canvas.SetTop(charact, y);
                 // New text takes the editor's active font.
                 Font font = editor.ActiveFont;
                 charact.FontFamily = new FontFamily(font.Face);
