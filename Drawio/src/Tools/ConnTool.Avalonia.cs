@@ -127,7 +127,7 @@ namespace Drawio.Tools
                     return;
                 // A jack under the pointer wins over its label drawn over it.
                 var sh = render.GetShapeFromPoint(x, y, typeof(JackShape)) ?? render.GetShapeFromPoint(x, y);
-                bool b = false;
+                bool hasJump = false;
                 if(beginJack.conns != null)
                 {
                     foreach(ConnShape c in beginJack.conns)
@@ -136,7 +136,7 @@ namespace Drawio.Tools
                         // JumpSrcShape blocks a second one.
                         if(c.dstJack.Parent is JumpSrcShape)
                         {
-                            b = true;
+                            hasJump = true;
                             break;
                         }
                     }
@@ -144,7 +144,7 @@ namespace Drawio.Tools
 
                 // A jump is offered only over empty space, when no jump exists yet and the start
                 // jack does not belong to a jump destination.
-                canCreateJump = sh == null && !b && !(beginJack.Parent is JumpDstShape); // create jump on empty space
+                canCreateJump = sh == null && !hasJump && !(beginJack.Parent is JumpDstShape); // create jump on empty space
                 if(sh != null) // is cursor above a shape
                 {
                     var jack = sh as JackShape; // is shape the jack
@@ -373,12 +373,12 @@ namespace Drawio.Tools
                             { // snap to drawing grid
                                 var gs = editor.drawing.GridStep;
                                 var half = gs / 2;
-                                var  (x_, y_) = editor.Selected.First().GetSizePort(id, gs);
+                                var  (portX, portY) = editor.Selected.First().GetSizePort(id, gs);
                                 // Adds to the offset so the dragged port lands on the nearest grid
                                 // line; with step 10 and a port 3 units past a line, dx shifts by
                                 // -3, and at 7 it shifts by +3.
-                                dx += x_ < half ? -x_ : gs - x_;
-                                dy += y_ < half ? -y_ : gs - y_;
+                                dx += portX < half ? -portX : gs - portX;
+                                dy += portY < half ? -portY : gs - portY;
                             }
                         }
                         conn.pts.Clear();

@@ -75,8 +75,8 @@ namespace Drawio.Tools {
 						} else {
 							// A selected connector is moved here only while the shape at its other
 							// end stays unselected.
-							var tempJack = c.srcJack == js ? c.dstJack : c.srcJack;
-							if (!editor.Selected.Contains(tempJack.Parent)) {
+							var otherJack = c.srcJack == js ? c.dstJack : c.srcJack;
+							if (!editor.Selected.Contains(otherJack.Parent)) {
 								driver.connTool.JackMoving(state, c, js, dx, dy);
 							}
 						}
