@@ -16,7 +16,6 @@ using System;
 using System.Collections.Generic;
 using System.Reactive.Subjects;
 using Avalonia.VisualTree;
-using ZalbeVik.Collections;
 using Avalonia.Controls.Primitives;
 
 namespace Drawio
