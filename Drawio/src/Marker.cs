@@ -344,11 +344,11 @@ namespace Drawio
                                 // A horizontal segment can only be dragged up or down, so it gets
                                 // the north-south cursor. A vertical segment gets the west-east
                                 // cursor.
-                                var _a = new MarkerAnchor(shape, i - 1, pinP.x, pinP.y,
+                                var anchor = new MarkerAnchor(shape, i - 1, pinP.x, pinP.y,
                                     marker.anchorSize,
                                     new Cursor(hor ? StandardCursorType.SizeNorthSouth : StandardCursorType.SizeWestEast),
                                     MarkerStyle.Rect, MarkerAction.Size, true, true);
-                                marker.AddAnchor(_a);
+                                marker.AddAnchor(anchor);
                             }
                         }
                     }
@@ -439,33 +439,33 @@ namespace Drawio
                     var guiFrame = new MarkerFrame(shape) { Gui = frame };
                     marker.AddFrame(guiFrame);
 
-                    var point = GetPoint(0, r, (Shape)shape);
-                    var __a = new MarkerAnchor(shape, 0, point.x, point.y, marker.anchorSize,
+                    var point = GetPoint(0, r, shape);
+                    var anchor0 = new MarkerAnchor(shape, 0, point.x, point.y, marker.anchorSize,
                         new Cursor(StandardCursorType.No),
                         MarkerStyle.Rect, MarkerAction.Size, true, false);
-                    marker.AddAnchor(__a);
+                    marker.AddAnchor(anchor0);
 
-                    point = GetPoint(2, r, (Shape)shape);
-                    var __b = new MarkerAnchor(shape, 2, point.x, point.y, marker.anchorSize,
+                    point = GetPoint(2, r, shape);
+                    var anchor2 = new MarkerAnchor(shape, 2, point.x, point.y, marker.anchorSize,
                         new Cursor(StandardCursorType.No),
                         MarkerStyle.Rect, MarkerAction.Size, true, false);
-                    marker.AddAnchor(__b);
+                    marker.AddAnchor(anchor2);
 
-                    point = GetPoint(4, r, (Shape)shape);
-                    var __c = new MarkerAnchor(shape, 4, point.x, point.y, marker.anchorSize,
+                    point = GetPoint(4, r, shape);
+                    var anchor4 = new MarkerAnchor(shape, 4, point.x, point.y, marker.anchorSize,
                         new Cursor(StandardCursorType.No),
                         MarkerStyle.Rect, MarkerAction.Size, true, false);
-                    marker.AddAnchor(__c);
+                    marker.AddAnchor(anchor4);
 
-                    point = GetPoint(6, r, (Shape)shape);
-                    var __d = new MarkerAnchor(shape, 6, point.x, point.y, marker.anchorSize,
+                    point = GetPoint(6, r, shape);
+                    var anchor6 = new MarkerAnchor(shape, 6, point.x, point.y, marker.anchorSize,
                         new Cursor(StandardCursorType.No),
                         MarkerStyle.Rect, MarkerAction.Size, true, false);
-                    marker.AddAnchor(__d);
+                    marker.AddAnchor(anchor6);
 
                     if (Policy.Shape.RoateShapes(shape))
                     {
-                        point = GetPoint(9, r, (Shape)shape);
+                        point = GetPoint(9, r, shape);
                         var pinHeadAnchor = new MarkerAnchor(shape, 9, point.x, point.y, marker.anchorSize, DefineCursor(shape.Angle, 9), MarkerStyle.Circle,
                             MarkerAction.PinHead, true, true);
                         marker.AddAnchor(pinHeadAnchor);
@@ -524,9 +524,9 @@ namespace Drawio
                                 P = Shape.RotatePoint(P, pin, shape.Angle);
                             }
 
-                            var __a = new MarkerAnchor(shape, j, P.x, P.y, marker.anchorSize, new Cursor(StandardCursorType.Arrow),
+                            var anchor = new MarkerAnchor(shape, j, P.x, P.y, marker.anchorSize, new Cursor(StandardCursorType.Arrow),
                                 MarkerStyle.Rect, MarkerAction.Size, true, true);
-                            marker.AddAnchor(__a);
+                            marker.AddAnchor(anchor);
                         }
                         
                         return;
@@ -639,24 +639,24 @@ namespace Drawio
                         marker.AddFrame(guiFrame);
 
                         var point = GetPoint(0, r, shape);
-                        var __a = new MarkerAnchor(shape, 0, point.x, point.y, marker.anchorSize, CursorSizeNW,
+                        var anchor0 = new MarkerAnchor(shape, 0, point.x, point.y, marker.anchorSize, CursorSizeNW,
                             MarkerStyle.Rect, MarkerAction.None, true, false);
-                        marker.AddAnchor(__a);
+                        marker.AddAnchor(anchor0);
 
                         point = GetPoint(2, r, shape);
-                        var __b = new MarkerAnchor(shape, 2, point.x, point.y, marker.anchorSize, CursorSizeNE,
+                        var anchor2 = new MarkerAnchor(shape, 2, point.x, point.y, marker.anchorSize, CursorSizeNE,
                             MarkerStyle.Rect, MarkerAction.None, true, false);
-                        marker.AddAnchor(__b);
+                        marker.AddAnchor(anchor2);
 
                         point = GetPoint(4, r,shape);
-                        var __c = new MarkerAnchor(shape, 4, point.x, point.y, marker.anchorSize, CursorSizeNW,
+                        var anchor4 = new MarkerAnchor(shape, 4, point.x, point.y, marker.anchorSize, CursorSizeNW,
                             MarkerStyle.Rect, MarkerAction.None, true, false);
-                        marker.AddAnchor(__c);
+                        marker.AddAnchor(anchor4);
 
                         point = GetPoint(6, r, shape);
-                        var __d = new MarkerAnchor(shape, 6, point.x, point.y, marker.anchorSize, CursorSizeNE,
+                        var anchor6 = new MarkerAnchor(shape, 6, point.x, point.y, marker.anchorSize, CursorSizeNE,
                             MarkerStyle.Rect, MarkerAction.None, true, false);
-                        marker.AddAnchor(__d);
+                        marker.AddAnchor(anchor6);
 
                     }
                     else if (mode == ApplyMode.Move)
@@ -692,24 +692,24 @@ namespace Drawio
                         marker.AddFrame(guiFrame);
 
                         var point = GetPoint(0, r, shape);
-                        var __a = new MarkerAnchor(shape, 0, point.x, point.y, marker.anchorSize, CursorSizeNW,
+                        var anchor0 = new MarkerAnchor(shape, 0, point.x, point.y, marker.anchorSize, CursorSizeNW,
                             MarkerStyle.Rect, MarkerAction.None, true, false);
-                        marker.AddAnchor(__a);
+                        marker.AddAnchor(anchor0);
 
                         point = GetPoint(2, r, shape);
-                        var __b = new MarkerAnchor(shape, 2, point.x, point.y, marker.anchorSize, CursorSizeNE,
+                        var anchor2 = new MarkerAnchor(shape, 2, point.x, point.y, marker.anchorSize, CursorSizeNE,
                             MarkerStyle.Rect, MarkerAction.None, true, false);
-                        marker.AddAnchor(__b);
+                        marker.AddAnchor(anchor2);
 
                         point = GetPoint(4, r, shape);
-                        var __c = new MarkerAnchor(shape, 4, point.x, point.y, marker.anchorSize, CursorSizeNW,
+                        var anchor4 = new MarkerAnchor(shape, 4, point.x, point.y, marker.anchorSize, CursorSizeNW,
                             MarkerStyle.Rect, MarkerAction.None, true, false);
-                        marker.AddAnchor(__c);
+                        marker.AddAnchor(anchor4);
 
                         point = GetPoint(6, r, shape);
-                        var __d = new MarkerAnchor(shape, 6, point.x, point.y, marker.anchorSize, CursorSizeNE,
+                        var anchor6 = new MarkerAnchor(shape, 6, point.x, point.y, marker.anchorSize, CursorSizeNE,
                             MarkerStyle.Rect, MarkerAction.None, true, false);
-                        marker.AddAnchor(__d);
+                        marker.AddAnchor(anchor6);
 
                     }
                     else if (mode == ApplyMode.Move)
@@ -948,56 +948,56 @@ namespace Drawio
         private void MarkAnchors(Shape master, Rect rect)
         {
             _Point point = Visitor.GetPoint(0, rect, master);
-            var __a = new MarkerAnchor(master, 0, point.x, point.y, anchorSize, DefineCursor(master.Angle, 0), MarkerStyle.Rect,
+            var anchor0 = new MarkerAnchor(master, 0, point.x, point.y, anchorSize, DefineCursor(master.Angle, 0), MarkerStyle.Rect,
                 MarkerAction.Size, true, true);
             
-            AddAnchor(__a);
+            AddAnchor(anchor0);
 
             point = Visitor.GetPoint(1, rect, master);
-            var __b = new MarkerAnchor(master, 1, point.x, point.y, anchorSize, DefineCursor(master.Angle, 1),
+            var anchor1 = new MarkerAnchor(master, 1, point.x, point.y, anchorSize, DefineCursor(master.Angle, 1),
                 MarkerStyle.Circle, MarkerAction.Size, rect.Width > anchorSize * 2, true);
-            AddAnchor(__b);
+            AddAnchor(anchor1);
 
             point = Visitor.GetPoint(2, rect, master);
-            var __c = new MarkerAnchor(master, 2, point.x, point.y, anchorSize, DefineCursor(master.Angle, 2),
+            var anchor2 = new MarkerAnchor(master, 2, point.x, point.y, anchorSize, DefineCursor(master.Angle, 2),
                 MarkerStyle.Rect, MarkerAction.Size, true, true);
            
-            AddAnchor(__c);
+            AddAnchor(anchor2);
 
             point =  Visitor.GetPoint(3,  rect, master);
-            var __d = new MarkerAnchor(master, 3, point.x, point.y, anchorSize,
+            var anchor3 = new MarkerAnchor(master, 3, point.x, point.y, anchorSize,
                 DefineCursor(master.Angle, 3),
                 MarkerStyle.Circle, MarkerAction.Size, rect.Height > anchorSize * 2, true);
-            AddAnchor(__d);
+            AddAnchor(anchor3);
 
             point = Visitor.GetPoint(4, rect, master);
-            var __e = new MarkerAnchor(master, 4, point.x, point.y, anchorSize, DefineCursor(master.Angle, 4),
+            var anchor4 = new MarkerAnchor(master, 4, point.x, point.y, anchorSize, DefineCursor(master.Angle, 4),
                 MarkerStyle.Rect, MarkerAction.Size, true, true);
-            AddAnchor(__e);
+            AddAnchor(anchor4);
 
             point = Visitor.GetPoint(5, rect, master);
-            var __f = new MarkerAnchor(master, 5, point.x, point.y, anchorSize, DefineCursor(master.Angle, 5),
+            var anchor5 = new MarkerAnchor(master, 5, point.x, point.y, anchorSize, DefineCursor(master.Angle, 5),
                 MarkerStyle.Circle, MarkerAction.Size, rect.Width > anchorSize * 2, true);
-            AddAnchor(__f);
+            AddAnchor(anchor5);
 
             point = Visitor.GetPoint(6, rect, master);
-            var __g = new MarkerAnchor(master, 6, point.x, point.y, anchorSize, DefineCursor(master.Angle, 6),
+            var anchor6 = new MarkerAnchor(master, 6, point.x, point.y, anchorSize, DefineCursor(master.Angle, 6),
                 MarkerStyle.Rect, MarkerAction.Size, true, true);
             
-            AddAnchor(__g);
+            AddAnchor(anchor6);
 
             point = Visitor.GetPoint(7, rect, master);
-            var __h = new MarkerAnchor(master, 7, point.x, point.y, anchorSize, DefineCursor(master.Angle, 7), MarkerStyle.Circle, MarkerAction.Size, rect.Height > anchorSize * 2, true);
-            AddAnchor(__h);
+            var anchor7 = new MarkerAnchor(master, 7, point.x, point.y, anchorSize, DefineCursor(master.Angle, 7), MarkerStyle.Circle, MarkerAction.Size, rect.Height > anchorSize * 2, true);
+            AddAnchor(anchor7);
 
             if (Policy.Shape.RoateShapes(master))
             {
                 point = Visitor.GetPoint(9, rect, master);
 
-                var __i = new MarkerAnchor(master, 9, point.x, point.y, 
+                var anchor9 = new MarkerAnchor(master, 9, point.x, point.y, 
                     anchorSize, DefineCursor(master.Angle, 9), MarkerStyle.Circle, MarkerAction.PinHead, true, true);
                 
-                AddAnchor(__i);
+                AddAnchor(anchor9);
             }
         }
      
