@@ -143,9 +143,9 @@ namespace Drawio
 
         private void OnFillChanged(object sender, FillEventArgs e)
         {
-            foreach (var tmp in e.OldFills)
+            foreach (var entry in e.OldFills)
             {
-                Shape current = tmp.Key;
+                Shape current = entry.Key;
 
                 render.Update(current);
 
@@ -154,9 +154,9 @@ namespace Drawio
 
         private void OnFontChanged(object sender, FontEventArgs e)
         {
-            foreach (var tmp in e.OldFonts)
+            foreach (var entry in e.OldFonts)
             {
-                Shape current = tmp.Key;
+                Shape current = entry.Key;
 
                 render.Update(current);
                 // Markers are refreshed only for top-level shapes, with no group and no parent.
@@ -169,9 +169,9 @@ namespace Drawio
 
         private void OnPenChanged(object sender, PenEventArgs e)
         {
-            foreach (var tmp in e.OldPens)
+            foreach (var entry in e.OldPens)
             {
-                Shape current = tmp.Key;
+                Shape current = entry.Key;
 
                 render.Update(current);
 
@@ -720,9 +720,9 @@ namespace Drawio
                     {
                         // Snapping uses the first selected shape, so the step brings that shape
                         // onto the grid and the whole selection follows it.
-                        var tmp = editor.Selected.First().SnapToGrid(0, -step, editor.drawing.GridStep);
-                        moveDx = tmp.x;
-                        moveDy = tmp.y;
+                        var snapped = editor.Selected.First().SnapToGrid(0, -step, editor.drawing.GridStep);
+                        moveDx = snapped.x;
+                        moveDy = snapped.y;
                     }
 
                     // Only the axis of the key is kept; the other axis is zeroed after snapping,
@@ -740,9 +740,9 @@ namespace Drawio
                     moveDy = step;
                     if (editor.SnapToGrid)
                     {
-                        var tmp = editor.Selected.First().SnapToGrid(0, step, editor.drawing.GridStep);
-                        moveDx = tmp.x;
-                        moveDy = tmp.y;
+                        var snapped = editor.Selected.First().SnapToGrid(0, step, editor.drawing.GridStep);
+                        moveDx = snapped.x;
+                        moveDy = snapped.y;
                     }
 
                     moveDx = rawx = 0;
@@ -756,9 +756,9 @@ namespace Drawio
                     moveDx = -step;
                     if (editor.SnapToGrid)
                     {
-                        var tmp = editor.Selected.First().SnapToGrid(-step, 0, editor.drawing.GridStep);
-                        moveDx = tmp.x;
-                        moveDy = tmp.y;
+                        var snapped = editor.Selected.First().SnapToGrid(-step, 0, editor.drawing.GridStep);
+                        moveDx = snapped.x;
+                        moveDy = snapped.y;
                     }
 
                     moveDy = rawy = 0;
@@ -772,9 +772,9 @@ namespace Drawio
                     moveDx = step;
                     if (editor.SnapToGrid)
                     {
-                        var tmp = editor.Selected.First().SnapToGrid(step, 0, editor.drawing.GridStep);
-                        moveDx = tmp.x;
-                        moveDy = tmp.y;
+                        var snapped = editor.Selected.First().SnapToGrid(step, 0, editor.drawing.GridStep);
+                        moveDx = snapped.x;
+                        moveDy = snapped.y;
                     }
 
                     moveDy = rawy = 0;
@@ -1211,7 +1211,7 @@ namespace Drawio
                         {
                             StrokeDashArray = new AvaloniaList<double> { 1, step - 1 },
                             StrokeThickness = 1,
-                            Stroke = (IBrush)GridBrush,
+                            Stroke = GridBrush,
                             StartPoint = new Avalonia.Point(x + 0.5, 0),
                             EndPoint = new Avalonia.Point(x + 0.5, gridCanvas.Height)
                         };
@@ -1233,7 +1233,7 @@ namespace Drawio
                         counter++;
                         Line l = new Line
                         {
-                            Stroke = (IBrush)(counter % group == 0 ? GridBrush2 : GridBrush1),
+                            Stroke = counter % group == 0 ? GridBrush2 : GridBrush1,
                             StartPoint = new Avalonia.Point(x + 0.5, 0),
                             EndPoint = new Avalonia.Point(x + 0.5, canvas.Height)
                         };
@@ -1245,7 +1245,7 @@ namespace Drawio
                         counter++;
                         Line l = new Line
                         {
-                            Stroke = (IBrush)(counter % group == 0 ? GridBrush2 : GridBrush1),
+                            Stroke = counter % group == 0 ? GridBrush2 : GridBrush1,
                             StartPoint = new Avalonia.Point(0, y + 0.5),
                             EndPoint = new Avalonia.Point(canvas.Width, y + 0.5)
                         };
