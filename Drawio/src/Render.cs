@@ -433,28 +433,28 @@ namespace Drawio
         }
         public TextDecorationCollection ToSystem(Drawio.Shapes.TextDecorations decor)
         {
-            TextDecorationCollection rr = new TextDecorationCollection();
+            TextDecorationCollection decorations = new TextDecorationCollection();
             if ((decor & Drawio.Shapes.TextDecorations.Baseline) == Drawio.Shapes.TextDecorations.Baseline)
             {
-                rr.Add(new TextDecoration() { Location = TextDecorationLocation.Baseline });
+                decorations.Add(new TextDecoration() { Location = TextDecorationLocation.Baseline });
             }
 
             if ((decor & Drawio.Shapes.TextDecorations.OverLine) == Drawio.Shapes.TextDecorations.OverLine)
             {
-                rr.Add(new TextDecoration() { Location = TextDecorationLocation.Overline });
+                decorations.Add(new TextDecoration() { Location = TextDecorationLocation.Overline });
             }
 
             if ((decor & Drawio.Shapes.TextDecorations.Strikethrough) == Drawio.Shapes.TextDecorations.Strikethrough)
             {
-                rr.Add(new TextDecoration() { Location = TextDecorationLocation.Strikethrough });
+                decorations.Add(new TextDecoration() { Location = TextDecorationLocation.Strikethrough });
             }
 
             if ((decor & Drawio.Shapes.TextDecorations.Underline) == Drawio.Shapes.TextDecorations.Underline)
             {
-                rr.Add(new TextDecoration() { Location = TextDecorationLocation.Underline });
+                decorations.Add(new TextDecoration() { Location = TextDecorationLocation.Underline });
             }
 
-            return rr;
+            return decorations;
         }
 
         /// <summary>
@@ -494,7 +494,7 @@ namespace Drawio
                 // visuals whose DataContext is a model shape count.
                 foreach (var element in canvas.GetInputElementsAt(item))
                 {
-                    if (element is InputElement xx && xx.DataContext is Shape s
+                    if (element is InputElement input && input.DataContext is Shape s
                         && (testedShape == null ? s.Selectable : s.GetType() == testedShape))
                     {
                         shape = s;
@@ -735,9 +735,9 @@ namespace Drawio
             var elem = ElementFromShape(shape);
             if (elem != null && !(shape is JumpSrcShape || shape is JumpDstShape))
             {
-                if (elem.TransformToVisual(canvas) is Avalonia.Matrix ww)
+                if (elem.TransformToVisual(canvas) is Avalonia.Matrix transform)
                 {
-                    var p = new Avalonia.Point(shape.PinX, shape.PinY).Transform(ww);
+                    var p = new Avalonia.Point(shape.PinX, shape.PinY).Transform(transform);
                     return new _Point(p.X, p.Y);
                 }
                 return new _Point(0, 0);
@@ -753,9 +753,9 @@ namespace Drawio
             var elem = ElementFromShape(shape);
             if (elem != null && !(shape is JumpSrcShape || shape is JumpDstShape))
             {
-                if (elem.TransformToVisual(canvas) is Avalonia.Matrix ww)
+                if (elem.TransformToVisual(canvas) is Avalonia.Matrix transform)
                 {
-                    var b = new Avalonia.Rect(0, 0, shape.Width, shape.Height).TransformToAABB(ww);
+                    var b = new Avalonia.Rect(0, 0, shape.Width, shape.Height).TransformToAABB(transform);
                     return new Rect(b.X, b.Y, b.Width, b.Height);
                 }
                 return new Rect(shape.X, shape.Y, shape.Width, shape.Height);

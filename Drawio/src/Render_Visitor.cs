@@ -622,11 +622,11 @@ namespace Drawio
                             // the current brush unchanged.
                             if (text.Parent != null)
                             {
-                                var w2 = (Avalonia.Controls.Border)text.Parent;
+                                var border = (Avalonia.Controls.Border)text.Parent;
                                 if (!shape.Background.Equals(Drawio.Media.Colors.Transparent))
                                 {
 
-                                    w2.Background = new SolidColorBrush(Helper.ToSys(shape.Background));
+                                    border.Background = new SolidColorBrush(Helper.ToSys(shape.Background));
                                 }
                             }
                         }
@@ -882,8 +882,8 @@ namespace Drawio
                             // while keeping its z-index.
                             for (int j = 0; j < render.canvas.Children.Count; j++)
                             {
-                                var ww = render.canvas.Children[j] as InputElement;
-                                if (ww != null && ((Shape)ww.DataContext) == shape)
+                                var child = render.canvas.Children[j] as InputElement;
+                                if (child != null && ((Shape)child.DataContext) == shape)
                                 {
                                     render.canvas.Children.Remove(pline);
                                     var pgon = new Avalonia.Controls.Shapes.Polygon() { DataContext = shape };
@@ -912,12 +912,11 @@ namespace Drawio
                         {
                             for (int j = 0; j < render.canvas.Children.Count; j++)                                
                             {
-                                var ww = render.canvas.Children[j] as InputElement;
-                                if (ww != null && ((Shape)ww.DataContext) == shape)
+                                var child = render.canvas.Children[j] as InputElement;
+                                if (child != null && ((Shape)child.DataContext) == shape)
                                 {
                                     render.canvas.Children.Remove(pgon);
-                                    var pline2 = new Avalonia.Controls.Shapes.Polyline() { DataContext = shape };
-                                    pline = pline2;
+                                    pline = new Avalonia.Controls.Shapes.Polyline() { DataContext = shape };
                                     render.SetStroke(pline, shape);
                                     pline.Points = new List<Avalonia.Point>();
                                     shape.points.ForEach(p => pline.Points.Add(new Avalonia.Point(p.x + 0.5 - shape.X, p.y + 0.5 - shape.Y)));
@@ -1082,26 +1081,26 @@ namespace Drawio
                     Avalonia.Controls.Canvas.SetLeft(widget, shape.X);
                     Avalonia.Controls.Canvas.SetTop(widget, shape.Y);
 
-                    PathGeometry rr = new PathGeometry();
+                    PathGeometry geometry = new PathGeometry();
                     // Radii are half the shape's size. Begin and end points are used as given,
                     // relative to the path's Left and Top.
                     ArcSegment arc = new ArcSegment() { Point = new Avalonia.Point(shape.EndPoint.x, shape.EndPoint.y), Size = new Avalonia.Size(shape.Width / 2, shape.Height / 2), IsLargeArc = shape.IsLargeArc, SweepDirection = SweepDirection.CounterClockwise };
-                    PathFigure rpf = new PathFigure() { StartPoint = new Avalonia.Point(shape.BeginPoint.x, shape.BeginPoint.y) };
-                    if (rpf.Segments != null)
+                    PathFigure figure = new PathFigure() { StartPoint = new Avalonia.Point(shape.BeginPoint.x, shape.BeginPoint.y) };
+                    if (figure.Segments != null)
                     {
-                        rpf.Segments.Add(arc);
+                        figure.Segments.Add(arc);
 
                         // A closed arc gets a straight segment back to its start point, so it is
                         // drawn as a chord shape.
                         if (shape.IsClosed)
                         {
-                            LineSegment ljs = new LineSegment() { Point = new Avalonia.Point(shape.BeginPoint.x, shape.BeginPoint.y) };
-                            rpf.Segments.Add(ljs);
+                            LineSegment closingLine = new LineSegment() { Point = new Avalonia.Point(shape.BeginPoint.x, shape.BeginPoint.y) };
+                            figure.Segments.Add(closingLine);
                         }
                     }
-                    rr.Figures.Add(rpf);
+                    geometry.Figures.Add(figure);
 
-                    widget.Data = rr;
+                    widget.Data = geometry;
 
                     if (mode == ApplyMode.Map)
                     {
