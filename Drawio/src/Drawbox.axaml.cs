@@ -454,10 +454,10 @@ namespace Drawio
         {
             // Changing the margin and putting it back invalidates layout while leaving the margin
             // as it was.
-            Thickness _m = scrollViewer.Margin;
+            Thickness margin = scrollViewer.Margin;
 
             scrollViewer.Margin = new Thickness(20);
-            scrollViewer.Margin = _m;
+            scrollViewer.Margin = margin;
 
         }
         

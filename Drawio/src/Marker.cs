@@ -159,12 +159,12 @@ namespace Drawio
             var inputElement = canvas.InputHitTest(point);
             if (inputElement != null)
             {
-                var inputElement2 = inputElement as InputElement;
+                var element = inputElement as InputElement;
                 foreach (var anchor in anchors)
                 {
                     // The handle's own visual is compared, so only a direct hit on the topmost
                     // element counts.
-                    if (Equals(inputElement2, anchor.GuiShape))
+                    if (Equals(element, anchor.GuiShape))
                     {
                         currentAnchor = anchor;
                         CurrentShape = currentAnchor.Master;
