@@ -151,8 +151,8 @@ namespace Drawio
                     Avalonia.Controls.Canvas.SetTop(widget, shape.Y);
                     // Sizes are one pixel larger than the model: a 1 px stroke with its edge at
                     // the far coordinate needs that extra column and row to be drawn whole.
-                    widget.Width = shape.Width + 1;
-                    widget.Height = shape.Height + 1;
+                    widget.Width = shape.Width + Arranged;
+                    widget.Height = shape.Height + Arranged;
                     render.BaseRotate(widget, shape);
                     if (mode == ApplyMode.Map)
                     {
@@ -213,11 +213,11 @@ namespace Drawio
                 // natural size.
                 if (shape.Width > 0)
                 {
-                    widget.Width = shape.Width + 1;
+                    widget.Width = shape.Width + Arranged;
                 }
                 if (shape.Height > 0)
                 {
-                    widget.Height = shape.Height + 1;
+                    widget.Height = shape.Height + Arranged;
                 }
                 return widget;
             }
@@ -322,8 +322,8 @@ namespace Drawio
             {
                 Avalonia.Controls.Canvas.SetLeft(elem, bound.X);
                 Avalonia.Controls.Canvas.SetTop(elem, bound.Y);
-                elem.Width = bound.Width + 1;
-                elem.Height = bound.Height + 1;
+                elem.Width = bound.Width + Arranged;
+                elem.Height = bound.Height + Arranged;
                 render.BaseRotate(elem, shape, bound);
             }
             private void SizeShapeFromGroup(Shape shape, List<Rect> bound_stack, InputElement elem)
@@ -331,8 +331,8 @@ namespace Drawio
                 var bound_at_level_0 = bound_stack[bound_stack.Count - 1];
                 Avalonia.Controls.Canvas.SetLeft(elem, bound_at_level_0.X);
                 Avalonia.Controls.Canvas.SetTop(elem, bound_at_level_0.Y);
-                elem.Width = bound_at_level_0.Width + 1;
-                elem.Height = bound_at_level_0.Height + 1;
+                elem.Width = bound_at_level_0.Width + Arranged;
+                elem.Height = bound_at_level_0.Height + Arranged;
                 render.BaseRotate(elem, shape, bound_stack);
             }
 
@@ -397,8 +397,8 @@ namespace Drawio
             {
                 Avalonia.Controls.Canvas.SetLeft(elem, shape.X);
                 Avalonia.Controls.Canvas.SetTop(elem, shape.Y);
-                elem.Width = shape.Width + 1;
-                elem.Height = shape.Height + 1;
+                elem.Width = shape.Width + Arranged;
+                elem.Height = shape.Height + Arranged;
                 // The casts assume the visual is an Avalonia shape; the text visual is not, so
                 // this update must not be routed to it.
                 render.SetStroke((Avalonia.Controls.Shapes.Shape)elem, shape);
@@ -415,11 +415,11 @@ namespace Drawio
                 render.SetFill(widget, shape);
                 if (shape.Width > 0)
                 {
-                    widget.Width = shape.Width + 1;
+                    widget.Width = shape.Width + Arranged;
                 }
                 if (shape.Height > 0)
                 {
-                    widget.Height = shape.Height + 1;
+                    widget.Height = shape.Height + Arranged;
                 }
                 return widget;
             }
@@ -699,11 +699,11 @@ namespace Drawio
                 render.SetFill(widget, shape);
                 if (shape.Width > 0)
                 {
-                    widget.Width = shape.Width + 1;
+                    widget.Width = shape.Width + Arranged;
                 }
                 if (shape.Height > 0)
                 {
-                    widget.Height = shape.Height + 1;
+                    widget.Height = shape.Height + Arranged;
                 }
                 return widget;
             }
@@ -973,8 +973,8 @@ namespace Drawio
                     {
                         DataContext = shape,
                         Background = new SolidColorBrush(Helper.ToSys(shape.Fill.Color)),
-                        Width = shape.Width + 1,
-                        Height = shape.Height + 1
+                        Width = shape.Width + Arranged,
+                        Height = shape.Height + Arranged
                     };
                     shape.Visual = widget;
                     Avalonia.Controls.Canvas.SetLeft(widget, shape.X);
@@ -1162,11 +1162,11 @@ namespace Drawio
                     }
                     if (shape.Width > 0)
                     {
-                        widget.Width = shape.Width + 1;
+                        widget.Width = shape.Width + Arranged;
                     }
                     if (shape.Height > 0)
                     {
-                        widget.Height = shape.Height + 1;
+                        widget.Height = shape.Height + Arranged;
                     }
                     // Only when neither size is set is the button measured at its natural size and
                     // that size written to the model.
@@ -1204,8 +1204,8 @@ namespace Drawio
                     {
                         Avalonia.Controls.Canvas.SetLeft(widget2, bound.X);
                         Avalonia.Controls.Canvas.SetTop(widget2, bound.Y);
-                        widget2.Width = bound.Width + 1;
-                        widget2.Height = bound.Height + 1;
+                        widget2.Width = bound.Width + Arranged;
+                        widget2.Height = bound.Height + Arranged;
                     }
                 }
                 else if (mode == ApplyMode.Update)
@@ -1215,8 +1215,8 @@ namespace Drawio
                     {
                         Avalonia.Controls.Canvas.SetLeft(widget2, shape.X);
                         Avalonia.Controls.Canvas.SetTop(widget2, shape.Y);
-                        widget2.Width = shape.Width + 1;
-                        widget2.Height = shape.Height + 1;
+                        widget2.Width = shape.Width + Arranged;
+                        widget2.Height = shape.Height + Arranged;
                         widget2.Background = new SolidColorBrush(Helper.ToSys(shape.Fill.Color));
                         widget2.BorderBrush = new SolidColorBrush(Helper.ToSys(shape.Pen.Color));
                         if (shape.Content != null)
@@ -1424,11 +1424,11 @@ namespace Drawio
                 render.SetFill(widget, shape);
                 if (shape.Width > 0)
                 {
-                    widget.Width = shape.Width + 1;
+                    widget.Width = shape.Width + Arranged;
                 }
                 if (shape.Height > 0)
                 {
-                    widget.Height = shape.Height + 1;
+                    widget.Height = shape.Height + Arranged;
                 }
                 return widget;
             }
