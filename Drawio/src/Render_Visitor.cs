@@ -151,8 +151,8 @@ namespace Drawio
                     Avalonia.Controls.Canvas.SetTop(widget, shape.Y);
                     // Sizes are one pixel larger than the model: a 1 px stroke with its edge at
                     // the far coordinate needs that extra column and row to be drawn whole.
-                    widget.Width = shape.Width + 1;
-                    widget.Height = shape.Height + 1;
+                    widget.Width = shape.Width + Arranged;
+                    widget.Height = shape.Height + Arranged;
                     render.BaseRotate(widget, shape);
                     if (mode == ApplyMode.Map)
                     {
@@ -213,11 +213,11 @@ namespace Drawio
                 // natural size.
                 if (shape.Width > 0)
                 {
-                    widget.Width = shape.Width + 1;
+                    widget.Width = shape.Width + Arranged;
                 }
                 if (shape.Height > 0)
                 {
-                    widget.Height = shape.Height + 1;
+                    widget.Height = shape.Height + Arranged;
                 }
                 return widget;
             }
@@ -322,8 +322,8 @@ namespace Drawio
             {
                 Avalonia.Controls.Canvas.SetLeft(elem, bound.X);
                 Avalonia.Controls.Canvas.SetTop(elem, bound.Y);
-                elem.Width = bound.Width + 1;
-                elem.Height = bound.Height + 1;
+                elem.Width = bound.Width + Arranged;
+                elem.Height = bound.Height + Arranged;
                 render.BaseRotate(elem, shape, bound);
             }
             private void SizeShapeFromGroup(Shape shape, List<Rect> bound_stack, InputElement elem)
@@ -331,8 +331,8 @@ namespace Drawio
                 var bound_at_level_0 = bound_stack[bound_stack.Count - 1];
                 Avalonia.Controls.Canvas.SetLeft(elem, bound_at_level_0.X);
                 Avalonia.Controls.Canvas.SetTop(elem, bound_at_level_0.Y);
-                elem.Width = bound_at_level_0.Width + 1;
-                elem.Height = bound_at_level_0.Height + 1;
+                elem.Width = bound_at_level_0.Width + Arranged;
+                elem.Height = bound_at_level_0.Height + Arranged;
                 render.BaseRotate(elem, shape, bound_stack);
             }
 
@@ -397,8 +397,8 @@ namespace Drawio
             {
                 Avalonia.Controls.Canvas.SetLeft(elem, shape.X);
                 Avalonia.Controls.Canvas.SetTop(elem, shape.Y);
-                elem.Width = shape.Width + 1;
-                elem.Height = shape.Height + 1;
+                elem.Width = shape.Width + Arranged;
+                elem.Height = shape.Height + Arranged;
                 // The casts assume the visual is an Avalonia shape; the text visual is not, so
                 // this update must not be routed to it.
                 render.SetStroke((Avalonia.Controls.Shapes.Shape)elem, shape);
@@ -415,11 +415,11 @@ namespace Drawio
                 render.SetFill(widget, shape);
                 if (shape.Width > 0)
                 {
-                    widget.Width = shape.Width + 1;
+                    widget.Width = shape.Width + Arranged;
                 }
                 if (shape.Height > 0)
                 {
-                    widget.Height = shape.Height + 1;
+                    widget.Height = shape.Height + Arranged;
                 }
                 return widget;
             }
@@ -622,11 +622,11 @@ namespace Drawio
                             // the current brush unchanged.
                             if (text.Parent != null)
                             {
-                                var w2 = (Avalonia.Controls.Border)text.Parent;
+                                var border = (Avalonia.Controls.Border)text.Parent;
                                 if (!shape.Background.Equals(Drawio.Media.Colors.Transparent))
                                 {
 
-                                    w2.Background = new SolidColorBrush(Helper.ToSys(shape.Background));
+                                    border.Background = new SolidColorBrush(Helper.ToSys(shape.Background));
                                 }
                             }
                         }
@@ -699,11 +699,11 @@ namespace Drawio
                 render.SetFill(widget, shape);
                 if (shape.Width > 0)
                 {
-                    widget.Width = shape.Width + 1;
+                    widget.Width = shape.Width + Arranged;
                 }
                 if (shape.Height > 0)
                 {
-                    widget.Height = shape.Height + 1;
+                    widget.Height = shape.Height + Arranged;
                 }
                 return widget;
             }
@@ -882,8 +882,8 @@ namespace Drawio
                             // while keeping its z-index.
                             for (int j = 0; j < render.canvas.Children.Count; j++)
                             {
-                                var ww = render.canvas.Children[j] as InputElement;
-                                if (ww != null && ((Shape)ww.DataContext) == shape)
+                                var child = render.canvas.Children[j] as InputElement;
+                                if (child != null && ((Shape)child.DataContext) == shape)
                                 {
                                     render.canvas.Children.Remove(pline);
                                     var pgon = new Avalonia.Controls.Shapes.Polygon() { DataContext = shape };
@@ -912,12 +912,11 @@ namespace Drawio
                         {
                             for (int j = 0; j < render.canvas.Children.Count; j++)                                
                             {
-                                var ww = render.canvas.Children[j] as InputElement;
-                                if (ww != null && ((Shape)ww.DataContext) == shape)
+                                var child = render.canvas.Children[j] as InputElement;
+                                if (child != null && ((Shape)child.DataContext) == shape)
                                 {
                                     render.canvas.Children.Remove(pgon);
-                                    var pline2 = new Avalonia.Controls.Shapes.Polyline() { DataContext = shape };
-                                    pline = pline2;
+                                    pline = new Avalonia.Controls.Shapes.Polyline() { DataContext = shape };
                                     render.SetStroke(pline, shape);
                                     pline.Points = new List<Avalonia.Point>();
                                     shape.points.ForEach(p => pline.Points.Add(new Avalonia.Point(p.x + 0.5 - shape.X, p.y + 0.5 - shape.Y)));
@@ -974,8 +973,8 @@ namespace Drawio
                     {
                         DataContext = shape,
                         Background = new SolidColorBrush(Helper.ToSys(shape.Fill.Color)),
-                        Width = shape.Width + 1,
-                        Height = shape.Height + 1
+                        Width = shape.Width + Arranged,
+                        Height = shape.Height + Arranged
                     };
                     shape.Visual = widget;
                     Avalonia.Controls.Canvas.SetLeft(widget, shape.X);
@@ -1082,26 +1081,26 @@ namespace Drawio
                     Avalonia.Controls.Canvas.SetLeft(widget, shape.X);
                     Avalonia.Controls.Canvas.SetTop(widget, shape.Y);
 
-                    PathGeometry rr = new PathGeometry();
+                    PathGeometry geometry = new PathGeometry();
                     // Radii are half the shape's size. Begin and end points are used as given,
                     // relative to the path's Left and Top.
                     ArcSegment arc = new ArcSegment() { Point = new Avalonia.Point(shape.EndPoint.x, shape.EndPoint.y), Size = new Avalonia.Size(shape.Width / 2, shape.Height / 2), IsLargeArc = shape.IsLargeArc, SweepDirection = SweepDirection.CounterClockwise };
-                    PathFigure rpf = new PathFigure() { StartPoint = new Avalonia.Point(shape.BeginPoint.x, shape.BeginPoint.y) };
-                    if (rpf.Segments != null)
+                    PathFigure figure = new PathFigure() { StartPoint = new Avalonia.Point(shape.BeginPoint.x, shape.BeginPoint.y) };
+                    if (figure.Segments != null)
                     {
-                        rpf.Segments.Add(arc);
+                        figure.Segments.Add(arc);
 
                         // A closed arc gets a straight segment back to its start point, so it is
                         // drawn as a chord shape.
                         if (shape.IsClosed)
                         {
-                            LineSegment ljs = new LineSegment() { Point = new Avalonia.Point(shape.BeginPoint.x, shape.BeginPoint.y) };
-                            rpf.Segments.Add(ljs);
+                            LineSegment closingLine = new LineSegment() { Point = new Avalonia.Point(shape.BeginPoint.x, shape.BeginPoint.y) };
+                            figure.Segments.Add(closingLine);
                         }
                     }
-                    rr.Figures.Add(rpf);
+                    geometry.Figures.Add(figure);
 
-                    widget.Data = rr;
+                    widget.Data = geometry;
 
                     if (mode == ApplyMode.Map)
                     {
@@ -1163,11 +1162,11 @@ namespace Drawio
                     }
                     if (shape.Width > 0)
                     {
-                        widget.Width = shape.Width + 1;
+                        widget.Width = shape.Width + Arranged;
                     }
                     if (shape.Height > 0)
                     {
-                        widget.Height = shape.Height + 1;
+                        widget.Height = shape.Height + Arranged;
                     }
                     // Only when neither size is set is the button measured at its natural size and
                     // that size written to the model.
@@ -1205,8 +1204,8 @@ namespace Drawio
                     {
                         Avalonia.Controls.Canvas.SetLeft(widget2, bound.X);
                         Avalonia.Controls.Canvas.SetTop(widget2, bound.Y);
-                        widget2.Width = bound.Width + 1;
-                        widget2.Height = bound.Height + 1;
+                        widget2.Width = bound.Width + Arranged;
+                        widget2.Height = bound.Height + Arranged;
                     }
                 }
                 else if (mode == ApplyMode.Update)
@@ -1216,8 +1215,8 @@ namespace Drawio
                     {
                         Avalonia.Controls.Canvas.SetLeft(widget2, shape.X);
                         Avalonia.Controls.Canvas.SetTop(widget2, shape.Y);
-                        widget2.Width = shape.Width + 1;
-                        widget2.Height = shape.Height + 1;
+                        widget2.Width = shape.Width + Arranged;
+                        widget2.Height = shape.Height + Arranged;
                         widget2.Background = new SolidColorBrush(Helper.ToSys(shape.Fill.Color));
                         widget2.BorderBrush = new SolidColorBrush(Helper.ToSys(shape.Pen.Color));
                         if (shape.Content != null)
@@ -1425,11 +1424,11 @@ namespace Drawio
                 render.SetFill(widget, shape);
                 if (shape.Width > 0)
                 {
-                    widget.Width = shape.Width + 1;
+                    widget.Width = shape.Width + Arranged;
                 }
                 if (shape.Height > 0)
                 {
-                    widget.Height = shape.Height + 1;
+                    widget.Height = shape.Height + Arranged;
                 }
                 return widget;
             }
