@@ -543,7 +543,7 @@ namespace ZalbeVik.Module.Models
                 {
                     deep_copy = fragment.deepList[i];
 
-                    bool flagDeleted = false;
+                    bool kept = false;
                     bool restored = true;
                     // convert
                     if (deep_copy.Data is PackedTag)
@@ -606,11 +606,11 @@ namespace ZalbeVik.Module.Models
                     // still removed.
                     if (restored && (deep_copy.Parent == null || fragment.deepList.Find(a => a.Equals(deep_copy.Parent)) != null))
                     {
-                        flagDeleted = true;
+                        kept = true;
                     }
 
                     // delete the node of the tree that could not be restored
-                    if (flagDeleted)
+                    if (kept)
                     {
                         i++;
                     }
@@ -683,7 +683,7 @@ namespace ZalbeVik.Module.Models
             // into slot i, so RemoveAt(i) without i++ still visits every entry.
             for (int i = 0; i < shapePages.Count;)
             {
-                bool flagDeleted = false;
+                bool kept = false;
                 bool restored = true;
                 Drawio.Shape deep_copy = shapePages[i].shape;
 
@@ -770,11 +770,11 @@ namespace ZalbeVik.Module.Models
                 // root.
                 if (restored && (deep_copy.Parent == null || shapePages.Find(a => a.shape.Equals(deep_copy.Parent)) != null))
                 {
-                    flagDeleted = true;
+                    kept = true;
                 }
 
                 // delete the node of the tree that could not be restored
-                if (flagDeleted)
+                if (kept)
                 {
                     i++;
                 }
