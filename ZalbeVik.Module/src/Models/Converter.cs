@@ -527,7 +527,7 @@ namespace ZalbeVik.Module.Models
 
             MacroBook mcBook = new MacroBook(destinationDocumBook);
 
-            (dstDocum.Library as Library).books.Add(mcBook);
+            dstDocum.Library.books.Add(mcBook);
 
             foreach (Stencil stencil in srcBook.stencils)
             {
@@ -555,7 +555,7 @@ namespace ZalbeVik.Module.Models
                         }
                         else
                         {
-                            deep_copy.Data = (object)newPackedTag;
+                            deep_copy.Data = newPackedTag;
                         }
                     }
                     if (restored && deep_copy.Data is PackedConnectionPoint)
@@ -568,7 +568,7 @@ namespace ZalbeVik.Module.Models
                         }
                         else
                         {
-                            deep_copy.Data = (object)newPackedPoint;
+                            deep_copy.Data = newPackedPoint;
                         }
                     }
                     if (restored && deep_copy.Data is PackedAssociation)
@@ -639,7 +639,7 @@ namespace ZalbeVik.Module.Models
         {
             Editor srcEditor = new Editor(srcDocum, 1, dialogSrvc, logSrvc, null);
 
-            foreach (Book book in (srcEditor.Document.Library as Library).books)
+            foreach (Book book in srcEditor.Document.Library.books)
             {
                 TranferBook(book, srcEditor, dstDocum);
             }
@@ -879,7 +879,7 @@ namespace ZalbeVik.Module.Models
 
         private void ReplaceTypeLabelInLibrary(Document srcDocum, string srcLabelType, string dstLabelType)
         {
-            foreach (Book book in (srcDocum.Library as Library).books)
+            foreach (Book book in srcDocum.Library.books)
             {
                 foreach (Stencil stencil in book.stencils)
                 {
@@ -1132,7 +1132,7 @@ namespace ZalbeVik.Module.Models
         public List<Book> GetBooksLibrary()
         {
             Editor srcEditor = new Editor(srcDocum, 1, dialogSrvc, logSrvc, null);
-            return (srcEditor.Document.Library as Library).books;
+            return srcEditor.Document.Library.books;
         }
 
         /// <summary>

@@ -165,13 +165,11 @@ namespace ZalbeVik.Module.Models
         if (!CommandStack.Commands.Any(a => a == lastSaveCommand))
           lastSaveCommand = null;
 
-        // The cast assumes the stack is the concrete CommandStack type; any other implementation
-        // of the stack interface would yield null here and throw.
-        if ((CommandStack as CommandStack).Current > -1)
+        if (CommandStack.Current > -1)
         {
           // When the current command is the one recorded at save time, the document matches the
           // saved file, whatever value is being assigned.
-          if ((CommandStack as CommandStack).Commands[(CommandStack as CommandStack).Current] == lastSaveCommand)
+          if (CommandStack.Commands[CommandStack.Current] == lastSaveCommand)
             isModified = false;
           else
             isModified = value;
@@ -348,8 +346,8 @@ namespace ZalbeVik.Module.Models
 
       // The save point is the command at the current stack position; -1 means nothing has been
       // executed, so no command is recorded.
-      if ((CommandStack as CommandStack).Current > -1)
-        lastSaveCommand = (CommandStack as CommandStack).Commands[(CommandStack as CommandStack).Current];
+      if (CommandStack.Current > -1)
+        lastSaveCommand = CommandStack.Commands[CommandStack.Current];
       else
         lastSaveCommand = null;
 
@@ -626,7 +624,7 @@ namespace ZalbeVik.Module.Models
     public List<ShapePage> FullCopy()
     {
       var deep_list = new List<ShapePage>();
-      foreach (Page p in (Document as Drawing).Pages)
+      foreach (Page p in Document.Pages)
       {
         // Switching the active page and the selection are side effects. At the end, the last page
         // stays active with nothing selected.
@@ -1896,7 +1894,7 @@ namespace ZalbeVik.Module.Models
     /// <summary>
     /// Возвращает книги библиотеки документа
     /// </summary>
-    public List<Book> GetLibraryBooks() => (Document.Library as Library).books;
+    public List<Book> GetLibraryBooks() => Document.Library.books;
     #endregion
 
     #region Экспорт документа
@@ -1971,7 +1969,7 @@ namespace ZalbeVik.Module.Models
         return;
       }
       // The duplicate check compares the untrimmed title exactly and is case-sensitive.
-      if ((document as Drawing).Pages.Any(a => a.Name.Equals(new_tittle)))
+      if (document.Pages.Any(a => a.Name.Equals(new_tittle)))
       {
         logService.Error(this, string.Format(Strings.RemanePageDoubleError, new_tittle));
         return;

@@ -161,13 +161,13 @@ namespace ZalbeVik.Module.Models
 		
 		protected override void Execute()
 		{
-			((Drawio.Stencils.Stencil)currentStencilData.Stencil).Page.Name = stencilNewTitle;
+			currentStencilData.Stencil.Page.Name = stencilNewTitle;
 			handler?.Invoke(editor, new CommandStencilEventArgs(currentStencilData, true));
 		}
 		
 		protected override void Cancel()
 		{
-			((Drawio.Stencils.Stencil)currentStencilData.Stencil).Page.Name = stencilOldTitle;
+			currentStencilData.Stencil.Page.Name = stencilOldTitle;
 			handler?.Invoke(editor, new CommandStencilEventArgs(currentStencilData, false));
 		}
 		
