@@ -91,24 +91,24 @@ namespace ZalbeVik.Module.Models
             // it follows its tag: it is added or allowed when the tag is deleted.
             foreach (var shape_src_jmp in editor.ActivePage.Shapes.FindAll(a => a is JumpSrcShape))
             {
-                var item0 = listTag.Find(a => (shape_src_jmp.Data as ConnectionPoint).Tag.Equals(a.shape.Data));
-                var item1 = dest.Find(a => a.shape.Equals(shape_src_jmp));
+                var tagItem = listTag.Find(a => (shape_src_jmp.Data as ConnectionPoint).Tag.Equals(a.shape.Data));
+                var jumpItem = dest.Find(a => a.shape.Equals(shape_src_jmp));
 
                 if ((shape_src_jmp as JumpSrcShape).DestJumps != null && (shape_src_jmp as JumpSrcShape).DestJumps.Any())
                 {
-                    if (item0 != null) item0.allow = false;
-                    if (item1 != null) item1.allow = false;
+                    if (tagItem != null) tagItem.allow = false;
+                    if (jumpItem != null) jumpItem.allow = false;
                 }
-                else if (item0 != null && item0.allow)
+                else if (tagItem != null && tagItem.allow)
                 {
-                    if (item1 == null)
+                    if (jumpItem == null)
                         dest.Add(new ShapeOperation { shape = shape_src_jmp, allow = true });
                     else
-                        item1.allow = true;
+                        jumpItem.allow = true;
                 }
                 else
                 {
-                    if (item1 != null) item1.allow = true;
+                    if (jumpItem != null) jumpItem.allow = true;
                 }
             }
 
@@ -117,24 +117,24 @@ namespace ZalbeVik.Module.Models
             foreach (var item in editor.ActivePage.Shapes.FindAll(a => a is ConnShape))
             {
 
-                var item0 = dest.Find(a => a.shape.Equals(((item as ConnShape).srcJack as Shape).Parent));
-                var item1 = dest.Find(a => a.shape.Equals(((item as ConnShape).dstJack as Shape).Parent));
-                var item2 = dest.Find(a => a.shape.Equals(item as Shape));
+                var srcItem = dest.Find(a => a.shape.Equals(((item as ConnShape).srcJack as Shape).Parent));
+                var dstItem = dest.Find(a => a.shape.Equals(((item as ConnShape).dstJack as Shape).Parent));
+                var connItem = dest.Find(a => a.shape.Equals(item));
 
 
                 if (
-                    (item0 != null && item0.allow) ||
-                    (item1 != null && item1.allow))
+                    (srcItem != null && srcItem.allow) ||
+                    (dstItem != null && dstItem.allow))
                 {
-                    if (item2 == null)
+                    if (connItem == null)
                        dest.Add(new ShapeOperation { shape = item, allow = true });
                 }
 
-                if (item2 != null && item2.shape.Data is JmpAssociation)
+                if (connItem != null && connItem.shape.Data is JmpAssociation)
                 {
-                    if ((item1 == null || !item1.allow))
+                    if ((dstItem == null || !dstItem.allow))
                     {
-                        item2.allow = false;
+                        connItem.allow = false;
                     }
                 }
 
