@@ -920,13 +920,13 @@ namespace ZalbeVik.Module.Models
     {
       // The tag shape is looked up only on the active page, and its jacks for this point are
       // deleted. The method always returns true, even when no jack is found.
-      Shape taskShape = this.ActivePage.Shapes.Find(a => a.Data != null && a.Data.Equals(connectionPoint.Tag));
+      Shape tagShape = this.ActivePage.Shapes.Find(a => a.Data != null && a.Data.Equals(connectionPoint.Tag));
       string cmdName = connectionPoint.PointType == ConnectionPointType.Input ? string.Format(Strings.CmdDelInputConn, connectionPoint.TemplProperty.Label, connectionPoint.Tag.UnitType.Label, connectionPoint.Tag.ID) : string.Format(Strings.CmdDelOutputConn, connectionPoint.TemplProperty.Label, connectionPoint.Tag.UnitType.Label, connectionPoint.Tag.ID);
 
-      if (taskShape != null && taskShape.Childs != null)
+      if (tagShape != null && tagShape.Childs != null)
       {
         // This assumes every child has non-null data. A child with null data would throw here.
-        foreach (var t in taskShape.Childs.FindAll(a => a.Data.Equals(connectionPoint)))
+        foreach (var t in tagShape.Childs.FindAll(a => a.Data.Equals(connectionPoint)))
           DeleteJack(t as JackShape, cmdName);
       }
 

@@ -57,17 +57,17 @@ namespace ZalbeVik.Module.Models
         }
 
         /// <summary>
-        /// The index is passed as given; this factory does not check it against the book's
-        /// stencils.
+        /// The index is passed as given; this factory does not check it against the library's
+        /// books.
         /// </summary>
         public static DelBookCommand DelLibraryBook(
             Editor editor,
             string cmdTittle,
             BookViewModel vmBook,
-            int stencilIndex,
+            int bookIndex,
             EventHandler<CommandDelBookEventArgs> handler)
         {
-            return new DelBookCommand(editor, cmdTittle, vmBook, stencilIndex, handler);
+            return new DelBookCommand(editor, cmdTittle, vmBook, bookIndex, handler);
         }
 
         public static RenameBookCommand RenameBook(

@@ -40,17 +40,14 @@ namespace ZalbeVik.Module.Models
             return new ChangeLabelMacroTemplCommand(mainModule, macroTagType, newLabel, cmdTittle, handler);
         }
 
-        /// <summary>
-        /// The new-name argument is named newLabel, but it is passed to the name-change command.
-        /// </summary>
         public static ChangeNameMacroTemplCommand ChangeNameMacroType(
             Module mainModule,
             TemplMacroTagType macroTagType,
-            string newLabel,
+            string newName,
             string cmdTittle,
             EventHandler<MacroTypeNameEventArgs> handler)
         {
-            return new ChangeNameMacroTemplCommand(mainModule, macroTagType, newLabel, cmdTittle, handler);
+            return new ChangeNameMacroTemplCommand(mainModule, macroTagType, newName, cmdTittle, handler);
         }
 
     }
