@@ -840,7 +840,7 @@ namespace ZalbeVik.Module.Models
             newMacroType.TemplOutputs.AddRange(macroOutputs);
 
             // identifier of the macro type
-           if(!dstDataRepository.Template.TemplTagTypes.Any(a => a.Num == 103 && (a as TemplMacroTagType).UserType == srcMacroType.UserType))
+           if(!dstDataRepository.Template.TemplTagTypes.Any(a => a.Num == (ushort)TagType.MacroTag && (a as TemplMacroTagType).UserType == srcMacroType.UserType))
             {
                 newMacroType.UserType = srcMacroType.UserType;
             }
@@ -1022,7 +1022,7 @@ namespace ZalbeVik.Module.Models
 
             // if the macro type already exists, offer to update, replace with new or do not add
             while (dstDocum.Data.Template.TemplTagTypes.Any(
-                    a => a.Num == 103 && a.Label.Equals(src_macro_type.Label)))
+                    a => a.Num == (ushort)TagType.MacroTag && a.Label.Equals(src_macro_type.Label)))
             {
                 ViewModels.MacroTemplateActionViewModel vmMacroTemplImport = new ViewModels.MacroTemplateActionViewModel();
                 Views.MacroTypeActionDialog dlgMacroTemplImport = new Views.MacroTypeActionDialog();
@@ -1144,7 +1144,7 @@ namespace ZalbeVik.Module.Models
             // read all macro console types from the macro template
             foreach (var tag in srcDocum.MacroTemplDocuments.Find(a => a.Chain.MacroTagType.Equals(macroType)).Chain.Tags)
             {
-                if (tag.UnitType.Num == 103)
+                if (tag.UnitType.Num == (ushort)TagType.MacroTag)
                 {
                     AddMacroTypeToPrepList(tag.UnitType, prepMacroTypes);
                 }
@@ -1167,7 +1167,7 @@ namespace ZalbeVik.Module.Models
             {
                 foreach (Drawio.Shape shape in stencil.Page.Shapes)
                 {
-                    if (shape.Data is PackedTag && (shape.Data as PackedTag).UnitType.Num == 103)
+                    if (shape.Data is PackedTag && (shape.Data as PackedTag).UnitType.Num == (ushort)TagType.MacroTag)
                     {
                         AddMacroTypeToPrepList((shape.Data as PackedTag).UnitType, prepMacroTypes);
                     }

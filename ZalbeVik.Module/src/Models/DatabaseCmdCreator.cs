@@ -33,7 +33,7 @@ namespace ZalbeVik.Module.Models
                 foreach (var templ in type.TemplConstants)
                 {
                     string value = DefaultOf(templ);
-                    if (value != null && !(templ.Num == 1 && type.Num == 111))
+                    if (value != null && !(templ.Num == 1 && type.Num == (ushort)TagType.TaskTag))
                         commands.Add(CreateConstant(editor, chain, title, tag, templ, new ConstantValue(value, templ.ConstantType.ConstantType), null));
                 }
 

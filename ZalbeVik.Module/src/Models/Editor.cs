@@ -748,7 +748,7 @@ namespace ZalbeVik.Module.Models
               {
                 ConstantValue cv;
                 // Для системного тэга Task
-                if (ctempl_cnst.UnitType.Num == 111 && ctempl_cnst.Num == 1)
+                if (ctempl_cnst.UnitType.Num == (ushort)TagType.TaskTag && ctempl_cnst.Num == 1)
                 {
                   // The tags are created only when the command runs: numbers handed out in this paste count as used.
                   var taskNumber = DBService.NewTaskNumber(logicChain, taskNumbers);
@@ -1208,7 +1208,7 @@ namespace ZalbeVik.Module.Models
     public void CreateUnit(TemplTagType tagType)
     {
       // Type 111 is the Task tag. Any other tag type needs a Task tag in the main chain first.
-      if (tagType.Num != 111 && !HasTaskTag)
+      if (tagType.Num != (ushort)TagType.TaskTag && !HasTaskTag)
       {
         dialogService.ShowMessage(Strings.MessageErrorTaskNotFind, ShowBoxButton.OK, ShowBoxImage.Error);
         return;
@@ -1226,7 +1226,7 @@ namespace ZalbeVik.Module.Models
         commandsList.AddRange(DatabaseCmdCreator.SetDefaultsForTag(this, logicChain, string.Empty, tagCommand.CurrentTag));
 
         // Для системного тэга Task
-        if (tagType.Num == 111)
+        if (tagType.Num == (ushort)TagType.TaskTag)
         {
           var templConstant = tagType.TemplConstants.Find(a => a.Num == 1);
           if (templConstant != null)
@@ -1408,7 +1408,7 @@ namespace ZalbeVik.Module.Models
           if (item.Data is GenericTag)
           {
             var tag = item.Data as GenericTag;
-            if (tag.UnitType.Num == 111 && !DBService.CanDeleteTaskTag(logicChain, tag))
+            if (tag.UnitType.Num == (ushort)TagType.TaskTag && !DBService.CanDeleteTaskTag(logicChain, tag))
             {
               this.logService.Error(this, Strings.MessageErrorCannotDeleteTask);
               // Refusing to delete one Task tag cancels the whole deletion. Commands already built
@@ -2061,7 +2061,7 @@ namespace ZalbeVik.Module.Models
     public TemplMacroTagType MacroTagSelected()
     {
       // Type 103 marks a macro tag; its unit type is expected to be a macro tag type.
-      if (Selected.Count() == 1 && Selected.First() != null && Selected.First().Data is GenericTag && (Selected.First().Data as GenericTag).UnitType.Num == 103)
+      if (Selected.Count() == 1 && Selected.First() != null && Selected.First().Data is GenericTag && (Selected.First().Data as GenericTag).UnitType.Num == (ushort)TagType.MacroTag)
       {
         return (Selected.First().Data as GenericTag).UnitType as TemplMacroTagType;
       }
@@ -2222,7 +2222,7 @@ namespace ZalbeVik.Module.Models
     public List<EnumItem> GetTasksEnum(CustomTemplProperty ownerProperty)
     {
       // Lists the numbers of all Task tags (type 111, constant 1) in this chain as enum choices.
-      List<EnumItem> list = logicChain.Constants.Where(item => item.Tag.UnitType.Num == 111 && item.TemplProperty.Num == 1).Select(item => { return new EnumItem() { OwnerTempl = ownerProperty, Value = Convert.ToString(item.Value), Descrition = string.Format(Strings.TaskDescriptionFormat, Convert.ToString(item.Value)) }; }).ToList();
+      List<EnumItem> list = logicChain.Constants.Where(item => item.Tag.UnitType.Num == (ushort)TagType.TaskTag && item.TemplProperty.Num == 1).Select(item => { return new EnumItem() { OwnerTempl = ownerProperty, Value = Convert.ToString(item.Value), Descrition = string.Format(Strings.TaskDescriptionFormat, Convert.ToString(item.Value)) }; }).ToList();
       list.Sort(new EnumItemComparer());
       return list;
     }
