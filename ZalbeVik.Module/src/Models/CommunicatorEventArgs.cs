@@ -4,7 +4,6 @@ using ReactiveUI;
 using System;
 using System.Reactive.Concurrency;
 using System.Reactive.Linq;
-using static IxmeDex.DOM.Expressions.SReference;
 
 namespace ZalbeVik.Module.Models
 {

@@ -12,7 +12,6 @@ using Drawio.Stencils;
 using DrawioSELRIREN;
 
 using IxmeDex.DOM;
-using IxmeDex.DOM.MacroBase;
 using IxmeDex.DbAccess;
 
 using ZalbeVik.Module.ViewModels;
