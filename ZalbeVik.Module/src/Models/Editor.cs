@@ -546,7 +546,7 @@ namespace ZalbeVik.Module.Models
       while (i < deepList.Count)
       {
         var s = deepList[i];
-        bool is_conv = false;
+        bool moved = false;
 
         //Find Jack of Jump
         if (s.shape is JumpDstShape)
@@ -560,7 +560,7 @@ namespace ZalbeVik.Module.Models
               // position j. Index i now holds the next item and is checked without advancing.
               deepList.Insert(j + 1, s);
               deepList.Remove(s);
-              is_conv = true;
+              moved = true;
               break;
             }
           }
@@ -574,7 +574,7 @@ namespace ZalbeVik.Module.Models
             {
               deepList.Insert(j + 1, s);
               deepList.Remove(s);
-              is_conv = true;
+              moved = true;
               break;
             }
           }
@@ -588,7 +588,7 @@ namespace ZalbeVik.Module.Models
             {
               deepList.Insert(j + 1, s);
               deepList.Remove(s);
-              is_conv = true;
+              moved = true;
               break;
             }
           }
@@ -607,14 +607,14 @@ namespace ZalbeVik.Module.Models
             {
               deepList.Insert(j + 1, s);
               deepList.Remove(s);
-              is_conv = true;
+              moved = true;
               break;
             }
           }
         }
         // The index advances only when nothing moved. A cycle of dependencies, such as two shapes
         // each needing to follow the other, would never end this loop.
-        if (!is_conv)
+        if (!moved)
           i++;
       }
     }
