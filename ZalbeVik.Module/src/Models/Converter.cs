@@ -527,7 +527,7 @@ namespace ZalbeVik.Module.Models
 
             MacroBook mcBook = new MacroBook(destinationDocumBook);
 
-            (dstDocum.Library as Library).books.Add(mcBook);
+            dstDocum.Library.books.Add(mcBook);
 
             foreach (Stencil stencil in srcBook.stencils)
             {
@@ -543,7 +543,7 @@ namespace ZalbeVik.Module.Models
                 {
                     deep_copy = fragment.deepList[i];
 
-                    bool flagDeleted = false;
+                    bool kept = false;
                     bool restored = true;
                     // convert
                     if (deep_copy.Data is PackedTag)
@@ -555,7 +555,7 @@ namespace ZalbeVik.Module.Models
                         }
                         else
                         {
-                            deep_copy.Data = (object)newPackedTag;
+                            deep_copy.Data = newPackedTag;
                         }
                     }
                     if (restored && deep_copy.Data is PackedConnectionPoint)
@@ -568,7 +568,7 @@ namespace ZalbeVik.Module.Models
                         }
                         else
                         {
-                            deep_copy.Data = (object)newPackedPoint;
+                            deep_copy.Data = newPackedPoint;
                         }
                     }
                     if (restored && deep_copy.Data is PackedAssociation)
@@ -606,11 +606,11 @@ namespace ZalbeVik.Module.Models
                     // still removed.
                     if (restored && (deep_copy.Parent == null || fragment.deepList.Find(a => a.Equals(deep_copy.Parent)) != null))
                     {
-                        flagDeleted = true;
+                        kept = true;
                     }
 
                     // delete the node of the tree that could not be restored
-                    if (flagDeleted)
+                    if (kept)
                     {
                         i++;
                     }
@@ -639,7 +639,7 @@ namespace ZalbeVik.Module.Models
         {
             Editor srcEditor = new Editor(srcDocum, 1, dialogSrvc, logSrvc, null);
 
-            foreach (Book book in (srcEditor.Document.Library as Library).books)
+            foreach (Book book in srcEditor.Document.Library.books)
             {
                 TranferBook(book, srcEditor, dstDocum);
             }
@@ -683,7 +683,7 @@ namespace ZalbeVik.Module.Models
             // into slot i, so RemoveAt(i) without i++ still visits every entry.
             for (int i = 0; i < shapePages.Count;)
             {
-                bool flagDeleted = false;
+                bool kept = false;
                 bool restored = true;
                 Drawio.Shape deep_copy = shapePages[i].shape;
 
@@ -770,11 +770,11 @@ namespace ZalbeVik.Module.Models
                 // root.
                 if (restored && (deep_copy.Parent == null || shapePages.Find(a => a.shape.Equals(deep_copy.Parent)) != null))
                 {
-                    flagDeleted = true;
+                    kept = true;
                 }
 
                 // delete the node of the tree that could not be restored
-                if (flagDeleted)
+                if (kept)
                 {
                     i++;
                 }
@@ -840,7 +840,7 @@ namespace ZalbeVik.Module.Models
             newMacroType.TemplOutputs.AddRange(macroOutputs);
 
             // identifier of the macro type
-           if(!dstDataRepository.Template.TemplTagTypes.Any(a => a.Num == 103 && (a as TemplMacroTagType).UserType == srcMacroType.UserType))
+           if(!dstDataRepository.Template.TemplTagTypes.Any(a => a.Num == (ushort)TagType.MacroTag && (a as TemplMacroTagType).UserType == srcMacroType.UserType))
             {
                 newMacroType.UserType = srcMacroType.UserType;
             }
@@ -879,7 +879,7 @@ namespace ZalbeVik.Module.Models
 
         private void ReplaceTypeLabelInLibrary(Document srcDocum, string srcLabelType, string dstLabelType)
         {
-            foreach (Book book in (srcDocum.Library as Library).books)
+            foreach (Book book in srcDocum.Library.books)
             {
                 foreach (Stencil stencil in book.stencils)
                 {
@@ -1022,7 +1022,7 @@ namespace ZalbeVik.Module.Models
 
             // if the macro type already exists, offer to update, replace with new or do not add
             while (dstDocum.Data.Template.TemplTagTypes.Any(
-                    a => a.Num == 103 && a.Label.Equals(src_macro_type.Label)))
+                    a => a.Num == (ushort)TagType.MacroTag && a.Label.Equals(src_macro_type.Label)))
             {
                 ViewModels.MacroTemplateActionViewModel vmMacroTemplImport = new ViewModels.MacroTemplateActionViewModel();
                 Views.MacroTypeActionDialog dlgMacroTemplImport = new Views.MacroTypeActionDialog();
@@ -1132,7 +1132,7 @@ namespace ZalbeVik.Module.Models
         public List<Book> GetBooksLibrary()
         {
             Editor srcEditor = new Editor(srcDocum, 1, dialogSrvc, logSrvc, null);
-            return (srcEditor.Document.Library as Library).books;
+            return srcEditor.Document.Library.books;
         }
 
         /// <summary>
@@ -1144,7 +1144,7 @@ namespace ZalbeVik.Module.Models
             // read all macro console types from the macro template
             foreach (var tag in srcDocum.MacroTemplDocuments.Find(a => a.Chain.MacroTagType.Equals(macroType)).Chain.Tags)
             {
-                if (tag.UnitType.Num == 103)
+                if (tag.UnitType.Num == (ushort)TagType.MacroTag)
                 {
                     AddMacroTypeToPrepList(tag.UnitType, prepMacroTypes);
                 }
@@ -1167,7 +1167,7 @@ namespace ZalbeVik.Module.Models
             {
                 foreach (Drawio.Shape shape in stencil.Page.Shapes)
                 {
-                    if (shape.Data is PackedTag && (shape.Data as PackedTag).UnitType.Num == 103)
+                    if (shape.Data is PackedTag && (shape.Data as PackedTag).UnitType.Num == (ushort)TagType.MacroTag)
                     {
                         AddMacroTypeToPrepList((shape.Data as PackedTag).UnitType, prepMacroTypes);
                     }

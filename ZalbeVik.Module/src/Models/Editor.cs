@@ -165,13 +165,11 @@ namespace ZalbeVik.Module.Models
         if (!CommandStack.Commands.Any(a => a == lastSaveCommand))
           lastSaveCommand = null;
 
-        // The cast assumes the stack is the concrete CommandStack type; any other implementation
-        // of the stack interface would yield null here and throw.
-        if ((CommandStack as CommandStack).Current > -1)
+        if (CommandStack.Current > -1)
         {
           // When the current command is the one recorded at save time, the document matches the
           // saved file, whatever value is being assigned.
-          if ((CommandStack as CommandStack).Commands[(CommandStack as CommandStack).Current] == lastSaveCommand)
+          if (CommandStack.Commands[CommandStack.Current] == lastSaveCommand)
             isModified = false;
           else
             isModified = value;
@@ -348,8 +346,8 @@ namespace ZalbeVik.Module.Models
 
       // The save point is the command at the current stack position; -1 means nothing has been
       // executed, so no command is recorded.
-      if ((CommandStack as CommandStack).Current > -1)
-        lastSaveCommand = (CommandStack as CommandStack).Commands[(CommandStack as CommandStack).Current];
+      if (CommandStack.Current > -1)
+        lastSaveCommand = CommandStack.Commands[CommandStack.Current];
       else
         lastSaveCommand = null;
 
@@ -548,7 +546,7 @@ namespace ZalbeVik.Module.Models
       while (i < deepList.Count)
       {
         var s = deepList[i];
-        bool is_conv = false;
+        bool moved = false;
 
         //Find Jack of Jump
         if (s.shape is JumpDstShape)
@@ -562,7 +560,7 @@ namespace ZalbeVik.Module.Models
               // position j. Index i now holds the next item and is checked without advancing.
               deepList.Insert(j + 1, s);
               deepList.Remove(s);
-              is_conv = true;
+              moved = true;
               break;
             }
           }
@@ -576,7 +574,7 @@ namespace ZalbeVik.Module.Models
             {
               deepList.Insert(j + 1, s);
               deepList.Remove(s);
-              is_conv = true;
+              moved = true;
               break;
             }
           }
@@ -590,7 +588,7 @@ namespace ZalbeVik.Module.Models
             {
               deepList.Insert(j + 1, s);
               deepList.Remove(s);
-              is_conv = true;
+              moved = true;
               break;
             }
           }
@@ -609,14 +607,14 @@ namespace ZalbeVik.Module.Models
             {
               deepList.Insert(j + 1, s);
               deepList.Remove(s);
-              is_conv = true;
+              moved = true;
               break;
             }
           }
         }
         // The index advances only when nothing moved. A cycle of dependencies, such as two shapes
         // each needing to follow the other, would never end this loop.
-        if (!is_conv)
+        if (!moved)
           i++;
       }
     }
@@ -626,7 +624,7 @@ namespace ZalbeVik.Module.Models
     public List<ShapePage> FullCopy()
     {
       var deep_list = new List<ShapePage>();
-      foreach (Page p in (Document as Drawing).Pages)
+      foreach (Page p in Document.Pages)
       {
         // Switching the active page and the selection are side effects. At the end, the last page
         // stays active with nothing selected.
@@ -750,7 +748,7 @@ namespace ZalbeVik.Module.Models
               {
                 ConstantValue cv;
                 // Для системного тэга Task
-                if (ctempl_cnst.UnitType.Num == 111 && ctempl_cnst.Num == 1)
+                if (ctempl_cnst.UnitType.Num == (ushort)TagType.TaskTag && ctempl_cnst.Num == 1)
                 {
                   // The tags are created only when the command runs: numbers handed out in this paste count as used.
                   var taskNumber = DBService.NewTaskNumber(logicChain, taskNumbers);
@@ -922,13 +920,13 @@ namespace ZalbeVik.Module.Models
     {
       // The tag shape is looked up only on the active page, and its jacks for this point are
       // deleted. The method always returns true, even when no jack is found.
-      Shape taskShape = this.ActivePage.Shapes.Find(a => a.Data != null && a.Data.Equals(connectionPoint.Tag));
+      Shape tagShape = this.ActivePage.Shapes.Find(a => a.Data != null && a.Data.Equals(connectionPoint.Tag));
       string cmdName = connectionPoint.PointType == ConnectionPointType.Input ? string.Format(Strings.CmdDelInputConn, connectionPoint.TemplProperty.Label, connectionPoint.Tag.UnitType.Label, connectionPoint.Tag.ID) : string.Format(Strings.CmdDelOutputConn, connectionPoint.TemplProperty.Label, connectionPoint.Tag.UnitType.Label, connectionPoint.Tag.ID);
 
-      if (taskShape != null && taskShape.Childs != null)
+      if (tagShape != null && tagShape.Childs != null)
       {
         // This assumes every child has non-null data. A child with null data would throw here.
-        foreach (var t in taskShape.Childs.FindAll(a => a.Data.Equals(connectionPoint)))
+        foreach (var t in tagShape.Childs.FindAll(a => a.Data.Equals(connectionPoint)))
           DeleteJack(t as JackShape, cmdName);
       }
 
@@ -1210,7 +1208,7 @@ namespace ZalbeVik.Module.Models
     public void CreateUnit(TemplTagType tagType)
     {
       // Type 111 is the Task tag. Any other tag type needs a Task tag in the main chain first.
-      if (tagType.Num != 111 && !HasTaskTag)
+      if (tagType.Num != (ushort)TagType.TaskTag && !HasTaskTag)
       {
         dialogService.ShowMessage(Strings.MessageErrorTaskNotFind, ShowBoxButton.OK, ShowBoxImage.Error);
         return;
@@ -1228,7 +1226,7 @@ namespace ZalbeVik.Module.Models
         commandsList.AddRange(DatabaseCmdCreator.SetDefaultsForTag(this, logicChain, string.Empty, tagCommand.CurrentTag));
 
         // Для системного тэга Task
-        if (tagType.Num == 111)
+        if (tagType.Num == (ushort)TagType.TaskTag)
         {
           var templConstant = tagType.TemplConstants.Find(a => a.Num == 1);
           if (templConstant != null)
@@ -1410,7 +1408,7 @@ namespace ZalbeVik.Module.Models
           if (item.Data is GenericTag)
           {
             var tag = item.Data as GenericTag;
-            if (tag.UnitType.Num == 111 && !DBService.CanDeleteTaskTag(logicChain, tag))
+            if (tag.UnitType.Num == (ushort)TagType.TaskTag && !DBService.CanDeleteTaskTag(logicChain, tag))
             {
               this.logService.Error(this, Strings.MessageErrorCannotDeleteTask);
               // Refusing to delete one Task tag cancels the whole deletion. Commands already built
@@ -1896,7 +1894,7 @@ namespace ZalbeVik.Module.Models
     /// <summary>
     /// Возвращает книги библиотеки документа
     /// </summary>
-    public List<Book> GetLibraryBooks() => (Document.Library as Library).books;
+    public List<Book> GetLibraryBooks() => Document.Library.books;
     #endregion
 
     #region Экспорт документа
@@ -1971,7 +1969,7 @@ namespace ZalbeVik.Module.Models
         return;
       }
       // The duplicate check compares the untrimmed title exactly and is case-sensitive.
-      if ((document as Drawing).Pages.Any(a => a.Name.Equals(new_tittle)))
+      if (document.Pages.Any(a => a.Name.Equals(new_tittle)))
       {
         logService.Error(this, string.Format(Strings.RemanePageDoubleError, new_tittle));
         return;
@@ -2063,7 +2061,7 @@ namespace ZalbeVik.Module.Models
     public TemplMacroTagType MacroTagSelected()
     {
       // Type 103 marks a macro tag; its unit type is expected to be a macro tag type.
-      if (Selected.Count() == 1 && Selected.First() != null && Selected.First().Data is GenericTag && (Selected.First().Data as GenericTag).UnitType.Num == 103)
+      if (Selected.Count() == 1 && Selected.First() != null && Selected.First().Data is GenericTag && (Selected.First().Data as GenericTag).UnitType.Num == (ushort)TagType.MacroTag)
       {
         return (Selected.First().Data as GenericTag).UnitType as TemplMacroTagType;
       }
@@ -2224,7 +2222,7 @@ namespace ZalbeVik.Module.Models
     public List<EnumItem> GetTasksEnum(CustomTemplProperty ownerProperty)
     {
       // Lists the numbers of all Task tags (type 111, constant 1) in this chain as enum choices.
-      List<EnumItem> list = logicChain.Constants.Where(item => item.Tag.UnitType.Num == 111 && item.TemplProperty.Num == 1).Select(item => { return new EnumItem() { OwnerTempl = ownerProperty, Value = Convert.ToString(item.Value), Descrition = string.Format(Strings.TaskDescriptionFormat, Convert.ToString(item.Value)) }; }).ToList();
+      List<EnumItem> list = logicChain.Constants.Where(item => item.Tag.UnitType.Num == (ushort)TagType.TaskTag && item.TemplProperty.Num == 1).Select(item => { return new EnumItem() { OwnerTempl = ownerProperty, Value = Convert.ToString(item.Value), Descrition = string.Format(Strings.TaskDescriptionFormat, Convert.ToString(item.Value)) }; }).ToList();
       list.Sort(new EnumItemComparer());
       return list;
     }
