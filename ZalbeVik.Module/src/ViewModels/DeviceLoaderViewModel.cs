@@ -50,7 +50,7 @@ namespace ZalbeVik.Module.ViewModels {
 		/// sets which message the user sees when several problems exist at once.
 		/// </summary>
 		void UpdateProperties() {
-			if (commDev.CommState != StateCommLanlevex.Connected) {
+			if (commDev.CommState != StateCommExsys.Connected) {
 				reasonText = Culture.Strings.LoaderErrorNoConnect;
 				hasLoadBlocking = true;
 				reasonTextSeverity = ReasonMessageSeverity.Error;
@@ -80,7 +80,7 @@ namespace ZalbeVik.Module.ViewModels {
 				hasLoadBlocking = true;
 				reasonTextSeverity = ReasonMessageSeverity.Error;
 
-			} else if (commDev.DeviceState == StateDeviceLanlevex.WaitRestart) {
+			} else if (commDev.DeviceState == StateDeviceExsys.WaitRestart) {
 				reasonText = commDev.DeviceStateStr;
 				hasLoadBlocking = true;
 				reasonTextSeverity = ReasonMessageSeverity.Error;
@@ -117,7 +117,7 @@ namespace ZalbeVik.Module.ViewModels {
 
 		void DeviceLinkDispatch(CommunicatorEventArgs e) {
 			if (Dispatcher.UIThread.CheckAccess()) {
-				if (e.Action == EventCommLanlevex.Success_Load) {
+				if (e.Action == EventCommExsys.Success_Load) {
 					UpdateProperties();
 				}
 
@@ -137,7 +137,7 @@ namespace ZalbeVik.Module.ViewModels {
 		void DoCommunicatorAction(object sender, CommunicatorEventArgs e) {
 			// Only connection and load-success events matter here, and DeviceLinkDispatch then
 			// refreshes only on Success_Load.
-			if (e.Action == EventCommLanlevex.Connecting || e.Action == EventCommLanlevex.Success_Load) {
+			if (e.Action == EventCommExsys.Connecting || e.Action == EventCommExsys.Success_Load) {
 				DeviceLinkDispatch(e);
 			}
 		}
@@ -239,7 +239,7 @@ namespace ZalbeVik.Module.ViewModels {
 		bool hasLoadBlocking;
 		/// <summary>\~english Enabled state for <see cref="LoadCommand"/>
 		/// <para>\~russian Состояние доступности <see cref="LoadCommand"/></para></summary>
-		public bool LoadCommandEnabled => !hasLoadBlocking && commDev.DeviceState != StateDeviceLanlevex.WaitRestart;
+		public bool LoadCommandEnabled => !hasLoadBlocking && commDev.DeviceState != StateDeviceExsys.WaitRestart;
 
 		ReactiveCommand<Unit, Unit>? loadCommand;
 		/// <summary>\~english The command loading project in device

@@ -145,7 +145,7 @@ namespace ZalbeVik.Module.ViewModels {
 		}
 
 		void CommunicationStateUpdate() {
-			if (commDev.CommState == StateCommLanlevex.Unactive) {
+			if (commDev.CommState == StateCommExsys.Unactive) {
 				ipAddressEnabled = true;
 				tcpPortEnabled = true;
 				activateCommandEnabled = true;
@@ -177,7 +177,7 @@ namespace ZalbeVik.Module.ViewModels {
 			// With no address or port on the communicator, the fields fall back to the most recent
 			// saved address and the saved or default port.
 			// An inactive communicator may still hold the simulator core's port.
-			if (string.IsNullOrEmpty(commDev.IPAdress) || commDev.TCPPort == 0 || commDev.CommState == StateCommLanlevex.Unactive) {
+			if (string.IsNullOrEmpty(commDev.IPAdress) || commDev.TCPPort == 0 || commDev.CommState == StateCommExsys.Unactive) {
 				if (Module.Settings.OpenLastIPAddreses != null && Module.Settings.OpenLastIPAddreses.Count > 0)
 					IPAddress = Module.Settings.OpenLastIPAddreses[0];
 				TCPPort = Convert.ToString(Module.Settings.OpenLastTCPPort != 0 ? Module.Settings.OpenLastTCPPort : commDev.TCPPortDefault);
@@ -207,7 +207,7 @@ namespace ZalbeVik.Module.ViewModels {
 			() => {
 				// The recent list changes only after Start succeeds, so addresses that fail to
 				// connect are never remembered.
-				if (commDev.Start(TypeCommLanlevex.Device, IPAddress, TCPPort)) {
+				if (commDev.Start(TypeCommExsys.Device, IPAddress, TCPPort)) {
 					bool coincided = false;
 					for (int i = 0; i < IPAddressList.Count; ++i) {
 						if (IPAddressList[i].Equals(IPAddress)) {
@@ -231,13 +231,13 @@ namespace ZalbeVik.Module.ViewModels {
 					Module.Settings.OpenLastTCPPort = commDev.TCPPort;
 				}
 			},
-			new PropertyBool(this, a => commDev.CommState == StateCommLanlevex.Unactive).WhenAnyValue(x => x.IsTrue)
+			new PropertyBool(this, a => commDev.CommState == StateCommExsys.Unactive).WhenAnyValue(x => x.IsTrue)
 		);
 
 		ReactiveCommand<Unit, Unit>? deactivateCommand;
 		public ReactiveCommand<Unit, Unit> DeactivateCommand => deactivateCommand ??= ReactiveCommand.Create(
 			() => commDev.Stop(),
-			new PropertyBool(this, a => commDev.CommState != StateCommLanlevex.Unactive).WhenAnyValue(x => x.IsTrue)
+			new PropertyBool(this, a => commDev.CommState != StateCommExsys.Unactive).WhenAnyValue(x => x.IsTrue)
 		);
 
 		ReactiveCommand<Unit, Unit>? clearLogCommand;

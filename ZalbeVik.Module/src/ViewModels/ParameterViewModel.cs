@@ -240,7 +240,7 @@ namespace ZalbeVik.Module.ViewModels
             // The control button is enabled only when the device is connected, its algorithm is
             // ready, it runs the project open as the main document, and the property is not
             // read-only.
-            if (commDevice.AlgoritmReady && commDevice.CommState == StateCommLanlevex.Connected)
+            if (commDevice.AlgoritmReady && commDevice.CommState == StateCommExsys.Connected)
                 if (commDevice.ProjectUniqueID.Equals(editor.Document.UniqueId.ToString()) && editor.IsMainDoc)
                 {
                     return !ReadOnly;
