@@ -83,7 +83,7 @@ namespace ZalbeVik.Module.ViewModels
                 foreach (var prepFlag in PrepFlagsCheckList)
                 {
                     // Each item's bitVal is a bit position: bitVal 0 tests PrepFlags & 0x01.
-                    prepFlag.UpdateChackState((selectedConn.PrepFlags & (int)(0x01 << prepFlag.bitVal)) != 0);
+                    prepFlag.UpdateChackState((selectedConn.PrepFlags & (0x01 << prepFlag.bitVal)) != 0);
                 }
 
                 if (QualityMaskCheckList.Count == 0)
