@@ -592,7 +592,7 @@ namespace ZalbeVik.Module.ViewModels
     /// </summary>
     private void DoCommunicatorEvent(object sender, CommunicatorEventArgs e)
     {
-      if (e.Action == CommunicatorAction.Stop)
+      if (e.Action == EventCommExsys.Stop)
       {
         allowDebugMode = false;
         UpdateDebugControlState();
