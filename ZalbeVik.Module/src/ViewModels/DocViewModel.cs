@@ -75,7 +75,7 @@ namespace ZalbeVik.Module.ViewModels
         {
           selectedPage = value;
           // While debugging, the debugger is told before and after the editor's active page
-          // changes, so the two calls must stay around the assignment on line 76.
+          // changes, so the two calls must stay around the assignment to editor.ActivePage.
           if (IsDebuging)
             debuger.ActivePageChanging();
           editor.ActivePage = selectedPage.Page;
@@ -709,7 +709,7 @@ namespace ZalbeVik.Module.ViewModels
     }
 
     /// <summary>
-    /// Passing to a tag needs a selected shape whose data is a GenericTag. The command on line 639
+    /// Passing to a tag needs a selected shape whose data is a GenericTag. DebugPassToCommand
     /// casts that data without checking it, so it depends on this guard.
     /// </summary>
     public bool DebugPassToEnable
