@@ -248,7 +248,7 @@ namespace ZalbeVik.Module.ViewModels
             }
             catch (Exception ex)
             {
-                dialogService.ShowMessage(ex.Message, ShowBoxButton.OK, ShowBoxImage.ERROR);
+                dialogService.ShowMessage(ex.Message, ShowBoxButton.OK, ShowBoxImage.Error);
                 return;
             }
 

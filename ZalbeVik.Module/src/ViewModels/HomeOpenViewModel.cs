@@ -140,7 +140,7 @@ namespace ZalbeVik.Module.ViewModels
             }
             catch (Exception ex)
             {
-                dialogService.ShowMessage(string.Format(Strings.MessageErrorDocumentOpen, ex.Message), ShowBoxButton.OK, ShowBoxImage.ERROR);
+                dialogService.ShowMessage(string.Format(Strings.MessageErrorDocumentOpen, ex.Message), ShowBoxButton.OK, ShowBoxImage.Error);
             }
         }));
         public void OpenFileCommand()
@@ -157,7 +157,7 @@ namespace ZalbeVik.Module.ViewModels
                     }
                     catch (Exception ex)
                     {
-                        dialogService.ShowMessage(string.Format(Strings.MessageErrorDocumentOpen, ex.Message), ShowBoxButton.OK, ShowBoxImage.ERROR);
+                        dialogService.ShowMessage(string.Format(Strings.MessageErrorDocumentOpen, ex.Message), ShowBoxButton.OK, ShowBoxImage.Error);
                     }
                 }
             }
@@ -173,7 +173,7 @@ namespace ZalbeVik.Module.ViewModels
                 }
                 catch (Exception ex)
                 {
-                    dialogService.ShowMessage(string.Format(Strings.MessageErrorDocumentOpen, ex.Message), ShowBoxButton.OK, ShowBoxImage.ERROR);
+                    dialogService.ShowMessage(string.Format(Strings.MessageErrorDocumentOpen, ex.Message), ShowBoxButton.OK, ShowBoxImage.Error);
                 }
             }
         }
