@@ -120,10 +120,10 @@ namespace ZalbeVik.Module.ViewModels
         {
             // The old nodes are cloned before ItemNodes is cleared, because the state to carry
             // over is read from them afterwards.
-            ObservableCollection<Node> temp = new ObservableCollection<Node>();
+            ObservableCollection<Node> oldNodes = new ObservableCollection<Node>();
             foreach (var item in this.ItemNodes)
             {
-                temp.Add(item.Clone());
+                oldNodes.Add(item.Clone());
 
             }
 
@@ -137,7 +137,7 @@ namespace ZalbeVik.Module.ViewModels
                 PageNode pn = new PageNode(page.Name, page);
                 // Matching is by name, so two pages with the same name both take the state of the
                 // first old page of that name.
-                Node newPage = temp.FirstOrDefault(a => a.Name.Equals(pn.Name));
+                Node oldPage = oldNodes.FirstOrDefault(a => a.Name.Equals(pn.Name));
                 // Handlers are wired to the new nodes only; the cloned snapshot carries no
                 // handlers and is dropped after the rebuild.
                 pn.OnSelected += Node_OnSelected;
@@ -150,9 +150,9 @@ namespace ZalbeVik.Module.ViewModels
                         JumpSrcShape js = shape as JumpSrcShape;
                         JumpSrcNode sn = new JumpSrcNode(js.Caption, js);
                         Node oldSrc = null;
-                        if (newPage != null && newPage.Nodes != null)
+                        if (oldPage != null && oldPage.Nodes != null)
                         {
-                            oldSrc = newPage.Nodes.FirstOrDefault(a => a.Name.Equals(sn.Name));
+                            oldSrc = oldPage.Nodes.FirstOrDefault(a => a.Name.Equals(sn.Name));
                         }
 
                         sn.OnSelected += Node_OnSelected;
@@ -204,9 +204,9 @@ namespace ZalbeVik.Module.ViewModels
 
                 // Expanded state is restored after the page node is added to ItemNodes, not
                 // before.
-                if (newPage != null)
+                if (oldPage != null)
                 {
-                    pn.IsExpanded = newPage.IsExpanded;
+                    pn.IsExpanded = oldPage.IsExpanded;
                 }
             }
         }
