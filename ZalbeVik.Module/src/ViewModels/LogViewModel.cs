@@ -108,7 +108,7 @@ namespace ZalbeVik.Module.ViewModels
             {
                 // Messages are inserted at index 0, so both lists keep the newest message first.
                 this._items.Insert(0, item);
-                if (this.IsTypeChecked(item.T))
+                if (this.IsTypeChecked(item.Type))
                 {
                     this.LogItems.Insert(0, item);
                 }
@@ -116,7 +116,7 @@ namespace ZalbeVik.Module.ViewModels
                 // Only errors and warnings raise OnLogType.
                 if (item.IsError || item.IsWarning)
                 {
-                    this.OnLogType?.Invoke(this, new LogEventArgs(item.T));
+                    this.OnLogType?.Invoke(this, new LogEventArgs(item.Type));
                 }
             }
             else
@@ -132,7 +132,7 @@ namespace ZalbeVik.Module.ViewModels
         {
             LogItem item = new LogItem
                                {
-                                   T = t,
+                                   Type = t,
                                    Sender = sender,
                                    Source = source,
                                    Text = string.Format(
@@ -323,7 +323,7 @@ namespace ZalbeVik.Module.ViewModels
                     StringWriter writer = new StringWriter();
                     foreach (var item in this._items)
                     {
-                        writer.WriteLine($"{this.MessageTypeString(item.T)};{item.Text}");
+                        writer.WriteLine($"{this.MessageTypeString(item.Type)};{item.Text}");
                     }
 
                     // The text in a message is written as it is, so a semicolon or a line break
@@ -340,7 +340,7 @@ namespace ZalbeVik.Module.ViewModels
             this.LogItems.Clear();
             foreach (var item in this._items)
             {
-                if (this.IsTypeChecked(item.T))
+                if (this.IsTypeChecked(item.Type))
                 {
                     this.LogItems.Add(item);
                 }
@@ -350,7 +350,7 @@ namespace ZalbeVik.Module.ViewModels
 
     public class LogItem
     {
-        public LogItemType T { get; set; }
+        public LogItemType Type { get; set; }
 
         public object Sender { get; set; }
 
@@ -358,12 +358,12 @@ namespace ZalbeVik.Module.ViewModels
         
         public string Text { get; set; }
 
-        public bool IsInfo => this.T == LogItemType.Info;
+        public bool IsInfo => this.Type == LogItemType.Info;
         
-        public bool IsSuccess => this.T == LogItemType.Success;
+        public bool IsSuccess => this.Type == LogItemType.Success;
         
-        public bool IsWarning => this.T == LogItemType.Warning;
+        public bool IsWarning => this.Type == LogItemType.Warning;
         
-        public bool IsError => this.T == LogItemType.Error;
+        public bool IsError => this.Type == LogItemType.Error;
     }
 }
