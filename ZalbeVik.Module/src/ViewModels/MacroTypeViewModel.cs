@@ -134,7 +134,7 @@ namespace ZalbeVik.Module.ViewModels
         {
             // Unit type number 103 is treated as a macro unit here; the cast yields null if the
             // type is not a TemplMacroTagType.
-            if(e.SelectedTag != null && e.SelectedTag.UnitType.Num == 103)
+            if(e.SelectedTag != null && e.SelectedTag.UnitType.Num == (ushort)TagType.MacroTag)
             {
                 ShowMacroType(e.SelectedTag.UnitType as TemplMacroTagType);
             }
@@ -146,7 +146,7 @@ namespace ZalbeVik.Module.ViewModels
             // leaves the macro selection as it is.
             if (editor.Selected.Count() == 1 && editor.Selected.First() != null &&
                 editor.Selected.First().Data is object data && 
-                data is GenericTag tag && tag.UnitType.Num == 103)
+                data is GenericTag tag && tag.UnitType.Num == (ushort)TagType.MacroTag)
             {
                 ShowMacroType(tag.UnitType as TemplMacroTagType);
             }
