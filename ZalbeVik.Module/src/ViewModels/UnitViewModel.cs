@@ -479,7 +479,7 @@ namespace ZalbeVik.Module.ViewModels
 
             //логика отображения состояния основных точек подключения.
 
-            if (Connector.connectionPoint.PointType == ConnectionPointType.input) // Для входного соединения...
+            if (Connector.connectionPoint.PointType == ConnectionPointType.Input) // Для входного соединения...
             {
                 if (e.Check)     // Если добавлено соединение...
                 {
@@ -490,7 +490,7 @@ namespace ZalbeVik.Module.ViewModels
                     editor.DeleteJackForConnectionPoint(Connector.connectionPoint);
                 }
             }
-            if (Connector.connectionPoint.PointType == ConnectionPointType.output) // Для выходного соединения...
+            if (Connector.connectionPoint.PointType == ConnectionPointType.Output) // Для выходного соединения...
             {
                 if (e.Check)     // Если добавлено соединение...
                 {
@@ -689,10 +689,10 @@ namespace ZalbeVik.Module.ViewModels
             ConnectionPoint key = e.Jack.Data as ConnectionPoint;
             ConnectionPointViewModel item = null;
 
-                if (key.PointType == ConnectionPointType.input)
+                if (key.PointType == ConnectionPointType.Input)
                     item = Inputs.FirstOrDefault(a => a.connectionPoint.Equals(key));
 
-                if (key.PointType == ConnectionPointType.output)
+                if (key.PointType == ConnectionPointType.Output)
                     item = Outputs.FirstOrDefault(a => a.connectionPoint.Equals(key));
 
             // The row is checked when the add is executed; for a delete the state is inverted.
@@ -708,10 +708,10 @@ namespace ZalbeVik.Module.ViewModels
             if (key == null)
                 return;
 
-            if (key.PointType == ConnectionPointType.input)
+            if (key.PointType == ConnectionPointType.Input)
                 item = Inputs.FirstOrDefault(a => a.connectionPoint.Equals(key));
 
-            if (key.PointType == ConnectionPointType.output)
+            if (key.PointType == ConnectionPointType.Output)
                 item = Outputs.FirstOrDefault(a => a.connectionPoint.Equals(key));
 
             item?.UpdateCheckState(!e.Executed);
