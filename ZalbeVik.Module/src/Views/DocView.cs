@@ -50,7 +50,7 @@ namespace ZalbeVik.Module.Views
                 drawbox.Editor = (Drawio.DrawingEditor)value.Editor;
 
                 drawbox.GridVisible = true;
-                drawbox.GridStyle = Drawio.GridStyle.Dots;
+                drawbox.GridStyle = Drawio.GridStyle.Dot;
                 drawbox.SnapToGrid = true;
                 // Drawio.Tool.Multiple is static, so this value applies to every tool in the
                 // process and not just to this view.
