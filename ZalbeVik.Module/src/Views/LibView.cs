@@ -87,8 +87,8 @@ namespace ZalbeVik.Module.Views
 
 
                 // A press on the stencil currently being renamed commits the pending name.
-                if (((StyledElement)sourceImg).DataContext is StencilData
-                    && (base.DataContext as LibraryViewModel).SelectedBook.Current == ((StyledElement)sourceImg).DataContext
+                if (sourceImg.DataContext is StencilData
+                    && (base.DataContext as LibraryViewModel).SelectedBook.Current == sourceImg.DataContext
                     && (base.DataContext as LibraryViewModel).SelectedBook.Current.IsStencilNameEditing)
                 {
                     (base.DataContext as LibraryViewModel).SelectedBook.RenameStencil();
@@ -104,9 +104,9 @@ namespace ZalbeVik.Module.Views
             var pointerPoint = e.GetCurrentPoint(this);
             if (pointerPoint.Properties.IsLeftButtonPressed)
             {
-                if (((sender as TextBlock) as StyledElement).DataContext is StencilData)
+                if ((sender as TextBlock).DataContext is StencilData)
                 {
-                    (((sender as TextBlock) as StyledElement).DataContext as StencilData).SetTitleEditMode(true);
+                    ((sender as TextBlock).DataContext as StencilData).SetTitleEditMode(true);
                 }
             }
         }
