@@ -115,15 +115,15 @@ namespace ZalbeVik.Module.ViewModels
         /// </summary>
         public string GetNewBookName()
         {
-            int bs = Books.Count() + 1;
-            string bookName = string.Format(Strings.BookDefaultName, bs);
+            int bookNumber = Books.Count() + 1;
+            string bookName = string.Format(Strings.BookDefaultName, bookNumber);
             if (!FindBookByName(bookName))
                 return bookName;
 
             do
             {
-                ++bs;
-                bookName = string.Format(Strings.BookDefaultName, bs);
+                ++bookNumber;
+                bookName = string.Format(Strings.BookDefaultName, bookNumber);
             } while (FindBookByName(bookName));
 
             return bookName;
