@@ -370,16 +370,16 @@ namespace ZalbeVik.Module.Models
         /// </summary>
         private PackedConnectionPoint RepackedConnectionPoint(PackedConnectionPoint sourceConnPnt, PackedTag packedTag, DataRepository repository)
         {
-            if(sourceConnPnt.EntityKind != EntityKinds.enInput && sourceConnPnt.EntityKind != EntityKinds.enOutput)
+            if(sourceConnPnt.EntityKind != EntityKinds.Input && sourceConnPnt.EntityKind != EntityKinds.Output)
             {
                 return null;
             }
             CustomTemplProperty tmpl = null;
-            if (sourceConnPnt.EntityKind == EntityKinds.enInput)
+            if (sourceConnPnt.EntityKind == EntityKinds.Input)
             {
                 tmpl = packedTag.UnitType.TemplInputs.Find(a => a.Label.Equals(sourceConnPnt.Label));
             }
-            if (sourceConnPnt.EntityKind == EntityKinds.enOutput)
+            if (sourceConnPnt.EntityKind == EntityKinds.Output)
             {
                 tmpl = packedTag.UnitType.TemplOutputs.Find(a => a.Label.Equals(sourceConnPnt.Label));
             }
@@ -411,12 +411,12 @@ namespace ZalbeVik.Module.Models
             {
                 return null;
             }
-            if (sourceConnPnt.EntityKind != EntityKinds.enInput && sourceConnPnt.EntityKind != EntityKinds.enOutput)
+            if (sourceConnPnt.EntityKind != EntityKinds.Input && sourceConnPnt.EntityKind != EntityKinds.Output)
             {
                 return null;
             }
             CustomTemplProperty tmpl = null;
-            if (sourceConnPnt.EntityKind == EntityKinds.enInput)
+            if (sourceConnPnt.EntityKind == EntityKinds.Input)
             {
                 tmpl = sourceConnPnt.Tag.Tag.UnitType.TemplInputs.Find(a => a.Label.Equals(sourceConnPnt.Label));
                 if (tmpl == null)
@@ -426,7 +426,7 @@ namespace ZalbeVik.Module.Models
                     return null;
                 }
             }
-            if (sourceConnPnt.EntityKind == EntityKinds.enOutput)
+            if (sourceConnPnt.EntityKind == EntityKinds.Output)
             {
                 tmpl = sourceConnPnt.Tag.Tag.UnitType.TemplOutputs.Find(a => a.Label.Equals(sourceConnPnt.Label));
                 if (tmpl == null)
@@ -588,8 +588,8 @@ namespace ZalbeVik.Module.Models
                             // The association always points from the output end to the input end,
                             // whichever jack the connector was drawn from.
                             PackedAssociation packedAssociation = RepackedAssociation(deep_copy.Data as PackedAssociation,
-                                srcConPnt.EntityKind == EntityKinds.enOutput ? srcConPnt : dstConPnt,
-                                srcConPnt.EntityKind == EntityKinds.enOutput ? dstConPnt : srcConPnt);
+                                srcConPnt.EntityKind == EntityKinds.Output ? srcConPnt : dstConPnt,
+                                srcConPnt.EntityKind == EntityKinds.Output ? dstConPnt : srcConPnt);
 
                             if (packedAssociation == null)
                             {
@@ -711,8 +711,8 @@ namespace ZalbeVik.Module.Models
                     // source then share one instance in the target.
                     ShapePage find_page = shapePages.Find(
                         a => (a.shape.Data is ConnectionPoint && pkt_con_pnt.Tag.Tag != null && (a.shape.Data as ConnectionPoint).Tag.Equals(pkt_con_pnt.Tag.Tag)
-                        && (((a.shape.Data as ConnectionPoint).PointType == ConnectionPointType.TYPE_INPUT && pkt_con_pnt.EntityKind == EntityKinds.enInput) ||
-                        ((a.shape.Data as ConnectionPoint).PointType == ConnectionPointType.TYPE_OUTPUT && pkt_con_pnt.EntityKind == EntityKinds.enOutput)) &&
+                        && (((a.shape.Data as ConnectionPoint).PointType == ConnectionPointType.Input && pkt_con_pnt.EntityKind == EntityKinds.Input) ||
+                        ((a.shape.Data as ConnectionPoint).PointType == ConnectionPointType.Output && pkt_con_pnt.EntityKind == EntityKinds.Output)) &&
                         (a.shape.Data as ConnectionPoint).TemplProperty.Label.Equals(pkt_con_pnt.TemplProperty.Label)));
 
                     ConnectionPoint point = find_page != null ? find_page.shape.Data as ConnectionPoint : 

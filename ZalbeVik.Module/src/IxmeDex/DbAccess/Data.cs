@@ -5,8 +5,7 @@ namespace IxmeDex.DbAccess
     using Newtonsoft.Json;
 
     /// <summary>
-    /// Kind of a template property. Written Input/Output in the editor and enInput/enOutput in the
-    /// converter: both names stand for the same value.
+    /// Kind of a template property.
     /// </summary>
     public enum EntityKinds : byte
     {
@@ -15,21 +14,15 @@ namespace IxmeDex.DbAccess
         Parameter = 2,
         Input = 3,
         Output = 4,
-        enInput = Input,
-        enOutput = Output,
     }
 
     /// <summary>
-    /// Direction of a connection point, under the three spellings the callers use.
+    /// Direction of a connection point.
     /// </summary>
     public enum ConnectionPointType : byte
     {
         Input = 0,
         Output = 1,
-        input = Input,
-        output = Output,
-        TYPE_INPUT = Input,
-        TYPE_OUTPUT = Output,
     }
 
     /// <summary>
