@@ -3,8 +3,7 @@ namespace Drawio
     public enum DrawTool
     {
         Select,
-        Connect,
-        Connector = Connect,
+        Connector,
         Rectangle,
         Ellipse,
         Group,
@@ -20,8 +19,7 @@ namespace Drawio
     public enum GridStyle
     {
         Line,
-        Dot,
-        Dots = Dot
+        Dot
     }
 
     public enum EditMode

@@ -69,7 +69,7 @@ namespace Drawio.Tools
             }
         }
 
-        public override DrawTool DrawTool { get { return DrawTool.Connect; } }
+        public override DrawTool DrawTool { get { return DrawTool.Connector; } }
 
         public override void CursorOver(double x, double y)
         {
