@@ -44,7 +44,7 @@ namespace ZalbeVik.Module.ViewModels
                 // Enumerated values come back sorted, so the dropdown order does not depend on the
                 // order in which they were stored.
                 enums = editor.GetEnumForProperty(templProperty);
-                enums.Sort(new EnumItemComparer2());
+                enums.Sort(new EnumItemDescriptionComparer());
                 if (((TemplConstant)TemplProperty).ConstantType is TemplValueTypeConst)
                 {
                     // A value-type constant with no configured enumeration falls back to the four

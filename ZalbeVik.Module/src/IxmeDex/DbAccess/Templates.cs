@@ -239,7 +239,7 @@ namespace IxmeDex.DbAccess
     /// Orders enum items for a list: the "none" item (value 0 or empty) first, the rest by
     /// description.
     /// </summary>
-    public class EnumItemComparer2 : IComparer<EnumItem>
+    public class EnumItemDescriptionComparer : IComparer<EnumItem>
     {
         private static bool IsNone(EnumItem item) => string.IsNullOrEmpty(item?.Value) || item.Value == "0";
 
