@@ -1233,7 +1233,7 @@ namespace ZalbeVik.Module
 
         private void DoCommunicatorEvent(object sender, CommunicatorEventArgs e)
         {
-            if (e.Action == Models.EventCommExsys.ActionCommunicator)
+            if (e.Action == Models.EventCommExsys.Deactivate)
             {
                 this.StopDebuging();
             }

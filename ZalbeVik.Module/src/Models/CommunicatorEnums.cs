@@ -28,8 +28,7 @@ namespace ZalbeVik.Module.Models
     }
 
     /// <summary>
-    /// Communicator events. Readers name some under a second name: Disconnected is the drop
-    /// (Disconnecting), Stop and ActionCommunicator are Stop() (Deactivate).
+    /// Communicator events. The licence page names the drop (Disconnecting) Disconnected.
     /// </summary>
     public enum EventCommExsys
     {
@@ -39,7 +38,5 @@ namespace ZalbeVik.Module.Models
         Disconnecting,
         Success_Load,
         Disconnected = Disconnecting,
-        Stop = Deactivate,
-        ActionCommunicator = Deactivate,
     }
 }

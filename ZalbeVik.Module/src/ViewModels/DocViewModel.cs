@@ -592,7 +592,7 @@ namespace ZalbeVik.Module.ViewModels
     /// </summary>
     private void DoCommunicatorEvent(object sender, CommunicatorEventArgs e)
     {
-      if (e.Action == EventCommExsys.Stop)
+      if (e.Action == EventCommExsys.Deactivate)
       {
         allowDebugMode = false;
         UpdateDebugControlState();
