@@ -10,8 +10,8 @@ namespace Drawio.Common
     /// The state of some model objects (shapes, pages, drawings, lists) taken at one moment, to be
     /// put back exactly on undo or redo. An object keeps its identity: its fields are written
     /// back, and a list gets its items back. Points (_Point) are copied, because the model changes
-    /// them in place. The rendered visual and the debug data of a shape are left alone: they
-    /// belong to the view, not to the document.
+    /// them in place. The rendered visual, the preview route (pts) of a connector and the debug
+    /// data of a shape are left alone: they belong to the view, not to the document.
     /// </summary>
     public sealed class Snapshot
     {
@@ -123,7 +123,7 @@ namespace Drawio.Common
                     foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                     {
                         string name = f.Name.ToLowerInvariant();
-                        if (typeof(Delegate).IsAssignableFrom(f.FieldType) || name.Contains("visual") || name.Contains("debug")
+                        if (typeof(Delegate).IsAssignableFrom(f.FieldType) || name.Contains("visual") || name.Contains("debug") || name == "pts"
                             || (f.FieldType.Namespace ?? string.Empty).StartsWith("Avalonia"))
                             continue;
                         list.Add(f);

@@ -287,6 +287,11 @@ namespace ZalbeVik.Tests.Drawio
             Assert.Equal(new[] { (180.0, 110.0), (180.0, 150.0), (380.0, 150.0), (380.0, 110.0) }, conn.points.Select(p => (p.x, p.y)));
             editor.Undo(1);
             Assert.Equal(new[] { (180.0, 110.0), (380.0, 110.0) }, conn.points.Select(p => (p.x, p.y)));
+            // The page draws the stored route after undo and redo, not the dragged preview.
+            var line = box.ImageCanvas.Children.OfType<Avalonia.Controls.Shapes.Polyline>().Single(l => l.DataContext == conn);
+            Assert.Equal(new[] { (180.5, 110.5), (380.5, 110.5) }, line.Points.Select(p => (p.X, p.Y)));
+            editor.Redo(1);
+            Assert.Equal(conn.points.Select(p => (p.x + 0.5, p.y + 0.5)), line.Points.Select(p => (p.X, p.Y)));
         }
         [AvaloniaFact]
         public void PickersChangeTheSelectedShapes()
